@@ -1,0 +1,526 @@
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
+using Markdig;
+using Markdig.Syntax;
+using Markdig.Extensions.TaskLists;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using M = DocumentFormat.OpenXml.Math;
+namespace AcademicPaperAssistant.Services.Features;
+public partial class MarkdownToWordService : IFeatureService, IMarkdownExportContext{
+private static void EnsureDocumentStyles(DocumentFormat.OpenXml.Packaging.MainDocumentPart mainPart, MarkdownToWordService.ExportOptions options)
+{
+DocumentFormat.OpenXml.Packaging.StyleDefinitionsPart val = (mainPart.StyleDefinitionsPart ?? mainPart.AddNewPart<DocumentFormat.OpenXml.Packaging.StyleDefinitionsPart>());
+if (val.Styles == null)
+{
+val.Styles = new DocumentFormat.OpenXml.Wordprocessing.Styles();
+}
+DocumentFormat.OpenXml.Wordprocessing.Styles styles = val.Styles;
+// Style ids are compared case-insensitively. Styles already in the document are never overwritten,
+// only missing ones are added.
+HashSet<string> hashSet = new HashSet<string>(from s in styles.Elements<DocumentFormat.OpenXml.Wordprocessing.Style>()
+select s.StyleId?.Value ?? "", StringComparer.OrdinalIgnoreCase);
+if (!hashSet.Contains("Normal"))
+{
+DocumentFormat.OpenXml.Wordprocessing.Style normalStyle = new DocumentFormat.OpenXml.Wordprocessing.Style
+{
+Type = DocumentFormat.OpenXml.Wordprocessing.StyleValues.Paragraph,
+StyleId = "Normal",
+Default = true
+};
+normalStyle.AppendChild<DocumentFormat.OpenXml.Wordprocessing.StyleName>(new DocumentFormat.OpenXml.Wordprocessing.StyleName
+{
+Val = "Normal"
+});
+normalStyle.AppendChild<DocumentFormat.OpenXml.Wordprocessing.PrimaryStyle>(new DocumentFormat.OpenXml.Wordprocessing.PrimaryStyle());
+styles.AppendChild<DocumentFormat.OpenXml.Wordprocessing.Style>(normalStyle);
+hashSet.Add("Normal");
+}
+for (int i = 1; i <= 6; i++)
+{
+string text = $"Heading{i}";
+if (hashSet.Contains(text))
+{
+continue;
+}
+string value;
+switch (i)
+{
+case 1:
+value = options.Heading1FontName;
+break;
+case 2:
+value = options.Heading2FontName;
+break;
+// Heading levels 4 to 6 reuse the level-3 font, size, bold and spacing options.
+default:
+value = options.Heading3FontName;
+break;
+}
+string text2 = value;
+double num = i switch
+{
+1 => options.Heading1FontSize,
+2 => options.Heading2FontSize,
+_ => options.Heading3FontSize,
+};
+bool flag = i switch
+{
+1 => options.Heading1Bold,
+2 => options.Heading2Bold,
+_ => options.Heading3Bold,
+};
+double num2 = ((i == 1) ? options.Heading1SpacingBefore : ((i == 2) ? options.Heading2SpacingBefore : options.Heading3SpacingBefore));
+double num3 = ((i == 1) ? options.Heading1SpacingAfter : ((i == 2) ? options.Heading2SpacingAfter : options.Heading3SpacingAfter));
+DocumentFormat.OpenXml.Wordprocessing.Style val2 = new DocumentFormat.OpenXml.Wordprocessing.Style
+{
+Type = DocumentFormat.OpenXml.Wordprocessing.StyleValues.Paragraph,
+StyleId = text
+};
+val2.AppendChild<DocumentFormat.OpenXml.Wordprocessing.StyleName>(new DocumentFormat.OpenXml.Wordprocessing.StyleName
+{
+Val = $"heading {i}"
+});
+val2.AppendChild<DocumentFormat.OpenXml.Wordprocessing.BasedOn>(new DocumentFormat.OpenXml.Wordprocessing.BasedOn
+{
+Val = "Normal"
+});
+val2.AppendChild<DocumentFormat.OpenXml.Wordprocessing.NextParagraphStyle>(new DocumentFormat.OpenXml.Wordprocessing.NextParagraphStyle
+{
+Val = "Normal"
+});
+DocumentFormat.OpenXml.Wordprocessing.StyleParagraphProperties styleParagraphProperties = new DocumentFormat.OpenXml.Wordprocessing.StyleParagraphProperties();
+// KeepNext keeps a heading on the same page as the paragraph that follows it.
+styleParagraphProperties.AppendChild<DocumentFormat.OpenXml.Wordprocessing.KeepNext>(new DocumentFormat.OpenXml.Wordprocessing.KeepNext());
+styleParagraphProperties.AppendChild<DocumentFormat.OpenXml.Wordprocessing.SpacingBetweenLines>(new DocumentFormat.OpenXml.Wordprocessing.SpacingBetweenLines
+{
+Before = ((int)(num2 * 240.0)).ToString(),
+After = ((int)(num3 * 240.0)).ToString()
+});
+styleParagraphProperties.AppendChild<DocumentFormat.OpenXml.Wordprocessing.OutlineLevel>(new DocumentFormat.OpenXml.Wordprocessing.OutlineLevel
+{
+Val = i - 1
+});
+val2.AppendChild<DocumentFormat.OpenXml.Wordprocessing.StyleParagraphProperties>(styleParagraphProperties);
+DocumentFormat.OpenXml.Wordprocessing.StyleRunProperties styleRunProperties = new DocumentFormat.OpenXml.Wordprocessing.StyleRunProperties();
+styleRunProperties.AppendChild<DocumentFormat.OpenXml.Wordprocessing.RunFonts>(new DocumentFormat.OpenXml.Wordprocessing.RunFonts
+{
+Ascii = text2,
+HighAnsi = text2,
+EastAsia = text2
+});
+if (flag)
+{
+styleRunProperties.AppendChild<DocumentFormat.OpenXml.Wordprocessing.Bold>(new DocumentFormat.OpenXml.Wordprocessing.Bold());
+}
+string halfPoints = PtToHalfPt(num);
+styleRunProperties.AppendChild<DocumentFormat.OpenXml.Wordprocessing.FontSize>(new DocumentFormat.OpenXml.Wordprocessing.FontSize
+{
+Val = halfPoints
+});
+styleRunProperties.AppendChild<DocumentFormat.OpenXml.Wordprocessing.FontSizeComplexScript>(new DocumentFormat.OpenXml.Wordprocessing.FontSizeComplexScript
+{
+Val = halfPoints
+});
+val2.AppendChild<DocumentFormat.OpenXml.Wordprocessing.StyleRunProperties>(styleRunProperties);
+styles.AppendChild<DocumentFormat.OpenXml.Wordprocessing.Style>(val2);
+hashSet.Add(text);
+}
+styles.Save();
+}
+private void SetupMathProperties(DocumentFormat.OpenXml.Packaging.MainDocumentPart mainPart, MarkdownToWordService.ExportOptions options)
+{
+// Any failure here is swallowed, and export continues without document-level math settings.
+try
+{
+DocumentFormat.OpenXml.Packaging.DocumentSettingsPart val = mainPart.DocumentSettingsPart;
+if (val == null)
+{
+val = mainPart.AddNewPart<DocumentFormat.OpenXml.Packaging.DocumentSettingsPart>();
+val.Settings = new DocumentFormat.OpenXml.Wordprocessing.Settings();
+}
+DocumentFormat.OpenXml.Wordprocessing.Settings settings = val.Settings;
+PtToHalfPt(options.BodyFontSize);
+DocumentFormat.OpenXml.Math.MathProperties mathProperties = new DocumentFormat.OpenXml.Math.MathProperties();
+mathProperties.AppendChild<M.MathFont>(new M.MathFont
+{
+Val = "Cambria Math"
+});
+mathProperties.AppendChild<M.LeftMargin>(new M.LeftMargin
+{
+Val = 0u
+});
+mathProperties.AppendChild<M.RightMargin>(new M.RightMargin
+{
+Val = 0u
+});
+// Equations are centred as a group with no extra left or right margin.
+mathProperties.AppendChild<M.DefaultJustification>(new M.DefaultJustification
+{
+Val = M.JustificationValues.CenterGroup
+});
+settings.AppendChild<DocumentFormat.OpenXml.Math.MathProperties>(mathProperties);
+val.Settings.Save();
+}
+catch (Exception)
+{
+}
+}
+private void ParseMarkdownToWord(DocumentFormat.OpenXml.Packaging.MainDocumentPart mainDocPart, DocumentFormat.OpenXml.Wordprocessing.Body body, string markdown, MarkdownToWordService.ExportOptions options)
+{
+// The insert helpers take no body argument, so they rely on these fields pointing at the document
+// being built.
+_currentMainDocPart = mainDocPart;
+_currentBody = body;
+Dictionary<string, string> mermaidBlocks = new Dictionary<string, string>();
+// Mermaid and display-math blocks are hidden before cleanup so that star stripping and blank-line
+// removal cannot alter their source. They are restored in reverse order of protection before the
+// text is split into lines.
+markdown = ProtectMermaidBlocks(markdown, mermaidBlocks);
+Dictionary<string, string> mathBlocks = new Dictionary<string, string>();
+markdown = ProtectDisplayMathBlocks(markdown, mathBlocks);
+markdown = CleanupMarkdown(markdown, options);
+markdown = AutoWrapMathExpressions(markdown);
+markdown = RestoreDisplayMathBlocks(markdown, mathBlocks);
+markdown = RestoreMermaidBlocks(markdown, mermaidBlocks);
+markdown = ProtectColorSpans(markdown);
+string[] lines = markdown.Split(new string[3] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
+bool inTable = false;
+List<string> tableLines = new List<string>();
+bool inCodeBlock = false;
+List<string> codeLines = new List<string>();
+bool inMermaidBlock = false;
+List<string> mermaidLines = new List<string>();
+bool inQuoteTable = false;
+List<string> quoteTableLines = new List<string>();
+for (int i = 0; i < lines.Length; i++)
+{
+string text = lines[i];
+string text2 = text.Trim();
+// Mermaid fences are tested before the generic ``` check, otherwise "```mermaid" would open an
+// ordinary code block.
+if (text2.StartsWith("```mermaid") || text2.StartsWith("~~~mermaid"))
+{
+inMermaidBlock = true;
+mermaidLines.Clear();
+}
+else if (inMermaidBlock && (text2 == "```" || text2 == "~~~"))
+{
+// The cache key is the block's untrimmed lines joined with "\n", so it must be built the same way
+// wherever the caches are filled.
+string code = string.Join("\n", mermaidLines);
+bool flag = false;
+// Output falls back in order: vector EMF only when the option is set, then the raster image, then
+// a grey notice followed by the source as a code block.
+if (options.PreferVectorGraphics && _emfCache != null && _emfCache.TryGetValue(code, out var value) && value != null)
+{
+InsertEmfToWord(value, "Mermaid 图表（矢量）");
+flag = true;
+}
+if (!flag && _mermaidCache != null && _mermaidCache.TryGetValue(code, out var value2) && value2 != null)
+{
+InsertImageToWord(value2, "Mermaid 图表");
+flag = true;
+}
+if (!flag)
+{
+Run noticeRun = body.AppendChild(new Paragraph()).AppendChild(new Run());
+RunProperties noticeRunProperties = noticeRun.AppendChild(new RunProperties());
+noticeRunProperties.AppendChild(new Italic());
+noticeRunProperties.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Color
+{
+Val = "888888"
+});
+noticeRun.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Text("[Mermaid 流程图 — 渲染服务未就绪，以下为源码参考]")
+{
+Space = SpaceProcessingModeValues.Preserve
+});
+AddCodeBlockToWord(body, mermaidLines);
+}
+inMermaidBlock = false;
+mermaidLines.Clear();
+}
+else if (inMermaidBlock)
+{
+mermaidLines.Add(text);
+}
+else if (text2.StartsWith("```") && !inCodeBlock)
+{
+inCodeBlock = true;
+codeLines.Clear();
+}
+else if (inCodeBlock && text2 == "```")
+{
+AddCodeBlockToWord(body, codeLines);
+inCodeBlock = false;
+codeLines.Clear();
+}
+else if (inCodeBlock)
+{
+codeLines.Add(text);
+}
+else if (text2.StartsWith("|") && text2.EndsWith("|"))
+{
+if (!inTable)
+{
+inTable = true;
+tableLines.Clear();
+}
+tableLines.Add(text);
+}
+else
+{
+// Any line that is not a pipe row ends the table in progress and flushes it before that line is
+// handled.
+if (inTable)
+{
+AddTableToWord(body, tableLines, options);
+inTable = false;
+tableLines.Clear();
+}
+if (string.IsNullOrWhiteSpace(text))
+{
+body.AppendChild<DocumentFormat.OpenXml.Wordprocessing.Paragraph>(new DocumentFormat.OpenXml.Wordprocessing.Paragraph());
+}
+else if (text.StartsWith("######"))
+{
+AddHeadingToWord(body, text.Substring(6).Trim(), "18", 6, options);
+}
+else if (text.StartsWith("#####"))
+{
+AddHeadingToWord(body, text.Substring(5).Trim(), "20", 5, options);
+}
+else if (text.StartsWith("####"))
+{
+AddHeadingToWord(body, text.Substring(4).Trim(), "22", 4, options);
+}
+else if (text.StartsWith("###"))
+{
+AddHeadingToWord(body, text.Substring(3).Trim(), PtToHalfPt(options.Heading3FontSize), 3, options);
+}
+else if (text.StartsWith("##"))
+{
+AddHeadingToWord(body, text.Substring(2).Trim(), PtToHalfPt(options.Heading2FontSize), 2, options);
+}
+else if (text.StartsWith("#"))
+{
+AddHeadingToWord(body, text.Substring(1).Trim(), PtToHalfPt(options.Heading1FontSize), 1, options);
+}
+else if (Regex.IsMatch(text.Trim(), "^[-*_]{3,}$"))
+{
+AddHorizontalLineToWord(body);
+}
+else if (Regex.IsMatch(text, "^\\s*[-*]\\s+"))
+{
+string text3 = Regex.Replace(text, "^\\s*[-*]\\s+", "");
+AddListItemToWord(body, "• " + text3);
+}
+else if (Regex.IsMatch(text, "^\\s*\\d+\\.\\s+"))
+{
+Match match = Regex.Match(text, "^\\s*(\\d+)\\.\\s+(.*)");
+if (match.Success)
+{
+// Numbering is kept as literal text, not Word list numbering, so the source numbers appear
+// unchanged.
+string text4 = match.Groups[1].Value + ". " + match.Groups[2].Value;
+AddListItemToWord(body, text4);
+}
+}
+else if (text.TrimStart().StartsWith(">"))
+{
+// All leading ">" marks are stripped, so nested quotes flatten to a single level.
+string text5 = Regex.Replace(text, "^\\s*>+\\s*", "").Trim();
+if (text5.StartsWith("|") && text5.EndsWith("|"))
+{
+if (!inQuoteTable)
+{
+inQuoteTable = true;
+quoteTableLines.Clear();
+}
+quoteTableLines.Add(text5);
+}
+else
+{
+if (inQuoteTable)
+{
+AddTableToWord(body, quoteTableLines, options);
+inQuoteTable = false;
+quoteTableLines.Clear();
+}
+AddQuoteToWord(body, text5);
+}
+}
+else
+{
+if (inQuoteTable)
+{
+AddTableToWord(body, quoteTableLines, options);
+inQuoteTable = false;
+quoteTableLines.Clear();
+}
+Match match2 = Regex.Match(text.Trim(), "^!\\[([^\\]]*)\\]\\((.+)\\)\\s*$");
+if (match2.Success)
+{
+string altText = match2.Groups[1].Value;
+string imagePath = match2.Groups[2].Value.Trim();
+// A trailing quoted title, as in ![a](img.png "t"), is removed so that only the path is loaded.
+Match match3 = Regex.Match(imagePath, "^(.+)\\s+\"[^\"]*\"$");
+if (match3.Success)
+{
+imagePath = match3.Groups[1].Value.Trim();
+}
+byte[] array = LoadImageFromPath(imagePath, _currentMarkdownBasePath);
+if (array != null)
+{
+byte[] imageBytes = array;
+string text6;
+if (!string.IsNullOrEmpty(altText))
+{
+text6 = altText;
+}
+else
+{
+text6 = "图片";
+}
+InsertImageToWord(imageBytes, text6);
+}
+else
+{
+Run placeholderRun = body.AppendChild(new Paragraph()).AppendChild(new Run());
+RunProperties placeholderRunProperties = placeholderRun.AppendChild(new RunProperties());
+placeholderRunProperties.AppendChild(new Italic());
+placeholderRunProperties.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Color
+{
+Val = "999999"
+});
+placeholderRun.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Text("[图片: " + altText + "]")
+{
+Space = SpaceProcessingModeValues.Preserve
+});
+}
+}
+else
+{
+Paragraph paragraph = body.AppendChild(new Paragraph());
+ParagraphProperties paragraphProperties = new ParagraphProperties();
+Indentation indentation = null;
+if (options.FirstLineIndent)
+{
+DocumentFormat.OpenXml.Wordprocessing.Indentation indentation2 = new DocumentFormat.OpenXml.Wordprocessing.Indentation();
+// FirstLineChars is in hundredths of a character: 2 characters gives 200.
+indentation2.FirstLineChars = options.IndentCharacters * 100;
+indentation = indentation2;
+}
+SpacingBetweenLines spacingBetweenLines = new SpacingBetweenLines();
+string lineSpacing = options.LineSpacing;
+// Line spacing is in 240ths of a line with the Auto rule: 240 is single, 360 is 1.5 and 480 is
+// double. Any other option value leaves line spacing unset.
+if (lineSpacing == "Single")
+{
+spacingBetweenLines.Line = "240";
+spacingBetweenLines.LineRule = LineSpacingRuleValues.Auto;
+}
+else if (lineSpacing == "1.5")
+{
+spacingBetweenLines.Line = "360";
+spacingBetweenLines.LineRule = LineSpacingRuleValues.Auto;
+}
+else if (lineSpacing == "Double")
+{
+spacingBetweenLines.Line = "480";
+spacingBetweenLines.LineRule = LineSpacingRuleValues.Auto;
+}
+if (options.SpacingBefore > 0.0)
+{
+// BeforeLines and AfterLines are in hundredths of a line, for example 0.5 gives 50. The absolute
+// Before and After values are zeroed alongside them.
+spacingBetweenLines.BeforeLines = (int)(options.SpacingBefore * 100.0);
+spacingBetweenLines.Before = "0";
+}
+if (options.SpacingAfter > 0.0)
+{
+spacingBetweenLines.AfterLines = (int)(options.SpacingAfter * 100.0);
+spacingBetweenLines.After = "0";
+}
+paragraphProperties.Append(spacingBetweenLines);
+if (indentation != null)
+{
+paragraphProperties.Append(indentation);
+}
+// Paragraph properties must be the paragraph's first child, hence the insert at index 0.
+paragraph.InsertAt(paragraphProperties, 0);
+AddFormattedTextToRun(paragraph, text);
+}
+}
+}
+}
+// A table still open at the end of the input would otherwise be lost.
+if (inTable && tableLines.Count > 0)
+{
+AddTableToWord(body, tableLines, options);
+}
+if (inQuoteTable && quoteTableLines.Count > 0)
+{
+AddTableToWord(body, quoteTableLines, options);
+}
+}
+private string CleanupMarkdown(string markdown, MarkdownToWordService.ExportOptions options)
+{
+if (string.IsNullOrEmpty(markdown))
+{
+return markdown;
+}
+string[] array = markdown.Split(new string[3] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
+List<string> list = new List<string>();
+string[] array2 = array;
+foreach (string text in array2)
+{
+string text2 = text;
+// Bullet lines ("* item") and star rules ("***") skip all rewriting, so their leading star
+// survives the stray-star removal.
+if (Regex.IsMatch(text2.TrimStart(), "^\\*\\s+"))
+{
+list.Add(text2);
+continue;
+}
+if (Regex.IsMatch(text2.Trim(), "^\\*{3,}$"))
+{
+list.Add(text2);
+continue;
+}
+// Math stars are parked first so that the emphasis passes below, and above all the stray-star
+// removal, leave formula multiplication and wildcards untouched.
+text2 = Regex.Replace(text2, "\\$\\$(.+?)\\$\\$", (Match m) => "$$" + m.Groups[1].Value.Replace("*", "__MATH_STAR__") + "$$");
+text2 = Regex.Replace(text2, "\\\\\\[(.+?)\\\\\\]", (Match m) => "\\[" + m.Groups[1].Value.Replace("*", "__MATH_STAR__") + "\\]");
+text2 = Regex.Replace(text2, "\\\\\\((.+?)\\\\\\)", (Match m) => "\\(" + m.Groups[1].Value.Replace("*", "__MATH_STAR__") + "\\)");
+text2 = Regex.Replace(text2, "(?<!\\$)\\$(?!\\$)([^\\$\\n]+?)\\$(?!\\$)", (Match m) => "$" + m.Groups[1].Value.Replace("*", "__MATH_STAR__") + "$");
+// Emphasis is rewritten to placeholders rather than straight back to stars. Otherwise the italic
+// patterns would re-match the stars that the bold pass just produced.
+text2 = Regex.Replace(text2, "\\*\\*(.+?)\\*\\*", "__BOLD_START__$1__BOLD_END__");
+text2 = Regex.Replace(text2, "(?<!\\*)\\*([^*\\s][^*]*[^*\\s])\\*(?!\\*)", "__ITALIC_START__$1__ITALIC_END__");
+text2 = Regex.Replace(text2, "(?<!\\*)\\*([^*\\s])\\*(?!\\*)", "__ITALIC_START__$1__ITALIC_END__");
+// Any single star still unpaired after the bold and italic passes is dropped. For example, "a * b"
+// becomes "a  b" unless it lies inside math.
+text2 = Regex.Replace(text2, "(?<!\\*)\\*(?!\\*)", "");
+text2 = text2.Replace("__MATH_STAR__", "*");
+text2 = text2.Replace("__BOLD_START__", "**");
+text2 = text2.Replace("__BOLD_END__", "**");
+text2 = text2.Replace("__ITALIC_START__", "*");
+text2 = text2.Replace("__ITALIC_END__", "*");
+list.Add(text2);
+}
+string text3 = string.Join("\n", list);
+if (options.RemoveExtraBlankLines)
+{
+// Because \s also matches newlines, any run of blank lines collapses to a single newline. No blank
+// line is left between paragraphs, so no empty spacer paragraphs come out later.
+text3 = Regex.Replace(text3, "\\n\\s*\\n", "\n");
+text3 = text3.Trim();
+}
+return text3;
+}
+}

@@ -1,0 +1,38 @@
+using AcademicPaperAssistant.Services.AI;
+using AcademicPaperAssistant.Services.AI.Models;
+using AcademicPaperAssistant.Services.Prompt;
+using AcademicPaperAssistant.Services.Skills;
+
+namespace AcademicPaperAssistant.Services.Features;
+
+/// <summary>
+/// Wiki 编译阶段
+/// </summary>
+public enum WikiCompilePhase
+{
+    /// <summary>
+    /// Idle is the first member and therefore the default value, so a new WikiCompileStatus starts
+    /// in Idle.
+    /// </summary>
+    Idle,
+    Scanning,
+    Extracting,
+    Summarizing,
+    CrossLinking,
+    BuildingIndex,
+    Completed,
+    Failed
+}
+
+/// <summary>
+/// Wiki 编译状态信息
+/// </summary>
+public class WikiCompileStatus
+{
+    public WikiCompilePhase Phase { get; set; }
+    public string? Message { get; set; }
+    public int CompletedPages { get; set; }
+    public int TotalPages { get; set; }
+    public DateTime? LastCompileTime { get; set; }
+    public string? LastError { get; set; }
+}
