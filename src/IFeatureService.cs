@@ -16,5 +16,5 @@ public interface IFeatureService
     /// </summary>
     /// <param name="parameters">功能参数</param>
     /// <returns>执行结果</returns>
-    Task<AcademicPaperAssistant.ServiceResult> ExecuteAsync(params object[] parameters);
+    Task<AcademicPaperAssistant.Services.ServiceResult> ExecuteAsync(params object[] parameters);
 }

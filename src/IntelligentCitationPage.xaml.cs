@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using AcademicPaperAssistant.Services;
-using AcademicPaperAssistant.Utils;
 using Microsoft.Win32;
 
 namespace AcademicPaperAssistant

@@ -1,7 +1,5 @@
-using AcademicPaperAssistant.Data;
 using AcademicPaperAssistant.Models;
 using AcademicPaperAssistant.Services;
-using AcademicPaperAssistant.Services.Core;
 using AcademicPaperAssistant.Services.Features;
 using System;
 using System.Text.Json;

@@ -9,7 +9,6 @@ using System.Windows.Shapes;
 using AcademicPaperAssistant.Helpers;
 using AcademicPaperAssistant.Models;
 using AcademicPaperAssistant.Services.AI;
-using AcademicPaperAssistant.Services.Data;
 using AcademicPaperAssistant.Services.Features;
 using Microsoft.Win32;
 

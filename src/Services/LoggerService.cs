@@ -324,4 +324,11 @@ namespace AcademicPaperAssistant.Services
         public string Action { get; set; }
         public string Details { get; set; }
     }
+
+    public enum LogLevel
+    {
+        Info,
+        Warning,
+        Error
+    }
 }

@@ -12,7 +12,6 @@ using AcademicPaperAssistant.Services.Agent;
 using AcademicPaperAssistant.Services.Agent.Tools;
 using AcademicPaperAssistant.Services.Features;
 using AcademicPaperAssistant.Services.Features.Ocr;
-using AcademicPaperAssistant.Services.System;
 
 namespace AcademicPaperAssistant.Pages.Chat;
 

@@ -660,7 +660,7 @@ public partial class AgentRuntime
                 // session id when there is none. The same request therefore maps to the same
                 // playbook id.
                 memWriter.Skill(
-                    "playbook-" + Services.Memory.MemoryHash.ContentHash(lastUserMsg?.Content ?? sid).Substring(0, 8),
+                    "playbook-" + MemoryHash.ContentHash(lastUserMsg?.Content ?? sid).Substring(0, 8),
                     pb.ToString(),
                     projectName,
                     type: "lesson",
@@ -722,7 +722,7 @@ public partial class AgentRuntime
 
             // Tool names are sorted before hashing, so the order of failures does not change the
             // id.
-            var id = "pitfall-" + Services.Memory.MemoryHash
+            var id = "pitfall-" + MemoryHash
                 .ContentHash(string.Join("|", _toolLastError.Keys.OrderBy(x => x)) + (lastUserMsg?.Content))
                 .Substring(0, 8);
             MemoryService.Instance.Writer.Skill(id, sb.ToString(), projectName,

@@ -10,7 +10,6 @@ using AcademicPaperAssistant.Services.AI.Models;
 using AcademicPaperAssistant.Services.Agent;
 using AcademicPaperAssistant.Models;
 using AcademicPaperAssistant.Services.Agent.Tools;
-using AcademicPaperAssistant.Services.Agent.Memory;
 using AcademicPaperAssistant.Services.Infrastructure;
 using Microsoft.Data.Sqlite;
 using System.Runtime.CompilerServices;
@@ -773,7 +772,7 @@ namespace AcademicPaperAssistant.Services.Agent
             var activeAllowed = allowedTools ?? SkillRegistry.LastActivatedAllowedTools;
             if (activeAllowed != null && activeAllowed.Length > 0)
             {
-                var allowedNames = Services.Agent.Tools.ToolCatalog.Instance.NormalizeNames(activeAllowed);
+                var allowedNames = ToolCatalog.Instance.NormalizeNames(activeAllowed);
                 // 容错：去掉 tool_ 前缀后的基础名也并入
                 var baseNames = new HashSet<string>(
                     activeAllowed.Select(n => n.StartsWith("tool_", StringComparison.OrdinalIgnoreCase)
@@ -866,7 +865,7 @@ namespace AcademicPaperAssistant.Services.Agent
                 Models.PermissionDisplayMeta.GetName(currentPolicy), (int)currentPolicy,
                 Services.Features.WorkspaceService.GetWorkspaceDir(),
                 Services.Agent.Tools.TempFileManager.TempDir);
-            var ctx = Services.Agent.Context.ContextAssembler.Assemble(
+            var ctx = ContextAssembler.Assemble(
                 new Services.Agent.Context.ContextRequest(
                     sessionId, userMessage, systemPrompt, activeProject, ctxRules,
                     messages.Count, sceneHint));
@@ -1550,7 +1549,7 @@ namespace AcademicPaperAssistant.Services.Agent
             {
                 // The metrics passed here are whatever SetLastTurnMetrics last stored. This method
                 // does not reset them, and "unknown" is used when no model has been recorded.
-                var collector = Services.AppServiceProvider.GetService<Services.Infrastructure.ExperienceDataCollector>();
+                var collector = AppServiceProvider.GetService<Services.Infrastructure.ExperienceDataCollector>();
                 if (collector != null)
                 {
                     var sess = GetSession(sessionId);

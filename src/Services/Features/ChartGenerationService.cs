@@ -1,4 +1,3 @@
-using AcademicPaperAssistant.Models.Tasks;
 using AcademicPaperAssistant.Services.AI;
 using System.IO;
 using System.Text.Json;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using AcademicPaperAssistant.Models;
-using AcademicPaperAssistant.Services.Core;
 namespace AcademicPaperAssistant.Services.Features
 {
 public sealed record KnowledgeWorkspaceQuery

@@ -5,7 +5,6 @@ using DocumentFormat.OpenXml.Validation;
 using AcademicPaperAssistant.Services.AI;
 using AcademicPaperAssistant.Services.AI.Models;
 using AcademicPaperAssistant.Services.Prompt;
-using AcademicPaperAssistant.Services.Router;
 
 namespace AcademicPaperAssistant.Services.Features
 {

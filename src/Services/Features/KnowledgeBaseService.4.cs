@@ -9,7 +9,6 @@ using System.Windows;
 using Microsoft.Data.Sqlite;
 using System.Data.Common;
 using AcademicPaperAssistant.Models;
-using AcademicPaperAssistant.Constants;
 
 namespace AcademicPaperAssistant.Services.Features
 {

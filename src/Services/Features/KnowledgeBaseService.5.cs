@@ -5,11 +5,8 @@ using System.Windows;
 using AcademicPaperAssistant.Models;
 using Microsoft.Data.Sqlite;
 using AcademicPaperAssistant.Services.AI;
-using AcademicPaperAssistant.Services.DynamicPapers;
 
 using AcademicPaperAssistant.Services.Documents;
-using AcademicPaperAssistant.Services.Workspace;
-using AcademicPaperAssistant.Utils;
 
 namespace AcademicPaperAssistant.Services.Features
 {

@@ -7,7 +7,6 @@ using UglyToad.PdfPig;
 using AcademicPaperAssistant.Models;
 using AcademicPaperAssistant.Services.Agent;
 using AcademicPaperAssistant.Services.Documents;
-using AcademicPaperAssistant.Services.Literature;
 
 namespace AcademicPaperAssistant.Services.Features;
 

@@ -341,7 +341,7 @@ namespace AcademicPaperAssistant.Services.Features
                 if (!Path.IsPathRooted(outputPath))
                 {
                     // If the relative output path cannot be made absolute, it is left as given.
-                    try { outputPath = Path.GetFullPath(Path.Combine(Infrastructure.WorkspaceService.GetEffectiveDir(), outputPath)); } catch { }
+                    try { outputPath = Path.GetFullPath(Path.Combine(WorkspaceService.GetEffectiveDir(), outputPath)); } catch { }
                 }
                 outputPath = ResolveOutputPath(outputPath);
 
@@ -350,8 +350,8 @@ namespace AcademicPaperAssistant.Services.Features
                 // may still match it relative to the current directory.
                 if (LooksLikeMarkdownPath(markdownContent) && !Path.IsPathRooted(markdownContent))
                 {
-                    var workspaceDir = Infrastructure.WorkspaceService.GetWorkspaceDir();
-                    var projectName = Infrastructure.WorkspaceService.ActiveProjectName;
+                    var workspaceDir = WorkspaceService.GetWorkspaceDir();
+                    var projectName = WorkspaceService.ActiveProjectName;
                     string? resolved = null;
                     if (!string.IsNullOrWhiteSpace(projectName))
                     {

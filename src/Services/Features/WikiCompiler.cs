@@ -1,7 +1,6 @@
 using AcademicPaperAssistant.Services.AI;
 using AcademicPaperAssistant.Services.AI.Models;
 using AcademicPaperAssistant.Services.Prompt;
-using AcademicPaperAssistant.Services.Skills;
 
 namespace AcademicPaperAssistant.Services.Features;
 

@@ -1,5 +1,5 @@
 using System;
-using App = AcademicPaperAssistant.Services.Infrastructure.DataDirConfig;
+using DataDir = AcademicPaperAssistant.Services.Infrastructure.DataDirConfig;
 
 namespace AcademicPaperAssistant.Services.Features
 {
@@ -15,7 +15,7 @@ namespace AcademicPaperAssistant.Services.Features
         public const string IndexSlug = "_index";
 
         /// <summary>知识库目录（data\wiki）。每次取用都按当前配置计算，数据根迁移后自动指向新位置。</summary>
-        public static string Dir => App.GetPath("wiki");
+        public static string Dir => DataDir.GetPath("wiki");
 
         /// <summary>某学科页的完整路径。</summary>
         public static string PathFor(string slug) => System.IO.Path.Combine(Dir, slug + ".md");

@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using AcademicPaperAssistant.Services.AI;
 using AcademicPaperAssistant.Services.AI.Models;
 using AcademicPaperAssistant.Services.Agent.Runtime;
-using AcademicPaperAssistant.Services.Data;
 using AcademicPaperAssistant.Services.Documents;
 using AcademicPaperAssistant.Services.Features;
 using AcademicPaperAssistant.Services.Infrastructure;

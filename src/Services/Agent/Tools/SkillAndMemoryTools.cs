@@ -8,7 +8,6 @@ using System.Text;
 using AcademicPaperAssistant.Services.AI;
 using AcademicPaperAssistant.Services.AI.Models;
 using AcademicPaperAssistant.Services.MCP;
-using AcademicPaperAssistant.Views.MainWindow;
 using AcademicPaperAssistant.Services.MCP.Tools;
 
 namespace AcademicPaperAssistant.Services.Agent.Tools;

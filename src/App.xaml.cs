@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace AcademicPaperAssistant;
+
+public partial class App : Application
+{
+}
