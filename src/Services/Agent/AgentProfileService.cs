@@ -10,7 +10,6 @@ using AcademicPaperAssistant.Services.AI;
 using AcademicPaperAssistant.Services.AI.Models;
 using AcademicPaperAssistant.Services.Features;
 using AcademicPaperAssistant.Services.Infrastructure;
-using AcademicPaperAssistant.Services.Roles;
 
 namespace AcademicPaperAssistant.Services.Agent
 {

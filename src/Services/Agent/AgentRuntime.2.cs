@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using AcademicPaperAssistant.Models;
 using AcademicPaperAssistant.Services.AI;
 using AcademicPaperAssistant.Services.AI.Models;
+using AcademicPaperAssistant.Services.Tools.Prompt;
 using AcademicPaperAssistant.Services.Agent.Compaction;
 using AcademicPaperAssistant.Services.Features;
 

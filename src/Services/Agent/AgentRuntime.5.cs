@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using AcademicPaperAssistant.Models;
 using AcademicPaperAssistant.Services.AI;
 using AcademicPaperAssistant.Services.AI.Models;
+using AcademicPaperAssistant.Services.Tools.Prompt;
 
 namespace AcademicPaperAssistant.Services.Agent
 {

@@ -289,7 +289,7 @@ namespace AcademicPaperAssistant.Services.Agent
             catch { }
         }
         /// <summary>每会话钉住的场景（首次检测到后固定，后续请求不再漂移）</summary>
-        private readonly Dictionary<string, Services.Agent.Tools.ToolCategory> _sessionScenePins = new(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, ToolCategory> _sessionScenePins = new(StringComparer.OrdinalIgnoreCase);
 
         // ★ 缓存每会话的渐进式披露工具集，确保 prompt cache 前缀稳定
         private readonly Dictionary<string, (string Scene, List<ToolDefinition> Tools)> _sessionToolSets = new(StringComparer.OrdinalIgnoreCase);
