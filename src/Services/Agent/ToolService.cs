@@ -5,7 +5,7 @@ using AcademicPaperAssistant.Services.AI;
 using AcademicPaperAssistant.Services.AI.Models;
 using AcademicPaperAssistant.Services.Features;
 using AcademicPaperAssistant.Services.Infrastructure;
-using MemoryScope = AcademicPaperAssistant.Services.Infrastructure.MemoryScope;
+using MemoryScope = AcademicPaperAssistant.Services.Agent.MemoryScope;
 
 namespace AcademicPaperAssistant.Services.Agent;
 
