@@ -77,7 +77,7 @@ public static class EmbeddingService
 
             var provider = settings.GetActiveCustomProvider();
             if (provider == null ||
-                provider.Protocol != AcademicPaperAssistant.Models.ApiProtocol.OpenAI ||
+                provider.Protocol != AcademicPaperAssistant.Models.ApiProtocolType.OpenAiChat ||
                 string.IsNullOrWhiteSpace(provider.BaseUrl))
                 return null;
 
@@ -151,7 +151,7 @@ public static class EmbeddingService
 
         var provider = settings.GetActiveCustomProvider();
         if (provider != null &&
-            provider.Protocol == AcademicPaperAssistant.Models.ApiProtocol.OpenAI &&
+            provider.Protocol == AcademicPaperAssistant.Models.ApiProtocolType.OpenAiChat &&
             !string.IsNullOrWhiteSpace(provider.BaseUrl))
         {
             return await CallCustomOpenAiEmbeddingAsync(text, provider.BaseUrl, provider.ApiKey, model, ct);
