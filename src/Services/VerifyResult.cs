@@ -27,6 +27,7 @@ public class VerifyResult
         VerifyStatus.NotFound => "❌ 未找到（疑似编造）",
         VerifyStatus.CoverageGap => "🔵 未覆盖（可能真实）",
         VerifyStatus.ParseFailed => "🔶 解析失败",
+        VerifyStatus.Mismatch => "🟡 字段不符",
         _ => "⏳ 待验证"
     };
 
@@ -40,6 +41,7 @@ public class VerifyResult
         VerifyStatus.NotFound => "#DC2626",
         VerifyStatus.CoverageGap => "#2563EB",
         VerifyStatus.ParseFailed => "#EA580C",
+        VerifyStatus.Mismatch => "#CA8A04",
         _ => "#6B7280"
     };
 
@@ -48,4 +50,20 @@ public class VerifyResult
 
     /// <summary>本轮结果是否由本地文献库命中。库内命中视为可信验证，不受“未覆盖”降级规则影响</summary>
     public bool MatchedFromStore { get; set; }
+}
+
+/// <summary>
+/// Verified: found with matching fields; Mismatch: found by DOI or a close title, but year,
+/// authors or journal differ; Suspicious: only a loosely similar title; NotFound: no candidate;
+/// CoverageGap: not found where the sources cover it poorly; ParseFailed: too little to search.
+/// </summary>
+public enum VerifyStatus
+{
+    Pending,
+    Verified,
+    Suspicious,
+    NotFound,
+    CoverageGap,
+    ParseFailed,
+    Mismatch
 }
