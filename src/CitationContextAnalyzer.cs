@@ -60,6 +60,11 @@ public class DocumentCitationReport
     public int CitedParagraphCount { get; set; }          // 含引用标注的段落数
     public List<int> UncitedParaIndices { get; set; } = new();  // 正文中未被任何引用覆盖的段落索引
     public DateTime GeneratedAt { get; set; }
+
+    public int VerifiedCount => FixSuggestions.Count(s => s.RecommendedAction == CitationAction.Keep);
+    public int FabricatedCount => FixSuggestions.Count(s => s.RecommendedAction == CitationAction.Remove);
+    public int ReplaceCount => FixSuggestions.Count(s => s.RecommendedAction == CitationAction.Replace);
+    public int MissingCount => MissingSuggestions.Count;
 }
 
 /// <summary>
@@ -289,6 +294,7 @@ public static class CitationContextAnalyzer
                 break;
 
             case VerifyStatus.Suspicious:
+            case VerifyStatus.Mismatch:
                 suggestion.RecommendedAction = CitationAction.Replace;
                 suggestion.ActionReason = $"文献存在但字段不符（{string.Join("；", verify.Mismatches)}），建议用数据库正确信息替换。";
                 if (verify.MatchedRecord != null)

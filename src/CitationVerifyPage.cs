@@ -151,7 +151,7 @@ public partial class CitationVerifyPage : UserControl
                 ResultsPanel.Children.Add(CreateResultCard(r));
 
             int verified = _allResults.Count(r => r.Status == VerifyStatus.Verified);
-            int suspicious = _allResults.Count(r => r.Status == VerifyStatus.Suspicious);
+            int suspicious = _allResults.Count(r => r.Status is VerifyStatus.Suspicious or VerifyStatus.Mismatch);
             int notFound = _allResults.Count(r => r.Status == VerifyStatus.NotFound);
             int parseFailed = _allResults.Count(r => r.Status == VerifyStatus.ParseFailed);
 
@@ -200,7 +200,7 @@ public partial class CitationVerifyPage : UserControl
         Color bgColor = vr.Status switch
         {
             VerifyStatus.Verified => HexToColor("#F0FDF4"),
-            VerifyStatus.Suspicious => HexToColor("#FFFBEB"),
+            VerifyStatus.Suspicious or VerifyStatus.Mismatch => HexToColor("#FFFBEB"),
             VerifyStatus.NotFound => HexToColor("#FEF2F2"),
             VerifyStatus.ParseFailed => HexToColor("#FFF7ED"),
             _ => HexToColor("#F9FAFB")
@@ -443,7 +443,7 @@ public partial class CitationVerifyPage : UserControl
         return FilterCombo?.SelectedIndex switch
         {
             1 => src.Where(r => r.Status == VerifyStatus.Verified).ToList(),
-            2 => src.Where(r => r.Status == VerifyStatus.Suspicious).ToList(),
+            2 => src.Where(r => r.Status is VerifyStatus.Suspicious or VerifyStatus.Mismatch).ToList(),
             3 => src.Where(r => r.Status == VerifyStatus.NotFound).ToList(),
             4 => src.Where(r => r.Status == VerifyStatus.ParseFailed).ToList(),
             _ => src
@@ -472,7 +472,7 @@ public partial class CitationVerifyPage : UserControl
         sb.AppendLine($"生成时间：{DateTime.Now:yyyy-MM-dd HH:mm:ss}");
         sb.AppendLine($"验证总数：{_allResults.Count}");
         sb.AppendLine($"  ✅ 已验证：{_allResults.Count(r => r.Status == VerifyStatus.Verified)}");
-        sb.AppendLine($"  ⚠️ 疑似篡改：{_allResults.Count(r => r.Status == VerifyStatus.Suspicious)}");
+        sb.AppendLine($"  ⚠️ 疑似篡改：{_allResults.Count(r => r.Status is VerifyStatus.Suspicious or VerifyStatus.Mismatch)}");
         sb.AppendLine($"  ❌ 疑似编造：{_allResults.Count(r => r.Status == VerifyStatus.NotFound)}");
         sb.AppendLine($"  🔶 解析失败：{_allResults.Count(r => r.Status == VerifyStatus.ParseFailed)}");
         sb.AppendLine();
@@ -540,7 +540,7 @@ public partial class CitationVerifyPage : UserControl
     private void UpdateBadges(List<VerifyResult> results)
     {
         BadgeVerified.Text = results.Count(r => r.Status == VerifyStatus.Verified).ToString();
-        BadgeSuspicious.Text = results.Count(r => r.Status == VerifyStatus.Suspicious).ToString();
+        BadgeSuspicious.Text = results.Count(r => r.Status is VerifyStatus.Suspicious or VerifyStatus.Mismatch).ToString();
         BadgeNotFound.Text = results.Count(r => r.Status == VerifyStatus.NotFound).ToString();
     }
 

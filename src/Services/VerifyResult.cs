@@ -27,7 +27,7 @@ public class VerifyResult
         VerifyStatus.NotFound => "❌ 未找到（疑似编造）",
         VerifyStatus.CoverageGap => "🔵 未覆盖（可能真实）",
         VerifyStatus.ParseFailed => "🔶 解析失败",
-        VerifyStatus.Mismatch => "🟡 字段不符",
+        VerifyStatus.Mismatch => "⚠\uFE0F 字段不符",
         _ => "⏳ 待验证"
     };
 
@@ -41,7 +41,7 @@ public class VerifyResult
         VerifyStatus.NotFound => "#DC2626",
         VerifyStatus.CoverageGap => "#2563EB",
         VerifyStatus.ParseFailed => "#EA580C",
-        VerifyStatus.Mismatch => "#CA8A04",
+        VerifyStatus.Mismatch => "#D97706",
         _ => "#6B7280"
     };
 

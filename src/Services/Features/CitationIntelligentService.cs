@@ -97,7 +97,7 @@ public class CitationIntelligentService : IFeatureService
             var results = await CitationVerifyService.VerifyBatchAsync(lines);
 
             var verified = results.Count(r => r.Status == VerifyStatus.Verified);
-            var suspicious = results.Count(r => r.Status == VerifyStatus.Suspicious);
+            var suspicious = results.Count(r => r.Status is VerifyStatus.Suspicious or VerifyStatus.Mismatch);
             var notFound = results.Count(r => r.Status == VerifyStatus.NotFound);
             var parseFailed = results.Count(r => r.Status == VerifyStatus.ParseFailed);
 
@@ -109,7 +109,7 @@ public class CitationIntelligentService : IFeatureService
                 var raw = r.Input.Raw.Length > 30 ? r.Input.Raw[..30] + "..." : r.Input.Raw;
                 if (r.Status == VerifyStatus.NotFound)
                     warnings.Add($"「{raw}」未找到匹配，可能为编造引用");
-                else if (r.Status == VerifyStatus.Suspicious)
+                else if (r.Status is VerifyStatus.Suspicious or VerifyStatus.Mismatch)
                     warnings.Add($"「{raw}」疑似篡改 — {string.Join("；", r.Mismatches)}");
             }
 

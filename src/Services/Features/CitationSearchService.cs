@@ -52,7 +52,7 @@ namespace AcademicPaperAssistant.Services.Features
                     }
                 }
             };
-            var client = new HttpClient(handler);
+            var client = new HttpClient(new Citation.ScholarApiBase(handler));
             // The 20-second timeout applies to each request through the shared client separately,
             // so PubMed's two calls and the Semantic Scholar retry can each take up to 20 seconds.
             client.Timeout = TimeSpan.FromSeconds(20);
@@ -273,7 +273,7 @@ namespace AcademicPaperAssistant.Services.Features
         // ===== OpenAlex =====
         /// <summary>
         /// OpenAlex 检索
-        /// • 从 biblo 对象解析卷期页填入 VolumePages
+        /// • 从 biblio 对象解析卷期页填入 VolumePages
         /// </summary>
         public static async Task<List<CitationResult>> SearchOpenAlexAsync(string query, int topK = 10)
         {
@@ -303,8 +303,8 @@ namespace AcademicPaperAssistant.Services.Features
                         && s.ValueKind == JsonValueKind.Object
                         && s.TryGetProperty("display_name", out var jn))
                         r.Journal = jn.GetString() ?? "";
-                    // biblo may be an object or an array; VolumePagesFromOpenAlex handles both.
-                    if (item.TryGetProperty("biblo", out var biblo))
+                    // biblio may be an object or an array; VolumePagesFromOpenAlex handles both.
+                    if (item.TryGetProperty("biblio", out var biblo))
                         r.VolumePages = VolumePagesFromOpenAlex(biblo);
 
                     if (item.TryGetProperty("authorships", out var auth))
@@ -468,7 +468,7 @@ namespace AcademicPaperAssistant.Services.Features
                 if (!doc.RootElement.TryGetProperty("data", out var arr)) return results;
                 foreach (var item in arr.EnumerateArray())
                 {
-                    var r = new CitationResult { Source = "Semantic Scholar" };
+                    var r = new CitationResult { Source = "SemanticScholar" };
                     if (item.TryGetProperty("title", out var t)) r.Title = t.GetString() ?? "";
                     // year and citationCount can be JSON null, and GetInt32 would throw on null.
                     if (item.TryGetProperty("year", out var y) && y.ValueKind != JsonValueKind.Null) r.Year = y.GetInt32().ToString();
@@ -564,7 +564,7 @@ namespace AcademicPaperAssistant.Services.Features
 
                 foreach (var item in results_arr.EnumerateArray())
                 {
-                    var r = new CitationResult { Source = "Europe PMC" };
+                    var r = new CitationResult { Source = "EuropePMC" };
                     if (item.TryGetProperty("title", out var t)) r.Title = t.GetString() ?? "";
                     if (item.TryGetProperty("doi", out var d)) r.Doi = d.GetString() ?? "";
                     if (item.TryGetProperty("journalTitle", out var j)) r.Journal = j.GetString() ?? "";
@@ -628,7 +628,7 @@ namespace AcademicPaperAssistant.Services.Features
                             var loc = doiProp.GetString() ?? "";
                             // Only a case-sensitive "doi:" prefix is used; other elocation types
                             // leave Doi empty.
-                            if (loc.StartsWith("doi:")) r.Doi = loc[4..];
+                            if (loc.StartsWith("doi:")) r.Doi = loc[4..].Trim();
                         }
                         if (paper.TryGetProperty("authors", out var auth))
                             foreach (var a in auth.EnumerateArray())

@@ -34,7 +34,7 @@ namespace AcademicPaperAssistant.Services.Features
                 PooledConnectionLifetime = TimeSpan.FromMinutes(2),
                 MaxConnectionsPerServer = 8
             };
-            var client = new HttpClient(handler)
+            var client = new HttpClient(new Citation.ScholarApiBase(handler))
             {
                 Timeout = TimeSpan.FromSeconds(18)
             };

@@ -445,7 +445,7 @@ public class UtilityTools : IToolHandler
                 },
             },
         };
-        var client = new HttpClient(handler);
+        var client = new HttpClient(new AcademicPaperAssistant.Services.Features.Citation.ScholarApiBase(handler));
         client.Timeout = TimeSpan.FromSeconds(20);
         client.DefaultRequestHeaders.Add("User-Agent", "AcademicPaperAssistant/1.0");
         return client;
