@@ -29,7 +29,8 @@ public class CitationFormattingService : IFeatureService
     //   [1], [1,3], (1), (1,3), （1）, （1,3）, 【1】, 【1,3】
     // Excludes document-type marks like [J], [M], [C], [D], [R], [S], [N], [P], [A]
     // Note: [\s\u00A0] whitespace around, and support 、 (Chinese list separator)
-    private static readonly Regex _citeMarkerRe = new(@"[\[\(（【]\s*(\d[\d,，、\-–~～\s]*)\s*[\]\)）】]", RegexOptions.Compiled);
+    // Adjacent markers such as [1][2][3] form one match, one group-1 capture each.
+    private static readonly Regex _citeMarkerRe = new(@"(?:[\[\(（【]\s*(\d[\d,，、\-–~～\s]*)\s*[\]\)）】])+", RegexOptions.Compiled);
     private static readonly Regex _docTypeMarkRe = new(@"^\[[JMCDRSNPA]\]$", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
     // --- Phase A2: Detection ---
@@ -210,13 +211,12 @@ public class CitationFormattingService : IFeatureService
                     // e.g. "22(5)" in "《中国第四纪研究》22(5):106-116"
                     if (IsVolumeIssue(match, line)) return markerText;
 
-                    var inner = match.Groups[1].Value;
-                    var nums = ParseRefNumbers(inner);
+                    var nums = ParseRefNumbers(string.Join(",", match.Groups[1].Captures.Select(c => c.Value)));
 
                     var newNums = new List<int>();
                     foreach (var n in nums)
                     {
-                        var key = match.Value.Replace(inner, n.ToString());
+                        var key = $"{match.Value[0]}{n}{match.Value[^1]}";
                         if (!refMap.ContainsKey(key))
                             refMap[key] = refCounter++;
                         newNums.Add(refMap[key]);
@@ -372,7 +372,7 @@ public class CitationFormattingService : IFeatureService
             }
             else
             {
-                var nums = ParseRefNumbers(match.Groups[1].Value)
+                var nums = ParseRefNumbers(string.Join(",", match.Groups[1].Captures.Select(c => c.Value)))
                     .Select(n => refNumberMap.TryGetValue(n, out int mapped) ? mapped : n)
                     .ToList();
                 var left = settings.GetLeftBracket();

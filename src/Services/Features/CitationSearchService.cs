@@ -875,7 +875,7 @@ namespace AcademicPaperAssistant.Services.Features
         }
 
         /// <summary>
-        /// 从 OpenAlex `biblo` 取 first_page / last_page 与 volume / issue，
+        /// 从 OpenAlex `biblio` 取 first_page / last_page 与 volume / issue，
         /// 回填到 VolumePages。
         /// </summary>
         private static string VolumePagesFromOpenAlex(System.Text.Json.JsonElement biblo)

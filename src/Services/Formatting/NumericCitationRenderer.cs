@@ -15,9 +15,9 @@ public static class NumericCitationRenderer
 {
     /// <summary>
     /// Accepts ASCII and full-width brackets, which need not pair. The inner part must start with a
-    /// digit.
+    /// digit. Adjacent markers such as [1][2][3] form one match, one group-1 capture each.
     /// </summary>
-    private static readonly Regex CiteMarkerRe = new(@"[\[\(（【]\s*(\d[\d,，、\-–~～\s]*)\s*[\]\)）】]", RegexOptions.Compiled);
+    private static readonly Regex CiteMarkerRe = new(@"(?:[\[\(（【]\s*(\d[\d,，、\-–~～\s]*)\s*[\]\)）】])+", RegexOptions.Compiled);
     /// <summary>
     /// Group 2 is an entry's leading number, at most three digits; group 1 and group 3 capture the
     /// surrounding punctuation.
@@ -149,7 +149,7 @@ public static class NumericCitationRenderer
                 continue;
             }
             // Numbers missing from the map keep their old value.
-            var numbers = ParseNumbers(match.Groups[1].Value).Select(n => map.TryGetValue(n, out int mapped) ? mapped : n).ToList();
+            var numbers = ParseNumbers(string.Join(",", match.Groups[1].Captures.Select(c => c.Value))).Select(n => map.TryGetValue(n, out int mapped) ? mapped : n).ToList();
             string replacement = settings.Format(numbers);
             AppendRun(paragraph, replacement, settings.Superscript, baseline);
             changed = changed || replacement != raw;
