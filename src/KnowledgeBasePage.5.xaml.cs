@@ -73,7 +73,7 @@ public partial class KnowledgeBasePage : UserControl
     private void UpdateStats()
     {
         // When _kb is null, every count is zero.
-        var stats = _kb?.GetStats(ScopeFilter) ?? (0, 0, 0, 0, 0);
+        var stats = _kb?.GetStats(ScopeFilter) ?? (0, 0, 0, 0, 0, 0, 0, 0);
         var visibleTotal = Math.Max(0, stats.Total - stats.Intake);
         StatTotal.Text = visibleTotal.ToString();
         StatDocument.Text = stats.Document.ToString();
@@ -456,7 +456,7 @@ public partial class KnowledgeBasePage : UserControl
                     // never keep the loop alive. Only a reset through the retry menu brings failed
                     // summaries back into the count.
                     var st = _kb!.GetProcessingStats(null, false);
-                    var pending = st.needEmbed + st.needCategory + st.needSummary;
+                    var pending = st.EmbeddingPending + st.CategoryPending + st.SummaryPending;
                     if (pending == 0) break;
 
                     OnProcessingProgress(($"剩余待处理 {pending}", 0, 0));
@@ -472,7 +472,7 @@ public partial class KnowledgeBasePage : UserControl
                     // No-progress stop: if 40 items were pending before the round and 40 or more
                     // remain after it, further rounds would repeat the same work, so the loop ends
                     // and the rest waits for the next run.
-                    if ((after.needEmbed + after.needCategory + after.needSummary) >= pending)
+                    if ((after.EmbeddingPending + after.CategoryPending + after.SummaryPending) >= pending)
                         break;  // 本轮无进展 → 收手
                 }
             }, ct);

@@ -350,7 +350,7 @@ namespace AcademicPaperAssistant
                 // The total covers the node and every descendant. Matching on node + "/" keeps
                 // "AB" from counting under "A". Example: {"A":2, "A/B":3, "AB":1} gives A=5 and
                 // A/B=3, while AB gets its own node with 1.
-                var catEntries = cats.Where(c => c.Category == node || c.Category.StartsWith(nodePrefix, StringComparison.Ordinal)).ToList();
+                var catEntries = cats.Where(c => c.CategoryPath == node || c.CategoryPath.StartsWith(nodePrefix, StringComparison.Ordinal)).ToList();
                 int total = catEntries.Sum(c => c.Count);
                 int lastSlash = node.LastIndexOf('/');
                 string label = "📁 " + (lastSlash >= 0 ? node.Substring(lastSlash + 1) : node);

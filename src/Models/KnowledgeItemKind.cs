@@ -46,7 +46,7 @@ namespace AcademicPaperAssistant.Models
         /// Only Literature and Document map directly. Every other KnowledgeType becomes Concept,
         /// never Note or Excerpt.
         /// </summary>
-        public static KnowledgeItemKind FromType(KnowledgeType type) => type switch
+        public static KnowledgeItemKind FromType(this KnowledgeType type) => type switch
         {
             KnowledgeType.Literature => KnowledgeItemKind.Literature,
             KnowledgeType.Document => KnowledgeItemKind.Document,

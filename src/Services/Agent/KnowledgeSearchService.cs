@@ -675,7 +675,7 @@ public class KnowledgeSearchService
         var kb = Services.Features.KnowledgeBaseService.Instance;
         var scopeKey = ScopeKeyOf(args);
         var scopeId = kb.ResolveScopeFilter(scopeKey);
-        var (total, lit, doc, con, anchored) = kb.GetStats(scopeId);
+        var (total, lit, doc, con, anchored, _, _, _) = kb.GetStats(scopeId);
         // Only the pending count is used from the processing stats.
         var (pending, _, _, _, _) = kb.GetProcessingStats(scopeId, false);
 
@@ -699,7 +699,7 @@ public class KnowledgeSearchService
             foreach (var s in allScopes)
             {
                 // This makes one GetStats call per scope.
-                var (sTotal, sLit, sDoc, sCon, _) = kb.GetStats(s.Id);
+                var (sTotal, sLit, sDoc, sCon, _, _, _, _) = kb.GetStats(s.Id);
                 sb.AppendLine($"- {s.Name} `{s.Key}`: {sTotal} 条 (文献:{sLit} 文档:{sDoc} 知识点:{sCon})");
             }
             sb.AppendLine();

@@ -33,40 +33,6 @@ public partial class KnowledgeBaseService : IFeatureService
     {
         Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
     };
-
-    private sealed class ReferenceCandidate
-    {
-        public long Id;
-        public string Title = "";
-        public string TitleKey = "";
-        public string Authors = "";
-        public string Year = "";
-        public HashSet<string> AuthorTokens = new(StringComparer.Ordinal);
-        public HashSet<string> Grams = new(StringComparer.Ordinal);
-    }
-
-    private sealed class ReferenceMatchIndex
-    {
-        public readonly List<ReferenceCandidate> All = new();
-        /// <summary>
-        /// Lookups are ordinal, so a DOI or arXiv key matches only when both sides were normalised
-        /// to the same string.
-        /// </summary>
-        public readonly Dictionary<string, ReferenceCandidate> ByDoi = new(StringComparer.Ordinal);
-        public readonly Dictionary<string, ReferenceCandidate> ByArxiv = new(StringComparer.Ordinal);
-        public readonly Dictionary<string, List<ReferenceCandidate>> ByTitleKey = new(StringComparer.Ordinal);
-        public readonly Dictionary<string, List<int>> ByGram = new(StringComparer.Ordinal);
-    }
-
-    private sealed class ReferenceMatch
-    {
-        public ReferenceCandidate? Hit;
-        public double Confidence;
-        public double BestSimilarity;
-        public bool Self;
-        public string Reason = "";
-        public string BestTitle = "";
-    }
 }
 
 public sealed class CitationTarget
@@ -170,3 +136,6 @@ public class ReferenceBatchResult
 
     public List<ReferenceExtractionResult> Details { get; } = new();
 }
+
+/// <summary>CheckDuplicate 的结论：不重复 / 确凿重复（DOI、arXiv、正文哈希）/ 疑似重复（仅标题相同）。</summary>
+public enum DuplicateKind { None, Exact, Suspected }

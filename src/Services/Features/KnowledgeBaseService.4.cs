@@ -370,8 +370,11 @@ namespace AcademicPaperAssistant.Services.Features
         }
 
         #region 分区
+        /// <summary>当前知识库（数据库文件名），供日志标明条目写进了哪个库。</summary>
+        public string CurrentScope => Path.GetFileNameWithoutExtension(_db.DbPath);
+
         /// <summary>解析分区 ID（默认学术分区）</summary>
-        public long GetScopeId(string scopeKey)
+        public long GetScopeId(string scopeKey = null)
         {
             // 入口归一：只有 academic / office 两个内置分区，查不到时退回学术分区。
             string key = KnowledgeScopeKeys.Normalize(scopeKey);

@@ -329,7 +329,7 @@ namespace AcademicPaperAssistant.Services.Features
             if (item.ScopeId <= 0)
                 item.ScopeId = GetScopeId();
 
-            if (item.ItemKind == KnowledgeItemKind.Unspecified)
+            if (item.ItemKind == KnowledgeItemKind.Unknown)
                 item.ItemKind = item.Type.FromType();
             if (string.IsNullOrWhiteSpace(item.ReadingStatus))
                 item.ReadingStatus = "unread";

@@ -222,8 +222,9 @@ namespace AcademicPaperAssistant.Services.Features {
             return counts;
         }
 
-        /// <summary>统计条目总数、各类型数量与锚定条目数量</summary>
-        public (int Total, int Literature, int Document, int Concept, int Anchored) GetStats(long? scopeId = null) {
+        /// <summary>统计条目总数、各类型数量、锚定条目数量，以及入库时被质量门挡下（列表不显示）的条目数、
+        /// 有效条目数与其中待向量化的条目数</summary>
+        public (int Total, int Literature, int Document, int Concept, int Anchored, int Intake, int PaperCount, int PendingEmbedding) GetStats(long? scopeId = null) {
             try {
                 using (var connection = OpenConnection())
                 using (var cmd = connection.CreateCommand()) {
@@ -231,13 +232,13 @@ namespace AcademicPaperAssistant.Services.Features {
                     var scope = KnowledgeDbHelper.AddScopeCondition(cmd, scopeId, "");
                     // COALESCE turns SUM over zero rows into 0 instead of NULL, so the GetInt32
                     // calls below cannot hit a null.
-                    cmd.CommandText = "SELECT\n                    COUNT(*),\n                    COALESCE(SUM(CASE WHEN type='literature' THEN 1 ELSE 0 END), 0),\n                    COALESCE(SUM(CASE WHEN type='document'   THEN 1 ELSE 0 END), 0),\n                    COALESCE(SUM(CASE WHEN type='concept'    THEN 1 ELSE 0 END), 0),\n                    COALESCE(SUM(CASE WHEN is_anchored=1     THEN 1 ELSE 0 END), 0)\n                FROM knowledge_items" + (scope == null ? "" : " WHERE " + scope);
+                    cmd.CommandText = "SELECT\n                    COUNT(*),\n                    COALESCE(SUM(CASE WHEN type='literature' THEN 1 ELSE 0 END), 0),\n                    COALESCE(SUM(CASE WHEN type='document'   THEN 1 ELSE 0 END), 0),\n                    COALESCE(SUM(CASE WHEN type='concept'    THEN 1 ELSE 0 END), 0),\n                    COALESCE(SUM(CASE WHEN is_anchored=1     THEN 1 ELSE 0 END), 0),\n                    COALESCE(SUM(CASE WHEN COALESCE(quality_status,'') = 'rejected' THEN 1 ELSE 0 END), 0),\n                    COALESCE(SUM(CASE WHEN COALESCE(quality_status,'') <> 'rejected' THEN 1 ELSE 0 END), 0),\n                    COALESCE(SUM(CASE WHEN (embedding IS NULL OR length(embedding) = 0) AND TRIM(content) <> '' AND COALESCE(quality_status,'') <> 'rejected' THEN 1 ELSE 0 END), 0)\n                FROM knowledge_items" + (scope == null ? "" : " WHERE " + scope);
                     using (var reader = cmd.ExecuteReader()) {
-                        if (reader.Read()) return (reader.GetInt32(0), reader.GetInt32(1), reader.GetInt32(2), reader.GetInt32(3), reader.GetInt32(4));
+                        if (reader.Read()) return (reader.GetInt32(0), reader.GetInt32(1), reader.GetInt32(2), reader.GetInt32(3), reader.GetInt32(4), reader.GetInt32(5), reader.GetInt32(6), reader.GetInt32(7));
                     }
                 }
             } catch (Exception) { }
-            return (0, 0, 0, 0, 0);
+            return (0, 0, 0, 0, 0, 0, 0, 0);
         }
 
         /// <summary>处理队列：向量 / 章节 / 一句话摘要 待办计数，以及摘要失败、质量驳回计数</summary>
@@ -439,4 +440,7 @@ namespace AcademicPaperAssistant.Services.Features {
             return ranked;
         }
     }
+
+    /// <summary>关键词腿走了哪条路：没跑 / 全文索引（FTS5 trigram）/ 短列（标题、摘要）兜底。</summary>
+    public enum Bm25Branch { None, Fts5, ShortColumns }
 }

@@ -33,7 +33,6 @@ public partial class KnowledgeBaseService : IFeatureService
         "            FROM knowledge_external_citations c\n" +
         "            JOIN knowledge_items i ON i.id = c.source_item_id\n" +
         "            JOIN knowledge_external_refs e ON e.id = c.external_id";
-    private const string RelationColumns = "r.id, r.source_id, r.target_id, r.relation_type, r.origin, r.confidence, s.title, t.title";
     private const string Bm25ColumnWeights = "2.0, 1.0, 1.0";
     private const string WikiPageColumns = "id, slug, kind, title, item_id, source_item_ids, scope_keys, content_hash, source_hash, compiled_at, updated_at";
 

@@ -196,7 +196,7 @@ namespace AcademicPaperAssistant.Services.Features
         };
 
         /// <summary>一个字段的来源、置信度和来源方。</summary>
-        public readonly record struct Entry(string Origin, int Confidence, string Provider)
+        public readonly record struct Entry(string Origin, int Confidence = ManualConfidence, string Provider = EmptyValue)
         {
             public bool IsManual => Origin == OriginManual;
             public bool IsExtract => Origin == OriginExtract;

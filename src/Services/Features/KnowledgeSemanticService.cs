@@ -379,3 +379,14 @@ public class KnowledgeSemanticService
         public int CharEnd { get; set; } = -1;
     }
 }
+
+/// <summary>向量腿一次召回的计数，供检索诊断显示：粗筛宽度、可比候选、读码行数、无码直行、精排行数、返回条数。</summary>
+public class VectorRecallReport
+{
+    public int CoarseWidth { get; set; }
+    public int CandidateCount { get; set; }
+    public int CodedScanned { get; set; }
+    public int Codeless { get; set; }
+    public int ExactReranked { get; set; }
+    public int Returned { get; set; }
+}

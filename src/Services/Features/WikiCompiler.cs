@@ -14,13 +14,13 @@ public enum WikiCompilePhase
     /// in Idle.
     /// </summary>
     Idle,
-    Scanning,
-    Extracting,
-    Summarizing,
+    Starting,
+    CompilingCategories,
+    CompilingConcepts,
     CrossLinking,
-    BuildingIndex,
-    Completed,
-    Failed
+    GeneratingIndex,
+    Complete,
+    Error
 }
 
 /// <summary>
@@ -28,6 +28,9 @@ public enum WikiCompilePhase
 /// </summary>
 public class WikiCompileStatus
 {
+    /// <summary>尚未编译时的状态。</summary>
+    public static WikiCompileStatus Idle => new();
+
     public WikiCompilePhase Phase { get; set; }
     public string? Message { get; set; }
     public int CompletedPages { get; set; }

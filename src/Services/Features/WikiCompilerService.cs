@@ -513,15 +513,15 @@ public static class WikiCompilerService
             {
                 // Pages show as a range only when the end page is later. For example, p = 3 and pe
                 // = 5 gives "3–5", and p = 3 and pe = 3 gives "3".
-                var pageText = c.Page is { } p ? (c.PageEnd is { } pe && pe > p ? $"{p}–{pe}" : $"{p}") : "—";
+                var pageText = c.PageStart is { } p ? (c.PageEnd is { } pe && pe > p ? $"{p}–{pe}" : $"{p}") : "—";
                 var range = c.CharStart >= 0 ? $"{c.CharStart}–{c.CharEnd}" : "—";
                 // Newlines and pipes are neutralised so the chunk text stays inside one Markdown
                 // table cell.
-                var starter = c.Content.Replace("\r", " ").Replace("\n", " ").Replace("|", "\\|").Trim();
-                sb.AppendLine($"| {c.ChunkIndex} | {pageText} | {range} | {starter}… |");
+                var starter = c.Excerpt.Replace("\r", " ").Replace("\n", " ").Replace("|", "\\|").Trim();
+                sb.AppendLine($"| {c.Index} | {pageText} | {range} | {starter}… |");
             }
             sb.AppendLine();
-            sb.AppendLine($"共 {outline.Sum(c => c.TotalTextLength):N0} 字已进入检索索引；引用时用 `[kb:条目ID]／[kb:条目ID#c子块ID]／[kb:条目ID#c子块ID:p页码]`。");
+            sb.AppendLine($"共 {outline.Sum(c => c.Length):N0} 字已进入检索索引；引用时用 `[kb:条目ID]／[kb:条目ID#c子块ID]／[kb:条目ID#c子块ID:p页码]`。");
         }
         sb.AppendLine();
 
@@ -1192,7 +1192,7 @@ public static class WikiCompilerService
         });
         var outline = kb.GetChunkOutline(item.Id);
         var cuts = string.Join("\u0002", outline.Select(c =>
-            $"{c.ChunkIndex}:{c.Page}:{c.PageEnd}:{c.CharStart}:{c.CharEnd}:{c.TotalTextLength}:{c.Content}"));
+            $"{c.Index}:{c.PageStart}:{c.PageEnd}:{c.CharStart}:{c.CharEnd}:{c.Length}:{c.Excerpt}"));
         var edges = kb.GetRelationEdges(item.Id);
         // Only the first 50 edges are hashed, the same 50 that the page body lists.
         var rels = string.Join("\u0002", edges.Take(50).Select(e =>

@@ -893,7 +893,7 @@ public class KbTools : IToolHandler
         // 直接取聚合计数，不把全部条目读回来再分组
         var (totalItems, allCategories) = kb.GetCategoryNavigation(kb.ResolveScopeFilter(ScopeKey(args)));
         var categories = allCategories
-            .Select(c => (c.Path, c.Count))
+            .Select(c => (Path: c.CategoryPath, c.Count))
             .OrderBy(c => c.Path, StringComparer.Ordinal)
             .ToList();
 
