@@ -81,6 +81,120 @@ namespace AcademicPaperAssistant
             return cb;
         }
         
+        /// <summary>
+        /// 一张条目卡片：类型与标题、作者年份分类、摘要（无摘要时取正文开头）、标签、关联数、
+        /// 锚定开关与打开原文件；批量模式下右上角带勾选框。点击卡片打开编辑弹窗，批量模式下改为勾选。
+        /// </summary>
+        private UIElement MakeCard(KnowledgeItem item, int relCount = 0)
+        {
+            var gray = new SolidColorBrush(Color.FromRgb(0x6B, 0x72, 0x80));
+            string icon = item.Type switch
+            {
+                KnowledgeType.Literature => "📄",
+                KnowledgeType.Document => "📁",
+                KnowledgeType.Note => "📝",
+                _ => "💡",
+            };
+
+            var head = new DockPanel();
+            var anchorBtn = new Button
+            {
+                Content = item.IsAnchored ? "📌" : "📍",
+                ToolTip = item.IsAnchored ? "已锚定（点击取消）" : "锚定",
+                Opacity = item.IsAnchored ? 1 : 0.4,
+                Padding = new Thickness(2, 0, 2, 0),
+                Background = Brushes.Transparent,
+                BorderThickness = new Thickness(0),
+                Cursor = Cursors.Hand,
+            };
+            anchorBtn.Click += (_, e) => { e.Handled = true; ToggleAnchorAndRefreshCard(item); };
+            DockPanel.SetDock(anchorBtn, Dock.Right);
+            head.Children.Add(anchorBtn);
+            if (_batchMode)
+            {
+                var cb = CreateBatchCheckBox(item.Id);
+                cb.IsChecked = _selectedIds.Contains(item.Id);
+                DockPanel.SetDock(cb, Dock.Right);
+                head.Children.Add(cb);
+            }
+            head.Children.Add(new TextBlock
+            {
+                Text = icon + " " + item.Title,
+                FontSize = 14,
+                FontWeight = FontWeights.SemiBold,
+                TextWrapping = TextWrapping.Wrap,
+                TextTrimming = TextTrimming.CharacterEllipsis,
+                MaxHeight = 40,
+            });
+
+            var meta = string.Join(" · ", new[] { item.Authors, item.Year, item.CategoryPath }
+                .Where(s => !string.IsNullOrWhiteSpace(s)));
+            var excerpt = !string.IsNullOrWhiteSpace(item.Summary) ? item.Summary : item.Content;
+            excerpt = (excerpt ?? "").Replace("\r", " ").Replace("\n", " ").Trim();
+            if (excerpt.Length > 160) excerpt = excerpt[..160] + "…";
+
+            var foot = new DockPanel { Margin = new Thickness(0, 6, 0, 0) };
+            if (!string.IsNullOrWhiteSpace(item.FilePath) && File.Exists(item.FilePath))
+            {
+                var open = new Button
+                {
+                    Content = "打开文件",
+                    FontSize = 11,
+                    Padding = new Thickness(6, 1, 6, 1),
+                    Cursor = Cursors.Hand,
+                };
+                open.Click += (_, e) => { e.Handled = true; OpenFileWithSystemApp(item.FilePath); };
+                DockPanel.SetDock(open, Dock.Right);
+                foot.Children.Add(open);
+            }
+            if (relCount > 0)
+            {
+                var rel = new TextBlock { Text = $"🔗 {relCount}", FontSize = 11, Foreground = gray, Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center, ToolTip = $"{relCount} 条关联" };
+                DockPanel.SetDock(rel, Dock.Right);
+                foot.Children.Add(rel);
+            }
+            foot.Children.Add(new TextBlock
+            {
+                Text = item.TagsDisplay,
+                FontSize = 11,
+                Foreground = new SolidColorBrush(Color.FromRgb(0x4F, 0x46, 0xE5)),
+                TextTrimming = TextTrimming.CharacterEllipsis,
+                VerticalAlignment = VerticalAlignment.Center,
+            });
+            DockPanel.SetDock(foot, Dock.Bottom);
+
+            var body = new DockPanel();
+            DockPanel.SetDock(head, Dock.Top);
+            body.Children.Add(head);
+            body.Children.Add(foot);
+            var metaText = new TextBlock { Text = meta, FontSize = 11, Foreground = gray, Margin = new Thickness(0, 4, 0, 4), TextTrimming = TextTrimming.CharacterEllipsis };
+            DockPanel.SetDock(metaText, Dock.Top);
+            body.Children.Add(metaText);
+            body.Children.Add(new TextBlock { Text = excerpt, FontSize = 12, TextWrapping = TextWrapping.Wrap, TextTrimming = TextTrimming.CharacterEllipsis });
+
+            var card = new Border
+            {
+                Width = KnowledgeConstants.CardWidth,
+                Height = KnowledgeConstants.CardHeight,
+                Margin = new Thickness(6),
+                Padding = new Thickness(12),
+                CornerRadius = new CornerRadius(8),
+                BorderThickness = new Thickness(1),
+                BorderBrush = new SolidColorBrush(Color.FromRgb(0xE5, 0xE7, 0xEB)),
+                Background = Brushes.White,
+                Cursor = Cursors.Hand,
+                Child = body,
+            };
+            card.MouseLeftButtonUp += (_, _) =>
+            {
+                if (_batchMode && _cardCheckboxes.TryGetValue(item.Id, out var cb))
+                    cb.IsChecked = cb.IsChecked != true;
+                else
+                    OpenModal(item.Id);
+            };
+            return card;
+        }
+
         private void UpdateCardSelectionVisual(long id, bool selected)
         {
             if (_cardCheckboxes.TryGetValue(id, out var cb))

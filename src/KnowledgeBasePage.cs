@@ -90,6 +90,8 @@ public partial class KnowledgeBasePage : UserControl
         menu.Items.Add(MakeMenuItem("监控文件夹", WatchFolderMenu_Click));
         menu.Items.Add(MakeMenuItem("检索范围设置", ScopeSettingsMenu_Click));
         menu.Items.Add(MakeMenuItem("检索诊断", DiagMenu_Click));
+        menu.Items.Add(MakeMenuItem("开启/关闭 Wiki", WikiToggle_Click));
+        menu.Items.Add(MakeMenuItem("使用帮助", HelpMenuItem_Click));
         header.ContextMenu = menu;
         top.Children.Add(header);
 
@@ -104,7 +106,10 @@ public partial class KnowledgeBasePage : UserControl
         CompileWikiBtn = MakeButton("编译 Wiki", CompileWiki_Click);
         CompileWikiMoreBtn = MakeButton("继续编译", CompileWikiMore_Click);
         ReviewPruneBtn = MakeButton("审阅修剪", ReviewPrune_Click);
-        AdminToolsPanel = MakeRow(CategorizeAllBtn, CategorizeMoreBtn, SummarizeAllBtn, SummarizeMoreBtn, CompileWikiBtn, CompileWikiMoreBtn, ReviewPruneBtn);
+        CategorizeAllBtn.PreviewMouseRightButtonDown += CategorizeAll_RightClick;
+        SummarizeAllBtn.PreviewMouseRightButtonDown += SummarizeAll_RightClick;
+        CompileWikiBtn.PreviewMouseRightButtonDown += CompileWiki_RightClick;
+        AdminToolsPanel = MakeRow(CategorizeAllBtn, CategorizeMoreBtn, SummarizeAllBtn, SummarizeMoreBtn, CompileWikiBtn, CompileWikiMoreBtn, ReviewPruneBtn, MakeButton("批量嵌入", BatchEmbed_Click));
         top.Children.Add(AdminToolsPanel);
 
         BatchSelectAllBtn = MakeButton("全选", BatchSelectAll_Click);
@@ -126,9 +131,11 @@ public partial class KnowledgeBasePage : UserControl
         CardTotal.MouseLeftButtonDown += ClearFilter_Click;
         StatDocument = MakeText("0", 18);
         CardDocument = MakeStatCard(StatDocument, MakeText("文档", 11));
+        CardDocument.Tag = "document";
         CardDocument.MouseLeftButtonDown += FilterType_Click;
         StatConcept = MakeText("0", 18);
         CardConcept = MakeStatCard(StatConcept, MakeText("概念", 11));
+        CardConcept.Tag = "concept";
         CardConcept.MouseLeftButtonDown += FilterType_Click;
         StatPending = MakeText("0", 18);
         StatPendingLabel = MakeText("待处理", 11);
@@ -221,7 +228,7 @@ public partial class KnowledgeBasePage : UserControl
         AnchorToggle.Unchecked += AnchorToggle_Changed;
         SortCombo = new ComboBox { MinWidth = 100, Margin = new Thickness(4, 0, 0, 0) };
         SortCombo.SelectionChanged += SortCombo_SelectionChanged;
-        top.Children.Add(MakeRow(searchHost, DomainFilterPanel, ScopeCombo, ScopeHintText, AnchorToggle, SortCombo));
+        top.Children.Add(MakeRow(searchHost, MakeButton("搜索", SearchBtn_Click), DomainFilterPanel, ScopeCombo, ScopeHintText, AnchorToggle, SortCombo));
 
         ActiveFilterPanel = new WrapPanel { Margin = new Thickness(0, 2, 0, 2) };
         top.Children.Add(ActiveFilterPanel);
@@ -232,13 +239,15 @@ public partial class KnowledgeBasePage : UserControl
         PageLoadingText = MakeText("", 11);
         PageNextBtn = MakeButton("下一页", PageNext_Click);
         PageSizeCombo = new ComboBox { MinWidth = 60, Margin = new Thickness(4, 0, 0, 0) };
+        foreach (var size in new[] { 20, 50, 100 })
+            PageSizeCombo.Items.Add(new ComboBoxItem { Content = size.ToString() });
         PageSizeCombo.SelectionChanged += PageSize_SelectionChanged;
         var pager = MakeRow(PagePrevBtn, PageInfoText, PageLoadingText, PageNextBtn, PageSizeCombo);
         pager.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
         DockPanel.SetDock(pager, Dock.Bottom);
         main.Children.Add(pager);
 
-        CardList = new ItemsControl();
+        CardList = new ItemsControl { ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(WrapPanel))) };
         var emptyContent = MakeColumn(
             MakeText("知识库为空", 14),
             MakeRow(MakeButton("监控文件夹", WatchFolder_Click), MakeButton("导入文件", ImportFile_Click), MakeButton("新建条目", AddItem_Click)));
