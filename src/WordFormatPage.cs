@@ -1233,8 +1233,8 @@ public partial class WordFormatPage : UserControl
                 var analysis = row.Analysis;
                 var styleKey = analysis?.MappedStyleKey;
                 var resolved = TemplateStyleMapping.Resolve(profile, styleKey);
-                row.TemplateStyleKey = resolved?.TemplateKey ?? "";
-                row.TemplateStyleName = resolved?.TemplateName ?? "—";
+                row.TemplateStyleKey = resolved?.Key ?? "";
+                row.TemplateStyleName = resolved?.RoleName ?? "—";
                 // "已匹配" means the mapped style resolves in the template. "未映射" means the paragraph
                 // has no style key. "模板缺失" means the key exists but the template has no such
                 // style.
@@ -1349,7 +1349,7 @@ public partial class WordFormatPage : UserControl
                 outputPath,
                 legacyTemplatePath,
                 cts.Token,
-                confirmPlanAsync: ConfirmPlanAsync);
+                confirmAsync: ConfirmPlanAsync);
 
             _lastExportPath = outputPath;
             // Validation compares against _analysisResult, and this output was not produced from

@@ -44,7 +44,7 @@ namespace AcademicPaperAssistant.Models
 
             // An unknown key makes FirstOrDefault return a default tuple whose DisplayName is
             // null, so the display name falls back to the key itself.
-            string displayName = StyleKeys.AllEntries.FirstOrDefault(e => e.Key == styleKey).DisplayName ?? styleKey;
+            string displayName = StyleKeys.AllEntries.FirstOrDefault(e => e.Key == styleKey).Name ?? styleKey;
 
             var style = new ResolvedParagraphStyle
             {

@@ -282,4 +282,25 @@ namespace AcademicPaperAssistant.Services
                    ?? type.ToString();
         }
     }
+
+    /// <summary>
+    /// 论文结构顺序校验结果
+    /// </summary>
+    public class StructureValidationResult
+    {
+        public bool IsValid => MissingRequired.Count == 0 && OrderIssues.Count == 0;
+        public List<string> MissingRequired { get; set; } = new();
+        public List<SectionOrderIssue> OrderIssues { get; set; } = new();
+    }
+
+    /// <summary>
+    /// 结构顺序问题
+    /// </summary>
+    public class SectionOrderIssue
+    {
+        public string ExpectedSection { get; set; } = string.Empty;
+        public string ActualSection { get; set; } = string.Empty;
+        public int ParagraphIndex { get; set; }
+        public string Description { get; set; } = string.Empty;
+    }
 }

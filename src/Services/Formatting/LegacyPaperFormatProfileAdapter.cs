@@ -227,7 +227,7 @@ public static class LegacyPaperFormatProfileAdapter
         return string.IsNullOrEmpty(value) ? value! : char.ToLowerInvariant(value[0]) + value[1..];
     }
 
-    private static string ToNumberingTemplate(string? format, int level)
+    internal static string ToNumberingTemplate(string? format, int level)
     {
         var value = (format ?? "").Trim();
         // A value that already holds a brace is taken as a finished template and passed through
@@ -242,6 +242,9 @@ public static class LegacyPaperFormatProfileAdapter
         // rather than "{cn}、".
         if (level == 1)
         {
+            // The chapter format names that FormatProfileLegacyWriter writes back.
+            if (value == "ChineseChapter") return "第{cn}章";
+            if (value == "ChineseNumber") return "{cn}、";
             if (value.Contains("第") && value.Contains("章"))
             {
                 return value.Contains("一") || value.Contains("壹") ? "第{cn}章" : "第{n}章";
