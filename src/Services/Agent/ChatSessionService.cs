@@ -864,7 +864,7 @@ namespace AcademicPaperAssistant.Services.Agent
             var ctxRules = Services.Agent.SystemPrompts.BuildWorkspaceRule(
                 Models.PermissionDisplayMeta.GetName(currentPolicy), (int)currentPolicy,
                 Services.Features.WorkspaceService.GetWorkspaceDir(),
-                Services.Agent.Tools.TempFileManager.TempDir);
+                Services.Infrastructure.TempFileManager.TempDir);
             var ctx = ContextAssembler.Assemble(
                 new Services.Agent.Context.ContextRequest(
                     sessionId, userMessage, systemPrompt, activeProject, ctxRules,

@@ -71,7 +71,7 @@ public static class ToolRegistry
             var qtype = typeStr switch
             {
                 "choice" => QuestionType.Choice,
-                "text" => QuestionType.Text,
+                "text" => QuestionType.TextInput,
                 _ => QuestionType.Confirm,
             };
 
