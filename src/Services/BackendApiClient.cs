@@ -13,7 +13,8 @@ public static class BackendApiClient
 
 
     private static readonly JsonSerializerOptions _jsonOptions = new() { PropertyNameCaseInsensitive = true };
-    public const string ApiBaseUrl = "http://203.0.113.10:88/api";
+    public static readonly string ApiBaseUrl =
+        Environment.GetEnvironmentVariable("AP_API_BASE_URL") is { Length: > 0 } url ? url.TrimEnd('/') : "http://203.0.113.10:88/api";
     public const string WebBaseUrl = "http://www.paper-helper.example";
 
     private static string GetTokenFilePath()
@@ -282,7 +283,7 @@ public static class BackendApiClient
         }
         catch (TaskCanceledException)
         {
-            return (false, "无法连接到服务器（http://203.0.113.10:88/api），请检查网络连接。\n\n可能原因：\n1. 网络未连接\n2. 防火墙阻止了连接\n3. 后端服务未启动");
+            return (false, $"无法连接到服务器（{ApiBaseUrl}），请检查网络连接。\n\n可能原因：\n1. 网络未连接\n2. 防火墙阻止了连接\n3. 后端服务未启动");
         }
         catch (HttpRequestException ex)
         {

@@ -234,7 +234,7 @@ public class ExperienceUploadQueue : IDisposable
     //  API 基础地址（V3.0.0 内置）
     // ---------------------------------------------------------------
 
-    private static readonly string EmbeddedApiBase = "http://203.0.113.10:88/api";
+    private static string EmbeddedApiBase => BackendApiClient.ApiBaseUrl;
 
     private static Task<string> GetApiBaseUrlAsync()
     {

@@ -10,7 +10,7 @@ namespace AcademicPaperAssistant.Services.Infrastructure;
 /// </summary>
 public static class LoginClient
 {
-    private const string EmbeddedApiBase = "http://203.0.113.10:88/api";
+    private static string EmbeddedApiBase => BackendApiClient.ApiBaseUrl;
 
     private static readonly JsonSerializerOptions _json = new() { PropertyNameCaseInsensitive = true };
 
