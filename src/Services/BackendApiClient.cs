@@ -13,7 +13,8 @@ public static class BackendApiClient
 
 
     private static readonly JsonSerializerOptions _jsonOptions = new() { PropertyNameCaseInsensitive = true };
-    public static readonly string ApiBaseUrl =
+    /// <summary>后端地址：环境变量 AP_API_BASE_URL，未设置时为内置地址。</summary>
+    public static string ApiBaseUrl =>
         Environment.GetEnvironmentVariable("AP_API_BASE_URL") is { Length: > 0 } url ? url.TrimEnd('/') : "http://203.0.113.10:88/api";
     public const string WebBaseUrl = "http://www.paper-helper.example";
 
