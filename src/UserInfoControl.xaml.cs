@@ -238,6 +238,8 @@ public partial class UserInfoControl : UserControl
         // The display is refreshed only when the login dialog reports success.
         if (loginWindow.ShowDialog() == true)
         {
+            // 登录回复已存入平台 Key，重建 AI 提供商后再刷新显示
+            await App.ReapplyProvidersAsync();
             await UpdateUserInfoDisplay();
         }
     }
@@ -315,6 +317,7 @@ public partial class UserInfoControl : UserControl
                 var loginWindow = new LoginWindow();
                 if (loginWindow.ShowDialog() == true)
                 {
+                    await App.ReapplyProvidersAsync();
                     await UpdateUserInfoDisplay();
                 }
                 else
