@@ -126,7 +126,7 @@ public static class KnowledgeReferenceExtractor
             // IEEE：A. Author, B. Author, "Title," Journal, ...
             authors = raw[..quoted.Index].Trim().TrimEnd(',', '，', ' ');
             title = quoted.Groups[1].Value.Trim();
-            journal = FirstSegment(raw[(quoted.Index + quoted.Length)..]);
+            journal = Regex.Replace(FirstSegment(raw[(quoted.Index + quoted.Length)..]), @"^in\s+", "", RegexOptions.IgnoreCase);
         }
         else if (apa.Success)
         {
@@ -136,9 +136,17 @@ public static class KnowledgeReferenceExtractor
             title = rest.Count > 0 ? rest[0] : "";
             journal = rest.Count > 1 ? FirstSegment(rest[1]) : "";
         }
+        else if (DocTypeMarkRegex.Match(raw) is { Success: true } mark)
+        {
+            // GB/T 7714：作者. 题名[J]. 刊名, 年, 卷(期): 页码. 题名是类型标识前最后一句
+            var before = raw[..mark.Index];
+            int cut = Math.Max(before.LastIndexOf(". ", StringComparison.Ordinal), Math.Max(before.LastIndexOf('．'), before.LastIndexOf('。')));
+            authors = cut > 0 ? before[..cut].Trim() : "";
+            title = cut > 0 ? before[(cut + 1)..].Trim() : before.Trim();
+            journal = FirstSegment(raw[(mark.Index + mark.Length)..]);
+        }
         else
         {
-            // GB/T 7714：作者. 题名[J]. 刊名, 年, 卷(期): 页码.
             var parts = SplitSentences(raw);
             if (parts.Count >= 2)
             {
