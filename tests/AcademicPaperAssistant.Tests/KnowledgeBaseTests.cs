@@ -1,0 +1,250 @@
+using System.Net;
+using System.Text;
+using AcademicPaperAssistant.Models;
+using AcademicPaperAssistant.Services.AI;
+using AcademicPaperAssistant.Services.Agent;
+using AcademicPaperAssistant.Services.Documents;
+using AcademicPaperAssistant.Services.Features;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
+using Xunit;
+
+namespace AcademicPaperAssistant.Tests;
+
+/// <summary>
+/// Knowledge base jobs, driven through the services the knowledge base page, the watch folder
+/// and the browser clipper call, on a temporary data directory.
+/// </summary>
+public class KnowledgeBaseTests : IClassFixture<AiServerFixture>
+{
+    private readonly AiServerFixture _server;
+
+    public KnowledgeBaseTests(AiServerFixture server) => _server = server;
+
+    static KnowledgeBaseTests()
+    {
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("AP_DATA_DIR")))
+            Environment.SetEnvironmentVariable("AP_DATA_DIR",
+                Directory.CreateTempSubdirectory("ap-kb-tests-").FullName);
+    }
+
+    private static readonly KnowledgeBaseService Kb = KnowledgeBaseService.Instance;
+
+    private static string NewDir() => Directory.CreateTempSubdirectory("ap-kb-files-").FullName;
+
+    /// <summary>The page's import step for one file (KnowledgeBasePage.ImportFilesAsync).</summary>
+    private static (DuplicateCheck Dup, KnowledgeItem? Item) ImportLikePage(string file)
+    {
+        var parser = new DocumentParser();
+        var result = parser.Parse(file);
+        var title = string.IsNullOrWhiteSpace(result.Metadata.Title)
+            ? Path.GetFileNameWithoutExtension(file) : result.Metadata.Title;
+        var dup = Kb.CheckDuplicate(title, result.Content);
+        if (dup.IsExact) return (dup, null);
+        var advice = KnowledgeScopeAdvisor.Advise(result.Content, file);
+        var type = Path.GetExtension(file).ToLower() switch
+        {
+            ".pdf" => KnowledgeType.Literature,
+            ".docx" => KnowledgeType.Document,
+            _ => KnowledgeType.Concept,
+        };
+        var item = Kb.AddItem(new KnowledgeItem
+        {
+            Title = title, Type = type, Content = result.Content, FilePath = file,
+            ScopeId = Kb.GetScopeId(advice.HasSuggestion ? advice.ScopeKey : null),
+        }, pageSpans: result.PageSpans);
+        return (dup, item);
+    }
+
+    private static void WriteDocx(string path, params string[] paragraphs)
+    {
+        using var doc = WordprocessingDocument.Create(path, DocumentFormat.OpenXml.WordprocessingDocumentType.Document);
+        var main = doc.AddMainDocumentPart();
+        main.Document = new Document(new Body(paragraphs.Select(p => new Paragraph(new Run(new Text(p))))));
+    }
+
+    private static void WritePdf(string path, params string[] pages)
+    {
+        var builder = new PdfDocumentBuilder();
+        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+        foreach (var text in pages)
+        {
+            var page = builder.AddPage(PageSize.A4);
+            page.AddText(text, 12, new PdfPoint(40, 700), font);
+        }
+        File.WriteAllBytes(path, builder.Build());
+    }
+
+    [Fact]
+    public void Import_MdDocxPdf_AddsItemsWithTextAndPages_AndSecondImportIsExactDuplicate()
+    {
+        var dir = NewDir();
+        var md = Path.Combine(dir, "quokka-notes.md");
+        File.WriteAllText(md, "# Quokka habitats\n\nQuokkas live on Rottnest Island and feed on grasses at night.");
+        var docx = Path.Combine(dir, "wombat-report.docx");
+        WriteDocx(docx, "Wombat burrow survey", "Wombats dig burrows with strong claws in dry forests.");
+        var pdf = Path.Combine(dir, "numbat-paper.pdf");
+        WritePdf(pdf, "Numbat foraging ecology first page", "Numbats eat termites second page");
+
+        var mdItem = ImportLikePage(md).Item;
+        var docxItem = ImportLikePage(docx).Item;
+        var pdfItem = ImportLikePage(pdf).Item;
+
+        Assert.Contains("Rottnest", Kb.GetItem(mdItem!.Id)!.Content);
+        Assert.Contains("claws", Kb.GetItem(docxItem!.Id)!.Content);
+        var stored = Kb.GetItem(pdfItem!.Id)!;
+        Assert.Contains("termites", stored.Content);
+        Assert.Equal(KnowledgeType.Literature, stored.Type);
+        // The PDF's page spans were stored: a citation of the item resolves to its first page.
+        Assert.True(Kb.TryGetCitationTarget(pdfItem.Id, null, out var target, out _));
+        Assert.Equal(1, target.PageStart);
+
+        var again = ImportLikePage(pdf);
+        Assert.True(again.Dup.IsExact);
+        Assert.Null(again.Item);
+    }
+
+    [Fact]
+    public async Task HybridSearch_FindsItemByAWordItContains_AndReportsBm25AndVectorLegs()
+    {
+        // Embedding on add runs only in custom mode (or signed in): a custom provider at the stand-in.
+        var settings = ApiSettings.Load();
+        settings.Providers.RemoveAll(p => p.Id == "kb-custom");
+        settings.Providers.Add(new ProviderConfig
+        {
+            Id = "kb-custom", DisplayName = "本机服务", BaseUrl = _server.Open.BaseUrl,
+            SelectedModel = AiServerFixture.Model, Protocol = ApiProtocolType.OpenAiChat,
+        });
+        settings.KeySource = ApiSettings.ModeCustom;
+        settings.DefaultProviderId = "kb-custom";
+        settings.Save();
+        var item = Kb.AddItem(new KnowledgeItem
+        {
+            Title = "Cassowary casque acoustics", Type = KnowledgeType.Concept,
+            Content = "The cassowary casque may amplify low-frequency booming calls that carry through dense rainforest.",
+        });
+
+        var trace = new RetrievalTrace();
+        var results = await new HybridRAGService().HybridSearchAsync("cassowary booming", 5, default, null, trace);
+
+        Assert.Contains(results, r => r.ItemId == item.Id);
+        Assert.Contains(trace.Paths.Single(p => p.Name == "BM25").Hits, h => h.ItemId == item.Id);
+        Assert.Contains(trace.Paths.Single(p => p.Name == "向量").Hits, h => h.ItemId == item.Id);
+    }
+
+    [Fact]
+    public void ExtractReferences_MatchesLibraryItemsByDoiAndByTitle_AndKeepsTheRestExternal()
+    {
+        var byDoi = Kb.AddItem(new KnowledgeItem
+        {
+            Title = "Platypus electroreception in murky rivers", Type = KnowledgeType.Literature,
+            Content = "Platypus bills sense weak electric fields.", Doi = "10.5555/platy.2019.77", Year = "2019",
+        }, autoEmbed: false);
+        var byTitle = Kb.AddItem(new KnowledgeItem
+        {
+            Title = "Echidna spines and thermoregulation", Type = KnowledgeType.Literature,
+            Content = "Echidnas regulate heat through their spines.", Authors = "Brown, K.", Year = "2021",
+        }, autoEmbed: false);
+        var citing = Kb.AddItem(new KnowledgeItem
+        {
+            Title = "Monotreme review", Type = KnowledgeType.Literature,
+            Content = "Monotremes are egg-laying mammals.\n\n参考文献\n" +
+                "[1] Smith J, Lee K. Electroreception revisited[J]. Journal of Zoology, 2019, 12(3): 1-9. doi:10.5555/PLATY.2019.77\n" +
+                "[2] Brown K. Echidna spines and thermoregulation[J]. Animal Physiology, 2021, 5: 10-20.\n" +
+                "[3] Green P. Marsupial pouch microbiota in captivity[J]. Microbes, 2018, 2: 3-4.\n",
+        }, autoEmbed: false);
+
+        var result = Kb.ExtractReferences(citing.Id);
+
+        Assert.Null(result.SkipReason);
+        Assert.Equal(3, result.Parsed);
+        Assert.Equal(2, result.Linked);
+        Assert.Equal(1, result.External);
+        var targets = Kb.GetRelationEdges(citing.Id).Select(e => e.TargetId).ToList();
+        Assert.Contains(byDoi.Id, targets);
+        Assert.Contains(byTitle.Id, targets);
+    }
+
+    [Fact]
+    public void ExtractReferences_WithoutReferenceSection_SkipsAndWritesNothing()
+    {
+        var item = Kb.AddItem(new KnowledgeItem
+        {
+            Title = "Bilby field notes", Type = KnowledgeType.Concept,
+            Content = "Bilbies dig spiral burrows. No bibliography here.",
+        }, autoEmbed: false);
+
+        var result = Kb.ExtractReferences(item.Id);
+
+        Assert.NotNull(result.SkipReason);
+        Assert.Equal(0, result.Linked);
+        Assert.Empty(Kb.GetRelationEdges(item.Id));
+    }
+
+    [Fact]
+    public async Task WatchFolder_FileDroppedIntoWatchedFolder_IsImported()
+    {
+        var dir = NewDir();
+        var watch = KnowledgeWatchService.Instance;
+        var imported = new TaskCompletionSource();
+        watch.ItemsImported += () => imported.TrySetResult();
+        watch.Config.FolderPath = dir;
+        watch.Config.IsEnabled = true;
+        watch.Start(dir);
+        try
+        {
+            File.WriteAllText(Path.Combine(dir, "dingo-tracks.md"),
+                "# Dingo tracks\n\nDingo tracks show four toes and visible claw marks in sandy soil along the river bank, "
+                + "which distinguishes them from kangaroo prints that have two long toes. Tracking surveys record "
+                + "dingo movement each season across the desert and along the coast.");
+            await Task.WhenAny(imported.Task, Task.Delay(TimeSpan.FromSeconds(20)));
+            Assert.Contains(Kb.GetItems(), i => i.Title.Contains("Dingo tracks"));
+        }
+        finally { watch.Stop(); }
+    }
+
+    [Fact]
+    public async Task Clipper_PostKbAdd_AddsItem_AndRejectsWebPages()
+    {
+        var api = KnowledgeBaseApiService.Instance;
+        api.Start();
+        try
+        {
+            using var http = new HttpClient();
+            var body = new StringContent(
+                "{\"title\":\"Kookaburra calls\",\"url\":\"https://example.org/kookaburra\",\"content\":\"Kookaburras laugh at dawn to mark territory.\"}",
+                Encoding.UTF8, "application/json");
+            var resp = await http.PostAsync("http://localhost:9876/kb/add", body);
+            Assert.Equal(HttpStatusCode.OK, resp.StatusCode);
+            Assert.Contains(Kb.GetItems(), i => i.Title == "Kookaburra calls" && i.Content.Contains("dawn"));
+
+            var fromWeb = new HttpRequestMessage(HttpMethod.Post, "http://localhost:9876/kb/add")
+            {
+                Content = new StringContent("{\"title\":\"x\",\"content\":\"y\"}", Encoding.UTF8, "application/json"),
+            };
+            fromWeb.Headers.Add("Origin", "https://evil.example");
+            Assert.Equal(HttpStatusCode.Forbidden, (await http.SendAsync(fromWeb)).StatusCode);
+        }
+        finally { api.Stop(); }
+    }
+
+    [Fact]
+    public void QualityFilter_RejectsEmptyAndGarbled_MarksShortAsBorderline()
+    {
+        Assert.Equal(QualityVerdict.Reject, KnowledgeQualityFilter.Evaluate("t", "  ").Verdict);
+        Assert.Equal(QualityVerdict.Reject, KnowledgeQualityFilter.Evaluate("t", new string('\uFFFD', 40) + "abcdefghijklmnopqrstuvwxyz").Verdict);
+        Assert.Equal(QualityVerdict.Borderline, KnowledgeQualityFilter.Evaluate("t", "A short but real note about koalas.").Verdict);
+        Assert.Equal(QualityVerdict.Accept, KnowledgeQualityFilter.Evaluate("t", string.Concat(Enumerable.Repeat("Koalas sleep most of the day. ", 20))).Verdict);
+    }
+
+    [Fact]
+    public void ScopeAdvisor_AcademicFromIdentifiers_OfficeFromFileType_NoneOtherwise()
+    {
+        Assert.Equal("academic", KnowledgeScopeAdvisor.Advise("Title\nDOI: 10.1000/xyz123\nBody", "a.md").ScopeKey);
+        Assert.Equal("office", KnowledgeScopeAdvisor.Advise("quarterly numbers", "plan.xlsx").ScopeKey);
+        Assert.False(KnowledgeScopeAdvisor.Advise("just a shopping list", "list.txt").HasSuggestion);
+    }
+}
