@@ -186,6 +186,14 @@ public class PaperAnalysisService
             // never saw because no API key was set or a batch was given up. After this loop every
             // unmatched index has a key.
             var r = results[idx];
+            // The section-aware rules (Word heading style, numbering, captions, section titles)
+            // come first; only what they cannot place becomes body text.
+            if (r.MappedStyleKey == null && TrySectionContextMatch(r, styleMap!) is { } ruleKey)
+            {
+                r.MappedStyleKey = ruleKey;
+                r.MappedRuleName = styleMap![ruleKey].DisplayName;
+                r.Source = MappingSource.Heuristic;
+            }
             if (r.MappedStyleKey == null)
             {
                 r.MappedStyleKey = "body_text";
