@@ -1247,11 +1247,11 @@ public class PaperAnalysisService
         IProgress<FormatProgress>? progress,
         CancellationToken ct)
     {
-        // 检查是否有有效的 API Key
+        // 检查是否有有效的 API Key（自定义接口模式使用用户自己的接口与 Key）
         var apiKey = await ConfigService.GetDeepSeekApiKeyAsync();
-        // Without a configured key no request is made and 0 is returned. The caller's fallback
-        // then gives every unmatched paragraph body_text, and Phase 3c changes nothing.
-        if (string.IsNullOrEmpty(apiKey))
+        // Without a configured key, outside custom mode, no request is made and 0 is returned. The
+        // caller's fallback then places every unmatched paragraph by the section rules.
+        if (string.IsNullOrEmpty(apiKey) && !ApiSettings.Load().IsCustomMode)
         {
             return 0;
         }

@@ -1,6 +1,7 @@
 using AcademicPaperAssistant.Models;
 using AcademicPaperAssistant.Models.Formatting;
 using AcademicPaperAssistant.Services;
+using AcademicPaperAssistant.Services.AI;
 using AcademicPaperAssistant.Services.Features;
 using AcademicPaperAssistant.Services.Formatting;
 using DocumentFormat.OpenXml;
@@ -18,7 +19,9 @@ public class WordFormatTests : IDisposable
     public WordFormatTests()
     {
         Directory.CreateDirectory(_dir);
-        Environment.SetEnvironmentVariable("AP_DATA_DIR", _dir);
+        // DataDirConfig caches the first value it reads, so a value another test class set stays.
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("AP_DATA_DIR")))
+            Environment.SetEnvironmentVariable("AP_DATA_DIR", Directory.CreateTempSubdirectory("ap-data-").FullName);
     }
 
     public void Dispose()
@@ -71,7 +74,7 @@ public class WordFormatTests : IDisposable
         ParaStyle("Heading2", "heading 2", "宋体", 24),
     };
 
-    private string MakePaper(string name = "paper.docx") => MakeDocx(name, new (string?, string)[]
+    internal string MakePaper(string name = "paper.docx") => MakeDocx(name, new (string?, string)[]
     {
         ("Heading1", "摘要"),
         (null, "本文研究了论文排版的自动化方法。"),
@@ -330,3 +333,43 @@ public class WordFormatTests : IDisposable
         Assert.Empty(SpecificationParseService.DetectMissingFonts(spec));
     }
 }
+
+/// <summary>AI paragraph analysis through the ai-server stand-in, in custom API mode.</summary>
+public class WordFormatAnalysisTests : IClassFixture<AiServerFixture>
+{
+    private readonly AiServerFixture _server;
+
+    public WordFormatAnalysisTests(AiServerFixture server) => _server = server;
+
+    [Fact]
+    public async Task ParagraphAnalysis_MapsEveryParagraph_FallingBackToRulesWhenTheAiAnswerCannotBeRead()
+    {
+        var settings = ApiSettings.Load();
+        if (!settings.IsCustomMode)
+        {
+            settings.KeySource = ApiSettings.ModeCustom;
+            settings.Save();
+        }
+        AiProviderFactory.Register(new OpenAiProvider(new ProviderConfig
+        {
+            Id = "custom-1", DisplayName = "本机服务", BaseUrl = _server.Open.BaseUrl,
+            SelectedModel = AiServerFixture.Model, Protocol = ApiProtocolType.OpenAiChat, MaxContextTokens = 2048,
+        }), asDefault: true);
+
+        using var paperFactory = new WordFormatTests();
+        var (analyses, _) = await PaperAnalysisService.AnalyzeParagraphsAsync(paperFactory.MakePaper(), new PaperFormatSpecification());
+
+        // The stand-in answers with the prompt's JSON example, which names no paragraph, so every
+        // paragraph is placed by the section-aware rules.
+        Assert.All(analyses, a => Assert.False(string.IsNullOrEmpty(a.MappedStyleKey)));
+        string KeyOf(string text) => analyses.Single(a => a.Text == text).MappedStyleKey!;
+        Assert.Equal("abstract_title_cn", KeyOf("摘要"));
+        Assert.Equal("abstract_body_cn", KeyOf("本文研究了论文排版的自动化方法。"));
+        Assert.Equal("heading1", KeyOf("1 引言"));
+        Assert.Equal("heading2", KeyOf("研究背景"));
+        Assert.Equal("body_text", KeyOf("学位论文的格式由学校规定。"));
+        Assert.Equal("ref_item", KeyOf("[1] 张三. 论文排版[J]. 计算机学报, 2020."));
+        Assert.Equal(MappingSource.Heuristic, analyses.Single(a => a.Text == "1 引言").Source);
+    }
+}
+
