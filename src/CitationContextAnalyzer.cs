@@ -11,17 +11,6 @@ using AcademicPaperAssistant.Services.Features;
 
 namespace AcademicPaperAssistant;
 
-/// <summary>引用动作</summary>
-public enum CitationAction
-{
-    Keep,       // 保留（真实且字段正确）
-    Replace,    // 替换（存在但字段不符）
-    Remove,     // 删除（不存在/与上下文无关）
-    AddNew,     // 补充（新增文献）
-    NeedManual, // 需人工处理
-    Recode      // 重排引用编码
-}
-
 /// <summary>单条参考文献修改建议</summary>
 public class CitationFixSuggestion
 {

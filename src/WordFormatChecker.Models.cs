@@ -31,6 +31,17 @@ namespace AcademicPaperAssistant
         public bool UserAccepted { get; set; } = true;   // 默认采纳
     }
 
+    /// <summary>引用动作</summary>
+    public enum CitationAction
+    {
+        Keep,       // 保留（真实且字段正确）
+        Replace,    // 替换（存在但字段不符）
+        Remove,     // 删除（不存在/与上下文无关）
+        AddNew,     // 补充（新增文献）
+        NeedManual, // 需人工处理
+        Recode      // 重排引用编码
+    }
+
     // ── 分析结果汇总 ──────────────────────────────────────────────
     public class WordDocumentAnalysis
     {
