@@ -186,6 +186,14 @@ public class PaperAnalysisService
             // never saw because no API key was set or a batch was given up. After this loop every
             // unmatched index has a key.
             var r = results[idx];
+            // The section-aware rules (Word heading style, numbering, captions, section titles)
+            // come first; only what they cannot place becomes body text.
+            if (r.MappedStyleKey == null && TrySectionContextMatch(r, styleMap!) is { } ruleKey)
+            {
+                r.MappedStyleKey = ruleKey;
+                r.MappedRuleName = styleMap![ruleKey].DisplayName;
+                r.Source = MappingSource.Heuristic;
+            }
             if (r.MappedStyleKey == null)
             {
                 r.MappedStyleKey = "body_text";
@@ -1239,11 +1247,11 @@ public class PaperAnalysisService
         IProgress<FormatProgress>? progress,
         CancellationToken ct)
     {
-        // 检查是否有有效的 API Key
+        // 检查是否有有效的 API Key（自定义接口模式使用用户自己的接口与 Key）
         var apiKey = await ConfigService.GetDeepSeekApiKeyAsync();
-        // Without a configured key no request is made and 0 is returned. The caller's fallback
-        // then gives every unmatched paragraph body_text, and Phase 3c changes nothing.
-        if (string.IsNullOrEmpty(apiKey))
+        // Without a configured key, outside custom mode, no request is made and 0 is returned. The
+        // caller's fallback then places every unmatched paragraph by the section rules.
+        if (string.IsNullOrEmpty(apiKey) && !ApiSettings.Load().IsCustomMode)
         {
             return 0;
         }
