@@ -129,6 +129,12 @@ namespace AcademicPaperAssistant.Services
         }
         
         /// <summary>
+        /// 带标签的调试日志（仅DEBUG模式输出）
+        /// </summary>
+        [Conditional("DEBUG")]
+        public static void LogDebug(string message, string tag) => Debug($"{tag} {message}");
+
+        /// <summary>
         /// 调试日志（仅DEBUG模式输出）
         /// </summary>
         [Conditional("DEBUG")]

@@ -433,7 +433,7 @@ public class ChatSessionBridge
     /// Removes Count minus maxCount keys in the dictionary's enumeration order, for example 5 keys
     /// when there are 105 and maxCount is 100. It does nothing when Count is at or below maxCount.
     /// </summary>
-    public static void TrimDictionary<TKey, TValue>(Dictionary<TKey, TValue> dict, int maxCount)
+    public static void TrimDictionary<TKey, TValue>(Dictionary<TKey, TValue> dict, int maxCount = 100)
     {
         if (dict.Count > maxCount)
         {

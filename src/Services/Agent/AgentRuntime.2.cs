@@ -76,7 +76,7 @@ public partial class AgentRuntime
         _turnRunner = new AgentTurnRunner(this, _journal);
     }
 
-    private CompactionRequest BuildCompactionRequest(string trigger, bool isResume, List<AiMessage>? messages = null, bool saveContinuationMemory = true)
+    private CompactionRequest BuildCompactionRequest(string trigger, bool isResume, List<AiMessage>? cloneSnapshot = null, bool fromCurrent = true)
     {
         // The tool list actually sent with the current request is used when one is set, so the
         // token estimate matches what the model receives.
@@ -94,12 +94,12 @@ public partial class AgentRuntime
             ContextWindow = ContextWindow,
             IsResume = isResume,
             SummaryModel = SafeSummaryModel(),
-            Messages = messages ?? new List<AiMessage>(_messages),
+            Messages = cloneSnapshot ?? new List<AiMessage>(_messages),
             TodoSummary = BuildTodoProgressSummary,
             WriteOpExtractor = ExtractWriteOpDetail,
             FilePathExtractor = ExtractFilePaths,
             AiCall = (req, ct) => _aiProvider.SendAsync(req, ct),
-            SaveContinuationMemory = saveContinuationMemory
+            SaveContinuationMemory = fromCurrent
                 ? new Action<string>(summary =>
                 {
                     // Memory write failures are swallowed so that saving the continuation note can

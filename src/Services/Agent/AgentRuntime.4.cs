@@ -130,12 +130,12 @@ public partial class AgentRuntime
                     try
                     {
                         using var innerDoc = JsonDocument.Parse(innerStr);
-                        return ExtractOpFields(innerDoc.RootElement);
+                        return fau(innerDoc.RootElement);
                     }
                     catch { }
                 }
             }
-            return ExtractOpFields(root);
+            return fau(root);
         }
         catch { return (null, null); }
     }
@@ -753,5 +753,237 @@ public partial class AgentRuntime
         ToolUiEventStore.Append(ChatAgentToolService.CurrentSessionId, aguiJson);
         onToolStatus("tool:event:" + aguiJson);
         onToolStatus("tool:done:" + json);
+    }
+
+    /// <summary>
+    /// 串行执行一批工具调用（并行条件不满足时）：逐个做熔断、执行前检查、缓存，再带超时执行。
+    /// 返回更新后的连续错误数：失败累加，成功清零。
+    /// </summary>
+    private async Task<int> ExecuteToolCallsSequentiallyAsync(
+        List<ToolCallData> calls,
+        TurnResult result,
+        string? journalSessionId,
+        int turn,
+        int step,
+        CancellationToken ct,
+        string toolBatchId,
+        int batchSize,
+        int maxConsecutiveErrors,
+        int consecutiveErrors,
+        Dictionary<string, int> toolFailCounts,
+        HashSet<string> trippedTools,
+        AcademicPaperAssistant.Models.TurnTrace? currentTurnTrace,
+        Func<PermissionRequest, Task<PermissionElevationChoice>>? asyncPrompter)
+    {
+        Action<string> onToolStatus = s => OnToolStatus?.Invoke(s);
+        for (int batchIndex = 0; batchIndex < calls.Count; batchIndex++)
+        {
+            ct.ThrowIfCancellationRequested();
+            var tc = calls[batchIndex];
+            var toolName = tc.Function?.Name ?? "";
+            var toolInput = tc.Function?.Arguments ?? "";
+            JournalToolCall(journalSessionId, turn, step, tc.Id, toolName, toolInput);
+
+            if (trippedTools.Contains(toolName))
+            {
+                var tripMsg = $"⚠️ 工具 '{toolName}' 已被暂时熔断，本轮跳过";
+                AddSyntheticToolFailure(result, tc, toolName, toolInput, tripMsg);
+                JournalToolResult(journalSessionId, turn, step, tc.Id, toolName, true, tripMsg, 0);
+                consecutiveErrors++;
+                continue;
+            }
+
+            var oldLevel = _permissionPolicy.CurrentLevel;
+            var fp = new ToolPipeline(
+                new IToolGuard[]
+                {
+                    new CircuitBreakerGuard(n => trippedTools.Contains(n)),
+                    new SkillAllowlistGuard(n => IsToolAllowed(n)),
+                },
+                new IToolInterceptor[]
+                {
+                    new PermissionInterceptor(_permissionPolicy, asyncPrompter, () => new PermissionDecisionDetail()),
+                    new HookInterceptor(_hookRunner),
+                });
+            var invocation = new ToolInvocation(
+                tc.Id, null, toolName, toolName, toolInput,
+                ChatAgentToolService.CurrentSessionId ?? "", turn, batchIndex, _isBatchMode, toolName, toolInput);
+
+            var pre = await fp.CheckAsync(invocation, ct).ConfigureAwait(false);
+            if (_permissionPolicy.CurrentLevel != oldLevel)
+                OnPermissionLevelChanged?.Invoke(_permissionPolicy.CurrentLevel);
+            if (pre.Kind == PreDecisionKind.Deny)
+            {
+                var denyMsg = pre.Reason ?? $"工具 `{toolName}` 未通过执行前检查。";
+                AddSyntheticToolFailure(result, tc, toolName, toolInput, denyMsg, PermissionOutcome.Deny);
+                JournalToolResult(journalSessionId, turn, step, tc.Id, toolName, true, denyMsg, 0);
+                consecutiveErrors++;
+                continue;
+            }
+
+            if (_toolResultCache.TryGet(toolName, toolInput, out var cachedOut))
+            {
+                _messages.Add(new AiMessage { Role = "tool", Content = cachedOut, ToolCallId = tc.Id });
+                result.ToolCallRecords.Add(new ToolCallRecord { ToolName = toolName, CallId = tc.Id, CanonicalToolId = toolName, Input = toolInput, Output = cachedOut, IsError = false });
+                JournalToolResult(journalSessionId, turn, step, tc.Id, toolName, false, cachedOut, 0);
+                onToolStatus("📦 缓存命中: " + toolName);
+                continue;
+            }
+
+            var displayName = ChatAgentToolService.UnpackToolCallName(toolName, toolInput);
+            var displayDesc = ChatAgentToolService.GetToolShortDescription(displayName);
+            EmitToolCallUi(tc, displayName, displayDesc, toolBatchId, batchIndex, batchSize, onToolStatus);
+
+            var timeoutSec = GetToolTimeoutSeconds(toolName);
+            var outcome = await ToolExecutionPipeline.ExecuteAsync(invocation, async bodyCt =>
+            {
+                using var execCts = CancellationTokenSource.CreateLinkedTokenSource(bodyCt);
+                if (timeoutSec > 0) execCts.CancelAfter(TimeSpan.FromSeconds(timeoutSec));
+                return await ExecuteToolBodyAsync(toolName, toolInput, timeoutSec, execCts.Token).ConfigureAwait(false);
+            }, ct).ConfigureAwait(false);
+
+            var output = outcome.Content ?? "";
+            var isErr = outcome.IsError || IsToolErrorContent(output);
+            if (pre.AuthNote is "allow_once" or "elevate_session")
+            {
+                var authDesc = pre.AuthNote == "allow_once" ? "允许本次" : "提升权限并允许";
+                output = "[用户已" + authDesc + "执行]\n" + output;
+            }
+            if (output.Contains("\"timedOut\": true"))
+                output = "⏱ 工具执行超时: " + toolName + "\n" + output;
+            if (!isErr)
+                CaptureResearchNote(toolName, toolInput, output);
+
+            var fullOutput = output;
+            var (truncated, wasTruncated) = TruncateToolOutput(toolName, output);
+            output = truncated;
+
+            JournalToolResult(journalSessionId, turn, step, tc.Id, toolName, isErr, output, outcome.ElapsedMs);
+            _toolResultCache.Set(toolName, toolInput, output, isErr);
+            _messages.Add(new AiMessage { Role = "tool", Content = output, RawContent = fullOutput, ToolCallId = tc.Id });
+            if (outcome.AdditionalContexts != null)
+                _messages.AddRange(outcome.AdditionalContexts);
+            var record = new ToolCallRecord
+            {
+                ToolName = toolName,
+                CallId = tc.Id,
+                CanonicalToolId = toolName,
+                Input = toolInput,
+                Output = output,
+                IsError = isErr,
+                IsTruncated = wasTruncated,
+                PermissionResult = PermissionOutcome.Allow,
+                ElapsedMs = outcome.ElapsedMs,
+            };
+            result.ToolCallRecords.Add(record);
+            currentTurnTrace?.Tools.Add(new AcademicPaperAssistant.Models.ToolCallRecord
+            {
+                ToolName = toolName,
+                CallId = tc.Id,
+                CanonicalToolId = toolName,
+                Input = TruncateForTrace(toolInput),
+                Output = output,
+                IsError = isErr,
+                IsTruncated = wasTruncated,
+                PermissionResult = PermissionOutcome.Allow,
+                ElapsedMs = outcome.ElapsedMs,
+            });
+            AutoTrackFactFromTool(toolName, toolInput, output, isErr);
+
+            if (isErr)
+            {
+                consecutiveErrors++;
+                _toolLastError[toolName] = SummarizeToolError(output);
+                var failCount = toolFailCounts.GetValueOrDefault(toolName) + 1;
+                toolFailCounts[toolName] = failCount;
+                if (failCount >= (_isBatchMode ? 5 : 3))
+                {
+                    trippedTools.Add(toolName);
+                    _trippedToolsThisTurn.Add(toolName);
+                }
+                onToolStatus("⚠️ 工具失败: " + toolName);
+                OnSubAgentProgress?.Invoke(_subAgentName, "tool_error", toolName);
+            }
+            else
+            {
+                consecutiveErrors = 0;
+                toolFailCounts.Remove(toolName);
+                trippedTools.Remove(toolName);
+                OnSubAgentProgress?.Invoke(_subAgentName, "tool_done", toolName);
+                if (!string.IsNullOrWhiteSpace(_subAgentName))
+                    PublishToolResultToBlackboard(toolName, output, toolInput);
+            }
+
+            EmitToolResultUi(tc, toolName, displayName, displayDesc, output, isErr, outcome.ElapsedMs, onToolStatus);
+        }
+        return consecutiveErrors;
+    }
+
+    /// <summary>长耗时工具（子 Agent、深度推理、脚本）放宽超时，其余用 DefaultToolTimeoutSeconds。</summary>
+    private int GetToolTimeoutSeconds(string toolName)
+    {
+        var name = toolName.StartsWith("tool_", StringComparison.OrdinalIgnoreCase) ? toolName[5..] : toolName;
+        if (name is "agent" or "agent_parallel") return Math.Max(DefaultToolTimeoutSeconds, 900);
+        if (DeepReasoningTools.Contains(name) || name is "run_python" or "web_download" or "tool_call" or "mcp")
+            return Math.Max(DefaultToolTimeoutSeconds, 300);
+        return DefaultToolTimeoutSeconds;
+    }
+
+    /// <summary>工具名与 operation（mcp/tool_call 包装层取内层目标）。</summary>
+    private static (string Name, string? Op) ResolveCallTarget(ToolCallData call)
+    {
+        var name = call.Function?.Name ?? "";
+        if (name.StartsWith("tool_", StringComparison.OrdinalIgnoreCase) && name != "tool_call") name = name[5..];
+        if (name is "tool_call" or "mcp")
+        {
+            var (innerName, innerOp) = ResolveInnerCall(call.Function?.Arguments);
+            return (innerName ?? name, innerOp);
+        }
+        var (_, op) = ParseDocxCallArgs(call.Function?.Arguments);
+        return (name, op);
+    }
+
+    /// <summary>是否为写操作：文件写入/移动/删除、文档编辑的写 operation、导出转换。</summary>
+    private static bool IsWriteCall(ToolCallData call)
+    {
+        var (name, op) = ResolveCallTarget(call);
+        if (name is "docx_edit" or "batch_numbering")
+            return !string.IsNullOrEmpty(op) && BatchWriteOperations.Contains(op);
+        return WriteTools.Contains(name);
+    }
+
+    /// <summary>是否为只读调用（读取、检索、结构查看）。</summary>
+    private static bool IsReadOnlyCall(ToolCallData call)
+    {
+        var (name, op) = ResolveCallTarget(call);
+        if (name is "docx_edit" or "batch_numbering")
+            return !string.IsNullOrEmpty(op) && IsDocxReadOnlyOp(op);
+        return ToolConcurrencyPolicy.IsReadOnly(name) || IsReadOnlyExploreTool(name);
+    }
+
+    /// <summary>批处理模式下每 BatchNudgeInterval 个工具批次提醒一次：按待办推进，勿中途总结。</summary>
+    private void ApplyPostToolNudge(List<ToolCallData> calls)
+    {
+        if (!_isBatchMode || calls.Count == 0) return;
+        _batchNudgeCounter++;
+        if (_batchNudgeCounter % BatchNudgeInterval != 0) return;
+        var remaining = GetRemainingTodoCount();
+        AppendRuntimeFact(remaining > 0
+            ? $"📦 [批处理提醒] 还有 {remaining} 项待办未完成：继续按待办逐项推进并及时更新状态，不要中途输出总结。"
+            : "📦 [批处理提醒] 待办已全部完成：请读回校验产物后向用户汇报结果。");
+    }
+
+    /// <summary>
+    /// 连续多轮只调工具、没有给用户任何正文时，提醒模型先简要汇报进展（批处理模式放宽）。
+    /// </summary>
+    private void EnforceSilentTurnLimit(bool hadUserContent, ref int silentTurns)
+    {
+        if (hadUserContent) { silentTurns = 0; return; }
+        silentTurns++;
+        int limit = _isBatchMode ? 16 : 8;
+        if (silentTurns < limit) return;
+        silentTurns = 0;
+        AppendRuntimeFact($"⏳ 你已连续 {limit} 轮只调用工具而没有向用户说明任何内容。请用一两句话告诉用户当前进展与下一步，然后继续。");
+        OnToolStatus?.Invoke("⏳ 长时间静默执行，已提醒模型汇报进展");
     }
 }

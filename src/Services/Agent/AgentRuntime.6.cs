@@ -64,6 +64,27 @@ public partial class AgentRuntime
         return null;
     }
 
+    /// <summary>fav 的字符串入口：解析工具参数 JSON 后取首个路径；非 JSON 返回 null。</summary>
+    private static string? ExtractAnyPath(string? argumentsJson)
+    {
+        if (string.IsNullOrWhiteSpace(argumentsJson)) return null;
+        try
+        {
+            using var doc = JsonDocument.Parse(argumentsJson);
+            return doc.RootElement.ValueKind == JsonValueKind.Object ? fav(doc.RootElement) : null;
+        }
+        catch (JsonException) { return null; }
+    }
+
+    /// <summary>会写入文件或文档的工具（无 tool_ 前缀形式）。</summary>
+    private static readonly HashSet<string> WriteTools = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "fs_write", "fs_edit", "fs_section", "fs_merge", "fs_mv", "fs_mv_batch", "fs_cp", "fs_mkdir",
+        "fs_delete", "doc_convert", "format_convert", "docx_to_md", "style_table", "insert_formula",
+        "docx_replace_formulas", "insert_image", "markdown_to_word", "tool_markdown_to_word",
+        "format_execute", "export_word", "display_diagram", "edit_diagram"
+    };
+
     /// <summary>并行工具调用的预处理项。</summary>
     private sealed class PreparedParallelTool
     {

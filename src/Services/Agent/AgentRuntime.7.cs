@@ -527,7 +527,7 @@ public partial class AgentRuntime
 
                     if (CanRunToolsInParallel(toolCalls))
                     {
-                        int parallelFailures = await ExecuteParallelSafeBatchAsync(toolCalls, result, sessionId, turn, iteration, batchId, asyncPrompter, toolCallCounts, executedSignatures, currentTrace, onParallelToolStarted, onParallelToolText).ConfigureAwait(false);
+                        int parallelFailures = await ExecuteParallelSafeBatchAsync(toolCalls, result, sessionId, turn, iteration, batchId, asyncPrompter, toolCallCounts, executedSignatures, currentTrace, () => OnPermissionLevelChanged?.Invoke(_permissionPolicy.CurrentLevel), s => OnToolStatus?.Invoke(s)).ConfigureAwait(false);
                         consecutiveErrors = AccountParallelFailures(consecutiveErrors, parallelFailures);
                     }
                     else

@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using AcademicPaperAssistant.Models;
 
-/// Turn 包装层：recover → BeginTurn → RunTurnCoreAsync → EndTurn。会话号来自 ChatAgentToolService.CurrentSessionId。
+/// Turn 包装层：recover → BeginTurn → RunTurnAsync(…, turn, ct) → EndTurn。会话号来自 ChatAgentToolService.CurrentSessionId。
 public sealed class AgentTurnRunner
 {
     private readonly AgentRuntime _runtime;
@@ -31,7 +31,7 @@ public sealed class AgentTurnRunner
         var sid = SessionId;
         // With no session id the turn runs as turn 0, with no recovery and no journal entries.
         if (string.IsNullOrWhiteSpace(sid))
-            return await _runtime.RunTurnCoreAsync(userMessage, onChunk, onReasoningChunk, asyncPrompter, 0, ct).ConfigureAwait(false);
+            return await _runtime.RunTurnAsync(userMessage, onChunk, onReasoningChunk, asyncPrompter, 0, ct).ConfigureAwait(false);
 
         // 子代理使用独立的 journal 键 = 父会话 + 子 trace 尾段
         string journalSessionId = sid;
@@ -57,7 +57,7 @@ public sealed class AgentTurnRunner
 
         try
         {
-            var result = await _runtime.RunTurnCoreAsync(userMessage, onChunk, onReasoningChunk, asyncPrompter, turn, ct).ConfigureAwait(false);
+            var result = await _runtime.RunTurnAsync(userMessage, onChunk, onReasoningChunk, asyncPrompter, turn, ct).ConfigureAwait(false);
             // An abort or the manual-stop reason takes precedence over truncation. Otherwise the
             // turn is completed.
             string status = result.Aborted || result.TruncationReason == "用户手动停止" ? "aborted"

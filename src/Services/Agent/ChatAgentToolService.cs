@@ -837,7 +837,7 @@ public static class ChatAgentToolService
         }
         else
         {
-            AgentScheduler.Add(name!, prompt, sessionId, cron: interval);
+            AgentScheduler.Add(name!, prompt, sessionId, TimeSpan.Zero, cronExpression: interval);
         }
 
         var task = AgentScheduler.Get(name!);
@@ -1299,13 +1299,13 @@ public static class ChatAgentToolService
             // The sandbox scope is entered only when a sandbox directory was actually created. It
             // is disposed at the end of the enclosing block, which comes after the blackboard
             // publish and the sandbox cleanup below.
-            using var subEnter = sandboxDir == null ? null : ToolSandbox.Enter(sandboxDir, bash: true, web: true);
+            using var subEnter = sandboxDir == null ? null : ToolSandbox.Enter(sandboxDir, blockNetwork: true, blockSubprocess: true);
             try
             {
                 var turnResult = await subAgent.RunTurnAsync(
                     effectivePrompt,
-                    onAssistant: _ => { },
-                    onError: null,
+                    onChunk: _ => { },
+                    onReasoningChunk: null,
                     ct: ctsOuter.Token);
 
                 result.Success = SubAgentOutcome.IsSuccess(turnResult);

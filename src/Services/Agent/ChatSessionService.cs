@@ -866,7 +866,7 @@ namespace AcademicPaperAssistant.Services.Agent
                 Services.Features.WorkspaceService.GetWorkspaceDir(),
                 Services.Infrastructure.TempFileManager.TempDir);
             var ctx = ContextAssembler.Assemble(
-                new Services.Agent.Context.ContextRequest(
+                new ContextRequest(
                     sessionId, userMessage, systemPrompt, activeProject, ctxRules,
                     messages.Count, sceneHint));
 

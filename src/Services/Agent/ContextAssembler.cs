@@ -51,14 +51,14 @@ public static class ContextAssembler
             scene: ToPromptScene(scene));
 
         return new ContextAssembly(
-            SystemPrompt: PromptCatalog.Compose(fragments),
+            BasePrompt: PromptCatalog.Compose(fragments),
             VariablePrompt: variablePrompt,
-            UserTurnMemorySuffix: memorySuffix,
+            UserTurnSuffix: memorySuffix,
             Scene: scene,
-            MemoryText: memory.Text,
+            MemoryContext: memory.Text,
             ProjectContext: agentsContent,
-            ConversationHandoffContext: handoff,
-            Fragments: fragments);
+            HandoffContext: handoff,
+            PromptSections: fragments);
     }
 
     /// <summary>公开工具类别到 PromptCatalog 场景的映射：其余或无场景 → General。</summary>

@@ -108,7 +108,7 @@ public static class ToolExecutionPipeline
             var content = await body(ct);
             sw.Stop();
 
-            var outcome = new ToolOutcome(IsError: false, Content: content, ElapsedMs: sw.ElapsedMilliseconds);
+            var outcome = new ToolOutcome(IsError: false, Content: content, ErrorCode: null, ElapsedMs: sw.ElapsedMilliseconds);
 
             // 后置拦截
             foreach (var itc in interceptors)
@@ -218,7 +218,7 @@ public sealed class ToolPipeline
             var content = await body(ct);
             sw.Stop();
 
-            var outcome = new ToolOutcome(IsError: false, Content: content, ElapsedMs: sw.ElapsedMilliseconds);
+            var outcome = new ToolOutcome(IsError: false, Content: content, ErrorCode: null, ElapsedMs: sw.ElapsedMilliseconds);
 
             var post = await PostAsync(invocation, outcome, ct);
             if (post.Kind == PostDecisionKind.Block)

@@ -174,7 +174,7 @@ public sealed partial class TurnJournal
                     Step: reader.GetInt32(3),
                     Type: reader.GetString(4),
                     Payload: doc,
-                    CreatedAt: createdAt));
+                    Time: createdAt));
             }
         }
         catch (Exception)

@@ -16,6 +16,9 @@ public sealed class PromptBudget
     public int UserMessageTokens { get; init; }
     public int MemoryHandoffTokens { get; init; }
     public int FocusTokens { get; init; }
+    /// <summary>请求开头不随轮次变化的部分（前导 system 消息 + 工具 schema），可被服务端前缀缓存命中。</summary>
+    public int CacheablePrefixTokens { get; init; }
+    public int MessageCount { get; init; }
 
     public int TotalPromptTokens =>
         SystemPromptTokens + ToolSchemaTokens + HistoryTokens + UserMessageTokens + MemoryHandoffTokens + FocusTokens;
@@ -29,11 +32,14 @@ public sealed class PromptBudget
         int userTurnIndex,
         int focusIndex)
     {
-        int system = 0, history = 0, user = 0, memory = 0, focus = 0;
+        int system = 0, history = 0, user = 0, memory = 0, focus = 0, leadingSystem = 0;
+        bool inLeadingSystem = true;
         for (int i = 0; i < messages.Count; i++)
         {
             var m = messages[i];
             int tokens = ContextTokenEstimator.EstimateMessage(m);
+            if (inLeadingSystem && m.Role == "system") leadingSystem += tokens;
+            else inLeadingSystem = false;
             if (i == focusIndex) focus += tokens;
             else if (m.Role == "system") system += tokens;
             else if (i == userTurnIndex)
@@ -47,10 +53,13 @@ public sealed class PromptBudget
             else history += tokens;
         }
 
+        int toolTokens = ContextTokenEstimator.EstimateTools(tools);
         return new PromptBudget
         {
             SystemPromptTokens = system,
-            ToolSchemaTokens = ContextTokenEstimator.EstimateTools(tools),
+            ToolSchemaTokens = toolTokens,
+            CacheablePrefixTokens = leadingSystem + toolTokens,
+            MessageCount = messages.Count,
             HistoryTokens = history,
             UserMessageTokens = user,
             MemoryHandoffTokens = memory,
