@@ -32,9 +32,9 @@ public static class SkillCapabilityPolicy
     /// <summary>
     /// 判定某技能能力声明是否可运行。
     /// 无高风险能力（含缺失清单）恒放行；有高风险能力则要求签名或显式 allowUnsignedRisky。
-    /// 返回 (ok, reason)，reason 为 null 表示放行。
+    /// 返回 (Allowed, Reason)，Reason 为 null 表示放行。
     /// </summary>
-    public static (bool ok, string reason) Evaluate(SkillCapabilities? capabilities, bool signed, bool allowUnsignedRisky)
+    public static (bool Allowed, string Reason) Evaluate(SkillCapabilities? capabilities, bool signed, bool allowUnsignedRisky)
     {
         if (capabilities == null) return (true, null!);
 

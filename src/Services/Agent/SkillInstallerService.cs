@@ -1448,7 +1448,7 @@ public class SkillInstallerService : IDisposable
         SkillRegistry.NotifySkillsChanged();
     }
 
-    public async Task<bool> InstallSkillAsync(AgentSkillInfo skillInfo, IProgress<string>? progress, CancellationToken ct)
+    public async Task<bool> InstallSkillAsync(AgentSkillInfo skillInfo, IProgress<string>? progress, CancellationToken ct = default)
     {
         // The skill is enabled before any dependency install, so it stays enabled even if an
         // install throws.
@@ -1780,7 +1780,7 @@ public class SkillInstallerService : IDisposable
     }
 
     /// <summary>从 URL 安装技能（ZIP 下载或 git clone）</summary>
-    public async Task<AgentSkillInfo?> InstallFromUrlAsync(string source, IProgress<string>? progress, CancellationToken ct)
+    public async Task<AgentSkillInfo?> InstallFromUrlAsync(string source, IProgress<string>? progress, CancellationToken ct = default)
     {
         LastInstallError = null;
         progress?.Report("正在解析安装来源...");
