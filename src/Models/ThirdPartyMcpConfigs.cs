@@ -94,7 +94,7 @@ namespace AcademicPaperAssistant.Models
                 {
                     foreach (var prop in servers.EnumerateObject())
                     {
-                        var server = JsonSerializer.Deserialize<McpServerConfig>(prop.Value.GetRawText());
+                        var server = JsonSerializer.Deserialize<McpServerConfig>(prop.Value.GetRawText(), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                         if (server != null)
                             Servers[prop.Name] = server;
                     }
