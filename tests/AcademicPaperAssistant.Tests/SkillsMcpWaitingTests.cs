@@ -1,0 +1,116 @@
+using System.IO.Compression;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json;
+using AcademicPaperAssistant.Services.Agent;
+using AcademicPaperAssistant.Services.MCP;
+using Xunit;
+
+namespace AcademicPaperAssistant.Tests;
+
+/// <summary>Skill install and the program's own MCP server; they wait for SkillRegistry and ToolRegistry to build.</summary>
+public class SkillsMcpWaitingTests
+{
+    public SkillsMcpWaitingTests()
+    {
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("AP_DATA_DIR")))
+            Environment.SetEnvironmentVariable("AP_DATA_DIR", Directory.CreateTempSubdirectory("ap-data-").FullName);
+        SkillRegistry.Initialize();
+    }
+
+    private static string WriteSkill(string root, string name)
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(root, name)).FullName;
+        File.WriteAllText(Path.Combine(dir, "SKILL.md"),
+            $"---\nname: {name}\ndisplay_name: 读书笔记\ndescription: 整理读书笔记\nversion: 1.0.0\n---\n按章节整理要点。\n");
+        return dir;
+    }
+
+    [Fact]
+    public async Task SkillFolder_IsInstalledListedDisabledAndUninstalled_LikeTheSkillPageDoes()
+    {
+        var source = WriteSkill(Directory.CreateTempSubdirectory("ap-skill-").FullName, "reading-notes");
+
+        var info = await SkillInstallerService.Instance.InstallFromUrlAsync(source, null);
+        Assert.NotNull(info);
+        var status = Assert.Single(SkillRegistry.GetSkillStatuses(), s => s.Name == "reading-notes");
+        Assert.Equal(SkillInstallState.Installed, status.InstallState);
+        Assert.True(status.IsEnabled);
+        Assert.False(status.IsBuiltIn);
+
+        // The card's toggle: flip IsEnabled and save the state file; a reload from disk keeps it.
+        var skill = SkillRegistry.FindAgentSkill("reading-notes")!;
+        skill.IsEnabled = false;
+        SkillRegistry.UpdateSkillState(skill);
+        Assert.False(SkillRegistry.LoadAgentSkillFromDir(info!.InstallDir)!.IsEnabled);
+
+        Assert.True(await SkillRegistry.UninstallSkillAsync("reading-notes"));
+        Assert.False(Directory.Exists(info.InstallDir));
+        Assert.DoesNotContain(SkillRegistry.GetSkillStatuses(), s => s.Name == "reading-notes");
+
+        // Built-in skills ship under Assets/Skills, are listed, and cannot be uninstalled.
+        Assert.Contains(SkillRegistry.GetSkillStatuses(), s => s.Name == "patent-disclosure" && s.IsBuiltIn);
+        Assert.False(await SkillRegistry.UninstallSkillAsync("patent-disclosure"));
+    }
+
+    [Fact]
+    public async Task SkillZip_WithAParentDirectoryEntry_IsRefusedBeforeExtraction()
+    {
+        var work = Directory.CreateTempSubdirectory("ap-zip-").FullName;
+        var zipPath = Path.Combine(work, "evil.zip");
+        using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
+        {
+            using (var w = new StreamWriter(zip.CreateEntry("evil/SKILL.md").Open()))
+                w.Write("---\nname: evil\nversion: 1.0.0\n---\nx\n");
+            using (var w = new StreamWriter(zip.CreateEntry("../escaped.txt").Open()))
+                w.Write("outside");
+        }
+
+        Assert.Null(await SkillInstallerService.Instance.InstallFromUrlAsync(zipPath, null));
+        Assert.Contains("..", SkillInstallerService.LastInstallError);
+        Assert.Null(SkillRegistry.FindAgentSkill("evil"));
+        Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "escaped.txt")));
+    }
+
+    [Fact]
+    public async Task McpServer_AnswersMcpClients_AndRefusesCallsWithoutTheToken()
+    {
+        var server = McpServerService.Instance;
+        McpAuth.Clear();
+        await server.StartServiceAsync();
+        try
+        {
+            // An outside MCP client over streamable HTTP (the program's own client and HttpTransport).
+            using (var client = new ExternalMcpClient("self", McpTransportType.Http, server.ServerUrl + "/mcp"))
+            {
+                Assert.True(await client.StartAsync());
+                Assert.Contains(client.DiscoveredTools, t => t.Name == "mcp_service_list");
+                var listed = await client.CallToolAsync("mcp_service_list", new Dictionary<string, object>());
+                Assert.Contains("MCP", listed);
+            }
+
+            var token = McpAuth.Generate();
+            using var http = new HttpClient();
+            var body = """{"jsonrpc":"2.0","id":1,"method":"tools/list"}""";
+            var refused = await http.PostAsync(server.ServerUrl + "/mcp", new StringContent(body, Encoding.UTF8, "application/json"));
+            Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
+
+            var call = new HttpRequestMessage(HttpMethod.Post, server.ServerUrl + "/call")
+            {
+                Content = new StringContent("""{"tool":"mcp_service_list","parameters":{}}""", Encoding.UTF8, "application/json")
+            };
+            call.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            var answered = await http.SendAsync(call);
+            Assert.Equal(HttpStatusCode.OK, answered.StatusCode);
+            using var doc = JsonDocument.Parse(await answered.Content.ReadAsStringAsync());
+            Assert.True(doc.RootElement.GetProperty("Success").GetBoolean());
+        }
+        finally
+        {
+            McpAuth.Clear();
+            await server.StopServiceAsync();
+        }
+        Assert.Equal(ServerStatus.Stopped, server.Status);
+    }
+}
