@@ -95,7 +95,7 @@ public class EpisodicMemoryStore
             MemoryLedger.Append(cmd, newId, "created", "system", source, "",
                 createHash,
                 MemoryLedger.Json(("key", key), ("type", type)),
-                sessionId: sidForScope, project: projForScope);
+                session: sidForScope, project: projForScope);
         }
         else
         {
@@ -117,7 +117,7 @@ public class EpisodicMemoryStore
             cmd.ExecuteNonQuery();
             MemoryLedger.Append(cmd, id.Value, "updated", "system", source, prevHash, newHash,
                 MemoryLedger.Json(("key", key), ("type", type)),
-                sessionId: sidForScope, project: projForScope);
+                session: sidForScope, project: projForScope);
         }
     }
 

@@ -108,7 +108,7 @@ namespace AcademicPaperAssistant.Services.Agent
                 merged += ConsolidateKind(MemoryKind.Procedural, ct);
 
                 // 重算偏好蒸馏
-                _userModel.DistillFromPreferences(_semantic.List("", null, 50)
+                _userModel.DistillFromPreferences(_semantic.List("", null, 50, null)
                     .Where(e => e.Type == "preference"));
             }
             catch { /* best-effort */ }

@@ -56,7 +56,7 @@ public class MemoryWriter(MemoryService mem)
             Touch(existing.Value, req.Importance);
             MemoryLedger.Append(existing.Value, "deduped", "agent", req.Source,
                 hash, hash, MemoryLedger.Json(("key", req.Key), ("type", req.Type),
-                    ("scope", MemoryEnums.Wire(req.Scope))), fromSessionId: req.SessionId,
+                    ("scope", MemoryEnums.Wire(req.Scope))), session: req.SessionId,
                 project: req.Project);
             OnWritten?.Invoke(new MemoryWriteEvent { Kind = req.Kind, Scope = req.Scope, Type = req.Type, Key = req.Key, Project = req.Project, Source = req.Source, IsDuplicate = true });
             return MemoryWriteOutcome.Duplicate;
@@ -81,7 +81,7 @@ public class MemoryWriter(MemoryService mem)
                 MemoryLedger.Append(winner.Value, "deduped", "agent", req.Source,
                     hash, hash, MemoryLedger.Json(("key", req.Key), ("type", req.Type),
                         ("scope", MemoryEnums.Wire(req.Scope)), ("raced", true)),
-                    fromSessionId: req.SessionId, project: req.Project);
+                    session: req.SessionId, project: req.Project);
             }
             // The duplicate event fires whether or not the winner was found.
             OnWritten?.Invoke(new MemoryWriteEvent { Kind = req.Kind, Scope = req.Scope, Type = req.Type, Key = req.Key, Project = req.Project, Source = req.Source, IsDuplicate = true });

@@ -64,7 +64,7 @@ namespace AcademicPaperAssistant.Services.Agent
                 MemoryLedger.Append(cmd, existing.Id, "updated",
                     "agent", "agent", existing.ContentHash, newHash,
                     MemoryLedger.Json(("key", key), ("type", scopeType)),
-                    projectKey: project ?? "");
+                    project: project ?? "");
                 return;
             }
 
@@ -95,7 +95,7 @@ namespace AcademicPaperAssistant.Services.Agent
             MemoryLedger.Append(cmd, newId, "created",
                 "agent", "agent", "", hash,
                 MemoryLedger.Json(("key", key), ("type", scopeType)),
-                projectKey: project ?? "");
+                project: project ?? "");
 
             // Only the first similar entry is retired, and only if it has the same type and is not
             // pinned. Pinned entries are never superseded here.
@@ -108,7 +108,7 @@ namespace AcademicPaperAssistant.Services.Agent
                 MemoryLedger.Append(cmd, similar.Id, "superseded",
                     "agent", "procedural-merge", similar.ContentHash, hash,
                     MemoryLedger.Json(("winner", newId), ("reason", "similar-content")),
-                    projectKey: project ?? "");
+                    project: project ?? "");
             }
         }
 

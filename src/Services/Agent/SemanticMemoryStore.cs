@@ -291,13 +291,13 @@ public class SemanticMemoryStore
             // Ids that FetchByIds did not return (archived, or kind other than 0) are skipped
             // without using a rank or a trace entry.
             if (!byId.TryGetValue(vecHits[hi].Id, out var r)) continue;
-            if (vecHits[hi].Sim < similarityThreshold)
+            if (vecHits[hi].Cosine < similarityThreshold)
             {
                 trace?.Filtered.Add(new RecallTraceFiltered
                 {
                     Id = r.Id,
                     Key = r.Key,
-                    Score = vecHits[hi].Sim,
+                    Score = vecHits[hi].Cosine,
                     Reason = $"向量余弦低于阈值 {similarityThreshold:0.00}"
                 });
                 continue;
@@ -316,7 +316,7 @@ public class SemanticMemoryStore
                 Type = r.Type,
                 Scope = MemoryEnums.Wire(r.Scope),
                 Rank = vecIndex + 1,
-                Score = vecHits[hi].Sim
+                Score = vecHits[hi].Cosine
             });
             vecIndex++;
             if (seenKeys.Add(r.Key)) results.Add(r);
@@ -330,7 +330,7 @@ public class SemanticMemoryStore
         var result = new Dictionary<long, MemoryEntry>();
         if (ids.Count == 0) return result;
         using var cmd = conn.CreateCommand();
-        cmd.CommandText = $@"SELECT {MemoryMapper.Cols} FROM memories
+        cmd.CommandText = $@"SELECT {MemoryMapper.Columns} FROM memories
                 WHERE kind=0 AND is_archived=0 AND id IN ({string.Join(",", ids)})";
         using var r = cmd.ExecuteReader();
         while (r.Read())
@@ -404,7 +404,7 @@ public class SemanticMemoryStore
         }
         else cond.Add("(" + string.Join(" OR ", wordConds) + ")");
 
-        cmd.CommandText = $@"SELECT {MemoryMapper.Cols} FROM memories
+        cmd.CommandText = $@"SELECT {MemoryMapper.Columns} FROM memories
                 WHERE {string.Join(" AND ", cond)}
                 ORDER BY CASE WHEN key LIKE @anchor OR content LIKE @anchor THEN 0 ELSE 1 END,
                          is_pinned DESC, importance DESC, access_count DESC LIMIT @lim";
@@ -500,7 +500,7 @@ public class SemanticMemoryStore
         var typeCond = string.IsNullOrEmpty(type) ? "" : "AND type=@type";
         // AND binds tighter than OR, so each scope pairs with its own column. Global rows match
         // any session and project.
-        cmd.CommandText = $@"SELECT {MemoryMapper.Cols} FROM memories
+        cmd.CommandText = $@"SELECT {MemoryMapper.Columns} FROM memories
                 WHERE kind=0 AND is_archived=0
                   AND (scope='session' AND session_id=@sid
                        OR scope='project' AND project=@proj
@@ -525,7 +525,7 @@ public class SemanticMemoryStore
         // project.
         if (scope == "session") { cond.Add("session_id=@sid"); cmd.Parameters.AddWithValue("@sid", sessionId ?? ""); }
         else if (scope == "project") { cond.Add("project=@proj"); cmd.Parameters.AddWithValue("@proj", project ?? ""); }
-        cmd.CommandText = $@"SELECT {MemoryMapper.Cols} FROM memories
+        cmd.CommandText = $@"SELECT {MemoryMapper.Columns} FROM memories
                 WHERE {string.Join(" AND ", cond)}
                 ORDER BY updated_at ASC, id ASC";
         return ReadAll(cmd);
@@ -536,7 +536,7 @@ public class SemanticMemoryStore
     {
         using var conn = MemoryDb.Open();
         using var cmd = conn.CreateCommand();
-        cmd.CommandText = $@"SELECT {MemoryMapper.Cols} FROM memories
+        cmd.CommandText = $@"SELECT {MemoryMapper.Columns} FROM memories
                 WHERE kind=0 AND is_archived=0 AND scope='global' AND type IN ('soul','profile')
                 ORDER BY is_pinned DESC, importance DESC LIMIT 50";
         return ReadAll(cmd);
@@ -564,7 +564,7 @@ public class SemanticMemoryStore
         using var conn = MemoryDb.Open();
         using var cmd = conn.CreateCommand();
         // Pinned rows are never returned, so they are never offered for archiving here.
-        cmd.CommandText = $@"SELECT {MemoryMapper.Cols} FROM memories
+        cmd.CommandText = $@"SELECT {MemoryMapper.Columns} FROM memories
                 WHERE kind=0 AND is_archived=0 AND is_pinned=0 AND scope=@s AND session_id=@sid AND project=@proj
                 ORDER BY importance ASC, access_count ASC, updated_at ASC LIMIT @lim";
         cmd.Parameters.AddWithValue("@s", scope);
