@@ -75,6 +75,7 @@ public partial class App
         AgentScheduler.Initialize((sessionId, prompt, ct) =>
             AppServiceProvider.GetService<ChatSessionService>()
                 .SendMessageWithAgentAsync(sessionId, prompt, "", _ => { }, ct: ct));
+        MemoryService.RegisterBackgroundJobs();
 
         var uploadQueue = AppServiceProvider.GetService<ExperienceUploadQueue>();
         uploadQueue.Start();

@@ -195,7 +195,7 @@ internal static class MemoryEmbeddingIndex
                 // Tags are OR-combined, each with its own parameter. Spaces are stripped from the
                 // stored tags before matching.
                 scopeClause.Append($"(',' || REPLACE(tags,' ','') || ',') LIKE @ftag{pi}");
-                cmd.Parameters.AddWithValue($"@ftag{pi}", "%," + tag + ",");
+                cmd.Parameters.AddWithValue($"@ftag{pi}", "%," + tag + ",%");
                 pi++;
             }
             scopeClause.Append(')');

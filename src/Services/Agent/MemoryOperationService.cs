@@ -144,7 +144,7 @@ public class MemoryOperationService
             query: query,
             limit: 8,
             project: project,
-            tags: MemoryTags.Infer(query),
+            boostTags: MemoryTags.Infer(query),
             filterTags: tags.Count > 0 ? tags : null,
             scope: scope,
             dateFrom: dateFrom,

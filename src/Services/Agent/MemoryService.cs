@@ -528,6 +528,15 @@ public class MemoryService
     /// <summary>数据库损坏时重建</summary>
     public static bool TryRecover(string? dbPath = null) => MemoryDb.TryRecover(dbPath);
 
+    /// <summary>后台维护：缺向量的语义记忆回填（每 30 分钟）与每日快照（留最新 7 份）。启动时登记一次。</summary>
+    public static void RegisterBackgroundJobs()
+    {
+        Infrastructure.BackgroundScheduler.Register("memory.embedding_backfill", TimeSpan.FromMinutes(30),
+            () => MemoryEmbeddingIndex.Backfill(), "记忆向量回填", TimeSpan.FromMinutes(2));
+        Infrastructure.BackgroundScheduler.Register("memory.snapshot", TimeSpan.FromDays(1),
+            () => MemoryDb.BackupSnapshot(), "记忆库快照", TimeSpan.FromMinutes(10));
+    }
+
     private static string Truncate(string? text, int maxLen)
     {
         if (string.IsNullOrEmpty(text)) return "";
@@ -1308,10 +1317,49 @@ public class MemoryService
         string? project = null, IReadOnlyCollection<string>? boostTags = null,
         IReadOnlyCollection<string>? filterTags = null, MemoryScope? scope = null,
         DateTime? dateFrom = null, DateTime? dateTo = null,
-        bool rerank = false, bool multiQuery = false)
-        => RecallAllInternal(sessionId, query, limit, project, boostTags, filterTags, scope,
+        bool rerank = false, bool multiQuery = false,
+        bool includeSuperseded = false, bool includeArchived = false)
+    {
+        var live = RecallAllInternal(sessionId, query, limit, project, boostTags, filterTags, scope,
                 dateFrom, dateTo, rerank, multiQuery, forceTrace: false)
             .Item1;
+        if ((!includeSuperseded && !includeArchived) || live.Count >= limit) return live;
+        // 退场条目（被取代 / 归档）排在现行结果之后补足 limit，按 key 去重。
+        foreach (var e in RecallRetired(sessionId, query, limit, project, includeSuperseded, includeArchived))
+        {
+            if (live.Count >= limit) break;
+            if (live.All(r => !string.Equals(r.Key, e.Key, StringComparison.OrdinalIgnoreCase))) live.Add(e);
+        }
+        return live;
+    }
+
+    /// <summary>在可见作用域的退场语义记忆里按关键词查找（仅供 RecallAll 补充）。</summary>
+    private static List<MemoryEntry> RecallRetired(string sessionId, string query, int limit, string? project,
+        bool superseded, bool archived)
+    {
+        var words = MemoryFts.LimitWords(SemanticMemoryStore.Tokenize(query).Where(w => w.Length >= 2).Distinct());
+        var list = new List<MemoryEntry>();
+        if (words.Count == 0) return list;
+        using (var conn = MemoryDb.Open())
+        using (var cmd = conn.CreateCommand())
+        {
+            var which = superseded && archived ? "" : superseded ? "AND superseded_by>0" : "AND superseded_by=0";
+            var like = string.Join(" OR ", words.Select((_, i) => $"key LIKE @w{i} OR content LIKE @w{i}"));
+            for (int i = 0; i < words.Count; i++) cmd.Parameters.AddWithValue($"@w{i}", "%" + words[i] + "%");
+            cmd.CommandText = $@"SELECT {MemoryMapper.Columns} FROM memories
+                    WHERE kind=0 AND is_archived=1 {which}
+                      AND (scope='session' AND session_id=@sid OR scope='project' AND project=@proj OR scope='global')
+                      AND ({like})
+                    ORDER BY updated_at DESC LIMIT @lim";
+            cmd.Parameters.AddWithValue("@sid", sessionId ?? "");
+            cmd.Parameters.AddWithValue("@proj", project ?? "");
+            cmd.Parameters.AddWithValue("@lim", limit);
+            using var reader = cmd.ExecuteReader();
+            while (reader.Read()) list.Add(MemoryMapper.Read(reader));
+        }
+        FillWinners(list);
+        return list;
+    }
 
     /// <summary>强制记账本的召回入口(不受采样开关影响)。多查询合并默认开启。</summary>
     public (List<MemoryEntry> Final, MemoryRecallTrace Trace) RecallTraced(
