@@ -1,4 +1,5 @@
 using AcademicPaperAssistant.Services.Agent;
+using AcademicPaperAssistant.Services.Agent.Compaction;
 using Xunit;
 
 namespace AcademicPaperAssistant.Tests;
@@ -321,6 +322,17 @@ public class MemoryTests
         Assert.Equal(9000 - 8000, bucket.OverBy);
         Assert.Equal("big-1", Assert.Single(bucket.Items).Key);
         Assert.Equal(1, report.ForecastCount);
+    }
+
+    [Fact]
+    public void CompactionRollback_MarksTheRecordOnce()
+    {
+        CompactionLedger.Record(new CompactionResult { Applied = true, SessionId = Sid, Trigger = "auto", Summary = "earlier turns", TokensBefore = 9000, TokensAfter = 2000 });
+        var record = Assert.Single(CompactionLedger.List(null, 10));
+
+        Assert.True(CompactionLedger.Rollback(record.Id));
+        Assert.False(CompactionLedger.Rollback(record.Id));
+        Assert.Equal("rolled_back", Assert.Single(CompactionLedger.List(null, 10)).Status);
     }
 
     [Fact]
