@@ -87,6 +87,29 @@ namespace AcademicPaperAssistant
             // This is async void and is not awaited, so Loaded returns before the preview is
             // ready; until then UpdateMarkdownPreview returns early.
             InitializeWebView2();
+            InitializeMathRenderer();
+        }
+
+        /// <summary>
+        /// Starts the shared MathJax/Mermaid renderer in the hidden MathRenderHost. Until it is
+        /// ready, exports use the Node fallback.
+        /// </summary>
+        private async void InitializeMathRenderer()
+        {
+            if (MarkdownRenderService.Instance.IsInitialized || MathRenderHost == null) return;
+            try
+            {
+                var renderView = new WebView2();
+                MathRenderHost.Child = renderView;
+                await renderView.EnsureCoreWebView2Async(AcademicPaperAssistant.App.WebView2Environment);
+                AcademicPaperAssistant.App.MapAssetsVirtualHost(renderView.CoreWebView2);
+                await MarkdownRenderService.Instance.InitializeAsync(renderView.CoreWebView2);
+                UpdateDebug(MarkdownRenderService.Instance.IsInitialized ? "公式渲染引擎已就绪" : "公式渲染引擎未就绪，导出时使用兜底渲染");
+            }
+            catch (Exception ex)
+            {
+                UpdateDebug($"公式渲染引擎初始化失败: {ex.Message}");
+            }
         }
 
         private void InitExportService()
@@ -122,6 +145,7 @@ namespace AcademicPaperAssistant
         {
             try
             {
+                if (MathRenderHost?.Child != null) MarkdownRenderService.Instance.Detach();
                 if (_exportService != null)
                 {
                     // The service is disposed on Unload, and the field is nulled so an export
@@ -319,7 +343,7 @@ namespace AcademicPaperAssistant
             {
                 var html = AcademicPaperAssistant.Helpers.MarkdownPreviewRenderer.ConvertToHtml(
                     NormalizeImagePaths(MarkdownEditor.Text ?? ""),
-                    embedInMathJaxTemplate: true);
+                    includeMathJax: true);
 
                 if (!string.IsNullOrEmpty(_lastImportedDirectory))
                 {

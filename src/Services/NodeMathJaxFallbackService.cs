@@ -119,8 +119,8 @@ public class NodeMathJaxFallbackService : IDisposable
 
             var psi = new ProcessStartInfo
             {
-                FileName = _nodeExe,
-                Arguments = $"\"{npm}\" install temml --no-save",
+                FileName = npm,
+                Arguments = "install temml --no-save",
                 WorkingDirectory = _workingDir,
                 RedirectStandardError = true,
                 RedirectStandardOutput = true,

@@ -5,6 +5,10 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Word = DocumentFormat.OpenXml.Wordprocessing;
+using System.Text.RegularExpressions;
+using DW = DocumentFormat.OpenXml.Drawing.Wordprocessing;
+using A = DocumentFormat.OpenXml.Drawing;
+using PIC = DocumentFormat.OpenXml.Drawing.Pictures;
 
 namespace AcademicPaperAssistant.Services.Features
 {
@@ -186,16 +190,6 @@ namespace AcademicPaperAssistant.Services.Features
             return string.Join("\n", kept);
         }
 
-        private const string LaTeXCmd =
-            @"\\mathbf|\\mathrm|\\mathbb|\\mathcal|\\mathit|\\mathsf|\\mathtt" +
-            @"|\\boldsymbol|\\text|\\frac|\\sqrt|\\binom|\\min|\\max|\\sum|\\prod|\\int|\\arg|\\lim|\\log" +
-            @"|\\sin|\\cos|\\tan|\\cot|\\sec|\\csc|\\exp|\\ln|\\det|\\dim|\\gcd|\\hom|\\inf|\\ker|\\Pr|\\sup" +
-            @"|\\partial|\\infty|\\nabla|\\alpha|\\beta|\\gamma|\\delta|\\epsilon|\\theta|\\lambda|\\mu|\\sigma" +
-            @"|\\omega|\\Phi|\\Omega|\\Delta|\\Gamma|\\left|\\right|\\cdot|\\times|\\pm|\\leq|\\geq|\\neq" +
-            @"|\\approx|\\equiv|\\rightarrow|\\Rightarrow|\\forall|\\exists|\\in|\\notin|\\cup|\\cap|\\setminus" +
-            @"|\\subseteq|\\supseteq|\\subset|\\supset|\\emptyset|\\varnothing|\\therefore|\\because|\\mapsto" +
-            @"|\\longrightarrow|\\Longrightarrow|\\ldots|\\cdots|\\vdots|\\ddots|\\langle|\\rangle|\\|\\\\|\\\|";
-
         /// <summary>
         /// 快捷方法：直接传入 Markdown 文本和输出路径
         /// </summary>
@@ -232,6 +226,7 @@ namespace AcademicPaperAssistant.Services.Features
             Dictionary<string, string> ommlCache;
             try
             {
+                await NodeMathJaxFallbackService.Instance.InitializeAsync();
                 ommlCache = await NodeMathJaxFallbackService.Instance.PreRenderFormulasAsync(MarkdownRenderService.ExtractFormulas(markdown));
             }
             catch
@@ -545,6 +540,170 @@ namespace AcademicPaperAssistant.Services.Features
                    !value.Contains('\r') &&
                    (value.EndsWith(".md", StringComparison.OrdinalIgnoreCase) ||
                     value.EndsWith(".markdown", StringComparison.OrdinalIgnoreCase));
+        }
+
+        #endregion
+
+        #region 行内格式与图片
+
+        /// <summary>
+        /// 正文字体：表格单元格内用 _cellRunPropsOverride，否则用导出选项的正文字体和字号。
+        /// Properties the run already carries (bold, colour, ...) are kept; the result is put in
+        /// schema order.
+        /// </summary>
+        private void ApplyBodyFontToRun(Run run)
+        {
+            var options = _currentOptions ?? new ExportOptions();
+            var rPr = run.GetFirstChild<RunProperties>();
+            if (rPr == null)
+            {
+                rPr = new RunProperties();
+                run.InsertAt(rPr, 0);
+            }
+            var wanted = _cellRunPropsOverride?.ChildElements.Select(e => e.CloneNode(true)).ToList()
+                ?? new List<OpenXmlElement>
+                {
+                    new RunFonts { Ascii = options.BodyFontName, HighAnsi = options.BodyFontName, EastAsia = options.BodyFontName },
+                    new FontSize { Val = PtToHalfPt(options.BodyFontSize) },
+                    new FontSizeComplexScript { Val = PtToHalfPt(options.BodyFontSize) },
+                };
+            foreach (var element in wanted)
+            {
+                if (!rPr.ChildElements.Any(e => e.GetType() == element.GetType()))
+                    rPr.AppendChild(element);
+            }
+            var ordered = rPr.ChildElements
+                .OrderBy(e => { int i = Array.IndexOf(RunPropsOrder, e.GetType()); return i < 0 ? RunPropsOrder.Length : i; })
+                .ToList();
+            rPr.RemoveAllChildren();
+            foreach (var e in ordered) rPr.AppendChild(e);
+        }
+
+        /// <summary>段落文本：按行内 Markdown 格式拆成多个 Run 追加到段落。</summary>
+        private void AddFormattedTextToRun(Paragraph paragraph, string text)
+        {
+            ProcessInlineFormat(paragraph, text);
+        }
+
+        /// <summary>
+        /// Inline Markdown, earliest match first: colour spans (ProtectColorSpans markers),
+        /// &lt;sub&gt;/&lt;sup&gt;, `code`, $$math$$ / $math$, ***bold italic***, **bold**, *italic*,
+        /// images and [links](url). Text between matches is written plain.
+        /// </summary>
+        private static readonly Regex InlinePattern = new Regex(
+            "\uE100(?<color>[0-9A-F]{6})\uE101(?<colored>.*?)\uE102" +
+            @"|<sub\b[^>]*>(?<sub>.*?)</sub>|<sup\b[^>]*>(?<sup>.*?)</sup>" +
+            @"|`(?<code>[^`]+)`" +
+            @"|\$\$(?<dmath>.+?)\$\$|(?<!\$)\$(?!\$)(?<math>[^\$\n]+?)\$(?!\$)" +
+            @"|\*\*\*(?<bi>.+?)\*\*\*|\*\*(?<bold>.+?)\*\*|(?<!\*)\*(?!\*)(?<italic>[^*]+?)\*(?!\*)" +
+            @"|!\[(?<alt>[^\]]*)\]\((?<img>[^)]+)\)|\[(?<ltext>[^\]]+)\]\((?<lurl>[^)]+)\)",
+            RegexOptions.Singleline | RegexOptions.IgnoreCase);
+
+        private void ProcessInlineFormat(OpenXmlCompositeElement parent, string text)
+        {
+            if (string.IsNullOrEmpty(text)) return;
+            int last = 0;
+            foreach (Match m in InlinePattern.Matches(text))
+            {
+                if (m.Index > last) OutputPlainText(parent, text.Substring(last, m.Index - last));
+                last = m.Index + m.Length;
+
+                if (m.Groups["color"].Success) ProcessColorFormat(parent, m.Groups["color"].Value, m.Groups["colored"].Value);
+                else if (m.Groups["sub"].Success) ProcessSubSupFormat(parent, m.Groups["sub"].Value, true);
+                else if (m.Groups["sup"].Success) ProcessSubSupFormat(parent, m.Groups["sup"].Value, false);
+                else if (m.Groups["code"].Success) ProcessCodeFormat(parent, m.Groups["code"].Value);
+                else if (m.Groups["dmath"].Success) ProcessFormulaFormat(parent, m.Groups["dmath"].Value);
+                else if (m.Groups["math"].Success) ProcessFormulaFormat(parent, m.Groups["math"].Value);
+                else if (m.Groups["bi"].Success) ProcessBoldItalicFormat(parent, m.Groups["bi"].Value);
+                else if (m.Groups["bold"].Success) ProcessBoldFormat(parent, m.Groups["bold"].Value);
+                else if (m.Groups["italic"].Success) ProcessItalicFormat(parent, m.Groups["italic"].Value);
+                else if (m.Groups["img"].Success) ProcessInlineImage(parent, m.Groups["alt"].Value, m.Groups["img"].Value);
+                else if (parent is Paragraph para) AddLinkProcessedText(para, m.Value);
+                else OutputPlainText(parent, m.Groups["ltext"].Value);
+            }
+            if (last < text.Length) OutputPlainText(parent, text.Substring(last));
+        }
+
+        /// <summary>纯文本：段落里另起一个正文字体的 Run，Run 里直接追加文字。</summary>
+        private void OutputPlainText(OpenXmlCompositeElement parent, string text)
+        {
+            if (string.IsNullOrEmpty(text)) return;
+            if (parent is Run run)
+            {
+                AppendTextWithBreaks(run, text);
+                return;
+            }
+            var newRun = parent.AppendChild(new Run());
+            ApplyBodyFontToRun(newRun);
+            AppendTextWithBreaks(newRun, text);
+        }
+
+        /// <summary>
+        /// 插入位图：没给段落时在正文末尾另起一个居中段落。宽度按像素（96 DPI）换算，超过版心宽度时等比缩小。
+        /// </summary>
+        private void InsertImageToWord(byte[] imageBytes, string altText, Paragraph? paragraph = null)
+        {
+            var (contentType, _) = DetectImageType(imageBytes);
+            ReadImageDimensions(imageBytes, out int width, out int height);
+            AppendDrawing(imageBytes, contentType, width * 9525L, height * 9525L, altText, paragraph);
+        }
+
+        /// <summary>插入 EMF 矢量图，尺寸取 EMF 头里的 rclFrame（0.01 mm）。</summary>
+        private void InsertEmfToWord(byte[] emfBytes, string altText)
+        {
+            long cx = 5486400, cy = 3657600;
+            if (emfBytes.Length >= 40)
+            {
+                long w = BitConverter.ToInt32(emfBytes, 32) - BitConverter.ToInt32(emfBytes, 24);
+                long h = BitConverter.ToInt32(emfBytes, 36) - BitConverter.ToInt32(emfBytes, 28);
+                if (w > 0 && h > 0) { cx = w * 360; cy = h * 360; }
+            }
+            AppendDrawing(emfBytes, "image/x-emf", cx, cy, altText, null);
+        }
+
+        private void AppendDrawing(byte[] bytes, string contentType, long cx, long cy, string altText, Paragraph? paragraph)
+        {
+            if (_currentMainDocPart == null || _currentBody == null) return;
+            const long maxWidth = 5486400; // 6 inch
+            if (cx <= 0 || cy <= 0) { cx = 600 * 9525L; cy = 400 * 9525L; }
+            if (cx > maxWidth)
+            {
+                cy = cy * maxWidth / cx;
+                cx = maxWidth;
+            }
+
+            var imagePart = _currentMainDocPart.AddImagePart(contentType);
+            using (var stream = new MemoryStream(bytes)) imagePart.FeedData(stream);
+            var relId = _currentMainDocPart.GetIdOfPart(imagePart);
+            uint id = _nextImageId++;
+
+            var drawing = new Drawing(new DW.Inline(
+                new DW.Extent { Cx = cx, Cy = cy },
+                new DW.EffectExtent { LeftEdge = 0L, TopEdge = 0L, RightEdge = 0L, BottomEdge = 0L },
+                new DW.DocProperties { Id = id, Name = $"Picture {id}", Description = altText },
+                new DW.NonVisualGraphicFrameDrawingProperties(new A.GraphicFrameLocks { NoChangeAspect = true }),
+                new A.Graphic(new A.GraphicData(
+                    new PIC.Picture(
+                        new PIC.NonVisualPictureProperties(
+                            new PIC.NonVisualDrawingProperties { Id = id, Name = $"image{id}" },
+                            new PIC.NonVisualPictureDrawingProperties()),
+                        new PIC.BlipFill(
+                            new A.Blip { Embed = relId },
+                            new A.Stretch(new A.FillRectangle())),
+                        new PIC.ShapeProperties(
+                            new A.Transform2D(new A.Offset { X = 0L, Y = 0L }, new A.Extents { Cx = cx, Cy = cy }),
+                            new A.PresetGeometry(new A.AdjustValueList()) { Preset = A.ShapeTypeValues.Rectangle })))
+                { Uri = "http://schemas.openxmlformats.org/drawingml/2006/picture" }))
+            {
+                DistanceFromTop = 0U, DistanceFromBottom = 0U, DistanceFromLeft = 0U, DistanceFromRight = 0U
+            });
+
+            if (paragraph == null)
+            {
+                paragraph = _currentBody.AppendChild(new Paragraph(
+                    new ParagraphProperties(new Justification { Val = JustificationValues.Center })));
+            }
+            paragraph.AppendChild(new Run(drawing));
         }
 
         #endregion

@@ -4,6 +4,8 @@ using System.IO;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
+using AcademicPaperAssistant.Services.Infrastructure;
+using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 
@@ -147,10 +149,9 @@ public class MathFormulaService : IFeatureService
         
         try
         {
-            var omath = new DocumentFormat.OpenXml.Math.OfficeMath();
-            // omml is parsed as the children of the math element; if parsing fails, the original
-            // formula is written as italic 12 pt text instead.
-            omath.InnerXml = omml;
+            // omml is one m:oMath element (MathOmmlConverter.MathMLToOmml); if parsing fails, the
+            // original formula is written as italic 12 pt text instead.
+            var omath = new DocumentFormat.OpenXml.Math.OfficeMath(omml);
             formulaPara.AppendChild(new Run(omath));
         }
         catch

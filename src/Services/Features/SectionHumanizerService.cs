@@ -458,15 +458,4 @@ namespace AcademicPaperAssistant.Services.Features
             return result;
         }
     }
-
-    /// <summary>
-    /// 翻译结果
-    /// </summary>
-    public class TranslationResult
-    {
-        public bool Success { get; set; }
-        public string TranslatedText { get; set; } = string.Empty;
-        public int TokenCount { get; set; }
-        public string ErrorMessage { get; set; } = string.Empty;
-    }
 }

@@ -3,6 +3,7 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using AcademicPaperAssistant.Services;
 using AcademicPaperAssistant.Services.AI;
+using AcademicPaperAssistant.Services.Infrastructure;
 using AcademicPaperAssistant.Services.Prompt;
 
 namespace AcademicPaperAssistant.Services.Features;
@@ -812,3 +813,14 @@ public class RunFormatInfo
     public bool? IsSuperscript { get; set; }
 }
 #endregion
+
+/// <summary>
+/// 翻译结果
+/// </summary>
+public class TranslationResult
+{
+    public bool Success { get; set; }
+    public string TranslatedText { get; set; } = string.Empty;
+    public int TokenCount { get; set; }
+    public string ErrorMessage { get; set; } = string.Empty;
+}
