@@ -379,3 +379,25 @@ public class WholePaperReviewResult
     /// </summary>
     public string RawResponse { get; set; } = "";
 }
+
+/// <summary>论文评审阶段（选 paper_review_{first|revised|final}_draft 模板）</summary>
+public enum ReviewStage
+{
+    FirstDraft,
+    RevisedDraft,
+    FinalDraft
+}
+
+/// <summary>全文评审的检查项（每项作为模板变量传入）</summary>
+public class ReviewOptions
+{
+    public bool IncludePraise { get; set; }
+    public bool CheckFigureTable { get; set; } = true;
+    public bool CheckFormula { get; set; } = true;
+    public bool CheckTerminology { get; set; } = true;
+    public bool CheckTransitions { get; set; } = true;
+    public bool CheckConclusion { get; set; } = true;
+    public bool CheckEnglishAbstract { get; set; } = true;
+    public bool CheckReferenceTimeliness { get; set; } = true;
+    public bool IncludeModificationExamples { get; set; }
+}

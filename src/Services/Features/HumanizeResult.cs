@@ -28,4 +28,10 @@ namespace AcademicPaperAssistant.Services.Features
         public AiAnalysisResult? AnalysisResult { get; set; }
         public AiAnalysisResult? AfterAnalysisResult { get; set; }
     }
+
+    /// <summary>去AI化改写强度（选模板 humanize_强度_风格）</summary>
+    public enum HumanizeIntensity { Light, Medium, Strong }
+
+    /// <summary>去AI化改写风格</summary>
+    public enum HumanizeStyle { Academic, Colloquial }
 }
