@@ -396,8 +396,8 @@ public partial class TopicSelectionPage
                     keywords = KeywordsTextBox.Text,
                     description = lastSaved.Description
                 }),
-                source: "topic_selection",
-                type: Services.Agent.BlackboardEntryType.Result);
+                publisher: "topic_selection",
+                entryType: Services.Agent.BlackboardEntryType.Result);
         }
 
         MessageBox.Show($"成功保存 {newCount} 个新选题！\n总计已保存 {SavedTopics.Count} 个选题。",

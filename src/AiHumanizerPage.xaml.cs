@@ -59,7 +59,7 @@ namespace AcademicPaperAssistant
                 return true;
             
             // 2. 说明性文本（图/表/注）
-            if (ParagraphAnalyzer.DetectCaptionKind(trimmed) != CaptionKind.None)
+            if (ParagraphAnalyzer.DetectCaptionKind(trimmed) != ParagraphAnalyzer.CaptionKind.None)
                 return true;
             
             // 3. 短文本且无句句号，可能是隐含标题（如"引言"、"小结"）

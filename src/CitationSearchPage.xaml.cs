@@ -75,7 +75,7 @@ namespace AcademicPaperAssistant
                 // The stored topic is used only if it is less than 30 minutes old, and only fills
                 // the box when it is empty. A missing entry, bad JSON or a non-string title is
                 // swallowed by the catch below.
-                if (entry != null && (DateTime.Now - entry.Timestamp).TotalMinutes < 30)
+                if (entry != null && (DateTime.UtcNow - entry.Timestamp).TotalMinutes < 30)
                 {
                     var doc = System.Text.Json.JsonSerializer.Deserialize<System.Text.Json.JsonElement>(entry.Content);
                     if (doc.TryGetProperty("title", out var titleProp) && string.IsNullOrWhiteSpace(SearchBox.Text))

@@ -303,7 +303,7 @@ namespace AcademicPaperAssistant
                     var runtime = new AgentRuntime(
                         provider,
                         tools,
-                        handleToolCall: async (name, input, ct) =>
+                        toolExecutor: async (name, input, ct) =>
                         {
                             return await ChatAgentToolService.ExecuteAsync(name, input, provider, ct);
                         },
@@ -372,7 +372,7 @@ namespace AcademicPaperAssistant
                                     ProgressInfoText.Text = $"生成中...（{currentText.Length} 字符）";
                                 });
                             },
-                            onThinkChunk: null,
+                            onReasoningChunk: null,
                             ct: cancellationToken);
                     });
 

@@ -257,15 +257,12 @@ namespace AcademicPaperAssistant.Services
                 Icons = new() { ["emoji"] = "🐍", ["color"] = "#1565C0" }
             });
 
-            // This entry and ai_chat share PageName "Chat", so both open the same page and differ
-            // only in the Id and the title passed to WindowManager. GetRelatedFeatures and the
-            // registry tell them apart by Id alone.
             Register(new FeatureDefinition
             {
                 Id = "patent_disclosure",
                 Name = "专利交底书生成",
                 Category = "论文写作",
-                PageName = "Chat",
+                PageName = "PatentDisclosure",
                 Description = "多轮交互式专利挖掘与交底书生成：打开智能助手自动激活专利技能，引导你完成项目扫描→专利点挖掘→国知局查新→交底书起草→自检完善→导出Word的全流程",
                 IsFree = false,
                 Icons = new() { ["emoji"] = "📜", ["color"] = "#7C3AED" }

@@ -401,3 +401,49 @@ public class ReviewOptions
     public bool CheckReferenceTimeliness { get; set; } = true;
     public bool IncludeModificationExamples { get; set; }
 }
+
+/// <summary>把评审意见写成 Word 批注（毕业论文评审页「导出带批注的Word文档」）</summary>
+public static class ReviewCommentExporter
+{
+    /// <summary>
+    /// 复制 sourcePath 到 destPath，并在每条意见所指段落上加一条批注。
+    /// item.ParagraphIndex 是 paragraphs 中的序号，对应的 Word 段落由 WordDocumentIndex（正文直接段落的序号）给出；
+    /// 找不到段落的意见挂在第一段上。返回写入的批注数。
+    /// </summary>
+    public static int Export(string sourcePath, string destPath, List<ParagraphInfo> paragraphs,
+        List<ReviewResult> items, string author)
+    {
+        File.Copy(sourcePath, destPath, overwrite: true);
+        using var doc = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Open(destPath, true);
+        var main = doc.MainDocumentPart!;
+        var bodyParas = main.Document.Body!.Elements<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().ToList();
+        if (bodyParas.Count == 0) return 0;
+        var commentsPart = main.WordprocessingCommentsPart ?? main.AddNewPart<DocumentFormat.OpenXml.Packaging.WordprocessingCommentsPart>();
+        commentsPart.Comments ??= new DocumentFormat.OpenXml.Wordprocessing.Comments();
+        var nextId = commentsPart.Comments.Elements<DocumentFormat.OpenXml.Wordprocessing.Comment>()
+            .Select(c => int.TryParse(c.Id?.Value, out var n) ? n : 0).DefaultIfEmpty(-1).Max() + 1;
+        int written = 0;
+        foreach (var item in items.Where(i => i.HasIssues && !string.IsNullOrWhiteSpace(i.Comment)))
+        {
+            var wordIndex = item.ParagraphIndex >= 0 && item.ParagraphIndex < paragraphs.Count
+                ? paragraphs[item.ParagraphIndex].WordDocumentIndex : -1;
+            var para = wordIndex >= 0 && wordIndex < bodyParas.Count ? bodyParas[wordIndex] : bodyParas[0];
+            var id = (nextId++).ToString();
+            var commentParas = $"[{item.IssueType}] {item.Comment}".Split('\n')
+                .Select(line => new DocumentFormat.OpenXml.Wordprocessing.Paragraph(
+                    new DocumentFormat.OpenXml.Wordprocessing.Run(new DocumentFormat.OpenXml.Wordprocessing.Text(line)
+                    { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve })));
+            commentsPart.Comments.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Comment(commentParas)
+            { Id = id, Author = author, Initials = author.Length > 0 ? author[..1] : "R", Date = DateTime.Now });
+            var pPr = para.GetFirstChild<DocumentFormat.OpenXml.Wordprocessing.ParagraphProperties>();
+            var start = new DocumentFormat.OpenXml.Wordprocessing.CommentRangeStart { Id = id };
+            if (pPr != null) pPr.InsertAfterSelf(start); else para.PrependChild(start);
+            para.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.CommentRangeEnd { Id = id });
+            para.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Run(new DocumentFormat.OpenXml.Wordprocessing.CommentReference { Id = id }));
+            written++;
+        }
+        commentsPart.Comments.Save();
+        main.Document.Save();
+        return written;
+    }
+}

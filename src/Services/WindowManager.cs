@@ -64,6 +64,7 @@ public static class WindowManager
             ["WordFormat"] = () => new WordFormatPage(),
             ["NumberingTool"] = () => new Pages.NumberingToolPage(),
             ["AiHumanizer"] = () => new AiHumanizerPage(),
+            ["PatentDisclosure"] = () => new PatentDisclosurePage(),
             ["McpServer"] = () => new McpServerPage(),
             ["PythonService"] = () => new SkillManagementPage(),
             ["SkillManagement"] = () => new SkillManagementPage(),

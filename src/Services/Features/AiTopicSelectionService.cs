@@ -16,11 +16,22 @@ public class AiTopicSelectionService : IFeatureService
     {
         try
         {
-            // A missing first argument becomes an empty string, so it fails the research-field
-            // check below instead of passing null on.
-            var researchField = parameters.Length > 0 ? parameters[0]?.ToString() : "";
-            var keywords = parameters.Length > 1 ? parameters[1]?.ToString() : null;
-            var degree = parameters.Length > 2 ? parameters[2]?.ToString() : null;
+            // The tool executor passes one dictionary (researchField, keywords, degree); direct
+            // callers may pass the same values in that order. A missing research field becomes an
+            // empty string, so it fails the check below instead of passing null on.
+            string? researchField, keywords, degree;
+            if (parameters.Length == 1 && parameters[0] is Dictionary<string, object> dict)
+            {
+                researchField = dict.TryGetValue("researchField", out var rf) ? rf?.ToString() : "";
+                keywords = dict.TryGetValue("keywords", out var kw) ? kw?.ToString() : null;
+                degree = dict.TryGetValue("degree", out var dg) ? dg?.ToString() : null;
+            }
+            else
+            {
+                researchField = parameters.Length > 0 ? parameters[0]?.ToString() : "";
+                keywords = parameters.Length > 1 ? parameters[1]?.ToString() : null;
+                degree = parameters.Length > 2 ? parameters[2]?.ToString() : null;
+            }
 
             if (string.IsNullOrWhiteSpace(researchField))
                 return ServiceResult.Fail("研究方向不能为空");
