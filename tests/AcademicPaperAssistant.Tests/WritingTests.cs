@@ -1,6 +1,8 @@
 using AcademicPaperAssistant.Models;
 using AcademicPaperAssistant.Services;
+using System.Text.Json;
 using AcademicPaperAssistant.Services.AI;
+using AcademicPaperAssistant.Services.Features;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Xunit;
@@ -134,6 +136,29 @@ public class WritingTests : IClassFixture<AiServerFixture>, IDisposable
         var commented = doc.MainDocumentPart.Document.Body!.Elements<Paragraph>().ElementAt(paragraphs[issue.ParagraphIndex].WordDocumentIndex);
         Assert.Equal(comment.Id?.Value, commented.Elements<CommentRangeStart>().Single().Id?.Value);
         Assert.Equal(paragraphs[issue.ParagraphIndex].Text, string.Concat(commented.Descendants<Text>().Select(t => t.Text)));
+    }
+
+    [Fact]
+    public async Task TopicTool_ReadsTheToolArguments_AndReturnsTopicsThePageCanRead()
+    {
+        UseStandIn(_server);
+        // FeatureServiceExecutor hands the tool arguments over as one dictionary.
+        var result = await new AiTopicSelectionService().ExecuteAsync(new Dictionary<string, object>
+        {
+            ["researchField"] = "校园共享单车调度", ["degree"] = "硕士"
+        });
+        Assert.True(result.Success, result.Message);
+        var data = JsonSerializer.SerializeToElement(result.Data);
+        Assert.Equal("校园共享单车调度", data.GetProperty("researchField").GetString());
+        // Parsed as TopicSelectionPage.ParseStreamingResponse does.
+        var topics = JsonSerializer.Deserialize<List<TopicItem>>(data.GetProperty("topics").GetRawText(),
+            new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
+        var topic = Assert.Single(topics);
+        Assert.False(string.IsNullOrWhiteSpace(topic.Title));
+        Assert.Contains("校园共享单车调度", topic.Description);
+
+        var missing = await new AiTopicSelectionService().ExecuteAsync(new Dictionary<string, object> { ["keywords"] = "调度" });
+        Assert.False(missing.Success);
     }
 
     [Fact]

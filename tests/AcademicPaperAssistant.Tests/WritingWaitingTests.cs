@@ -9,7 +9,7 @@ namespace AcademicPaperAssistant.Tests;
 
 /// <summary>
 /// Writing jobs through the ai-server stand-in whose services wait in src's Not built yet
-/// (PromptService and BlackboardService, ParagraphFormatInfo, PaperAnalysisService).
+/// (BlackboardService, ParagraphFormatInfo, PaperAnalysisService, MarkdownToWordService, AppServiceProvider).
 /// </summary>
 public class WritingWaitingTests : IClassFixture<AiServerFixture>, IDisposable
 {
@@ -87,29 +87,14 @@ public class WritingWaitingTests : IClassFixture<AiServerFixture>, IDisposable
     }
 
     [Fact]
-    public async Task TopicTool_ReadsItsArguments_AndTheChosenTopicIsPublishedForLaterPages()
+    public void ChosenTopic_IsPublishedOnTheBlackboard_ForLaterPages()
     {
-        var data = DataOf(await new AiTopicSelectionService().ExecuteAsync(new Dictionary<string, object>
-        {
-            ["researchField"] = "校园共享单车调度", ["degree"] = "硕士"
-        }));
-        Assert.Equal("校园共享单车调度", data.GetProperty("researchField").GetString());
-        // Parsed as TopicSelectionPage.ParseStreamingResponse does.
-        var topics = JsonSerializer.Deserialize<List<TopicItem>>(data.GetProperty("topics").GetRawText(),
-            new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
-        var topic = Assert.Single(topics);
-        Assert.False(string.IsNullOrWhiteSpace(topic.Title));
-        Assert.Contains("校园共享单车调度", topic.Description);
-
         // SaveTopics_Click / TopicListPage publish the chosen topic; CitationSearchPage reads it back.
-        BlackboardService.Instance.Publish("selected_topic", JsonSerializer.Serialize(new { title = topic.Title }),
+        BlackboardService.Instance.Publish("selected_topic", JsonSerializer.Serialize(new { title = "校园共享单车调度研究" }),
             publisher: "topic_selection", entryType: BlackboardEntryType.Result);
         var entry = BlackboardService.Instance.GetLatest("selected_topic")!;
         Assert.True((DateTime.UtcNow - entry.Timestamp).TotalMinutes < 30);
-        Assert.Equal(topic.Title, JsonDocument.Parse(entry.Content).RootElement.GetProperty("title").GetString());
-
-        var missing = await new AiTopicSelectionService().ExecuteAsync(new Dictionary<string, object> { ["keywords"] = "调度" });
-        Assert.False(missing.Success);
+        Assert.Equal("校园共享单车调度研究", JsonDocument.Parse(entry.Content).RootElement.GetProperty("title").GetString());
     }
 
     [Fact]
