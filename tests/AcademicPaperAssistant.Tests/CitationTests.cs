@@ -19,7 +19,6 @@ public sealed class ScholarApiFixture : IDisposable
 
     public ScholarApiFixture()
     {
-        Environment.SetEnvironmentVariable("AP_DATA_DIR", Path.Combine(Dir, "data"));
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "stubs", "scholar-apis", "works.json"))) root = Path.GetDirectoryName(root.TrimEnd('/', '\\'))!;
         var dll = Directory.GetFiles(Path.Combine(root, "stubs", "scholar-apis", "bin"), "ScholarApis.dll", SearchOption.AllDirectories)

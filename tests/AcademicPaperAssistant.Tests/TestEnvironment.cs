@@ -1,0 +1,14 @@
+using System.Runtime.CompilerServices;
+
+namespace AcademicPaperAssistant.Tests;
+
+/// <summary>All tests share one temporary data directory, set before any test runs (DataDirConfig reads AP_DATA_DIR).</summary>
+internal static class TestEnvironment
+{
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("AP_DATA_DIR")))
+            Environment.SetEnvironmentVariable("AP_DATA_DIR", Directory.CreateTempSubdirectory("ap-data-").FullName);
+    }
+}
