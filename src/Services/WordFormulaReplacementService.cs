@@ -592,7 +592,7 @@ namespace AcademicPaperAssistant.Services
             }
 
             // 记录上一个未被修改的 Run（用于插入位置锚定）
-            Run? anchorRun = null;
+            OpenXmlElement? anchorRun = null;
             // The run just before the removed range stays in the paragraph, so it anchors the
             // inserts. When the formula began in the first run, the inserts go to position 0.
             if (firstIdx > 0)
@@ -612,9 +612,8 @@ namespace AcademicPaperAssistant.Services
                 anchorRun = beforeRun;
             }
 
-            var ommlElement = CreateOmmlElement(omml, formula.LatexContent, formula.Type);
-            var formulaRun = new Run();
-            formulaRun.AppendChild(ommlElement);
+            // m:oMath (or the fallback run) is a child of the paragraph; a run cannot hold it.
+            var formulaRun = CreateOmmlElement(omml, formula.LatexContent, formula.Type);
             
             if (anchorRun != null)
                 para.InsertAfter(formulaRun, anchorRun);

@@ -152,7 +152,8 @@ public class MathFormulaService : IFeatureService
             // omml is one m:oMath element (MathOmmlConverter.MathMLToOmml); if parsing fails, the
             // original formula is written as italic 12 pt text instead.
             var omath = new DocumentFormat.OpenXml.Math.OfficeMath(omml);
-            formulaPara.AppendChild(new Run(omath));
+            // m:oMath is a child of the paragraph; Word does not accept it inside a run.
+            formulaPara.AppendChild(omath);
         }
         catch
         {

@@ -1,0 +1,333 @@
+using AcademicPaperAssistant.Models;
+using AcademicPaperAssistant.Services;
+using AcademicPaperAssistant.Services.AI;
+using AcademicPaperAssistant.Services.Features;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
+using Xunit;
+using M = DocumentFormat.OpenXml.Math;
+using P = DocumentFormat.OpenXml.Presentation;
+using A = DocumentFormat.OpenXml.Drawing;
+using S = DocumentFormat.OpenXml.Spreadsheet;
+
+namespace AcademicPaperAssistant.Tests;
+
+/// <summary>Markdown → Word / PPTX / XLSX, the office edit tools, formulas, tables and translation.</summary>
+public class MarkdownOfficeTests : IClassFixture<AiServerFixture>, IDisposable
+{
+    private readonly AiServerFixture _server;
+    private readonly string _dir = Directory.CreateTempSubdirectory("apa-office-").FullName;
+
+    // A 1×1 PNG.
+    private static readonly byte[] Png = Convert.FromBase64String(
+        "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
+
+    public MarkdownOfficeTests(AiServerFixture server)
+    {
+        _server = server;
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("AP_DATA_DIR")))
+            Environment.SetEnvironmentVariable("AP_DATA_DIR", Directory.CreateTempSubdirectory("ap-data-").FullName);
+        // On Linux there is no WebView2, so exports take the Node fallback (system node + temml).
+        // NodeMathJaxFallbackService probes once per process, so the setting is in place before any export.
+        new RuntimeEnvironmentConfig { NodeSource = "system" }.Save();
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_dir, true); } catch { }
+    }
+
+    private string Write(string name, string text)
+    {
+        var path = Path.Combine(_dir, name);
+        File.WriteAllText(path, text);
+        return path;
+    }
+
+    private static string Data(ServiceResult r, string name) =>
+        r.Data!.GetType().GetProperty(name)!.GetValue(r.Data)!.ToString()!;
+
+    [Fact]
+    public async Task MarkdownToWordTool_WritesHeadingBoldTableImageFormulaAndList_AndConvertsBack()
+    {
+        File.WriteAllBytes(Path.Combine(_dir, "fig.png"), Png);
+        var md = Write("paper.md", string.Join("\n",
+            "# 实验结果",
+            "",
+            "本文的 **关键** 结论如下，误差为 $x^2$。",
+            "",
+            "| 方法 | 精度 |",
+            "|---|---|",
+            "| A | 0.91 |",
+            "",
+            "![流程图](fig.png)",
+            "",
+            "- 第一项",
+            "- 第二项"));
+
+        var result = await new MarkdownToWordService(MarkdownRenderService.Instance)
+            .ExecuteAsync(new Dictionary<string, object> { ["inputPath"] = md });
+
+        Assert.True(result.Success, result.Message);
+        var docx = Data(result, "outputPath");
+        Assert.Equal(Path.Combine(_dir, "paper.docx"), docx);
+        using (var doc = WordprocessingDocument.Open(docx, false))
+        {
+            var body = doc.MainDocumentPart!.Document.Body!;
+            var heading = body.Elements<Paragraph>().First(p => p.ParagraphProperties?.ParagraphStyleId?.Val == "Heading1");
+            Assert.Equal("实验结果", heading.InnerText);
+            Assert.Contains(body.Descendants<Run>(), r => r.InnerText == "关键" && r.RunProperties?.Bold != null);
+            var table = Assert.Single(body.Elements<Table>());
+            Assert.Equal(new[] { "方法", "精度", "A", "0.91" }, table.Descendants<TableCell>().Select(c => c.InnerText));
+            var blip = Assert.Single(body.Descendants<A.Blip>());
+            Assert.Equal(Png, ReadAll(doc.MainDocumentPart.GetPartById(blip.Embed!.Value!)));
+            var math = Assert.Single(body.Descendants<M.OfficeMath>());
+            Assert.NotNull(math.Descendants<M.Superscript>().SingleOrDefault());
+            Assert.DoesNotContain("$", body.InnerText);
+            Assert.Contains(body.Elements<Paragraph>(), p => p.InnerText == "• 第一项");
+        }
+
+        var back = new DocxToMarkdownConverter().Convert(docx, null);
+        // Heading runs and header cells are bold, so they come back wrapped in **.
+        Assert.Matches(@"(?m)^# \**实验结果\**$", back);
+        Assert.Matches(@"\|\s*\**方法\**\s*\|\s*\**精度\**\s*\|", back);
+        Assert.Matches(@"\|\s*A\s*\|\s*0\.91\s*\|", back);
+        Assert.Matches(@"\$\{?x\}?\^\{?2\}?\$", back);
+    }
+
+    private static byte[] ReadAll(OpenXmlPart part)
+    {
+        using var s = part.GetStream();
+        using var ms = new MemoryStream();
+        s.CopyTo(ms);
+        return ms.ToArray();
+    }
+
+    [Fact]
+    public async Task MarkdownToWordTool_WithoutContent_Fails_AndExportSettingsReachTheDocument()
+    {
+        var empty = await new MarkdownToWordService().ExecuteAsync(new Dictionary<string, object> { ["markdown"] = " " });
+        Assert.False(empty.Success);
+
+        // The tool reads the settings the export settings window saved.
+        var settings = ExportSettings.Load();
+        settings.BodyFontName = "仿宋";
+        settings.TableStyle = "Grid";
+        settings.Save();
+        var output = Path.Combine(_dir, "out", "settings.docx");
+        var result = await new MarkdownToWordService().ExecuteAsync(new Dictionary<string, object>
+        {
+            ["markdown"] = "正文一段\n\n| 列 |\n|---|\n| 值 |",
+            ["outputPath"] = output,
+        });
+        new ExportSettings().Save();
+
+        Assert.True(result.Success, result.Message);
+        using var doc = WordprocessingDocument.Open(output, false);
+        var body = doc.MainDocumentPart!.Document.Body!;
+        var bodyRun = body.Elements<Paragraph>().SelectMany(p => p.Elements<Run>()).First(r => r.InnerText == "正文一段");
+        Assert.Equal("仿宋", bodyRun.RunProperties!.RunFonts!.EastAsia!.Value);
+        var headerCell = body.Descendants<TableCell>().First();
+        Assert.Equal("2E74B5", headerCell.TableCellProperties!.Shading!.Fill!.Value);
+        // Run properties stay in schema order (fonts, bold, colour, size).
+        var rPr = headerCell.Descendants<RunProperties>().First().ChildElements.Select(e => e.LocalName).ToList();
+        Assert.Equal(new[] { "rFonts", "b", "color", "sz", "szCs" }, rPr);
+    }
+
+    [Fact]
+    public async Task MarkdownToPptx_OneSlidePerSection_ThenPptxEditReplacesText()
+    {
+        var md = Write("talk.md", "# 答辩\n\n## 研究背景\n- 问题一\n\n## 方法\n正文内容\n\n## 结论\n- 结论一\n");
+        var pptx = Path.Combine(_dir, "talk.pptx");
+        var made = await new MarkdownToPptxService().ExecuteAsync(new Dictionary<string, object> { ["inputPath"] = md, ["outputPath"] = pptx });
+        Assert.True(made.Success, made.Message);
+        Assert.Equal(4, SlideTexts(pptx).Count); // the cover and three sections
+        Assert.Contains("方法", SlideTexts(pptx)[2]);
+
+        var edit = await new PptxEditService().ExecuteAsync(new Dictionary<string, object>
+        {
+            ["filepath"] = pptx, ["operation"] = "replace_text_all", ["find_text"] = "正文内容", ["replace_text"] = "新的内容",
+        });
+        Assert.True(edit.Success, edit.Message);
+        Assert.Contains("新的内容", SlideTexts(pptx)[2]);
+        Assert.DoesNotContain("正文内容", string.Join("", SlideTexts(pptx)));
+
+        // The deck serves as a template: its title/body placeholders are found and refilled.
+        var md2 = Write("talk2.md", "## 第二版\n- 要点甲\n");
+        var fromTemplate = Path.Combine(_dir, "talk2.pptx");
+        var filled = await new MarkdownToPptxService().ExecuteAsync(new Dictionary<string, object>
+        {
+            ["inputPath"] = md2, ["outputPath"] = fromTemplate, ["templatePath"] = pptx,
+        });
+        Assert.True(filled.Success, filled.Message);
+        var texts = SlideTexts(fromTemplate);
+        Assert.Single(texts);
+        Assert.Contains("第二版", texts[0]);
+        Assert.Contains("要点甲", texts[0]);
+    }
+
+    private static List<string> SlideTexts(string pptx)
+    {
+        using var doc = PresentationDocument.Open(pptx, false);
+        var pres = doc.PresentationPart!;
+        return pres.Presentation.SlideIdList!.Elements<P.SlideId>()
+            .Select(id => ((SlidePart)pres.GetPartById(id.RelationshipId!.Value!)).Slide.InnerText)
+            .ToList();
+    }
+
+    [Fact]
+    public async Task MarkdownTableToXlsx_ThenXlsxEditSetsACell()
+    {
+        var md = Write("data.md", "| 样本 | 数值 |\n|---|---|\n| S1 | 3.5 |\n| S2 | 4.0 |\n");
+        var xlsx = Path.Combine(_dir, "data.xlsx");
+        var made = await new MarkdownToXlsxService().ExecuteAsync(new Dictionary<string, object> { ["inputPath"] = md, ["outputPath"] = xlsx });
+        Assert.True(made.Success, made.Message);
+        var sheet = SheetName(xlsx);
+        Assert.Equal("S1", CellText(xlsx, "A2"));
+
+        var edit = await new XlsxEditService().ExecuteAsync(new Dictionary<string, object?>
+        {
+            ["filepath"] = xlsx, ["operation"] = "set_cell", ["sheet_name"] = sheet, ["cell"] = "B3", ["value"] = "9.9",
+        });
+        Assert.True(edit.Success, edit.Message);
+        Assert.Equal("9.9", CellText(xlsx, "B3"));
+    }
+
+    private static string SheetName(string xlsx)
+    {
+        using var doc = SpreadsheetDocument.Open(xlsx, false);
+        return doc.WorkbookPart!.Workbook.Sheets!.Elements<S.Sheet>().First().Name!.Value!;
+    }
+
+    private static string CellText(string xlsx, string reference)
+    {
+        using var doc = SpreadsheetDocument.Open(xlsx, false);
+        var wb = doc.WorkbookPart!;
+        var ws = (WorksheetPart)wb.GetPartById(wb.Workbook.Sheets!.Elements<S.Sheet>().First().Id!.Value!);
+        var cell = ws.Worksheet.Descendants<S.Cell>().First(c => c.CellReference == reference);
+        var shared = wb.SharedStringTablePart?.SharedStringTable;
+        if (cell.DataType?.Value == S.CellValues.SharedString)
+            return shared!.Elements<S.SharedStringItem>().ElementAt(int.Parse(cell.InnerText)).InnerText;
+        return cell.InnerText;
+    }
+
+    [Fact]
+    public async Task MathFormula_LatexFractionBecomesOmmlDocx_AndMathMLIsAccepted()
+    {
+        var output = Path.Combine(_dir, "formula.docx");
+        var result = await new MathFormulaService().ExecuteAsync(new Dictionary<string, object>
+        {
+            ["formula"] = @"\frac{a+1}{\sqrt{b}}", ["outputPath"] = output,
+        });
+        Assert.True(result.Success, result.Message);
+        using (var doc = WordprocessingDocument.Open(output, false))
+        {
+            var math = Assert.Single(doc.MainDocumentPart!.Document.Body!.Descendants<M.OfficeMath>());
+            var fraction = Assert.Single(math.Elements<M.Fraction>());
+            Assert.Equal("a+1", fraction.Numerator!.InnerText);
+            Assert.NotNull(fraction.Denominator!.GetFirstChild<M.Radical>());
+        }
+
+        var fromMathML = await new MathFormulaService().ExecuteAsync("<math><msub><mi>x</mi><mn>2</mn></msub></math>", "MathML", "OMML", output);
+        Assert.True(fromMathML.Success, fromMathML.Message);
+        using var doc2 = WordprocessingDocument.Open(output, false);
+        Assert.NotNull(doc2.MainDocumentPart!.Document.Body!.Descendants<M.Subscript>().SingleOrDefault());
+
+        var unknown = await new MathFormulaService().ExecuteAsync(@"x", "AsciiMath", "OMML", output);
+        Assert.False(unknown.Success);
+    }
+
+    [Fact]
+    public void LatexConverter_BuildsScriptsSumsMatricesAndText()
+    {
+        var omml = MathOmmlConverter.MathMLToOmml("<math><mrow>" +
+            MathOmmlConverter.PreprocessLatex(@"\sum_{i=1}^{n} x_i^2 + \begin{pmatrix} a & b \\ c & d \end{pmatrix} \text{ if } \alpha \leq 1") + "</mrow></math>");
+        var math = new M.OfficeMath(omml);
+        var nary = Assert.Single(math.Descendants<M.Nary>());
+        Assert.Equal("∑", nary.NaryProperties!.GetFirstChild<M.AccentChar>()!.Val!.Value);
+        Assert.Equal("i=1", nary.SubArgument!.InnerText);
+        Assert.Equal("n", nary.SuperArgument!.InnerText);
+        // The summand is the operand of the sum.
+        Assert.NotNull(nary.Base!.Descendants<M.SubSuperscript>().SingleOrDefault());
+        var matrix = Assert.Single(math.Descendants<M.Matrix>());
+        Assert.Equal(2, matrix.Elements<M.MatrixRow>().Count());
+        Assert.Contains(math.Descendants<M.Run>(), r => r.InnerText == " if " && r.MathRunProperties?.GetFirstChild<M.NormalText>() != null);
+        Assert.Contains("α", math.InnerText);
+        Assert.Contains("≤", math.InnerText);
+    }
+
+    [Fact]
+    public async Task TableConvert_CsvAndMarkdownTablesBecomeStyledWordTables()
+    {
+        var output = Path.Combine(_dir, "table.docx");
+        var result = await new TableConvertService().ExecuteAsync(new Dictionary<string, object>
+        {
+            ["markdownTable"] = "| 指标 | 值 |\n|:--|--:|\n| 准确率 | 0.9 |\n| 召回率 | 0.8 |", ["outputPath"] = output, ["styleIndex"] = 3,
+        });
+        Assert.True(result.Success, result.Message);
+        using (var doc = WordprocessingDocument.Open(output, false))
+        {
+            var table = Assert.Single(doc.MainDocumentPart!.Document.Body!.Elements<Table>());
+            var rows = table.Elements<TableRow>().ToList();
+            Assert.Equal(3, rows.Count);
+            Assert.Equal("2A6EBB", rows[0].Descendants<Shading>().First().Fill!.Value);
+            Assert.NotNull(rows[0].Descendants<Bold>().FirstOrDefault());
+            // The second body row is the banded one.
+            Assert.Equal("FFFFFF", rows[1].Descendants<Shading>().First().Fill!.Value);
+            Assert.Equal("EFF6FF", rows[2].Descendants<Shading>().First().Fill!.Value);
+        }
+
+        Assert.Equal(new[] { "a", "b", "" }, TableConvertService.ParseTable("x,y,z\na,b")[1]);
+        Assert.Equal(new[] { "1", "2" }, TableConvertService.ParseTable("h1\th2\n1\t2")[1]);
+        Assert.False((await new TableConvertService().ExecuteAsync(new Dictionary<string, object> { ["markdownTable"] = "" })).Success);
+    }
+
+    [Fact]
+    public async Task WordTranslation_ParagraphTranslatedThroughAiServer_IsWrittenIntoACopyKeepingItsRuns()
+    {
+        var settings = ApiSettings.Load();
+        var cfg = new ProviderConfig
+        {
+            Id = "custom-translate", DisplayName = "本机服务", BaseUrl = _server.Open.BaseUrl,
+            SelectedModel = AiServerFixture.Model, Protocol = ApiProtocolType.OpenAiChat, MaxContextTokens = 2048,
+        };
+        settings.Providers.RemoveAll(p => p.Id == cfg.Id);
+        settings.Providers.Add(cfg);
+        settings.KeySource = ApiSettings.ModeCustom;
+        settings.DefaultProviderId = cfg.Id;
+        settings.Save();
+        AiProviderFactory.Register(new OpenAiProvider(ApiSettings.Load().GetActiveCustomProvider()!), asDefault: true);
+
+        var source = Path.Combine(_dir, "zh.docx");
+        using (var doc = WordprocessingDocument.Create(source, WordprocessingDocumentType.Document))
+        {
+            doc.AddMainDocumentPart().Document = new Document(new Body(
+                new Paragraph(
+                    new ParagraphProperties(new Justification { Val = JustificationValues.Center }),
+                    new Run(new RunProperties(new Bold(), new FontSize { Val = "28" }), new Text("石墨烯导热")),
+                    new Run(new Text("性能研究")))));
+        }
+
+        var result = await new WordTranslationService().ExecuteAsync(new Dictionary<string, object>
+        {
+            ["content"] = source, ["targetLang"] = "英文",
+        });
+
+        Assert.True(result.Success, result.Message);
+        Assert.Equal("1", Data(result, "translatedCount"));
+        var output = Data(result, "outputPath");
+        Assert.Equal(Path.Combine(_dir, "zh_translated_英文.docx"), output);
+        using var translated = WordprocessingDocument.Open(output, false);
+        var para = translated.MainDocumentPart!.Document.Body!.Elements<Paragraph>().Single();
+        var run = Assert.Single(para.Elements<Run>());
+        Assert.NotNull(run.RunProperties!.Bold);
+        Assert.Equal("28", run.RunProperties.FontSize!.Val!.Value);
+        Assert.Equal(JustificationValues.Center, para.ParagraphProperties!.Justification!.Val!.Value);
+        Assert.NotEqual("石墨烯导热性能研究", para.InnerText);
+        Assert.False(string.IsNullOrWhiteSpace(para.InnerText));
+        // The source is left as it was.
+        using var original = WordprocessingDocument.Open(source, false);
+        Assert.Equal("石墨烯导热性能研究", original.MainDocumentPart!.Document.Body!.InnerText);
+    }
+}
