@@ -21,6 +21,8 @@ public partial class App
     protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        // fs_write 写 .bat/.cmd 用 CP936(GBK)，.NET 默认不带代码页编码
+        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
         // 启动窗口先于主窗口关闭，不能让它的关闭结束程序
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
         var total = Stopwatch.StartNew();

@@ -8,6 +8,9 @@
 //   - JSON: when response_format asks for it, or (with no tools offered) a system or user prompt shows a JSON
 //     example, an object of that shape filled from the user's text;
 //   - otherwise a text built from the last user message: its words, length and key terms;
+//   - DashScope: /compatible-mode/v1/chat/completions is the same chat endpoint; the text-to-image task API
+//     (/api/v1/services/aigc/text2image/image-synthesis, /api/v1/tasks/{id}) hands back a PNG drawn from the
+//     prompt (colours from its hash, one band per word) at the requested size;
 //   - reasoning_content unless thinking is switched off (chat_template_kwargs.enable_thinking=false or
 //     thinking.type=disabled); embeddings are hashed word and character n-grams, L2-normalised.
 // Options: --urls http://127.0.0.1:PORT, --model NAME (default local-model), --ctx N (context size, default
@@ -31,7 +34,8 @@ var started = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 app.Use(async (http, next) =>
 {
     var path = http.Request.Path;
-    if (apiKey.Length > 0 && path.StartsWithSegments("/v1") && !path.StartsWithSegments("/v1/health"))
+    if (apiKey.Length > 0 && (path.StartsWithSegments("/v1") || path.StartsWithSegments("/compatible-mode") || path.StartsWithSegments("/api/v1"))
+        && !path.StartsWithSegments("/v1/health"))
     {
         var bearer = http.Request.Headers.Authorization.ToString();
         var xKey = http.Request.Headers["x-api-key"].ToString();
@@ -79,7 +83,7 @@ app.MapPost("/v1/embeddings", async (HttpContext http) =>
         ("usage", Json.Obj(("prompt_tokens", tokens), ("total_tokens", tokens)))));
 });
 
-app.MapPost("/v1/chat/completions", async (HttpContext http) =>
+RequestDelegate chatCompletions = async http =>
 {
     var body = await Json.Read(http) ?? new JsonObject();
     var convo = Conversation.FromOpenAi(body);
@@ -139,7 +143,48 @@ app.MapPost("/v1/chat/completions", async (HttpContext http) =>
         await Send(Json.Obj(("id", id), ("object", "chat.completion.chunk"), ("created", created), ("model", model),
             ("choices", new JsonArray()), ("usage", usage)));
     await http.Response.WriteAsync("data: [DONE]\n\n");
+};
+app.MapPost("/v1/chat/completions", chatCompletions);
+// DashScope's OpenAI-compatible mode (image understanding sends image_url parts here).
+app.MapPost("/compatible-mode/v1/chat/completions", chatCompletions);
+
+// DashScope text-to-image task API: submit (async only), poll, then fetch the PNG drawn from the prompt.
+var imageTasks = new System.Collections.Concurrent.ConcurrentDictionary<string, (string Prompt, int Width, int Height)>();
+app.MapPost("/api/v1/services/aigc/text2image/image-synthesis", async (HttpContext http) =>
+{
+    var body = await Json.Read(http) ?? new JsonObject();
+    if (http.Request.Headers["X-DashScope-Async"].ToString() != "enable")
+    {
+        http.Response.StatusCode = 403;
+        await Json.Write(http, Json.Obj(("code", "AccessDenied"), ("message", "current user api does not support synchronous calls")));
+        return;
+    }
+    var prompt = body["input"]?["prompt"]?.ToString() ?? "";
+    if (prompt.Length == 0)
+    {
+        http.Response.StatusCode = 400;
+        await Json.Write(http, Json.Obj(("code", "InvalidParameter"), ("message", "input.prompt is required")));
+        return;
+    }
+    var size = (body["parameters"]?["size"]?.ToString() ?? "1024*1024").Split('*', 'x');
+    int Side(int i) => size.Length == 2 && int.TryParse(size[i], out var v) ? Math.Clamp(v, 16, 2048) : 1024;
+    var id = Guid.NewGuid().ToString();
+    imageTasks[id] = (prompt, Side(0), Side(1));
+    await Json.Write(http, Json.Obj(("request_id", Guid.NewGuid().ToString()),
+        ("output", Json.Obj(("task_id", id), ("task_status", "PENDING")))));
 });
+app.MapGet("/api/v1/tasks/{id}", (HttpContext http, string id) =>
+{
+    if (!imageTasks.TryGetValue(id, out var task))
+        return Json.Write(http, Json.Obj(("output", Json.Obj(("task_id", id), ("task_status", "UNKNOWN")))));
+    var url = $"{http.Request.Scheme}://{http.Request.Host}/files/{id}.png";
+    return Json.Write(http, Json.Obj(("request_id", Guid.NewGuid().ToString()), ("output", Json.Obj(("task_id", id),
+        ("task_status", "SUCCEEDED"), ("results", new JsonArray(Json.Obj(("url", url), ("orig_prompt", task.Prompt))))))));
+});
+app.MapGet("/files/{name}", (string name) =>
+    imageTasks.TryGetValue(Path.GetFileNameWithoutExtension(name), out var task)
+        ? Results.Bytes(Png.Draw(task.Prompt, task.Width, task.Height), "image/png")
+        : Results.NotFound());
 
 app.MapPost("/v1/messages", async (HttpContext http) =>
 {
@@ -596,5 +641,66 @@ static class Json
     {
         http.Response.ContentType = "application/json; charset=utf-8";
         await http.Response.WriteAsync(node.ToJsonString(Options));
+    }
+}
+
+/// <summary>A plain PNG made from the prompt: a background colour from its hash and one horizontal band per word.</summary>
+static class Png
+{
+    public static byte[] Draw(string prompt, int width, int height)
+    {
+        var words = Text.Words(prompt);
+        if (words.Count == 0) words.Add(prompt);
+        var bg = Text.Hash(prompt);
+        var raw = new byte[(width * 3 + 1) * height];
+        for (var y = 0; y < height; y++)
+        {
+            var band = Text.Hash(words[y * words.Count / height]);
+            var row = y * (width * 3 + 1);
+            for (var x = 0; x < width; x++)
+            {
+                var c = x < width / 8 || x >= width - width / 8 ? bg : band;
+                raw[row + 1 + x * 3] = (byte)(c >> 16);
+                raw[row + 2 + x * 3] = (byte)(c >> 8);
+                raw[row + 3 + x * 3] = (byte)c;
+            }
+        }
+        using var ms = new MemoryStream();
+        ms.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A });
+        var ihdr = new byte[13];
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(ihdr, width);
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(ihdr.AsSpan(4), height);
+        ihdr[8] = 8; ihdr[9] = 2; // 8-bit RGB
+        Chunk(ms, "IHDR", ihdr);
+        using (var z = new MemoryStream())
+        {
+            using (var zs = new System.IO.Compression.ZLibStream(z, System.IO.Compression.CompressionLevel.Fastest, true)) zs.Write(raw);
+            Chunk(ms, "IDAT", z.ToArray());
+        }
+        Chunk(ms, "IEND", Array.Empty<byte>());
+        return ms.ToArray();
+    }
+
+    private static void Chunk(Stream s, string type, byte[] data)
+    {
+        var head = new byte[8];
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(head, data.Length);
+        Encoding.ASCII.GetBytes(type, 0, 4, head, 4);
+        s.Write(head);
+        s.Write(data);
+        var crc = Crc(Crc(0xFFFFFFFFu, head.AsSpan(4)), data) ^ 0xFFFFFFFFu;
+        var tail = new byte[4];
+        System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(tail, crc);
+        s.Write(tail);
+    }
+
+    private static uint Crc(uint crc, ReadOnlySpan<byte> bytes)
+    {
+        foreach (var b in bytes)
+        {
+            crc ^= b;
+            for (var k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320u ^ (crc >> 1) : crc >> 1;
+        }
+        return crc;
     }
 }

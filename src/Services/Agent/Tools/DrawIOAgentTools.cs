@@ -11,6 +11,7 @@ using AcademicPaperAssistant.Services.AI.Models;
 using AcademicPaperAssistant.Services;
 using AcademicPaperAssistant.Services.Agent.Interaction;
 using AcademicPaperAssistant.Services.Features;
+using AcademicPaperAssistant.Services.Infrastructure;
 using AcademicPaperAssistant.Services.MCP;
 using AcademicPaperAssistant.Services.MCP.Tools;
 

@@ -18,28 +18,28 @@ public class FileSystemWriteTools : IToolHandler
     {
         var defs = new List<ToolDefinition>();
         defs.Add(ChatAgentToolService.ToolDef("fs_write", "写入文本文件。mode=overwrite(默认,覆盖/创建)/append(追加到末尾)。大文件(>15KB)拆分为多次调用: 首次overwrite,后续append。⚠️不要直接写.docx(二进制文件),创建docx用tool_markdown_to_word转换md,编辑docx用docx_edit",
-            ChatAgentToolService.Str("文件路径"), ChatAgentToolService.Str("要写入的内容"), ChatAgentToolService.Str("overwrite(默认)/append")));
+            new { filepath = ChatAgentToolService.Str("文件路径"), content = ChatAgentToolService.Str("要写入的内容"), mode = ChatAgentToolService.Str("overwrite(默认)/append") }, "filepath", "content"));
         defs.Add(ChatAgentToolService.ToolDef("fs_mv", "移动/重命名文件或目录。目标是近期交付物、或源是 .bak 时会弹确认卡让用户选覆盖/另存为/取消，用户取消则不执行",
-            ChatAgentToolService.Str("源路径"), ChatAgentToolService.Str("目标路径")));
+            new { source = ChatAgentToolService.Str("源路径"), dest = ChatAgentToolService.Str("目标路径") }, "source", "dest"));
         defs.Add(ChatAgentToolService.ToolDef("fs_mv_batch", "批量移动文件/目录到目标目录（创建项目后迁移文件的利器）。目标目录里已存在的近期交付物会被列出并弹确认卡，用户可选全部覆盖或跳过冲突项",
-            ChatAgentToolService.Str("逗号分隔的源路径列表，如 'a.md,b.md,data/'"), ChatAgentToolService.Str("目标目录")));
+            new { sources = ChatAgentToolService.Str("逗号分隔的源路径列表，如 'a.md,b.md,data/'"), dest_dir = ChatAgentToolService.Str("目标目录") }, "sources", "dest_dir"));
         defs.Add(ChatAgentToolService.ToolDef("fs_cp", "复制文件或目录（含子目录）。目标近期被写过（交付物）或源是 .bak 时会弹确认卡让用户选覆盖/另存为/取消，用户取消则不执行",
-            ChatAgentToolService.Str("源路径"), ChatAgentToolService.Str("目标路径")));
+            new { source = ChatAgentToolService.Str("源路径"), dest = ChatAgentToolService.Str("目标路径") }, "source", "dest"));
         defs.Add(ChatAgentToolService.ToolDef("fs_delete", "删除文件或空目录。删近期交付物会先弹确认卡，用户取消则不删除；受版本管理的文件删除前自动存快照，删错可 fs_versions restore 找回",
-            ChatAgentToolService.Str("要删除的文件或目录路径")));
+            new { filepath = ChatAgentToolService.Str("要删除的文件或目录路径") }, "filepath"));
         defs.Add(ChatAgentToolService.ToolDef("fs_mkdir", "创建目录（含父目录）。未绑定项目时禁止在工作区根新建顶层目录，需先绑定项目或设置临时归属",
-            ChatAgentToolService.Str("目录路径")));
+            new { path = ChatAgentToolService.Str("目录路径") }, "path"));
         defs.Add(ChatAgentToolService.ToolDef("fs_set_temp_base", "设置本会话临时写入归属目录（相对工作区，约定 _temp/ 下）。未绑定项目且用户选择临时归属后调用；此后相对路径读写以该目录为基准。绑定项目后自动失效",
-            ChatAgentToolService.Str("相对工作区的目录路径，如 _temp/20261124_a1b2c3d4")));
+            new { path = ChatAgentToolService.Str("相对工作区的目录路径，如 _temp/20261124_a1b2c3d4") }, "path"));
         defs.Add(ChatAgentToolService.ToolDef("fs_edit", "精确文本替换(old_string→new_string)。⚠️old_string必须和文件中完全一致(含空格/换行/缩进),务必先用fs_read确认原文再构造old_string,不要凭grep结果或记忆操作。非唯一匹配时设replace_all=true。连续失败3次请用fs_read复核原文",
-            ChatAgentToolService.Str("文件路径"), ChatAgentToolService.Str("要替换的原文(唯一匹配)"), ChatAgentToolService.Str("替换后的新文本"),
-            ChatAgentToolService.Str("是否替换所有匹配项，默认false。慎用，只能用于确定无歧义的全量替换")));
+            new { filepath = ChatAgentToolService.Str("文件路径"), old_string = ChatAgentToolService.Str("要替换的原文(唯一匹配)"), new_string = ChatAgentToolService.Str("替换后的新文本"),
+            replace_all = ChatAgentToolService.Str("是否替换所有匹配项，默认false。慎用，只能用于确定无歧义的全量替换") }, "filepath", "old_string", "new_string"));
         defs.Add(ChatAgentToolService.ToolDef("fs_merge", "合并多个文本文件",
-            ChatAgentToolService.Str("源文件路径,逗号分隔"), ChatAgentToolService.Str("目标文件路径"), ChatAgentToolService.Str("分隔符,默认\\n\\n---\\n\\n")));
+            new { source_files = ChatAgentToolService.Str("源文件路径,逗号分隔"), target_file = ChatAgentToolService.Str("目标文件路径"), separator = ChatAgentToolService.Str("分隔符,默认\\n\\n---\\n\\n") }, "source_files", "target_file"));
         defs.Add(ChatAgentToolService.ToolDef("fs_versions", "文件版本管理(文本+图片)。破坏性操作(fs_write/fs_edit/fs_section/fs_merge/fs_cp/fs_mv/fs_delete)覆盖或删除前自动存快照，误改可回滚；图片只存不比对,restore 同样能找回被覆盖/删除的原图。action=list(列出版本快照:编号/时间/触发操作)/diff(对比两版本,a、b传版本号或current,b缺省=current,返回增删改行统计+逐行摘要)/restore(回滚到某版,version=编号或省略=最近一版,回滚前当前状态自动再快照,可撤销回滚;文件已被删掉时 restore 会把快照原样写回)。Word文档版本请用 docx_edit 的 list_versions/diff_versions/restore_version",
-            ChatAgentToolService.Str("文件路径"), ChatAgentToolService.Str("list(默认)/diff/restore"),
-            ChatAgentToolService.Str("diff:版本A(编号或current,缺省=最早快照)"), ChatAgentToolService.Str("diff:版本B(缺省=current)"),
-            ChatAgentToolService.Str("restore:目标版本号,省略=最近一版"), ChatAgentToolService.Str("diff:最多显示多少处差异,默认30")));
+            new { filepath = ChatAgentToolService.Str("文件路径"), action = ChatAgentToolService.Str("list(默认)/diff/restore"),
+            a = ChatAgentToolService.Str("diff:版本A(编号或current,缺省=最早快照)"), b = ChatAgentToolService.Str("diff:版本B(缺省=current)"),
+            version = ChatAgentToolService.Str("restore:目标版本号,省略=最近一版"), max_changes = ChatAgentToolService.Str("diff:最多显示多少处差异,默认30") }, "filepath"));
         return defs;
     }
 

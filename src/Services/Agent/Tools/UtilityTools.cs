@@ -6,11 +6,17 @@ using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using AcademicPaperAssistant.Services.AI;
 using AcademicPaperAssistant.Services.AI.Models;
+using AcademicPaperAssistant.Services.Infrastructure;
+using static AcademicPaperAssistant.Services.Agent.ChatAgentToolService;
 
 namespace AcademicPaperAssistant.Services.Agent.Tools;
 
 public class UtilityTools : IToolHandler
 {
+    /// <summary>由 (属性名, schema) 对组装工具参数的 properties 对象。</summary>
+    private static Dictionary<string, object> Obj(params (string Name, object Schema)[] props)
+        => props.ToDictionary(p => p.Name, p => p.Schema);
+
     public List<ToolDefinition> GetDefinitions()
     {
         return
