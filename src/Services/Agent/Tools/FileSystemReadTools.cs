@@ -1187,9 +1187,7 @@ namespace AcademicPaperAssistant.Services.Agent.Tools
             if (string.IsNullOrWhiteSpace(relativeOrAbsolutePath))
                 return null;
 
-            var root = AllowedRootPath;
-            if (root == null)
-                return null;
+            var root = AllowedRootPath ?? WorkspaceService.GetWorkspaceDir();
 
             if (Path.IsPathRooted(relativeOrAbsolutePath))
             {
@@ -1233,9 +1231,7 @@ namespace AcademicPaperAssistant.Services.Agent.Tools
 
         internal static string? ResolveRoot(string? subPath)
         {
-            var root = AllowedRootPath;
-            if (root == null)
-                return null;
+            var root = AllowedRootPath ?? WorkspaceService.GetWorkspaceDir();
 
             if (!string.IsNullOrWhiteSpace(subPath))
             {

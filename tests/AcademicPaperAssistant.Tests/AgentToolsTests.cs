@@ -1,0 +1,142 @@
+using System.Text.Json;
+using AcademicPaperAssistant.Models;
+using AcademicPaperAssistant.Services.Agent;
+using AcademicPaperAssistant.Services.Features;
+using Xunit;
+
+namespace AcademicPaperAssistant.Tests;
+
+// The agent tool handlers, called the way the agent loop calls them: ChatAgentToolService.ExecuteAsync(name, json),
+// with the permission check of PermissionPolicy in front where the loop has one. The workspace is the data
+// directory's own workspace/ (AP_DATA_DIR is a temporary folder); each test binds its own session and project.
+public class AgentToolsTests
+{
+    private static Task<string> Run(string tool, object args) =>
+        ChatAgentToolService.ExecuteAsync(tool, JsonSerializer.Serialize(args));
+
+    /// <summary>Starts a session of its own and binds a fresh project, as project_create does for the agent.</summary>
+    private static async Task<string> NewProjectAsync()
+    {
+        ChatAgentToolService.CurrentSessionId = "t-" + Guid.NewGuid().ToString("N")[..8];
+        var name = "proj-" + Guid.NewGuid().ToString("N")[..6];
+        Assert.Contains("已创建", await Run("project_create", new { name }));
+        return name;
+    }
+
+    [Fact]
+    public async Task FsWrite_ThenFsRead_ReturnsTheText()
+    {
+        var project = await NewProjectAsync();
+        var write = await Run("fs_write", new { filepath = "notes/a.md", content = "第一行\nsecond line" });
+        Assert.DoesNotContain("错误", write);
+        Assert.True(File.Exists(Path.Combine(WorkspaceService.GetWorkspaceDir(), project, "notes", "a.md")));
+
+        var read = await Run("fs_read", new { filepath = "notes/a.md" });
+        Assert.Contains("第一行", read);
+        Assert.Contains("second line", read);
+    }
+
+    [Fact]
+    public async Task FsEdit_ReplacesAUniqueString_AndRefusesAnAmbiguousOne()
+    {
+        await NewProjectAsync();
+        await Run("fs_write", new { filepath = "e.txt", content = "alpha beta alpha" });
+
+        var ambiguous = await Run("fs_edit", new { filepath = "e.txt", old_string = "alpha", new_string = "x" });
+        Assert.Contains("匹配了 2 处", ambiguous);
+        Assert.Contains("alpha beta alpha", await Run("fs_read", new { filepath = "e.txt" }));
+
+        var unique = await Run("fs_edit", new { filepath = "e.txt", old_string = "beta", new_string = "gamma" });
+        Assert.Contains("已替换", unique);
+        Assert.Contains("alpha gamma alpha", await Run("fs_read", new { filepath = "e.txt" }));
+    }
+
+    [Fact]
+    public async Task PathsWithDotDotOrOutsideTheWorkspace_AreRefused()
+    {
+        await NewProjectAsync();
+        var traversal = await Run("fs_write", new { filepath = "../../escape.txt", content = "x" });
+        Assert.Contains("PATH_OUTSIDE_WORKSPACE", traversal);
+        Assert.Contains("PATH_OUTSIDE_WORKSPACE", await Run("fs_read", new { filepath = "../secret.txt" }));
+
+        // An absolute path outside the workspace is stopped by the permission check the loop runs first.
+        var outside = Path.Combine(Path.GetTempPath(), "outside-" + Guid.NewGuid().ToString("N"), "x.txt");
+        var policy = new PermissionPolicy(PermissionLevel.WorkspaceWrite);
+        var outcome = await policy.AuthorizeAsync("fs_write", JsonSerializer.Serialize(new { filepath = outside, content = "x" }), null);
+        Assert.Equal(PermissionOutcome.Deny, outcome);
+        Assert.False(File.Exists(outside));
+    }
+
+    [Fact]
+    public async Task ProjectCreate_ThenProjectSwitch_ChangesTheActiveProject()
+    {
+        var first = await NewProjectAsync();
+        Assert.Equal(first, WorkspaceService.ActiveProjectName);
+        var second = "other-" + Guid.NewGuid().ToString("N")[..6];
+        await Run("project_create", new { name = second });
+        Assert.Equal(second, WorkspaceService.ActiveProjectName);
+
+        var switched = await Run("project_switch", new { name = first });
+        Assert.Contains("已切换", switched);
+        Assert.Equal(first, WorkspaceService.ActiveProjectName);
+        Assert.Equal(Path.Combine(WorkspaceService.GetWorkspaceDir(), first), WorkspaceService.GetEffectiveDir());
+        Assert.Contains("未找到", await Run("project_switch", new { name = "no-such-project-" + Guid.NewGuid() }));
+    }
+
+    [Fact]
+    public async Task TodoWrite_ThenTodoRead_ReturnsTheItems()
+    {
+        await NewProjectAsync();
+        // A plan of several steps needs a confirmed plan first (exit_plan_mode marks it after the user agrees).
+        var gated = await Run("todo_write", new { todos = new[] { new { subject = "读文献" }, new { subject = "写综述" } } });
+        Assert.Contains("方案确认门禁", gated);
+
+        Services.Agent.Tools.PlanConfirmedStore.MarkConfirmed(ChatAgentToolService.CurrentSessionId!);
+        var write = await Run("todo_write", new { todos = new[] { new { subject = "读文献" }, new { subject = "写综述" } } });
+        Assert.DoesNotContain("错误", write);
+
+        var read = await Run("todo_read", new { });
+        Assert.Contains("读文献", read);
+        Assert.Contains("写综述", read);
+    }
+
+    [Fact]
+    public async Task RunPython_ReturnsTheOutput_AndAFailingScriptReturnsItsError()
+    {
+        await NewProjectAsync();
+        var ok = await Run("run_python", new { script = "x = 6 * 7\nprint('answer', x)", purpose = "乘法" });
+        Assert.Contains("退出码 0", ok);
+        Assert.Contains("answer 42", ok);
+
+        var failed = await Run("run_python", new { script = "print('before')\nraise ValueError('boom')" });
+        Assert.Contains("脚本运行失败", failed);
+        Assert.Contains("ValueError: boom", failed);
+    }
+
+    [Fact]
+    public async Task RunPython_PipInstallIsBlockedAndRiskyScriptsNeedApproval()
+    {
+        var policy = new PermissionPolicy(PermissionLevel.FullAccess);
+        var detail = new PermissionDecisionDetail();
+        var pip = JsonSerializer.Serialize(new { script = "import subprocess\nsubprocess.run(['pip', 'install', 'x'])" });
+        Assert.Equal(PermissionOutcome.Deny, await policy.AuthorizeAsync("run_python", pip, _ => Task.FromResult(PermissionElevationChoice.AllowOnce), detail));
+        Assert.Contains("pip", detail.BlockReason);
+
+        PermissionRequest? asked = null;
+        var risky = JsonSerializer.Serialize(new { script = "import shutil\nshutil.rmtree('/tmp/x')" });
+        var outcome = await policy.AuthorizeAsync("run_python", risky, r => { asked = r; return Task.FromResult(PermissionElevationChoice.Deny); });
+        Assert.Equal(PermissionOutcome.Deny, outcome);
+        Assert.Contains("危险命令", asked!.Risks);
+
+        var plain = JsonSerializer.Serialize(new { script = "print(sum(range(10)))" });
+        Assert.Equal(PermissionOutcome.Allow, await policy.AuthorizeAsync("run_python", plain, null));
+    }
+
+    [Fact]
+    public async Task ConfigGet_ReturnsTheTuningValues()
+    {
+        var text = await Run("config_get", new { key = "compression" });
+        Assert.Contains($"CompactTokenThreshold): {AgentTuningConfig.Instance.CompactTokenThreshold}", text);
+        Assert.Contains($"MaxIterations): {AgentTuningConfig.Instance.MaxIterations}", text);
+    }
+}
