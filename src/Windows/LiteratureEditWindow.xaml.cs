@@ -71,7 +71,7 @@ public partial class LiteratureEditWindow : Window
             ReadingStatus: readingStatus,
             CitationKey: CitationKeyBox.Text?.Trim() ?? "",
             Rating: rating,
-            TagsDisplay: TagsBox.Text?.Trim() ?? "");
+            Tags: TagsBox.Text?.Trim() ?? "");
         // Setting DialogResult closes the window, so Result must be assigned first. Cancel closes
         // without setting Result.
         DialogResult = true;

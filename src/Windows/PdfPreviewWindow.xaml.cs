@@ -352,7 +352,7 @@ namespace AcademicPaperAssistant.Windows
                         }
                     }
                 }
-                await _service.AddAnnotationWithRectsAsync(litId, pageLocal, quote, color: "yellow", rects: rects);
+                await _service.AddAnnotationWithRectsAsync(litId, pageLocal, quote, note: null, color: "yellow", rects: rects);
                 PdfView.CoreWebView2?.PostWebMessageAsJson(JsonSerializer.Serialize(new { type = "annotationSaved", message = $"已保存第 {pageLocal} 页高亮" }));
                 // Refreshing re-pushes every annotation to the viewer and carries the checked rows
                 // over by id.

@@ -560,9 +560,9 @@ public sealed class LiteratureService
                     bool outgoing = r.GetInt64(0) == literatureId;
                     var link = outgoing
                         ? new LiteratureCitationLink(r.GetInt64(1), Str(r, 8), Str(r, 9), Str(r, 10),
-                            Str(r, 11), "reference", Str(r, 2), r.IsDBNull(3) ? null : r.GetDouble(3))
+                            Str(r, 11), "reference", Str(r, 2), r.IsDBNull(3) ? null : r.GetDouble(3), "")
                         : new LiteratureCitationLink(r.GetInt64(0), Str(r, 4), Str(r, 5), Str(r, 6),
-                            Str(r, 7), "cited_by", Str(r, 2), r.IsDBNull(3) ? null : r.GetDouble(3));
+                            Str(r, 7), "cited_by", Str(r, 2), r.IsDBNull(3) ? null : r.GetDouble(3), "");
                     (outgoing ? cited : citedBy).Add(link);
                 }
             }
