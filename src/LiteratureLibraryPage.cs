@@ -464,7 +464,7 @@ public partial class LiteratureLibraryPage : UserControl, IComponentConnector
             // shows as "?".
             DetailAnnotations.Text = annotations.Count == 0
                 ? "（暂无。在 PDF 预览中选中文字后点「保存选中高亮」。）"
-                : string.Join("\n", annotations.Take(50).Select(a => $"• 第 {a.Page?.ToString() ?? "?"} 页：{Truncate(a.Quote, 80)}"))
+                : string.Join("\n", annotations.Take(50).Select(a => $"• 第 {a.Page?.ToString() ?? "?"} 页：{Shorten(a.Quote, 80)}"))
                   + (annotations.Count > 50 ? $"\n…另有 {annotations.Count - 50} 条，打开预览窗口查看全部" : "");
         }
         catch (Exception ex)

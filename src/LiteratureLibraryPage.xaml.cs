@@ -36,6 +36,21 @@ public partial class LiteratureLibraryPage : UserControl
     private int _currentPage = 1;
     private int _pageSize = 200;
     private IReadOnlyList<long> _fullTextIds = [];
+    private KnowledgeItem? _selected;
+    private bool _loading;
+    private bool _loadingCollections;
+    private bool _collectionBatchMode;
+    private bool _citationGraphReady;
+    private int _totalCount;
+    private string? _fullTextQuery;
+    private string? _citationGraphTemplate;
+    private long _citationGraphItemId;
+    private long? _selectedCollectionId;
+    private CollectionNode? _collectionDragNode;
+    private Point _collectionDragStart;
+
+    /// <summary>打开页面前要定位的文献 id（0 = 无）。</summary>
+    public static long PendingFocusId { get; set; }
 
     public LiteratureLibraryPage()
     {
@@ -175,6 +190,246 @@ public partial class LiteratureLibraryPage : UserControl
     // ---------------------------------------------------------------------
     // 引文图谱：渲染 + 消息处理 + 详情面板
     // ---------------------------------------------------------------------
+
+    /// <summary>以库内文献为中心：本地解析的引用/被引/未入库参考文献，再补联网（OpenAlex / Semantic Scholar）结果。</summary>
+    private async Task OpenCitationGraphAsync(long id)
+    {
+        try
+        {
+            var item = await _service.GetAsync(id);
+            if (item is null)
+            {
+                StatusText.Text = "这篇文献已不存在，请刷新列表。";
+                return;
+            }
+            _citationGraphItemId = id;
+            CitationGraphOverlay.Visibility = Visibility.Visible;
+            CitationGraphSubtitle.Text = item.Title;
+            CitationGraphStats.Text = "正在加载…";
+            var network = await _service.GetCitationNetworkAsync(id);
+            var model = new CitationGraphModel
+            {
+                Center = new CitationGraphNode
+                {
+                    Key = "paper", Kind = "center", Title = item.Title, Authors = item.Authors, Year = item.Year,
+                    Doi = item.Doi, Venue = item.Journal, Abstract = ShortenForDetail(item.AbstractText), Url = item.Url, LocalId = id,
+                },
+            };
+            model.Nodes.Add(model.Center);
+            _citationGraphExternalInfo.Clear();
+            foreach (var link in network.References)
+            {
+                AddGraphEdge(model, "paper", AddLocalGraphNode(model, link), "#10B981", "本文引用");
+                model.LocalRefs++;
+            }
+            foreach (var link in network.CitedBy)
+            {
+                AddGraphEdge(model, AddLocalGraphNode(model, link), "paper", "#3B82F6", "引用本文");
+                model.LocalCited++;
+            }
+            foreach (var ext in network.ExternalReferences)
+            {
+                var key = "E" + ext.ExternalId;
+                if (model.Nodes.All(n => n.Key != key))
+                    model.Nodes.Add(new CitationGraphNode
+                    {
+                        Key = key, Kind = "external", Title = ext.Title, Authors = ext.Authors, Year = ext.Year,
+                        Doi = ext.Doi, Evidence = ext.Evidence, ExternalId = ext.ExternalId,
+                    });
+                _citationGraphExternalInfo[ext.ExternalId] = BuildExternalEvidence(ext);
+                AddGraphEdge(model, "paper", key, "#9CA3AF", "未入库参考文献", dashed: true);
+                model.External++;
+            }
+            model.TitleSuspicious = IsLikelyBadTitle(item.Title);
+            if (model.TitleSuspicious)
+                model.Warning = "标题疑似不是论文题名（如封面字段），联网匹配可能不准，建议先编辑元数据。";
+            // 标题可疑又没有 DOI 时不联网，免得把别的论文当成这篇
+            if (!model.TitleSuspicious || !string.IsNullOrWhiteSpace(item.Doi))
+                AddOnlineWorks(model, await _onlineCitations.FetchAsync(item));
+            await ShowCitationGraphAsync(model);
+        }
+        catch (Exception ex)
+        {
+            CitationGraphStats.Text = "加载失败";
+            MessageBox.Show(AiErrorPresenter.Friendly(ex.Message), "引文图谱", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+    }
+
+    /// <summary>以未入库的论文为中心，只用联网结果。</summary>
+    private async Task OpenOnlineCitationGraphAsync(CitationGraphNode node)
+    {
+        CitationGraphStats.Text = "正在联网查询…";
+        try
+        {
+            var bundle = await _onlineCitations.FetchAsync(new KnowledgeItem { Title = node.Title, Doi = node.Doi });
+            if (bundle is null || !bundle.HasAny)
+            {
+                CitationGraphStats.Text = "联网没有查到这篇论文的引用数据。";
+                return;
+            }
+            _citationGraphItemId = 0;
+            CitationGraphSubtitle.Text = node.Title;
+            var model = new CitationGraphModel
+            {
+                Center = new CitationGraphNode
+                {
+                    Key = "paper", Kind = "center", Title = node.Title, Authors = node.Authors, Year = node.Year, Doi = node.Doi,
+                    Venue = node.Venue, Abstract = node.Abstract, Url = node.Url, CitedBy = node.CitedBy,
+                },
+            };
+            model.Nodes.Add(model.Center);
+            AddOnlineWorks(model, bundle);
+            model.SourceLabel = "联网：" + bundle.Source;
+            await ShowCitationGraphAsync(model);
+        }
+        catch (Exception ex)
+        {
+            CitationGraphStats.Text = "联网查询失败：" + AiErrorPresenter.Friendly(ex.Message);
+        }
+    }
+
+    private static string AddLocalGraphNode(CitationGraphModel model, LiteratureCitationLink link)
+    {
+        var key = "L" + link.ItemId;
+        if (model.Nodes.All(n => n.Key != key))
+            model.Nodes.Add(new CitationGraphNode
+            {
+                Key = key, Kind = "local", Title = link.Title, Authors = link.Authors, Year = link.Year, Doi = link.Doi, LocalId = link.ItemId,
+            });
+        return key;
+    }
+
+    private static void AddGraphEdge(CitationGraphModel model, string from, string to, string color, string tooltip, bool dashed = false)
+    {
+        // 同一篇论文（按 DOI/标题归并到中心）不连自己
+        if (from == to) return;
+        model.Edges.Add(new CitationGraphEdge { From = from, To = to, Color = color, Tooltip = tooltip, Dashed = dashed });
+    }
+
+    /// <summary>联网结果：已在图中的同一篇（DOI 或标题相同）只连边，不重复加点。</summary>
+    private static void AddOnlineWorks(CitationGraphModel model, OnlineCitationBundle? bundle)
+    {
+        if (bundle is null || !bundle.HasAny) return;
+        model.SourceLabel = "本地解析 + " + bundle.Source;
+        foreach (var work in bundle.References)
+        {
+            AddGraphEdge(model, "paper", AddOnlineGraphNode(model, work, "online-ref"), "#10B981", "在线：本文引用");
+            model.OnlineRefs++;
+        }
+        foreach (var work in bundle.Citations)
+        {
+            AddGraphEdge(model, AddOnlineGraphNode(model, work, "online-cited"), "paper", "#3B82F6", "在线：引用本文");
+            model.OnlineCited++;
+        }
+        foreach (var work in bundle.Related)
+        {
+            AddGraphEdge(model, "paper", AddOnlineGraphNode(model, work, "related"), "#F59E0B", "相关论文", dashed: true);
+            model.OnlineRelated++;
+        }
+    }
+
+    private static string AddOnlineGraphNode(CitationGraphModel model, OnlineCitationItem work, string kind)
+    {
+        var key = FindNodeKeyByWork(model, work) ?? "O" + work.Key;
+        if (model.Nodes.All(n => n.Key != key))
+            model.Nodes.Add(new CitationGraphNode
+            {
+                Key = key, Kind = kind, Title = work.Title, Authors = work.Authors, Year = work.Year, Doi = work.Doi,
+                Venue = work.Venue, Abstract = ShortenForDetail(work.Abstract), Url = work.Url, CitedBy = work.CitedBy,
+            });
+        return key;
+    }
+
+    private async Task ShowCitationGraphAsync(CitationGraphModel model)
+    {
+        CitationGraphOverlay.Visibility = Visibility.Visible;
+        if (!_citationGraphReady)
+        {
+            var env = await App.GetOrCreateWebView2EnvironmentAsync();
+            await CitationGraphView.EnsureCoreWebView2Async(env);
+            // 模板从 https://appassets.local/ 加载 vis-network
+            App.MapAssetsVirtualHost(CitationGraphView.CoreWebView2);
+            CitationGraphView.CoreWebView2.WebMessageReceived += OnCitationGraphMessage;
+            CitationGraphView.CoreWebView2.NavigationCompleted += OnCitationGraphNavigationCompleted;
+            _citationGraphReady = true;
+        }
+        _citationGraphNodes.Clear();
+        foreach (var n in model.Nodes) _citationGraphNodes[n.Key] = n;
+        CitationGraphStats.Text = $"库内引用 {model.LocalRefs} · 被库内引用 {model.LocalCited} · 未入库 {model.External} · "
+            + $"在线引用 {model.OnlineRefs} · 在线被引 {model.OnlineCited} · 相关 {model.OnlineRelated} · {model.SourceLabel}"
+            + (model.HasAnyEdge ? "" : "\n还没有引用关系：点「解析参考文献」从正文提取。")
+            + (string.IsNullOrEmpty(model.Warning) ? "" : "\n⚠ " + model.Warning);
+        CitationGraphView.CoreWebView2.NavigateToString(RenderGraphHtml(model, _citationGraphNodes, model.Edges));
+        ShowNodeDetail("paper");
+    }
+
+    /// <summary>详情栏的引用网络：库内引用 / 被引 / 未入库参考文献（可「收为文献」）。</summary>
+    private async Task RefreshCitationNetworkAsync()
+    {
+        var item = _selected;
+        if (item is null)
+        {
+            SetCitationPlaceholder("（选中文献后加载）");
+            return;
+        }
+        try
+        {
+            var network = await _service.GetCitationNetworkAsync(item.Id);
+            if (_selected?.Id != item.Id) return;
+            if (network.References.Count + network.CitedBy.Count + network.ExternalReferences.Count == 0)
+            {
+                SetCitationPlaceholder("（暂无。点「解析参考文献」从正文中提取。）");
+                return;
+            }
+            CitationNetworkPanel.Children.Clear();
+            AddCitationSection("引用的库内文献", network.References);
+            AddCitationSection("被库内文献引用", network.CitedBy);
+            AddCitationSection("未入库的参考文献", network.ExternalReferences);
+        }
+        catch (Exception ex)
+        {
+            SetCitationPlaceholder("读取失败：" + AiErrorPresenter.Friendly(ex.Message));
+        }
+    }
+
+    private void AddCitationSection(string header, IReadOnlyList<LiteratureCitationLink> links)
+    {
+        if (links.Count == 0) return;
+        CitationNetworkPanel.Children.Add(new TextBlock
+        {
+            Text = $"{header}（{links.Count}）",
+            FontWeight = FontWeights.SemiBold,
+            Margin = new Thickness(0, 6, 0, 2),
+        });
+        foreach (var link in links)
+        {
+            var text = new TextBlock
+            {
+                Text = "• " + Shorten(link.Title, 80) + (string.IsNullOrWhiteSpace(link.Year) ? "" : $" ({link.Year})"),
+                FontSize = 12,
+                TextWrapping = TextWrapping.Wrap,
+            };
+            if (link.ExternalId <= 0)
+            {
+                CitationNetworkPanel.Children.Add(text);
+                continue;
+            }
+            var promote = new Button { Content = "收为文献", Tag = link.ExternalId, FontSize = 11, Padding = new Thickness(6, 0, 6, 0), Margin = new Thickness(6, 0, 0, 0) };
+            promote.Click += PromoteExternal_Click;
+            var row = new DockPanel { Margin = new Thickness(0, 1, 0, 1) };
+            DockPanel.SetDock(promote, Dock.Right);
+            row.Children.Add(promote);
+            row.Children.Add(text);
+            CitationNetworkPanel.Children.Add(row);
+        }
+    }
+
+    private static string? Prompt(string title, string label, string initial)
+    {
+        // 取消与空输入都返回空串，按「不改」处理
+        var text = Microsoft.VisualBasic.Interaction.InputBox(label, title, initial);
+        return string.IsNullOrWhiteSpace(text) ? null : text.Trim();
+    }
 
     private string RenderGraphHtml(
         CitationGraphModel model,

@@ -203,7 +203,7 @@ namespace AcademicPaperAssistant.Windows
                 }
                 var bytes = await File.ReadAllBytesAsync(_cacheFile);
                 var b64 = Convert.ToBase64String(bytes);
-                core.PostWebMessageAsJson(JsonSerializer.Serialize(new { type = "pdfBytes", base64 = b64 }));
+                core.PostWebMessageAsJson(JsonSerializer.Serialize(new { type = "pdfBytes", base64 = b64, password = AcademicPaperAssistant.Services.Documents.PdfPasswordStore.Get(_path) }));
             }
             catch (Exception ex)
             {
