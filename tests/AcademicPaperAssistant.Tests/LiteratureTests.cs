@@ -121,8 +121,8 @@ public class LiteratureTests : IClassFixture<LiteratureLibraryFixture>, IClassFi
         var titles = new[] { "Coral Reef Acoustics and Fish Settlement", "Soil Carbon Fluxes in Boreal Peatlands" };
         var bib = Path.Combine(_library.Dir, "roundtrip.bib");
         File.WriteAllText(bib, $$"""
-            @article{reef2018, title = {{{titles[0]}}}, author = {Nakamura, Aiko}, journal = {Marine Ecology}, year = {2018}, doi = {10.5555/reef.2018.7}}
-            @book{peat2020, title = {{{titles[1]}}}, author = {Virtanen, Eero and Berg, Lena}, publisher = {Nordic Press}, year = {2020}}
+            @article{reef2018, title = {{{titles[0]}}}, author = {Nakamura, Aiko}, journal = {Marine Ecology}, year = {2018}, doi = {10.5555/reef.2018.7} }
+            @book{peat2020, title = {{{titles[1]}}}, author = {Virtanen, Eero and Berg, Lena}, publisher = {Nordic Press}, year = {2020} }
             """);
         var imported = await Service.ImportBibTeXAsync(new StringReader(File.ReadAllText(bib)));
         var ids = imported.Items.Select(i => i.ItemId).ToList();
