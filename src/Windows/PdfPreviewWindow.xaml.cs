@@ -203,7 +203,7 @@ namespace AcademicPaperAssistant.Windows
                 }
                 var bytes = await File.ReadAllBytesAsync(_cacheFile);
                 var b64 = Convert.ToBase64String(bytes);
-                core.PostWebMessageAsJson(JsonSerializer.Serialize(new { type = "pdfBytes", base64 = b64 }));
+                core.PostWebMessageAsJson(JsonSerializer.Serialize(new { type = "pdfBytes", base64 = b64, password = AcademicPaperAssistant.Services.Documents.PdfPasswordStore.Get(_path) }));
             }
             catch (Exception ex)
             {
@@ -352,7 +352,7 @@ namespace AcademicPaperAssistant.Windows
                         }
                     }
                 }
-                await _service.AddAnnotationWithRectsAsync(litId, pageLocal, quote, color: "yellow", rects: rects);
+                await _service.AddAnnotationWithRectsAsync(litId, pageLocal, quote, note: null, color: "yellow", rects: rects);
                 PdfView.CoreWebView2?.PostWebMessageAsJson(JsonSerializer.Serialize(new { type = "annotationSaved", message = $"已保存第 {pageLocal} 页高亮" }));
                 // Refreshing re-pushes every annotation to the viewer and carries the checked rows
                 // over by id.
