@@ -42,9 +42,17 @@ namespace AcademicPaperAssistant
             _loaded = true;
             try
             {
-                // A missing path or file stops here with a status message. An existing file loads
-                // even when empty.
-                if (_filePath != null && System.IO.File.Exists(_filePath))
+                // Opened by page name there is no path: the user picks a file, or cancels and starts
+                // a new diagram that Save asks a path for. A missing file stops here with a status
+                // message. An existing file loads even when empty.
+                if (_filePath == null)
+                {
+                    var dlg = new Microsoft.Win32.OpenFileDialog { Title = "打开 draw.io 图表",
+                        Filter = "draw.io 文件 (*.drawio;*.xml)|*.drawio;*.xml|所有文件 (*.*)|*.*" };
+                    if (dlg.ShowDialog() == true) _filePath = dlg.FileName;
+                    else { TitleText.Text = "新建图表"; await LoadEditorAsync(); return; }
+                }
+                if (System.IO.File.Exists(_filePath))
                 {
                     _xmlContent = System.IO.File.ReadAllText(_filePath, System.Text.Encoding.UTF8);
                     TitleText.Text = System.IO.Path.GetFileName(_filePath);
