@@ -10,12 +10,7 @@ namespace AcademicPaperAssistant.Tests;
 /// <summary>Diagrams and charts: the draw.io XML fixer and the matplotlib fallback renderer.</summary>
 public class DiagramTests
 {
-    public DiagramTests()
-    {
-        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("AP_DATA_DIR")))
-            Environment.SetEnvironmentVariable("AP_DATA_DIR", Directory.CreateTempSubdirectory("ap-data-").FullName);
-        UseSystemPythonAsEmbedded();
-    }
+    public DiagramTests() => UseSystemPythonAsEmbedded();
 
     /// <summary>
     /// The program runs Python from its own environment (data/python, a venv of the system python3 off Windows).
