@@ -72,7 +72,7 @@ public class KnowledgeBaseTests : IClassFixture<AiServerFixture>
         var font = builder.AddStandard14Font(Standard14Font.Helvetica);
         foreach (var text in pages)
         {
-            var page = builder.AddPage(PageSize.A4);
+            var page = builder.AddPage(UglyToad.PdfPig.Content.PageSize.A4);
             page.AddText(text, 12, new PdfPoint(40, 700), font);
         }
         File.WriteAllBytes(path, builder.Build());

@@ -665,8 +665,7 @@ public partial class AgentRuntime
                     projectName,
                     type: "lesson",
                     importance: 6,
-                    sourceKind: "task",
-                    sourceRef: "");
+                    source: "task");
                 OnToolStatus?.Invoke("🧠 复杂任务已完成，经验已沉淀为可复用做法");
             }
             else
@@ -726,7 +725,7 @@ public partial class AgentRuntime
                 .ContentHash(string.Join("|", _toolLastError.Keys.OrderBy(x => x)) + (lastUserMsg?.Content))
                 .Substring(0, 8);
             MemoryService.Instance.Writer.Skill(id, sb.ToString(), projectName,
-                type: "lesson", importance: 7, sourceKind: "pitfall", sourceRef: "");
+                type: "lesson", importance: 7, source: "pitfall");
             OnToolStatus?.Invoke("⚠️ 已沉淀本轮踩坑教训，供后续复用");
         }
         catch (Exception)

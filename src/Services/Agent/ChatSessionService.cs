@@ -727,15 +727,15 @@ namespace AcademicPaperAssistant.Services.Agent
 
             // 场景钉住提示：让模型知晓其已钉住场景，不必自行推断
             var sceneLine = new System.Text.StringBuilder();
-            if (sceneHint.HasValue && sceneHint.Value != Services.Agent.Tools.ToolCategory.General)
+            if (sceneHint.HasValue && sceneHint.Value != ToolCategory.General)
             {
                 var cat = sceneHint.Value switch
                 {
-                    Services.Agent.Tools.ToolCategory.Writing => "写作",
-                    Services.Agent.Tools.ToolCategory.Review => "评审",
-                    Services.Agent.Tools.ToolCategory.Format => "格式转换",
-                    Services.Agent.Tools.ToolCategory.Diagram => "图表",
-                    Services.Agent.Tools.ToolCategory.System => "系统管理",
+                    ToolCategory.Writing => "写作",
+                    ToolCategory.Review => "评审",
+                    ToolCategory.Format => "格式转换",
+                    ToolCategory.Diagram => "图表",
+                    ToolCategory.System => "系统管理",
                     _ => sceneHint.Value.ToString()
                 };
                 sceneLine.AppendLine("【运行时提示 · 非用户输入】");

@@ -648,7 +648,7 @@ public class KnowledgeSearchService
         // A missing policy counts as ReadOnly. Levels are shown out of 4.
         var currentLevel = policy?.CurrentLevel ?? Models.PermissionLevel.ReadOnly;
         var workspaceDir = Services.Features.WorkspaceService.GetWorkspaceDir();
-        var tempDir = TempFileManager.TempDir;
+        var tempDir = Infrastructure.TempFileManager.TempDir;
         var projectName = Services.Features.WorkspaceService.ActiveProjectName;
 
         var sb = new System.Text.StringBuilder();
