@@ -2,7 +2,10 @@ using System.Runtime.CompilerServices;
 
 namespace AcademicPaperAssistant.Tests;
 
-/// <summary>All tests share one temporary data directory, set before any test runs (DataDirConfig reads AP_DATA_DIR).</summary>
+/// <summary>
+/// All tests share one temporary data directory, set before any test runs (DataDirConfig reads AP_DATA_DIR),
+/// and the service container the program's start initializes.
+/// </summary>
 internal static class TestEnvironment
 {
     [ModuleInitializer]
@@ -10,5 +13,6 @@ internal static class TestEnvironment
     {
         if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("AP_DATA_DIR")))
             Environment.SetEnvironmentVariable("AP_DATA_DIR", Directory.CreateTempSubdirectory("ap-data-").FullName);
+        AppServiceProvider.Initialize();
     }
 }
