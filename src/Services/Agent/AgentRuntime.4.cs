@@ -494,8 +494,8 @@ public partial class AgentRuntime
                 turn,
                 batchIndex,
                 false,
-                toolName,
-                toolInput);
+                ResolveDispatchTarget(toolName, toolInput).Name,
+                ResolveDispatchTarget(toolName, toolInput).ArgumentsJson);
 
             var pre = await fp.CheckAsync(invocation, _ct).ConfigureAwait(false);
             if (_permissionPolicy.CurrentLevel != oldLevel)
@@ -807,7 +807,8 @@ public partial class AgentRuntime
                 });
             var invocation = new ToolInvocation(
                 tc.Id, null, toolName, toolName, toolInput,
-                ChatAgentToolService.CurrentSessionId ?? "", turn, batchIndex, _isBatchMode, toolName, toolInput);
+                ChatAgentToolService.CurrentSessionId ?? "", turn, batchIndex, _isBatchMode,
+                ResolveDispatchTarget(toolName, toolInput).Name, ResolveDispatchTarget(toolName, toolInput).ArgumentsJson);
 
             var pre = await fp.CheckAsync(invocation, ct).ConfigureAwait(false);
             if (_permissionPolicy.CurrentLevel != oldLevel)
@@ -941,6 +942,23 @@ public partial class AgentRuntime
         }
         var (_, op) = ParseDocxCallArgs(call.Function?.Arguments);
         return (name, op);
+    }
+
+    /// <summary>tool_call 包装层解包：守卫与权限按内层工具名与参数判定（见 PermissionInterceptor）。</summary>
+    private static (string Name, string ArgumentsJson) ResolveDispatchTarget(string toolName, string toolInput)
+    {
+        if (toolName != "tool_call") return (toolName, toolInput);
+        try
+        {
+            using var doc = JsonDocument.Parse(toolInput);
+            var root = doc.RootElement;
+            if (!root.TryGetProperty("name", out var n) || n.ValueKind != JsonValueKind.String || string.IsNullOrWhiteSpace(n.GetString()))
+                return (toolName, toolInput);
+            var args = root.TryGetProperty("arguments", out var a)
+                ? (a.ValueKind == JsonValueKind.String ? a.GetString() ?? "{}" : a.GetRawText()) : "{}";
+            return (n.GetString()!, args);
+        }
+        catch (JsonException) { return (toolName, toolInput); }
     }
 
     /// <summary>是否为写操作：文件写入/移动/删除、文档编辑的写 operation、导出转换。</summary>
