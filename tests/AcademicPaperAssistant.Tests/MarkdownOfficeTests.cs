@@ -26,11 +26,6 @@ public class MarkdownOfficeTests : IClassFixture<AiServerFixture>, IDisposable
     public MarkdownOfficeTests(AiServerFixture server)
     {
         _server = server;
-        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("AP_DATA_DIR")))
-            Environment.SetEnvironmentVariable("AP_DATA_DIR", Directory.CreateTempSubdirectory("ap-data-").FullName);
-        // On Linux there is no WebView2, so exports take the Node fallback (system node + temml).
-        // NodeMathJaxFallbackService probes once per process, so the setting is in place before any export.
-        new RuntimeEnvironmentConfig { NodeSource = "system" }.Save();
     }
 
     public void Dispose()

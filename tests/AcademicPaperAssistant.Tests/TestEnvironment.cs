@@ -14,5 +14,8 @@ internal static class TestEnvironment
         if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("AP_DATA_DIR")))
             Environment.SetEnvironmentVariable("AP_DATA_DIR", Directory.CreateTempSubdirectory("ap-data-").FullName);
         AppServiceProvider.Initialize();
+        // This machine has no bundled runtimes: Node (the formula fallback) comes from the system, as the
+        // settings page's "system" source chooses. The fallback probes once per process, so it is set first.
+        new Models.RuntimeEnvironmentConfig { NodeSource = "system" }.Save();
     }
 }
