@@ -7,6 +7,9 @@
 //   - after tool results: a text that reports what each tool returned;
 //   - JSON: when response_format asks for it, or (with no tools offered) a system or user prompt shows a JSON
 //     example, an object of that shape filled from the user's text;
+//   - numbered entries: when the user's text lists entries ("条目1:") and a prompt writes the answer's form with N
+//     ("条目N: 分类路径" one line each, or "[条目N]" as separator with the prompt's "[label]" lines), an answer per entry
+//     in that form, filled from each entry's own text;
 //   - otherwise a text built from the last user message: its words, length and key terms;
 //   - DashScope: /compatible-mode/v1/chat/completions is the same chat endpoint; the text-to-image task API
 //     (/api/v1/services/aigc/text2image/image-synthesis, /api/v1/tasks/{id}) hands back a PNG drawn from the
@@ -413,6 +416,8 @@ static class Composer
                     : Json.Obj(("text", user.Text), ("keywords", new JsonArray(words.Select(w => (JsonNode)w).ToArray())));
                 return Finish(c, "按要求的 JSON 结构作答，字段取自用户的原文。", filled!.ToJsonString(Json.Options), new(), "stop");
             }
+            if (NumberedEntries(c, user.Text) is { } perEntry)
+                return Finish(c, "按要求的格式逐条作答，内容取自各条目的原文。", perEntry, new(), "stop");
         }
 
         var body = new StringBuilder();
@@ -432,6 +437,44 @@ static class Composer
     private static Reply Finish(Conversation c, string reasoning, string content, List<ToolCall> calls, string finish)
         => new(c.Thinking ? reasoning : null, content, calls, finish,
             Text.EstimateTokens(content) + calls.Sum(x => Text.EstimateTokens(x.Name + x.Arguments)) + (c.Thinking ? Text.EstimateTokens(reasoning) : 0));
+
+    /// <summary>
+    /// Numbered entries: the user's text lists entries ("条目1:" / "Item 1:" at a line start) and a prompt writes the
+    /// answer's form with N for the number. "条目N: 分类路径" asks one line per entry, the text after the colon being the
+    /// entry's first key term; "[条目N]" alone is a separator, under which each "[label]" that starts a prompt line is
+    /// written with one sentence of the entry. Null when the request has no such entries or form.
+    /// </summary>
+    private static string? NumberedEntries(Conversation c, string userText)
+    {
+        var heads = Regex.Matches(userText, @"(?m)^[ \t]*\[?(?:条目|[Ii]tem ?)(\d+)\]?[ \t]*[:：]?");
+        if (heads.Count == 0) return null;
+        var prompts = c.Messages.Where(m => m.Role == "system").Select(m => m.Text).Append(userText).ToList();
+        var form = prompts.Select(t => Regex.Match(t, @"(\[?)(条目|[Ii]tem ?)N(\]?)([ \t]*[:：])?")).FirstOrDefault(m => m.Success);
+        if (form == null) return null;
+        var markers = prompts.SelectMany(t => Regex.Matches(t, @"(?m)^[ \t]*(\[[^\]\d\n]{1,12}\])").Select(m => m.Groups[1].Value))
+            .Distinct().ToList();
+        var sb = new StringBuilder();
+        for (var i = 0; i < heads.Count; i++)
+        {
+            var end = i + 1 < heads.Count ? heads[i + 1].Index : userText.Length;
+            var start = heads[i].Index + heads[i].Length;
+            // Field labels at line starts ("标题: ...") are the prompt's, not the entry's.
+            var entry = Regex.Replace(userText[start..end], @"(?m)^[ \t]*[^\s:：]{1,6}[:：][ \t]*", "").Trim();
+            var head = form.Groups[1].Value + form.Groups[2].Value + heads[i].Groups[1].Value + form.Groups[3].Value;
+            if (form.Groups[4].Success)
+            {
+                sb.Append(head).Append(": ").AppendLine(Text.Words(entry).FirstOrDefault() ?? Text.Shorten(entry, 40));
+                continue;
+            }
+            sb.AppendLine(head);
+            var sentences = Regex.Split(entry, @"(?<=[。！？.!?])\s*|\n+").Where(x => x.Trim().Length > 0).ToList();
+            if (sentences.Count == 0) sentences.Add(entry);
+            if (markers.Count == 0) sb.AppendLine(Text.Shorten(entry, 300));
+            for (var k = 0; k < markers.Count; k++)
+                sb.Append(markers[k]).Append(' ').AppendLine(Text.Shorten(sentences[k % sentences.Count].Trim(), 200));
+        }
+        return sb.ToString().TrimEnd();
+    }
 
     /// <summary>Each offered tool named in the user's text, in order of mention, with the JSON object after its name.</summary>
     private static List<ToolCall> FindToolCalls(Conversation c, string text)

@@ -24,13 +24,6 @@ public class KnowledgeBaseTests : IClassFixture<AiServerFixture>
 
     public KnowledgeBaseTests(AiServerFixture server) => _server = server;
 
-    static KnowledgeBaseTests()
-    {
-        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("AP_DATA_DIR")))
-            Environment.SetEnvironmentVariable("AP_DATA_DIR",
-                Directory.CreateTempSubdirectory("ap-kb-tests-").FullName);
-    }
-
     private static readonly KnowledgeBaseService Kb = KnowledgeBaseService.Instance;
 
     private static string NewDir() => Directory.CreateTempSubdirectory("ap-kb-files-").FullName;
@@ -98,8 +91,12 @@ public class KnowledgeBaseTests : IClassFixture<AiServerFixture>
         var stored = Kb.GetItem(pdfItem!.Id)!;
         Assert.Contains("termites", stored.Content);
         Assert.Equal(KnowledgeType.Literature, stored.Type);
-        // The PDF's page spans were stored: a citation of the item resolves to its first page.
-        Assert.True(Kb.TryGetCitationTarget(pdfItem.Id, null, out var target, out _));
+        // The PDF's page spans were stored: its chunks carry pages (item-level targets carry none),
+        // so a citation of its first chunk resolves to page 1.
+        var outline = Kb.GetChunkOutline(pdfItem.Id);
+        for (int i = 0; i < 50 && outline.Count == 0; i++) { Thread.Sleep(100); outline = Kb.GetChunkOutline(pdfItem.Id); }
+        Assert.NotEmpty(outline);
+        Assert.True(Kb.TryGetCitationTarget(pdfItem.Id, outline[0].Id, out var target, out _));
         Assert.Equal(1, target.PageStart);
 
         var again = ImportLikePage(pdf);
@@ -107,10 +104,9 @@ public class KnowledgeBaseTests : IClassFixture<AiServerFixture>
         Assert.Null(again.Item);
     }
 
-    [Fact]
-    public async Task HybridSearch_FindsItemByAWordItContains_AndReportsBm25AndVectorLegs()
+    /// <summary>Custom mode with the ai-server stand-in, applied as App.ReapplyProvidersAsync does (the fixture resets the mode).</summary>
+    private void UseStandInModel()
     {
-        // Embedding on add runs only in custom mode (or signed in): a custom provider at the stand-in.
         var settings = ApiSettings.Load();
         settings.Providers.RemoveAll(p => p.Id == "kb-custom");
         settings.Providers.Add(new ProviderConfig
@@ -121,6 +117,14 @@ public class KnowledgeBaseTests : IClassFixture<AiServerFixture>
         settings.KeySource = ApiSettings.ModeCustom;
         settings.DefaultProviderId = "kb-custom";
         settings.Save();
+        AiProviderFactory.Register(new OpenAiProvider(ApiSettings.Load().GetActiveCustomProvider()!), asDefault: true);
+    }
+
+    [Fact]
+    public async Task HybridSearch_FindsItemByAWordItContains_AndReportsBm25AndVectorLegs()
+    {
+        // Embedding on add runs only in custom mode (or signed in): a custom provider at the stand-in.
+        UseStandInModel();
         var item = Kb.AddItem(new KnowledgeItem
         {
             Title = "Cassowary casque acoustics", Type = KnowledgeType.Concept,
@@ -133,6 +137,29 @@ public class KnowledgeBaseTests : IClassFixture<AiServerFixture>
         Assert.Contains(results, r => r.ItemId == item.Id);
         Assert.Contains(trace.Paths.Single(p => p.Name == "BM25").Hits, h => h.ItemId == item.Id);
         Assert.Contains(trace.Paths.Single(p => p.Name == "向量").Hits, h => h.ItemId == item.Id);
+    }
+
+    [Fact]
+    public async Task SummarizeAndCategorize_ThroughTheModel_FillSummaryAndCategory()
+    {
+        UseStandInModel();
+        var item = Kb.AddItem(new KnowledgeItem
+        {
+            Title = "Lyrebird vocal mimicry", Type = KnowledgeType.Concept,
+            Content = string.Concat(Enumerable.Repeat(
+                "Male lyrebirds copy the calls of other forest birds during courtship displays. "
+                + "Recordings show that mimicked songs follow a fixed order learned from older males. ", 3)),
+        });
+
+        // The page's 摘要 and 分类 buttons (KnowledgeBasePage.3 / .2).
+        await KnowledgeBaseService.GenerateSummariesAsync(10, false);
+        await KnowledgeBaseService.AutoCategorizeAsync(false, 0.7f);
+
+        var stored = Kb.GetItem(item.Id)!;
+        Assert.Equal("done", stored.SummaryStatus);
+        Assert.StartsWith("[一句话]", stored.Summary);
+        Assert.Contains("[核心论点]", stored.Summary);
+        Assert.False(string.IsNullOrWhiteSpace(stored.CategoryPath));
     }
 
     [Fact]
@@ -190,20 +217,30 @@ public class KnowledgeBaseTests : IClassFixture<AiServerFixture>
         var dir = NewDir();
         var watch = KnowledgeWatchService.Instance;
         var imported = new TaskCompletionSource();
-        watch.ItemsImported += () => imported.TrySetResult();
+        Action onImported = () => imported.TrySetResult();
+        watch.ItemsImported += onImported;
+        var (oldPath, oldEnabled) = (watch.Config.FolderPath, watch.Config.IsEnabled);
         watch.Config.FolderPath = dir;
         watch.Config.IsEnabled = true;
         watch.Start(dir);
         try
         {
-            File.WriteAllText(Path.Combine(dir, "dingo-tracks.md"),
+            var file = Path.Combine(dir, "dingo-tracks.md");
+            File.WriteAllText(file,
                 "# Dingo tracks\n\nDingo tracks show four toes and visible claw marks in sandy soil along the river bank, "
                 + "which distinguishes them from kangaroo prints that have two long toes. Tracking surveys record "
                 + "dingo movement each season across the desert and along the coast.");
             await Task.WhenAny(imported.Task, Task.Delay(TimeSpan.FromSeconds(20)));
-            Assert.Contains(Kb.GetItems(), i => i.Title.Contains("Dingo tracks"));
+            // A plain-text file has no title metadata: the item is named after the file.
+            Assert.Contains(Kb.GetItems(), i => i.FilePath == file && i.Title == "dingo-tracks" && i.Content.Contains("four toes"));
         }
-        finally { watch.Stop(); }
+        finally
+        {
+            watch.Stop();
+            watch.ItemsImported -= onImported;
+            (watch.Config.FolderPath, watch.Config.IsEnabled) = (oldPath, oldEnabled);
+            watch.Config.Save();
+        }
     }
 
     [Fact]
