@@ -287,12 +287,27 @@ public class MarkdownOfficeTests : IClassFixture<AiServerFixture>, IDisposable
             Id = "custom-translate", DisplayName = "本机服务", BaseUrl = _server.Open.BaseUrl,
             SelectedModel = AiServerFixture.Model, Protocol = ApiProtocolType.OpenAiChat, MaxContextTokens = 2048,
         };
+        var (oldSource, oldDefault) = (settings.KeySource, settings.DefaultProviderId);
         settings.Providers.RemoveAll(p => p.Id == cfg.Id);
         settings.Providers.Add(cfg);
         settings.KeySource = ApiSettings.ModeCustom;
         settings.DefaultProviderId = cfg.Id;
         settings.Save();
         AiProviderFactory.Register(new OpenAiProvider(ApiSettings.Load().GetActiveCustomProvider()!), asDefault: true);
+        try
+        {
+            await TranslateAndCheckAsync();
+        }
+        finally
+        {
+            settings.Providers.RemoveAll(p => p.Id == cfg.Id);
+            (settings.KeySource, settings.DefaultProviderId) = (oldSource, oldDefault);
+            settings.Save();
+        }
+    }
+
+    private async Task TranslateAndCheckAsync()
+    {
 
         var source = Path.Combine(_dir, "zh.docx");
         using (var doc = WordprocessingDocument.Create(source, WordprocessingDocumentType.Document))

@@ -19,9 +19,6 @@ public class WordFormatTests : IDisposable
     public WordFormatTests()
     {
         Directory.CreateDirectory(_dir);
-        // DataDirConfig caches the first value it reads, so a value another test class set stays.
-        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("AP_DATA_DIR")))
-            Environment.SetEnvironmentVariable("AP_DATA_DIR", Directory.CreateTempSubdirectory("ap-data-").FullName);
     }
 
     public void Dispose()

@@ -8,8 +8,8 @@ using Xunit;
 namespace AcademicPaperAssistant.Tests;
 
 /// <summary>
-/// Writing jobs through the ai-server stand-in whose services wait in src's Not built yet
-/// (BlackboardService, ParagraphFormatInfo, PaperAnalysisService, MarkdownToWordService, AppServiceProvider).
+/// Writing jobs through the ai-server stand-in: Word humanizing by section, text humanizer, topic hand-on,
+/// defense questions and plagiarism check.
 /// </summary>
 public class WritingWaitingTests : IClassFixture<AiServerFixture>, IDisposable
 {
