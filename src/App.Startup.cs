@@ -6,6 +6,7 @@ using AcademicPaperAssistant.Services.Agent;
 using AcademicPaperAssistant.Services.AI;
 using AcademicPaperAssistant.Services.Features;
 using AcademicPaperAssistant.Services.Infrastructure;
+using AcademicPaperAssistant.Services.MCP;
 using AcademicPaperAssistant.Services.MCP.Tools;
 using AcademicPaperAssistant.Services.Startup;
 using AcademicPaperAssistant.Windows;
@@ -71,12 +72,19 @@ public partial class App
 
     private static void StartBackgroundServices()
     {
+        // 启动检查已拉起的第三方 MCP 服务子进程，退出时一并停止（在线程池上等待，避免占住 UI 线程的续体）
+        ServiceLifecycleManager.Register("ExternalMcpManager",
+            () => Task.Run(ExternalMcpManager.Instance.DeactivateAllAsync).Wait(TimeSpan.FromSeconds(5)));
+
         BackgroundScheduler.Start();
         ServiceLifecycleManager.Register("BackgroundScheduler", BackgroundScheduler.Stop);
 
+        // 定时任务在其会话里无人值守地跑一轮 Agent，沿用对话页为该会话保存的系统提示词
         AgentScheduler.Initialize((sessionId, prompt, ct) =>
-            AppServiceProvider.GetService<ChatSessionService>()
-                .SendMessageWithAgentAsync(sessionId, prompt, "", _ => { }, ct: ct));
+        {
+            var chat = AppServiceProvider.GetService<ChatSessionService>();
+            return chat.SendMessageWithAgentAsync(sessionId, prompt, chat.GetSession(sessionId)?.SystemPrompt ?? "", _ => { }, ct: ct);
+        });
         MemoryService.RegisterBackgroundJobs();
 
         var uploadQueue = AppServiceProvider.GetService<ExperienceUploadQueue>();
@@ -86,7 +94,9 @@ public partial class App
         var watch = WatchFolderConfig.Load();
         if (watch.IsEnabled && Directory.Exists(watch.FolderPath))
         {
+            // 与知识库页恢复监控一样：开始监控并补收程序关闭期间放入的文件
             KnowledgeWatchService.Instance.Start(watch.FolderPath);
+            _ = KnowledgeWatchService.Instance.ScanExistingAsync();
             ServiceLifecycleManager.Register("KnowledgeWatchService", KnowledgeWatchService.Instance.Stop);
         }
 

@@ -24,22 +24,30 @@ public class ExperiencePlanService
         public int TotalPointsEarned { get; set; }
     }
 
-    private readonly object _lock = new();
+    // 服务容器每次重建（AppServiceProvider.RegisterAiProvider）都会生成新实例：状态全程序只有一份，
+    // 启动时已开始运行的上传队列也能看到设置页改过的授权级别。
+    private static readonly object _lock = new();
+    private static PlanState? _shared;
     private readonly PlanState _state;
 
     public event Action? OnStateChanged;
 
     public ExperiencePlanService()
     {
+        lock (_lock) _state = _shared ??= Load();
+    }
+
+    private static PlanState Load()
+    {
         try
         {
-            _state = File.Exists(FilePath)
+            return File.Exists(FilePath)
                 ? JsonSerializer.Deserialize<PlanState>(File.ReadAllText(FilePath)) ?? new PlanState()
                 : new PlanState();
         }
         catch
         {
-            _state = new PlanState();
+            return new PlanState();
         }
     }
 
