@@ -11,14 +11,28 @@ namespace AcademicPaperAssistant.Tests;
 // directory's own workspace/ (AP_DATA_DIR is a temporary folder); each test binds its own session and project.
 public class AgentToolsTests
 {
+    static AgentToolsTests()
+    {
+        // The program sets up its service container at start; fs_read's document parser comes from it.
+        lock (typeof(AppServiceProvider))
+            if (!AppServiceProvider.IsInitialized) AppServiceProvider.Initialize();
+    }
+
     private static Task<string> Run(string tool, object args) =>
         ChatAgentToolService.ExecuteAsync(tool, JsonSerializer.Serialize(args));
 
-    /// <summary>Starts a session of its own and binds a fresh project, as project_create does for the agent.</summary>
-    private static async Task<string> NewProjectAsync()
+    /// <summary>
+    /// Starts a session of its own in the test's flow (the scope lives in an AsyncLocal, so it is set here and not
+    /// inside an async helper) and binds a fresh project, as project_create does for the agent.
+    /// </summary>
+    private static Task<string> NewProjectAsync()
     {
         ChatAgentToolService.CurrentSessionId = "t-" + Guid.NewGuid().ToString("N")[..8];
-        var name = "proj-" + Guid.NewGuid().ToString("N")[..6];
+        return CreateProjectAsync("proj-" + Guid.NewGuid().ToString("N")[..6]);
+    }
+
+    private static async Task<string> CreateProjectAsync(string name)
+    {
         Assert.Contains("已创建", await Run("project_create", new { name }));
         return name;
     }
@@ -60,7 +74,7 @@ public class AgentToolsTests
         Assert.Contains("PATH_OUTSIDE_WORKSPACE", await Run("fs_read", new { filepath = "../secret.txt" }));
 
         // An absolute path outside the workspace is stopped by the permission check the loop runs first.
-        var outside = Path.Combine(Path.GetTempPath(), "outside-" + Guid.NewGuid().ToString("N"), "x.txt");
+        var outside = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "outside-" + Guid.NewGuid().ToString("N"), "x.txt");
         var policy = new PermissionPolicy(PermissionLevel.WorkspaceWrite);
         var outcome = await policy.AuthorizeAsync("fs_write", JsonSerializer.Serialize(new { filepath = outside, content = "x" }), null);
         Assert.Equal(PermissionOutcome.Deny, outcome);
@@ -72,8 +86,7 @@ public class AgentToolsTests
     {
         var first = await NewProjectAsync();
         Assert.Equal(first, WorkspaceService.ActiveProjectName);
-        var second = "other-" + Guid.NewGuid().ToString("N")[..6];
-        await Run("project_create", new { name = second });
+        var second = await CreateProjectAsync("other-" + Guid.NewGuid().ToString("N")[..6]);
         Assert.Equal(second, WorkspaceService.ActiveProjectName);
 
         var switched = await Run("project_switch", new { name = first });
@@ -87,17 +100,18 @@ public class AgentToolsTests
     public async Task TodoWrite_ThenTodoRead_ReturnsTheItems()
     {
         await NewProjectAsync();
-        // A plan of several steps needs a confirmed plan first (exit_plan_mode marks it after the user agrees).
+        // A plan of several steps needs a plan the user confirmed (enter_plan_mode / exit_plan_mode) first.
         var gated = await Run("todo_write", new { todos = new[] { new { subject = "读文献" }, new { subject = "写综述" } } });
         Assert.Contains("方案确认门禁", gated);
 
-        Services.Agent.Tools.PlanConfirmedStore.MarkConfirmed(ChatAgentToolService.CurrentSessionId!);
-        var write = await Run("todo_write", new { todos = new[] { new { subject = "读文献" }, new { subject = "写综述" } } });
+        var write = await Run("todo_write", new { todos = new[] { new { id = "t1", subject = "读文献", status = "in_progress" } } });
         Assert.DoesNotContain("错误", write);
+        Assert.Contains("读文献", await Run("todo_read", new { }));
 
-        var read = await Run("todo_read", new { });
+        await Run("todo_write", new { action = "update", todos = new[] { new { id = "t1", status = "completed" } } });
+        var read = await Run("todo_read", new { filter = "completed" });
         Assert.Contains("读文献", read);
-        Assert.Contains("写综述", read);
+        Assert.DoesNotContain("读文献", await Run("todo_read", new { filter = "pending" }));
     }
 
     [Fact]

@@ -149,7 +149,7 @@ public class UtilityTools : IToolHandler
             case "workspace": sb.AppendLine($"工作区: {Features.WorkspaceService.GetWorkspaceDir()}"); break;
             case "data_dir": sb.AppendLine($"数据目录: {Infrastructure.DataDirConfig.BaseDirectory}"); break;
             case "kb_enabled": sb.AppendLine("知识库: 已启用"); break;
-            case "theme": sb.AppendLine($"主题: {(App.IsDarkTheme ? "深色" : "浅色")}"); break;
+            case "theme": sb.AppendLine($"主题: {(IsDarkTheme() ? "深色" : "浅色")}"); break;
             case "paths":
                 AppendDirectoryMap(sb);
                 break;
@@ -157,11 +157,15 @@ public class UtilityTools : IToolHandler
                 sb.AppendLine($"模型: 系统自动适配（按任务功能策略选择深度/速度）");
                 sb.AppendLine($"工作区: {Features.WorkspaceService.GetWorkspaceDir()}");
                 sb.AppendLine($"数据目录: {Infrastructure.DataDirConfig.BaseDirectory}");
-                sb.AppendLine($"主题: {(App.IsDarkTheme ? "深色" : "浅色")}");
+                sb.AppendLine($"主题: {(IsDarkTheme() ? "深色" : "浅色")}");
                 break;
         }
         return sb.ToString().TrimEnd();
     }
+
+    /// <summary>App 派生自 WPF 的 Application：单独放在不内联的方法里，读主题之外的配置不必加载 WPF。</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static bool IsDarkTheme() => App.IsDarkTheme;
 
     /// <summary>设置 Agent 调优参数（CompactTokenThreshold等）。key=set_xxx=value</summary>
     private static string HandleConfigSet(string key)
