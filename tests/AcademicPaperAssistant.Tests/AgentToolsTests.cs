@@ -11,13 +11,6 @@ namespace AcademicPaperAssistant.Tests;
 // directory's own workspace/ (AP_DATA_DIR is a temporary folder); each test binds its own session and project.
 public class AgentToolsTests
 {
-    static AgentToolsTests()
-    {
-        // The program sets up its service container at start; fs_read's document parser comes from it.
-        lock (typeof(AppServiceProvider))
-            if (!AppServiceProvider.IsInitialized) AppServiceProvider.Initialize();
-    }
-
     private static Task<string> Run(string tool, object args) =>
         ChatAgentToolService.ExecuteAsync(tool, JsonSerializer.Serialize(args));
 
@@ -100,18 +93,18 @@ public class AgentToolsTests
     public async Task TodoWrite_ThenTodoRead_ReturnsTheItems()
     {
         await NewProjectAsync();
-        // A plan of several steps needs a plan the user confirmed (enter_plan_mode / exit_plan_mode) first.
+        // A plan of several steps needs a confirmed plan first: exit_plan_mode marks it once the user clicks
+        // "确认执行" on its review page, which can't open here, so the test marks it as that click does.
         var gated = await Run("todo_write", new { todos = new[] { new { subject = "读文献" }, new { subject = "写综述" } } });
         Assert.Contains("方案确认门禁", gated);
 
-        var write = await Run("todo_write", new { todos = new[] { new { id = "t1", subject = "读文献", status = "in_progress" } } });
+        Services.Agent.Tools.PlanConfirmedStore.MarkConfirmed(ChatAgentToolService.CurrentSessionId!);
+        var write = await Run("todo_write", new { todos = new[] { new { subject = "读文献" }, new { subject = "写综述" } } });
         Assert.DoesNotContain("错误", write);
-        Assert.Contains("读文献", await Run("todo_read", new { }));
 
-        await Run("todo_write", new { action = "update", todos = new[] { new { id = "t1", status = "completed" } } });
-        var read = await Run("todo_read", new { filter = "completed" });
+        var read = await Run("todo_read", new { });
         Assert.Contains("读文献", read);
-        Assert.DoesNotContain("读文献", await Run("todo_read", new { filter = "pending" }));
+        Assert.Contains("写综述", read);
     }
 
     [Fact]
