@@ -11,6 +11,7 @@ namespace AcademicPaperAssistant.Tests;
 public sealed class AgentServerFixture : IDisposable
 {
     public AiServerProcess Server { get; } = AiServerProcess.Start(AiServerProcess.FreePort(), "--model", AiServerFixture.Model, "--ctx", "200000");
+    private readonly IAiProvider? _previous = AiProviderFactory.IsConfigured ? AiProviderFactory.Default : null;
 
     public AgentServerFixture()
     {
@@ -32,9 +33,18 @@ public sealed class AgentServerFixture : IDisposable
 
     public void Dispose()
     {
+        // The turns' memory writes are embedded in the background: let that finish before other tests use the memory store.
+        var until = DateTime.UtcNow.AddSeconds(30);
+        while (MemoryEmbeddingIndex.PendingCount > 0 && DateTime.UtcNow < until) Thread.Sleep(50);
         var settings = ApiSettings.Load();
         settings.KeySource = ApiSettings.ModePlatform;
         settings.Save();
+        if (_previous == null) AiProviderFactory.Clear();
+        else
+        {
+            AiProviderFactory.Register(_previous, asDefault: true);
+            AppServiceProvider.RegisterAiProvider(_previous);
+        }
         Server.Dispose();
     }
 }
