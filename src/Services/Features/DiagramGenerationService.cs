@@ -8,7 +8,7 @@ namespace AcademicPaperAssistant.Services.Features;
 /// 图表生成（diagram_generation）：自然语言描述 → Mermaid 代码（流程图 / 架构图 / UML / 思维导图）。
 /// 参数为工具执行器传来的一个字典 {description, type, outputPath}，或直接调用时的 (description, type[, outputPath])。
 /// Data 含 mermaidCode、markdown（```mermaid 代码块）、xmlContent（同 mermaidCode，ChartGenerationService 读这个名字）、
-/// type；给了 outputPath 时把代码写入该 .mmd 文件并给出 filePath。
+/// type；给了 outputPath 时把代码写入该 .mmd 文件并给出 filePath；渲染页可用时另出 PNG 预览 imagePath。
 /// </summary>
 public class DiagramGenerationService : IFeatureService
 {
@@ -91,7 +91,17 @@ public class DiagramGenerationService : IFeatureService
                 await File.WriteAllTextAsync(filePath, code);
             }
 
-            var message = "已生成 Mermaid 图表：\n" + markdown + (filePath != null ? $"\n已保存到 `{filePath}`" : "");
+            // PNG 预览：渲染页（MarkdownRenderService）已就绪时才有，否则为空。
+            string? imagePath = null;
+            var png = (await MermaidRenderService.Instance.ExtractAndRenderAllAsync(markdown)).Values.FirstOrDefault();
+            if (png != null)
+            {
+                imagePath = filePath != null ? Path.ChangeExtension(filePath, ".png") : Infrastructure.TempFileManager.GetWorkspacePath("diagram", "png");
+                await File.WriteAllBytesAsync(imagePath, png);
+            }
+
+            var message = "已生成 Mermaid 图表：\n" + markdown + (filePath != null ? $"\n已保存到 `{filePath}`" : "")
+                          + (imagePath != null ? $"\nPNG 预览：`{imagePath}`" : "");
             return ServiceResult.Ok(message, new Dictionary<string, object?>
             {
                 ["type"] = type,
@@ -99,6 +109,7 @@ public class DiagramGenerationService : IFeatureService
                 ["xmlContent"] = code,
                 ["markdown"] = markdown,
                 ["filePath"] = filePath,
+                ["imagePath"] = imagePath,
                 ["tokensUsed"] = response.TotalTokens
             });
         }
