@@ -16,7 +16,10 @@ import json
 import os
 import sys
 
-import matplotlib
+sys.path.insert(0, os.path.join(os.path.dirname(os.path.abspath(__file__)), ".."))
+from mcp_stdio import serve  # noqa: E402
+
+import matplotlib  # noqa: E402
 
 matplotlib.use("Agg")
 import matplotlib.pyplot as plt  # noqa: E402
@@ -129,41 +132,5 @@ def tool_list():
     return tools
 
 
-def handle(msg):
-    method = msg.get("method")
-    if method == "initialize":
-        return {"protocolVersion": msg.get("params", {}).get("protocolVersion", "2024-11-05"),
-                "capabilities": {"tools": {}}, "serverInfo": {"name": "chart-mcp", "version": "stand-in"}}
-    if method == "tools/list":
-        return {"tools": tool_list()}
-    if method == "tools/call":
-        params = msg.get("params", {})
-        try:
-            result = call_tool(params.get("name", ""), params.get("arguments") or {})
-            return {"content": [{"type": "text", "text": json.dumps(result, ensure_ascii=False)}], "isError": False}
-        except Exception as ex:  # the tool's failure goes back to the caller as its result
-            text = json.dumps({"success": False, "error": str(ex)}, ensure_ascii=False)
-            return {"content": [{"type": "text", "text": text}], "isError": True}
-    if method == "ping":
-        return {}
-    raise LookupError(method)
-
-
-def main():
-    for line in sys.stdin:
-        line = line.strip()
-        if not line:
-            continue
-        msg = json.loads(line)
-        if "id" not in msg:
-            continue  # notifications need no reply
-        try:
-            reply = {"jsonrpc": "2.0", "id": msg["id"], "result": handle(msg)}
-        except LookupError as ex:
-            reply = {"jsonrpc": "2.0", "id": msg["id"], "error": {"code": -32601, "message": f"method not found: {ex}"}}
-        sys.stdout.write(json.dumps(reply, ensure_ascii=False) + "\n")
-        sys.stdout.flush()
-
-
 if __name__ == "__main__":
-    main()
+    serve("chart-mcp", tool_list, call_tool, lambda error: {"success": False, "error": error})

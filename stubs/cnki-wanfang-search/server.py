@@ -17,6 +17,8 @@ import re
 import sys
 
 HERE = os.path.dirname(os.path.abspath(__file__))
+sys.path.insert(0, os.path.join(HERE, ".."))
+from mcp_stdio import serve  # noqa: E402
 WORKS_FILE = os.environ.get("AP_SCHOLAR_WORKS") or os.path.join(HERE, "..", "scholar-apis", "works.json")
 
 
@@ -91,44 +93,11 @@ def tool_list():
     return [{"name": name, "description": desc, "inputSchema": schema} for name, (desc, _) in TOOLS.items()]
 
 
-def handle(msg):
-    method = msg.get("method")
-    if method == "initialize":
-        return {"protocolVersion": msg.get("params", {}).get("protocolVersion", "2024-11-05"),
-                "capabilities": {"tools": {}}, "serverInfo": {"name": "cnki-wanfang-search", "version": "stand-in"}}
-    if method == "tools/list":
-        return {"tools": tool_list()}
-    if method == "tools/call":
-        params = msg.get("params", {})
-        name = params.get("name", "")
-        try:
-            if name not in TOOLS:
-                raise KeyError(f"unknown tool: {name}")
-            result = TOOLS[name][1](params.get("arguments") or {})
-            return {"content": [{"type": "text", "text": json.dumps(result, ensure_ascii=False)}], "isError": False}
-        except Exception as ex:  # the tool's failure goes back to the caller as its result
-            return {"content": [{"type": "text", "text": json.dumps({"error": str(ex)}, ensure_ascii=False)}],
-                    "isError": True}
-    if method == "ping":
-        return {}
-    raise LookupError(method)
-
-
-def main():
-    for line in sys.stdin:
-        line = line.strip()
-        if not line:
-            continue
-        msg = json.loads(line)
-        if "id" not in msg:
-            continue  # notifications need no reply
-        try:
-            reply = {"jsonrpc": "2.0", "id": msg["id"], "result": handle(msg)}
-        except LookupError as ex:
-            reply = {"jsonrpc": "2.0", "id": msg["id"], "error": {"code": -32601, "message": f"method not found: {ex}"}}
-        sys.stdout.write(json.dumps(reply, ensure_ascii=False) + "\n")
-        sys.stdout.flush()
+def call_tool(name, args):
+    if name not in TOOLS:
+        raise KeyError(f"unknown tool: {name}")
+    return TOOLS[name][1](args)
 
 
 if __name__ == "__main__":
-    main()
+    serve("cnki-wanfang-search", tool_list, call_tool, lambda error: {"error": error})

@@ -15,8 +15,6 @@ public class MemoryTests
 
     public MemoryTests()
     {
-        if (string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("AP_DATA_DIR")))
-            Environment.SetEnvironmentVariable("AP_DATA_DIR", Directory.CreateTempSubdirectory("ap-data-").FullName);
         var dir = Directory.CreateTempSubdirectory("ap-memory-").FullName;
         _mem = new MemoryService(Path.Combine(dir, "agent_memory.db"));
         MemoryConsolidationSettings.Mode = ConsolidationMode.Auto;

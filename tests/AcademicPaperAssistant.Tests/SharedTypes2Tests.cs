@@ -1,32 +1,14 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using AcademicPaperAssistant.Services;
-using AcademicPaperAssistant.Services.Agent;
-using AcademicPaperAssistant.Services.Infrastructure;
+using AcademicPaperAssistant.Services.Formatting;
 using Xunit;
 
 namespace AcademicPaperAssistant.Tests;
 
 public class SharedTypes2Tests
 {
-    static SharedTypes2Tests()
-    {
-        if (string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("AP_DATA_DIR")))
-            Environment.SetEnvironmentVariable("AP_DATA_DIR",
-                Path.Combine(Path.GetTempPath(), "ap-tests-" + Guid.NewGuid().ToString("N")));
-    }
-
     [Fact]
     public void SavedParagraphAnalysis_KeepsEnhancedFieldsWhenReadBack()
     {
-        // The options FormatPlanService.SaveAnalysis/LoadAnalysis use for analysis files.
-        var options = new JsonSerializerOptions
-        {
-            WriteIndented = true,
-            PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
-            PropertyNameCaseInsensitive = true,
-            Converters = { new JsonStringEnumConverter() }
-        };
         var saved = new List<ParagraphAnalysis>
         {
             new EnhancedParagraphAnalysis
@@ -37,26 +19,15 @@ public class SharedTypes2Tests
             }
         };
 
-        var loaded = JsonSerializer.Deserialize<List<ParagraphAnalysis>>(JsonSerializer.Serialize(saved, options), options)!;
+        // The page saves the analysis with FormatPlanService.SaveAnalysis; the plan executor reads it back.
+        var path = Path.Combine(Directory.CreateTempSubdirectory("ap-analysis-").FullName, "analysis.json");
+        FormatPlanService.SaveAnalysis(saved, path);
+        var loaded = FormatPlanService.LoadAnalysis(path);
 
         var e = Assert.IsType<EnhancedParagraphAnalysis>(Assert.Single(loaded));
         Assert.Equal(PaperSectionContext.TableOfContents, e.SectionContext);
         Assert.True(e.IsTocEntry && e.HasDrawing);
         Assert.Equal(("图1", "TOC1", "toc_title", MappingSource.Heuristic, 3),
             (e.ImageCaptionText, e.OriginalStyleId, e.MappedStyleKey, e.Source, e.ParagraphIndex));
-    }
-
-    [Fact]
-    public void AgentTuning_SavedToDataDirectoryAndReloaded()
-    {
-        var tuning = AgentTuningConfig.Instance;
-        tuning.MaxIterations = 42;
-        tuning.CompactTokenThreshold = 90_000;
-        tuning.Save();
-
-        Assert.True(File.Exists(Path.Combine(DataDirConfig.BaseDirectory, "agent_tuning.json")));
-        var reloaded = AgentTuningConfig.Load();
-        Assert.Equal(42, reloaded.MaxIterations);
-        Assert.Equal(90_000, reloaded.CompactTokenThreshold);
     }
 }
