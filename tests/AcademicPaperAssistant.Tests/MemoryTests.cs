@@ -15,8 +15,6 @@ public class MemoryTests
 
     public MemoryTests()
     {
-        if (string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("AP_DATA_DIR")))
-            Environment.SetEnvironmentVariable("AP_DATA_DIR", Directory.CreateTempSubdirectory("ap-data-").FullName);
         var dir = Directory.CreateTempSubdirectory("ap-memory-").FullName;
         _mem = new MemoryService(Path.Combine(dir, "agent_memory.db"));
         MemoryConsolidationSettings.Mode = ConsolidationMode.Auto;
@@ -343,6 +341,8 @@ public class MemoryTests
         File.WriteAllText(path, "this is not a sqlite database at all, just text that fills the header");
         var mem = new MemoryService(path);
 
+        // As on the dashboard: an operation fails on the damaged file first, then recovery runs.
+        Assert.ThrowsAny<Exception>(() => mem.Writer.Fact("before-recovery", "This save meets the damaged file."));
         Assert.True(MemoryService.TryRecover(path));
         Assert.False(File.Exists(path));
         Assert.True(mem.Writer.Fact("after-recovery", "Memory works again after the damaged file was set aside."));

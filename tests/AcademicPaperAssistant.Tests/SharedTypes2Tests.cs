@@ -9,13 +9,6 @@ namespace AcademicPaperAssistant.Tests;
 
 public class SharedTypes2Tests
 {
-    static SharedTypes2Tests()
-    {
-        if (string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("AP_DATA_DIR")))
-            Environment.SetEnvironmentVariable("AP_DATA_DIR",
-                Path.Combine(Path.GetTempPath(), "ap-tests-" + Guid.NewGuid().ToString("N")));
-    }
-
     [Fact]
     public void SavedParagraphAnalysis_KeepsEnhancedFieldsWhenReadBack()
     {
@@ -50,6 +43,7 @@ public class SharedTypes2Tests
     public void AgentTuning_SavedToDataDirectoryAndReloaded()
     {
         var tuning = AgentTuningConfig.Instance;
+        var (iterations, threshold) = (tuning.MaxIterations, tuning.CompactTokenThreshold);
         tuning.MaxIterations = 42;
         tuning.CompactTokenThreshold = 90_000;
         tuning.Save();
@@ -58,5 +52,7 @@ public class SharedTypes2Tests
         var reloaded = AgentTuningConfig.Load();
         Assert.Equal(42, reloaded.MaxIterations);
         Assert.Equal(90_000, reloaded.CompactTokenThreshold);
+        (tuning.MaxIterations, tuning.CompactTokenThreshold) = (iterations, threshold);
+        tuning.Save();
     }
 }

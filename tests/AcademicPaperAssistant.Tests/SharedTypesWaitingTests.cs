@@ -16,13 +16,6 @@ namespace AcademicPaperAssistant.Tests;
 /// <summary>SessionContext and DocumentParser: these wait for PermissionPolicy and PdfTextExtractor to build.</summary>
 public class SharedTypesWaitingTests
 {
-    static SharedTypesWaitingTests()
-    {
-        if (string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("AP_DATA_DIR")))
-            Environment.SetEnvironmentVariable("AP_DATA_DIR",
-                Path.Combine(Path.GetTempPath(), "ap-tests-" + Guid.NewGuid().ToString("N")));
-    }
-
     // ── SessionContext ──
 
     private static async Task<(string? id, bool unattended, string? project)> RunTurnAsync(string sessionId, bool scheduled)

@@ -12,12 +12,6 @@ public class SkillsMcpTests
 {
     private static readonly string RepoRoot = FindRepoRoot();
 
-    public SkillsMcpTests()
-    {
-        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("AP_DATA_DIR")))
-            Environment.SetEnvironmentVariable("AP_DATA_DIR", Directory.CreateTempSubdirectory("ap-data-").FullName);
-    }
-
     private static string FindRepoRoot()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);

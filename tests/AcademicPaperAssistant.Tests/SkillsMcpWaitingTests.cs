@@ -14,8 +14,6 @@ public class SkillsMcpWaitingTests
 {
     public SkillsMcpWaitingTests()
     {
-        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("AP_DATA_DIR")))
-            Environment.SetEnvironmentVariable("AP_DATA_DIR", Directory.CreateTempSubdirectory("ap-data-").FullName);
         SkillRegistry.Initialize();
     }
 

@@ -542,6 +542,8 @@ public static class MemoryDb
         }
 
         // 删掉库文件及其 WAL/SHM,下次打开时重建。
+        // Pooled connections still hold the damaged file open; drop them so the rebuilt file is used.
+        SqliteConnection.ClearAllPools();
         var removeFailures = new List<string>();
         foreach (var suffix in new[] { "", "-wal", "-shm" })
         {
