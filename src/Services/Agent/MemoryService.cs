@@ -535,6 +535,9 @@ public class MemoryService
             () => MemoryEmbeddingIndex.Backfill(), "记忆向量回填", TimeSpan.FromMinutes(2));
         Infrastructure.BackgroundScheduler.Register("memory.snapshot", TimeSpan.FromDays(1),
             () => MemoryDb.BackupSnapshot(), "记忆库快照", TimeSpan.FromMinutes(10));
+        // The recall rerank hook is switched on only when the local rerank model's files are present.
+        if (RerankService.AssetsPresent)
+            MemoryRerankHook.Rerank = (query, docs) => RerankService.Rerank(query, docs) is { Success: true, Scores: { } s } ? (true, s) : (false, Array.Empty<float>());
     }
 
     private static string Truncate(string? text, int maxLen)
