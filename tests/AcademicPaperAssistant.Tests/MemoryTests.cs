@@ -15,6 +15,9 @@ public class MemoryTests
 
     public MemoryTests()
     {
+        // The embedding worker writes by id into whichever file MemoryDb points at: let the previous
+        // test's jobs finish before the path moves, or they land in (or fail on) this test's file.
+        Assert.True(MemoryEmbeddingIndex.WaitForIdleAsync().GetAwaiter().GetResult());
         var dir = Directory.CreateTempSubdirectory("ap-memory-").FullName;
         _mem = new MemoryService(Path.Combine(dir, "agent_memory.db"));
         MemoryConsolidationSettings.Mode = ConsolidationMode.Auto;
