@@ -15,6 +15,9 @@ public class MemoryTests
 
     public MemoryTests()
     {
+        // The embedding worker writes by id into whichever file MemoryDb points at: let the previous
+        // test's jobs finish before the path moves, or they land in (or fail on) this test's file.
+        Assert.True(MemoryEmbeddingIndex.WaitForIdleAsync().GetAwaiter().GetResult());
         var dir = Directory.CreateTempSubdirectory("ap-memory-").FullName;
         _mem = new MemoryService(Path.Combine(dir, "agent_memory.db"));
         MemoryConsolidationSettings.Mode = ConsolidationMode.Auto;
@@ -341,6 +344,8 @@ public class MemoryTests
         File.WriteAllText(path, "this is not a sqlite database at all, just text that fills the header");
         var mem = new MemoryService(path);
 
+        // As on the dashboard: an operation fails on the damaged file first, then recovery runs.
+        Assert.ThrowsAny<Exception>(() => mem.Writer.Fact("before-recovery", "This save meets the damaged file."));
         Assert.True(MemoryService.TryRecover(path));
         Assert.False(File.Exists(path));
         Assert.True(mem.Writer.Fact("after-recovery", "Memory works again after the damaged file was set aside."));
