@@ -472,17 +472,8 @@ public partial class AgentRuntime
 
             // 统一预执行流水线：guard/interceptor 关注点分离。
             var oldLevel = _permissionPolicy.CurrentLevel;
-            var fp = new ToolPipeline(
-                new IToolGuard[]
-                {
-                    new CircuitBreakerGuard(n => trippedTools.Contains(n)),
-                    new SkillAllowlistGuard(n => IsToolAllowed(n)),
-                },
-                new IToolInterceptor[]
-                {
-                    new PermissionInterceptor(_permissionPolicy, asyncPrompter, () => new PermissionDecisionDetail()),
-                    new HookInterceptor(_hookRunner),
-                });
+            var fp = BuildPreExecutionPipeline(trippedTools, asyncPrompter);
+            var target = ResolveDispatchTarget(toolName, toolInput);
 
             var invocation = new ToolInvocation(
                 tc.Id,
@@ -494,8 +485,8 @@ public partial class AgentRuntime
                 turn,
                 batchIndex,
                 false,
-                ResolveDispatchTarget(toolName, toolInput).Name,
-                ResolveDispatchTarget(toolName, toolInput).ArgumentsJson);
+                target.Name,
+                target.ArgumentsJson);
 
             var pre = await fp.CheckAsync(invocation, _ct).ConfigureAwait(false);
             if (_permissionPolicy.CurrentLevel != oldLevel)
@@ -794,21 +785,12 @@ public partial class AgentRuntime
             }
 
             var oldLevel = _permissionPolicy.CurrentLevel;
-            var fp = new ToolPipeline(
-                new IToolGuard[]
-                {
-                    new CircuitBreakerGuard(n => trippedTools.Contains(n)),
-                    new SkillAllowlistGuard(n => IsToolAllowed(n)),
-                },
-                new IToolInterceptor[]
-                {
-                    new PermissionInterceptor(_permissionPolicy, asyncPrompter, () => new PermissionDecisionDetail()),
-                    new HookInterceptor(_hookRunner),
-                });
+            var fp = BuildPreExecutionPipeline(trippedTools, asyncPrompter);
+            var target = ResolveDispatchTarget(toolName, toolInput);
             var invocation = new ToolInvocation(
                 tc.Id, null, toolName, toolName, toolInput,
                 ChatAgentToolService.CurrentSessionId ?? "", turn, batchIndex, _isBatchMode,
-                ResolveDispatchTarget(toolName, toolInput).Name, ResolveDispatchTarget(toolName, toolInput).ArgumentsJson);
+                target.Name, target.ArgumentsJson);
 
             var pre = await fp.CheckAsync(invocation, ct).ConfigureAwait(false);
             if (_permissionPolicy.CurrentLevel != oldLevel)
@@ -945,6 +927,21 @@ public partial class AgentRuntime
     }
 
     /// <summary>tool_call 包装层解包：守卫与权限按内层工具名与参数判定（见 PermissionInterceptor）。</summary>
+    /// <summary>The pre-execution checks every tool call passes, in the parallel and the sequential path alike.</summary>
+    private ToolPipeline BuildPreExecutionPipeline(HashSet<string> trippedTools,
+        Func<PermissionRequest, Task<PermissionElevationChoice>>? asyncPrompter) =>
+        new(
+            new IToolGuard[]
+            {
+                new CircuitBreakerGuard(n => trippedTools.Contains(n)),
+                new SkillAllowlistGuard(n => IsToolAllowed(n)),
+            },
+            new IToolInterceptor[]
+            {
+                new PermissionInterceptor(_permissionPolicy, asyncPrompter, () => new PermissionDecisionDetail()),
+                new HookInterceptor(_hookRunner),
+            });
+
     private static (string Name, string ArgumentsJson) ResolveDispatchTarget(string toolName, string toolInput)
     {
         if (toolName != "tool_call") return (toolName, toolInput);
