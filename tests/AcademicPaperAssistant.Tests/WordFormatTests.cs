@@ -341,17 +341,7 @@ public class WordFormatAnalysisTests : IClassFixture<AiServerFixture>
     [Fact]
     public async Task ParagraphAnalysis_MapsEveryParagraph_FallingBackToRulesWhenTheAiAnswerCannotBeRead()
     {
-        var settings = ApiSettings.Load();
-        if (!settings.IsCustomMode)
-        {
-            settings.KeySource = ApiSettings.ModeCustom;
-            settings.Save();
-        }
-        AiProviderFactory.Register(new OpenAiProvider(new ProviderConfig
-        {
-            Id = "custom-1", DisplayName = "本机服务", BaseUrl = _server.Open.BaseUrl,
-            SelectedModel = AiServerFixture.Model, Protocol = ApiProtocolType.OpenAiChat, MaxContextTokens = 2048,
-        }), asDefault: true);
+        WritingTests.UseStandIn(_server);
 
         using var paperFactory = new WordFormatTests();
         var (analyses, _) = await PaperAnalysisService.AnalyzeParagraphsAsync(paperFactory.MakePaper(), new PaperFormatSpecification());
