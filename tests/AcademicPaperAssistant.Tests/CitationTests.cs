@@ -136,7 +136,7 @@ public class CitationTests : IClassFixture<ScholarApiFixture>
             "[1] A. First[J]. J, 2001.", "[2] B. Second[J]. J, 2002.", "[3] C. Third[J]. J, 2003.",
             "[4] D. Fourth[J]. J, 2004.", "[5] E. Fifth[J]. J, 2005.");
         var service = new CitationFormattingService();
-        var settings = new CitationFormatSettings { MarkerStyle = "None" };
+        var settings = new CitationFormatSettings { MarkerStyle = "None", ConsecutiveConnector = "~" };
 
         var analysis = WordCitationParser.Parse(path);
         Assert.Empty(service.DetectCitations(analysis).Warnings);
@@ -144,7 +144,8 @@ public class CitationTests : IClassFixture<ScholarApiFixture>
 
         var paragraphs = Paragraphs(output);
         // Renumbered by first appearance: 5 becomes 4 and 4 becomes 5, and the list follows.
-        Assert.Equal("已有多项研究[1-3]。后续工作[4]与[5]。", paragraphs[0]);
+        // The run of three is joined with the connector the page chose.
+        Assert.Equal("已有多项研究[1~3]。后续工作[4]与[5]。", paragraphs[0]);
         Assert.StartsWith("[4] E. Fifth", paragraphs[5]);
         Assert.StartsWith("[5] D. Fourth", paragraphs[6]);
     }

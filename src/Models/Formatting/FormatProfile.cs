@@ -195,6 +195,7 @@ namespace AcademicPaperAssistant.Models.Formatting
         public string? Brackets { get; set; }
         public string? Ordering { get; set; }
         public bool? CompressConsecutive { get; set; }
+        public string? ConsecutiveConnector { get; set; }
         public string? BibliographyStyle { get; set; }
     }
 

@@ -325,7 +325,8 @@ public class CitationFormattingService : IFeatureService
                         _ => "square"
                     },
                     Ordering = "appearance",
-                    CompressConsecutive = settings.CompressConsecutive
+                    CompressConsecutive = settings.CompressConsecutive,
+                    ConsecutiveConnector = settings.ConsecutiveConnector
                 }
             };
 

@@ -283,7 +283,7 @@ public static class NumericCitationRenderer
                 _ => ("[", "]"),
             };
             _compress = citations.CompressConsecutive ?? true;
-            _connector = "-";
+            _connector = citations.ConsecutiveConnector ?? "-";
         }
 
         public string Format(IReadOnlyList<int> numbers)
