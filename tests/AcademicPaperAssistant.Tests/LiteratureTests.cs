@@ -116,7 +116,7 @@ public class LiteratureTests : IClassFixture<LiteratureLibraryFixture>, IClassFi
     }
 
     [Fact]
-    public async Task ExportRis_ThenImportIt_GivesTheSameTitles()
+    public async Task ExportRis_ThenImportIt_GivesTheSameTitles_AndBibTeXExportReadsThem()
     {
         var titles = new[] { "Coral Reef Acoustics and Fish Settlement", "Soil Carbon Fluxes in Boreal Peatlands" };
         var bib = Path.Combine(_library.Dir, "roundtrip.bib");
@@ -137,6 +137,11 @@ public class LiteratureTests : IClassFixture<LiteratureLibraryFixture>, IClassFi
         var items = await Task.WhenAll(back.Items.Select(i => Service.GetAsync(i.ItemId)));
         Assert.Equal(titles, items.Select(i => i!.Title).Order());
         Assert.Equal("10.5555/reef.2018.7", items.Single(i => i!.Year == "2018")!.Doi);
+
+        // The RIS-imported authors come out joined by "and", and no raw RIS tag comes out as a field.
+        var bibBack = await Service.ExportBibTeXAsync(items.Select(i => i!.Id).ToList());
+        Assert.Contains("author = {Virtanen, Eero and Berg, Lena},", bibBack);
+        Assert.DoesNotMatch(@"(?m)^\s+[a-z][a-z0-9] = ", bibBack);
     }
 
     [Fact]

@@ -1723,7 +1723,7 @@ public sealed class LiteratureService
             if (!System.Text.RegularExpressions.Regex.IsMatch(entryType, "^[a-z]+$")) entryType = "misc";
             // 导入时保存的原始字段优先；编辑后覆盖旧应用字段，清空后删除该字段。
             SetField(fields, "title", item.Title);
-            SetField(fields, "author", item.Authors);
+            SetField(fields, "author", string.Join(" and ", SplitAuthors(item.Authors)));
             SetField(fields, "year", item.Year);
             // For article, the app's Journal replaces the stored journal. Other types get
             // booktitle only when the import brought none, so an imported booktitle survives edits
@@ -1753,7 +1753,7 @@ public sealed class LiteratureService
             sb.Append('@').Append(entryType).Append('{').Append(key).AppendLine(",");
             var written = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Known fields come first in this fixed order. The rest follow in stored order with
-            // their names lowercased.
+            // their names lowercased, except the raw tags a RIS import stored.
             foreach (string name in PreferredBibFieldOrder)
                 if (fields.TryGetValue(name, out var value) && !string.IsNullOrWhiteSpace(value))
                 {
@@ -1761,7 +1761,7 @@ public sealed class LiteratureService
                     written.Add(name);
                 }
             foreach (var pair in fields)
-                if (!written.Contains(pair.Key) && !string.IsNullOrWhiteSpace(pair.Value))
+                if (!written.Contains(pair.Key) && !string.IsNullOrWhiteSpace(pair.Value) && item.Source != "ris")
                     AppendField(sb, pair.Key.ToLowerInvariant(), pair.Value);
             sb.AppendLine("}");
             sb.AppendLine();
