@@ -254,8 +254,12 @@ public class KnowledgeBaseTests : IClassFixture<AiServerFixture>
             var body = new StringContent(
                 "{\"title\":\"Kookaburra calls\",\"url\":\"https://example.org/kookaburra\",\"content\":\"Kookaburras laugh at dawn to mark territory.\"}",
                 Encoding.UTF8, "application/json");
-            var resp = await http.PostAsync("http://localhost:9876/kb/add", body);
+            // Shaped like the shipped extension's popup.js request.
+            var fromPopup = new HttpRequestMessage(HttpMethod.Post, "http://localhost:9876/kb/add") { Content = body };
+            fromPopup.Headers.Add("Origin", "chrome-extension://abcdefghijklmnopabcdefghijklmnop");
+            var resp = await http.SendAsync(fromPopup);
             Assert.Equal(HttpStatusCode.OK, resp.StatusCode);
+            Assert.StartsWith("已添加", System.Text.Json.JsonDocument.Parse(await resp.Content.ReadAsStringAsync()).RootElement.GetProperty("message").GetString());
             Assert.Contains(Kb.GetItems(), i => i.Title == "Kookaburra calls" && i.Content.Contains("dawn"));
 
             var fromWeb = new HttpRequestMessage(HttpMethod.Post, "http://localhost:9876/kb/add")
@@ -266,6 +270,27 @@ public class KnowledgeBaseTests : IClassFixture<AiServerFixture>
             Assert.Equal(HttpStatusCode.Forbidden, (await http.SendAsync(fromWeb)).StatusCode);
         }
         finally { api.Stop(); }
+    }
+
+    [Fact]
+    public void ExtensionInstaller_CopiesShippedExtension_WithKeyInManifest()
+    {
+        // The installer copies into LocalApplicationData (XDG_DATA_HOME here), read once on first use.
+        var old = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        var home = NewDir();
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        // On Linux the registry step then fails; the files are copied before it.
+        var (_, message) = BrowserExtensionInstaller.Install();
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", old);
+
+        Assert.DoesNotContain("未找到扩展源目录", message);
+        var dir = Path.Combine(home, "LiaoWangTa", "BrowserExtension");
+        var manifest = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "manifest.json"))).RootElement;
+        Assert.Equal(3, manifest.GetProperty("manifest_version").GetInt32());
+        Assert.Equal("瞭望塔科研", manifest.GetProperty("name").GetString());
+        Assert.False(string.IsNullOrEmpty(manifest.GetProperty("key").GetString()));
+        Assert.True(File.Exists(Path.Combine(dir, manifest.GetProperty("action").GetProperty("default_popup").GetString()!)));
+        Assert.True(File.Exists(Path.Combine(dir, "popup.js")));
     }
 
     [Fact]
