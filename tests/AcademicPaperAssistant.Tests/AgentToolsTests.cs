@@ -75,6 +75,69 @@ public class AgentToolsTests
     }
 
     [Fact]
+    public async Task FsLsAndRunScript_WithoutAPath_UseTheWorkspaceAndTheActiveProject()
+    {
+        var project = await NewProjectAsync();
+        // fs_ls lists the folder fs_glob and fs_grep search, which holds the project's folder.
+        Assert.Contains(project, await Run("fs_ls", new { mode = "flat" }));
+        await Run("fs_write", new { filepath = "exp.py", content = "print('hi')" });
+        Assert.Contains("✅ 脚本文件", await Run("run_script", new { command = "exp.py" }));
+    }
+
+    [Fact]
+    public async Task FsVersionsDiff_WithoutA_ComparesTheEarliestSnapshot()
+    {
+        await NewProjectAsync();
+        await Run("fs_write", new { filepath = "v.md", content = "first" });
+        await Run("fs_write", new { filepath = "v.md", content = "second" });
+        var diff = await Run("fs_versions", new { filepath = "v.md", action = "diff" });
+        Assert.Contains("v001 → current", diff);
+        Assert.Contains("first → second", diff);
+    }
+
+    [Fact]
+    public async Task NotebookEdit_ReplacesACell_AndKeepsTheNotebookValid()
+    {
+        var project = await NewProjectAsync();
+        var path = Path.Combine(WorkspaceService.GetWorkspaceDir(), project, "nb.ipynb");
+        File.WriteAllText(path, """
+            {"cells": [{"cell_type": "code", "source": ["a = 1\n", "print(a)"], "metadata": {}, "outputs": [], "execution_count": null},
+                       {"cell_type": "markdown", "source": ["# 结果"], "metadata": {}}],
+             "metadata": {"kernelspec": {"name": "python3"}}, "nbformat": 4, "nbformat_minor": 5}
+            """);
+        var result = await Run("notebook_edit", new { notebook_path = path, cell_index = 0, new_source = "b = 2", edit_mode = "replace" });
+        Assert.Contains("已更新", result);
+
+        using var doc = JsonDocument.Parse(File.ReadAllText(path));
+        var cells = doc.RootElement.GetProperty("cells");
+        Assert.Equal(new[] { "b = 2" }, cells[0].GetProperty("source").EnumerateArray().Select(e => e.GetString()));
+        Assert.Equal("# 结果", cells[1].GetProperty("source")[0].GetString());
+        Assert.Equal("python3", doc.RootElement.GetProperty("metadata").GetProperty("kernelspec").GetProperty("name").GetString());
+        Assert.Equal(4, doc.RootElement.GetProperty("nbformat").GetInt32());
+    }
+
+    [Fact]
+    public async Task ScheduleAdd_TakesTheOfferedArguments_ReportsAnUnparsedTime_AndIsReachedThroughToolCall()
+    {
+        var id = Guid.NewGuid().ToString("N")[..6];
+        try
+        {
+            Assert.Contains("已创建", await Run("schedule_add", new { name = "every-" + id, prompt = "汇总新文献", interval_minutes = 30 }));
+            Assert.Equal(TimeSpan.FromMinutes(30), AgentScheduler.Get("every-" + id)!.Interval);
+
+            var viaToolCall = await Run("tool_call", new { name = "schedule_add", arguments = new { name = "cron-" + id, prompt = "周报", cron = "0 9 * * 1", enabled = false } });
+            Assert.Contains("已创建", viaToolCall);
+            Assert.False(AgentScheduler.Get("cron-" + id)!.Enabled);
+
+            Assert.Contains("无法解析触发时间", await Run("schedule_add", new { name = "bad-" + id, prompt = "x", cron = "whenever" }));
+        }
+        finally
+        {
+            foreach (var prefix in new[] { "every-", "cron-", "bad-" }) AgentScheduler.Remove(prefix + id);
+        }
+    }
+
+    [Fact]
     public async Task ProjectCreate_ThenProjectSwitch_ChangesTheActiveProject()
     {
         var first = await NewProjectAsync();

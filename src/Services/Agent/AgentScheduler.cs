@@ -117,7 +117,7 @@ public static class AgentScheduler
         }, "Agent 定时任务调度");
     }
 
-    public static ScheduledAgentTask Add(string name, string prompt, string sessionId, TimeSpan interval, string? cronExpression = null)
+    public static ScheduledAgentTask Add(string name, string prompt, string sessionId, TimeSpan interval, string? cronExpression = null, bool enabled = true)
     {
         lock (_lock)
         {
@@ -130,7 +130,7 @@ public static class AgentScheduler
                 Name = name, Prompt = prompt, SessionId = sessionId,
                 Interval = interval, CronExpression = cronExpression ?? "",
                 NextRunAt = interval > TimeSpan.Zero ? now + interval : NextCron(cronExpression ?? "", now),
-                CreatedAt = now, Enabled = true
+                CreatedAt = now, Enabled = enabled
             };
             _tasks.Add(task);
             // DateTime.MaxValue is the sentinel for "no trigger time". GetSummary shows it as "—"

@@ -406,6 +406,10 @@ public static class ChatAgentToolService
                             return await handler.ExecuteAsync(effectiveName, args, provider, ct);
                     }
 
+                    // The scheduler tools live in the built-in switch at the end, as a direct call reaches them.
+                    if (effectiveName is "schedule_add" or "schedule_list" or "schedule_remove")
+                        return await ExecuteAsync(effectiveName, argumentsJson ?? "{}", provider, ct);
+
                     // MCP and registry calls get a loosely typed dictionary, unlike the
                     // JsonElement args used by handlers.
                     var arguments = JsonSerializer.Deserialize<Dictionary<string, object>>(argumentsJson ?? "{}") ?? new();
@@ -808,7 +812,10 @@ public static class ChatAgentToolService
         var prompt = GetStr(args, "prompt");
         if (string.IsNullOrWhiteSpace(prompt)) return "错误: prompt 不能为空";
 
-        var interval = GetStr(args, "interval") ?? "";
+        // The schema offers cron or interval_minutes; interval stays for the forms the description names.
+        var minutes = GetInt(args, "interval_minutes");
+        var interval = GetStr(args, "interval") ?? GetStr(args, "cron") ?? (minutes > 0 ? $"every {minutes}min" : "");
+        var enabled = !string.Equals(GetStr(args, "enabled"), "false", StringComparison.OrdinalIgnoreCase);
         if (string.IsNullOrWhiteSpace(interval))
             return "错误: interval 不能为空。如 every 2h / 0 8 * * *";
 
@@ -833,17 +840,17 @@ public static class ChatAgentToolService
                 "d" or "day" => TimeSpan.FromDays(num),
                 _ => TimeSpan.FromHours(1),
             };
-            AgentScheduler.Add(name!, prompt, sessionId, interval: ts);
+            AgentScheduler.Add(name!, prompt, sessionId, interval: ts, enabled: enabled);
         }
         else
         {
-            AgentScheduler.Add(name!, prompt, sessionId, TimeSpan.Zero, cronExpression: interval);
+            AgentScheduler.Add(name!, prompt, sessionId, TimeSpan.Zero, cronExpression: interval, enabled: enabled);
         }
 
-        var task = AgentScheduler.Get(name!);
-        // A next run of DateTime.MaxValue is shown as a one-off task.
-        var next = task?.NextRunAt == DateTime.MaxValue ? "一次性" : task?.NextRunAt.ToString("MM-dd HH:mm");
-        return $"✅ 定时任务 '{name}' 已创建。下次执行: {next}";
+        var task = AgentScheduler.Get(name!)!;
+        // No next run means the scheduler could not parse the time and stored the task disabled with its warning.
+        if (task.NextRunAt == DateTime.MaxValue) return task.LastResult ?? "";
+        return $"✅ 定时任务 '{name}' 已创建。下次执行: {task.NextRunAt:MM-dd HH:mm}";
     }
 
     internal static string HandleScheduleList(Dictionary<string, JsonElement> args)

@@ -874,7 +874,7 @@ namespace AcademicPaperAssistant.Services.Agent.Tools
             }
             else
             {
-                dir = AllowedRootPath ?? Environment.CurrentDirectory;
+                dir = AllowedRootPath ?? WorkspaceService.GetWorkspaceDir();
             }
 
             if (!Directory.Exists(dir))

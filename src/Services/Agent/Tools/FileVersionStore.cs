@@ -133,20 +133,20 @@ public static class FileVersionStore
         return File.Exists(sp) ? (File.ReadAllLines(sp, Encoding.UTF8), $"v{e.seq:D3}") : null;
     }
 
-    /// <summary>两版本文本差异摘要（行级）。a 缺省=current，无效时退回最早快照；b 缺省=current。</summary>
+    /// <summary>两版本文本差异摘要（行级）。a 缺省或无效时=最早快照；b 缺省=current。</summary>
     public static string Diff(string path, string? a, string? b, int maxChanges = 30)
     {
         var ext = Path.GetExtension(path);
         if (BinaryVersionedExt.Contains(ext))
             return Path.GetFileName(path) + " 是图片等二进制文件，不做逐行对比。被覆盖的原件用 fs_versions action=restore 传 version 找回（覆盖前已自动快照）";
         b ??= "current";
-        (string[] lines, string label)? A = ResolveVersion(path, string.IsNullOrWhiteSpace(a) ? "" : a!);
+        (string[] lines, string label)? A = string.IsNullOrWhiteSpace(a) ? null : ResolveVersion(path, a!);
         if (A == null)
         {
             var idx = LoadIndex(DirFor(path));
             if (idx.Count == 0) return "该文件尚无版本快照，无法对比（快照在覆写前自动保存）";
-            // If a does not resolve, the comparison falls back to the oldest entry still kept.
-            A = ResolveVersion(path, idx[0].seq.ToString());                      // a 无效 → 最早快照
+            // If a is missing or does not resolve, the comparison falls back to the oldest entry still kept.
+            A = ResolveVersion(path, idx[0].seq.ToString());                      // a 缺省/无效 → 最早快照
         }
         var B = ResolveVersion(path, b);
         if (B == null) return $"版本引用无效（a={a} / b={b}），用 fs_versions action=list 查看可用版本号";

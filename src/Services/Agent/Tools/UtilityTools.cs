@@ -92,28 +92,11 @@ public class UtilityTools : IToolHandler
                     newCells.Add(new { cell_type = cellType, source = newSource.Split('\n').ToList(), metadata = new { }, execution_count = (int?)null, outputs = new List<object>() });
                     break;
             }
-            // 重新构建并保存
-            var sb = new StringBuilder();
-            sb.AppendLine("{");
-            sb.AppendLine("  \"cells\": [");
-            for (int i = 0; i < cells.Count; i++)
-            {
-                if (mode == "replace" && i == cellIdx) sb.Append("    " + JsonSerializer.Serialize(newCells[0]));
-                else if (mode == "insert" && i == cellIdx) sb.Append("    " + JsonSerializer.Serialize(newCells[0]));
-                else sb.Append("    " + JsonSerializer.Serialize(cells[i]));
-                if (i < cells.Count - 1) sb.AppendLine(",");
-                else sb.AppendLine();
-            }
-            sb.AppendLine("  ],");
-            // 保留原来的其他属性
-            var rest = json;
-            var cellsEnd = rest.IndexOf("\"cells\"");
-            var idx = cellsEnd + 8;
-            var afterCells = rest.Substring(idx);
-            var cBrac = afterCells.IndexOf(']');
-            if (cBrac >= 0) sb.Append(afterCells.Substring(cBrac + 1));
+            // 重新构建并保存：只换 cells，保留原来的其他属性
+            var notebook = System.Text.Json.Nodes.JsonNode.Parse(json)!;
+            notebook["cells"] = JsonSerializer.SerializeToNode(cells.Select((c, i) => mode != "delete" && i == cellIdx ? newCells[0] : c));
             FileVersionStore.SnapshotIfVersioned(nbPath, "notebook_edit");
-            File.WriteAllText(nbPath, sb.ToString());
+            File.WriteAllText(nbPath, notebook.ToJsonString(new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
             WriteLedger.Record(nbPath, "notebook_edit");
             return $"Notebook 已更新: {nbPath} (单元格 {cellIdx} {mode})";
         }
@@ -254,7 +237,7 @@ public class UtilityTools : IToolHandler
     private static async Task<string> HandleRunScript(Dictionary<string, JsonElement> args)
     {
         var workDir = ChatAgentToolService.GetStr(args, "path");
-        if (string.IsNullOrWhiteSpace(workDir)) workDir = Features.WorkspaceService.GetWorkspaceDir();
+        if (string.IsNullOrWhiteSpace(workDir)) workDir = FileSystemReadTools.GetEffectiveRoot();
         workDir = Path.GetFullPath(workDir);
         var scriptFile = ChatAgentToolService.GetStr(args, "command") ?? "";
         var mode = ChatAgentToolService.GetStr(args, "mode") ?? "preview";
