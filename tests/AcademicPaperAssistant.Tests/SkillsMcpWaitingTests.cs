@@ -53,6 +53,50 @@ public class SkillsMcpWaitingTests
     }
 
     [Fact]
+    public async Task SkillAllowedTools_AreGranted_AndOnceDisabledTheSkillIsNotMatchedListedOrActivated()
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(Directory.CreateTempSubdirectory("ap-skill-").FullName, "lab-notebook")).FullName;
+        File.WriteAllText(Path.Combine(dir, "SKILL.md"),
+            "---\nname: lab-notebook\ndisplay_name: 实验记录\ndescription: 整理实验记录\nallowed-tools: [fs_read, recall_memory]\n---\n按日期整理。\n");
+        Assert.NotNull(await SkillInstallerService.Instance.InstallFromUrlAsync(dir, null));
+        const string message = "lab notebook lab notebook 实验记录";
+        try
+        {
+            Assert.StartsWith("## 已激活技能", SkillRegistry.ActivateSkillAndApplyAllowlist("lab-notebook"));
+            Assert.Equal(new[] { "fs_read", "recall_memory" }, SkillRegistry.LastActivatedAllowedTools);
+            Assert.Contains(await SkillMatcher.MatchAsync(message), m => m.SkillName == "lab-notebook");
+
+            // The skill page's 禁用: flip IsEnabled, save the state file and notify.
+            var skill = SkillRegistry.FindAgentSkill("lab-notebook")!;
+            skill.IsEnabled = false;
+            SkillRegistry.UpdateSkillState(skill);
+            SkillRegistry.NotifySkillsChanged();
+
+            Assert.DoesNotContain(await SkillMatcher.MatchAsync(message), m => m.SkillName == "lab-notebook");
+            Assert.DoesNotContain("lab-notebook", SkillRegistry.GetSkillList());
+            Assert.StartsWith("未找到", SkillRegistry.ActivateSkillAndApplyAllowlist("lab-notebook"));
+        }
+        finally
+        {
+            await SkillRegistry.UninstallSkillAsync("lab-notebook");
+        }
+    }
+
+    [Fact]
+    public async Task SkillFolder_RefusedForItsManifest_SaysWhy()
+    {
+        var root = Directory.CreateTempSubdirectory("ap-skill-").FullName;
+        var empty = Directory.CreateDirectory(Path.Combine(root, "empty")).FullName;
+        Assert.Null(await SkillInstallerService.Instance.IngestFromDirectoryAsync(empty));
+        Assert.Contains("未找到 SKILL.md", SkillInstallerService.LastInstallError);
+
+        var unnamed = Directory.CreateDirectory(Path.Combine(root, "unnamed")).FullName;
+        File.WriteAllText(Path.Combine(unnamed, "SKILL.md"), "---\ndescription: 无名技能\n---\nx\n");
+        Assert.Null(await SkillInstallerService.Instance.IngestFromDirectoryAsync(unnamed));
+        Assert.Contains("缺少 name", SkillInstallerService.LastInstallError);
+    }
+
+    [Fact]
     public async Task SkillZip_WithAParentDirectoryEntry_IsRefusedBeforeExtraction()
     {
         var work = Directory.CreateTempSubdirectory("ap-zip-").FullName;

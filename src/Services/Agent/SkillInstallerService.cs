@@ -1620,29 +1620,34 @@ public class SkillInstallerService : IDisposable
     /// <summary>从本地 Skill 目录导入技能（复制到 skills/ 并注册）</summary>
     public async Task<AgentSkillInfo?> IngestFromDirectoryAsync(string sourceDir, IProgress<string>? progress = null)
     {
+        LastInstallError = null;
         var manifestPath = Path.Combine(sourceDir, "SKILL.md");
         if (!File.Exists(manifestPath))
         {
-            Log("error", $"目录中未找到 SKILL.md: {sourceDir}");
+            LastInstallError = $"目录中未找到 SKILL.md: {sourceDir}";
+            Log("error", LastInstallError);
             return null;
         }
 
         var manifest = SkillRegistry.ParseSkillMd(manifestPath);
         if (manifest == null)
         {
-            Log("error", "SKILL.md 解析失败");
+            LastInstallError = "SKILL.md 解析失败";
+            Log("error", LastInstallError);
             return null;
         }
 
         if (string.IsNullOrWhiteSpace(manifest.Name))
         {
-            Log("error", "SKILL.md 中缺少 name 字段");
+            LastInstallError = "SKILL.md 中缺少 name 字段";
+            Log("error", LastInstallError);
             return null;
         }
 
         if (!SkillSourcePolicy.IsSafeSkillName(manifest.Name))
         {
-            Log("error", "SKILL.md 的 name 不是安全的单段目录名: " + manifest.Name);
+            LastInstallError = "SKILL.md 的 name 不是安全的单段目录名: " + manifest.Name;
+            Log("error", LastInstallError);
             return null;
         }
 
@@ -1650,7 +1655,8 @@ public class SkillInstallerService : IDisposable
         var dirError = SkillSourcePolicy.ValidateDirectoryTree(sourceDir);
         if (dirError is not null)
         {
-            Log("error", dirError);
+            LastInstallError = dirError;
+            Log("error", LastInstallError);
             return null;
         }
 

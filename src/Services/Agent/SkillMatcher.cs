@@ -122,6 +122,8 @@ namespace AcademicPaperAssistant.Services.Agent
             foreach (var kv in SkillRegistry.AgentSkills)
             {
                 var info = kv.Value;
+                // 技能管理页禁用的技能不参与匹配
+                if (!info.IsEnabled) continue;
                 var name = info.Manifest.Name;
                 var display = info.Manifest.DisplayName ?? name;
                 var desc = info.Manifest.Description ?? "";
@@ -139,12 +141,12 @@ namespace AcademicPaperAssistant.Services.Agent
             }
 
             // These entries are keyed by dictionary key, not manifest name. A name already taken
-            // by an agent skill is skipped, and that comparison is case-sensitive.
+            // by an agent skill, or disabled with it, is skipped, and that comparison is case-sensitive.
             foreach (var kv in SkillRegistry.Skills)
             {
                 var name = kv.Key;
                 var skill = kv.Value;
-                if (!_skillKeywords.ContainsKey(name))
+                if (!_skillKeywords.ContainsKey(name) && !SkillRegistry.IsDisabled(name))
                 {
                     var display = skill.DisplayName ?? name;
                     var desc = skill.Description ?? "";

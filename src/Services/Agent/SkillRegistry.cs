@@ -450,7 +450,7 @@ namespace AcademicPaperAssistant.Services.Agent
 
             // allowed-tools 兼容非 flow 的逗号列表(常见手写风格): [a, b] 与 a, b 均可解析
             yamlBlock = System.Text.RegularExpressions.Regex.Replace(
-                yamlBlock, @"^allowed-tools:\s*(?!\[)(.+?)\s*$",
+                yamlBlock, @"^allowed-tools:[ \t]*(?![\[ \t])(.+?)\s*$",
                 "allowed-tools: [$1]", System.Text.RegularExpressions.RegexOptions.Multiline);
 
             try
@@ -590,6 +590,9 @@ namespace AcademicPaperAssistant.Services.Agent
                 s.Manifest.Name.ToLower().Contains(lower));
         }
 
+        /// <summary>技能管理页禁用的目录型技能；同名的简化技能条目随之禁用。</summary>
+        internal static bool IsDisabled(string name) => _agentSkills.TryGetValue(name, out var info) && !info.IsEnabled;
+
         /// <summary>
         /// 获取所有 Agent 技能的显示状态列表
         /// </summary>
@@ -679,6 +682,7 @@ namespace AcademicPaperAssistant.Services.Agent
             var lines = new List<string> { "## 可用技能\n" };
             foreach (var (_, skill) in _simpleSkills)
             {
+                if (IsDisabled(skill.Name)) continue;
                 // A display name that differs from the name shows both, for example
                 // "文档写作(LaTeX写作)".
                 var displayName = string.IsNullOrWhiteSpace(skill.DisplayName) ? skill.Name : $"{skill.DisplayName}({skill.Name})";
@@ -705,11 +709,11 @@ namespace AcademicPaperAssistant.Services.Agent
             // An agent skill takes precedence over a simple skill that matches the same name.
             if (agentSkill != null)
             {
-                return BuildAgentSystemPrompt(agentSkill);
+                return agentSkill.IsEnabled ? BuildAgentSystemPrompt(agentSkill) : $"未找到可用技能 '{skillName}'：该技能已在技能管理页禁用";
             }
 
             var skill = Find(skillName);
-            if (skill != null)
+            if (skill != null && !IsDisabled(skill.Name))
             {
                 return $"## 已激活技能: {skill.Name}\n{skill.Description}\n\n{skill.SystemPrompt}";
             }
