@@ -133,12 +133,14 @@ public class MarkdownOfficeTests : IClassFixture<AiServerFixture>, IDisposable
     [Fact]
     public async Task MarkdownToPptx_OneSlidePerSection_ThenPptxEditReplacesText()
     {
-        var md = Write("talk.md", "# 答辩\n\n## 研究背景\n- 问题一\n\n## 方法\n正文内容\n\n## 结论\n- 结论一\n");
+        var md = Write("talk.md", "# 答辩\n\n## 研究背景\n- 问题一\n\n## 方法\n正文内容\n\n| 方法 | 精度 |\n|:---|---:|\n| A | 0.91 |\n\n## 结论\n- 结论一\n");
         var pptx = Path.Combine(_dir, "talk.pptx");
         var made = await new MarkdownToPptxService().ExecuteAsync(new Dictionary<string, object> { ["inputPath"] = md, ["outputPath"] = pptx });
         Assert.True(made.Success, made.Message);
         Assert.Equal(4, SlideTexts(pptx).Count); // the cover and three sections
         Assert.Contains("方法", SlideTexts(pptx)[2]);
+        Assert.Contains("0.91", SlideTexts(pptx)[2]);
+        Assert.DoesNotContain("---", SlideTexts(pptx)[2]); // the alignment row is no data row
 
         var edit = await new PptxEditService().ExecuteAsync(new Dictionary<string, object>
         {
@@ -174,7 +176,7 @@ public class MarkdownOfficeTests : IClassFixture<AiServerFixture>, IDisposable
     [Fact]
     public async Task MarkdownTableToXlsx_ThenXlsxEditSetsACell()
     {
-        var md = Write("data.md", "| 样本 | 数值 |\n|---|---|\n| S1 | 3.5 |\n| S2 | 4.0 |\n");
+        var md = Write("data.md", "| 样本 | 数值 |\n|---|---|\n| S1 | 3.5 |\n| S2 | 4.0 |\n| 合计 | =SUM(B2:B3) |\n");
         var xlsx = Path.Combine(_dir, "data.xlsx");
         var made = await new MarkdownToXlsxService().ExecuteAsync(new Dictionary<string, object> { ["inputPath"] = md, ["outputPath"] = xlsx });
         Assert.True(made.Success, made.Message);
@@ -187,6 +189,19 @@ public class MarkdownOfficeTests : IClassFixture<AiServerFixture>, IDisposable
         });
         Assert.True(edit.Success, edit.Message);
         Assert.Equal("9.9", CellText(xlsx, "B3"));
+
+        // New rows and cells go in ascending order; a formula is stored without its "=".
+        var cells = await new XlsxEditService().ExecuteAsync(new Dictionary<string, object?>
+        {
+            ["filepath"] = xlsx, ["operation"] = "set_cells", ["sheet_name"] = sheet,
+            ["params_json"] = """{"cells":[{"cell":"D9","value":"1"},{"cell":"D7","value":"=B4*2"},{"cell":"B7","value":"x"}]}""",
+        });
+        Assert.True(cells.Success, cells.Message);
+        using var doc = SpreadsheetDocument.Open(xlsx, false);
+        var ws = doc.WorkbookPart!.WorksheetParts.Single().Worksheet;
+        var refs = ws.Descendants<S.Cell>().Select(c => c.CellReference!.Value!).ToList();
+        Assert.Equal(refs.OrderBy(r => int.Parse(string.Concat(r.SkipWhile(char.IsLetter)))).ThenBy(r => r.Length).ThenBy(r => r, StringComparer.Ordinal), refs);
+        Assert.Equal(new[] { "SUM(B2:B3)", "B4*2" }, ws.Descendants<S.CellFormula>().Select(f => f.Text));
     }
 
     private static string SheetName(string xlsx)
@@ -250,6 +265,21 @@ public class MarkdownOfficeTests : IClassFixture<AiServerFixture>, IDisposable
         Assert.Contains(math.Descendants<M.Run>(), r => r.InnerText == " if " && r.MathRunProperties?.GetFirstChild<M.NormalText>() != null);
         Assert.Contains("α", math.InnerText);
         Assert.Contains("≤", math.InnerText);
+    }
+
+    [Fact]
+    public void DocxToMarkdown_KeepsTheLimitsOfIntegralsAndSums()
+    {
+        static M.Nary Op(string chr, string sub, string sup) => new(new M.NaryProperties(new M.AccentChar { Val = chr }),
+            new M.SubArgument(new M.Run(new M.Text(sub))), new M.SuperArgument(new M.Run(new M.Text(sup))), new M.Base(new M.Run(new M.Text("x"))));
+        var docx = Path.Combine(_dir, "limits.docx");
+        using (var doc = WordprocessingDocument.Create(docx, WordprocessingDocumentType.Document))
+            doc.AddMainDocumentPart().Document = new Document(new Body(
+                new Paragraph(new M.OfficeMath(Op("∫", "0", "1"))), new Paragraph(new M.OfficeMath(Op("∑", "", "")))));
+
+        var md = new DocxToMarkdownConverter().Convert(docx, null);
+        Assert.Contains(@"$\int_{0}^{1} x$", md);
+        Assert.Contains(@"$\sum x$", md); // hidden (empty) limits are left out
     }
 
     [Fact]

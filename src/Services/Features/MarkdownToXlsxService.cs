@@ -336,10 +336,10 @@ namespace AcademicPaperAssistant.Services.Features
             if (val.StartsWith("="))
             {
                 // Wraps an unquoted sheet name before "!" in single quotes, e.g. "=SUM(Data!A1)"
-                // becomes "=SUM('Data'!A1)". The cached value is 0 until the workbook is
-                // recalculated.
+                // becomes "SUM('Data'!A1)": the f element holds the formula without its "=". The
+                // cached value is 0 until the workbook is recalculated.
                 string fixedFormula = Regex.Replace(val, @"([=\s,(])([^'=+\-*/&^%<>!:\s,()]+?)!", "$1'$2'!");
-                cell.CellFormula = new CellFormula(fixedFormula);
+                cell.CellFormula = new CellFormula(fixedFormula.Substring(1));
                 cell.DataType = CellValues.Number;
                 cell.CellValue = new CellValue("0");
             }

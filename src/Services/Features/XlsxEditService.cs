@@ -142,10 +142,10 @@ public class XlsxEditService : IFeatureService
         var value = GetStr(args, "value") ?? "";
         var part = FindSheet(doc, shName); if (part == null) return "未找到 sheet: " + shName;
         var data = part.Worksheet.GetFirstChild<SheetData>()!;
-        // find or create row
+        // find or create row; rows and cells stay in ascending order
         var rowIdx = (uint)int.Parse(new string(cellRef.Where(char.IsDigit).ToArray()));
         var row = data.Elements<Row>().FirstOrDefault(r => (uint)r.RowIndex! == rowIdx);
-        if (row == null) { row = data.AppendChild(new Row { RowIndex = rowIdx }); }
+        if (row == null) { row = data.InsertBefore(new Row { RowIndex = rowIdx }, data.Elements<Row>().FirstOrDefault(r => (uint)r.RowIndex! > rowIdx)); }
         // remove old cell if exists
         var existing = row.Elements<Cell>().FirstOrDefault(c => c.CellReference! == cellRef);
         existing?.Remove();
@@ -154,14 +154,16 @@ public class XlsxEditService : IFeatureService
         if (stripped.StartsWith("="))
         {
             var fixedF = System.Text.RegularExpressions.Regex.Replace(stripped, @"([=\s,(])([^'=+\-*/&^%<>!:\s,()]+?)!", "$1'$2'!");
-            cell.CellFormula = new CellFormula(fixedF); cell.DataType = CellValues.Number;
+            cell.CellFormula = new CellFormula(fixedF.Substring(1)); cell.DataType = CellValues.Number;
             cell.CellValue = new CellValue("0");
         }
         else if (double.TryParse(stripped, out var num))
         { cell.CellValue = new CellValue(num); cell.DataType = CellValues.Number; }
         else
         { cell.DataType = CellValues.InlineString; cell.InlineString = new InlineString(new Text(stripped)); }
-        row.Append(cell);
+        // In one row, "AA1" comes after "B1": the shorter reference first, then the letters
+        row.InsertBefore(cell, row.Elements<Cell>().FirstOrDefault(c => c.CellReference?.Value is string r
+            && (r.Length > cellRef.Length || r.Length == cellRef.Length && string.CompareOrdinal(r, cellRef) > 0)));
         part.Worksheet.Save();
         return $"✅ {cellRef} = {value}";
     }

@@ -41,8 +41,8 @@ namespace AcademicPaperAssistant.Services.Agent.Tools
             // stream first writes the final compressed block.
             using (var ds = new System.IO.Compression.DeflateStream(ms, System.IO.Compression.CompressionLevel.Optimal, true))
                 ds.Write(bytes, 0, bytes.Length);
-            // This is URL-safe Base64 with '+' and '/' swapped and the '=' padding removed.
-            return Convert.ToBase64String(ms.ToArray()).Replace('+', '-').Replace('/', '_').TrimEnd('=');
+            // Plain Base64: draw.io reads a #R link with atob, which refuses the URL-safe '-' and '_'.
+            return Convert.ToBase64String(ms.ToArray());
         }
     }
 }

@@ -105,6 +105,13 @@ public static class OmmlToLatexConverter
                     // which is not in Symbols, so it falls back to \sum, as any unmapped character
                     // does.
                     sb.Append(Symbols.TryGetValue(chr.FirstOrDefault(), out var op) ? op : "\\sum");
+                    // The limits follow as _{sub} and ^{sup}; empty (hidden) ones are left out.
+                    foreach (var (part, mark) in new[] { ("sub", "_{"), ("sup", "^{") })
+                    {
+                        var lim = new StringBuilder();
+                        WalkChild(child, part, lim);
+                        if (lim.Length > 0) sb.Append(mark).Append(lim).Append('}');
+                    }
                     sb.Append(' ');
                     WalkChild(child, "e", sb);
                     break;
