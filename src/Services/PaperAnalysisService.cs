@@ -96,7 +96,7 @@ public class PaperAnalysisService
                     @"^.{1,26}[.．…]{3,}\s*\d{1,4}\s*$");
 
             // 2. 编号模式 + 尾部页码
-            bool isNumberingWithPageNo = trimmedText.Length <= 30 &&
+            bool isNumberingWithPageNo = !r.IsInsideTable && trimmedText.Length <= 30 &&
                 System.Text.RegularExpressions.Regex.IsMatch(trimmedText,
                     @"^(第\s*[\d一二三四五六七八九十]+\s*[章节]|[\d一二三四五六七八九十]{1,3}\s*[、．.]|[（(【][一二三四五六七八九十]+[）)】])") &&
                 System.Text.RegularExpressions.Regex.IsMatch(trimmedText, @"\d+\s*$");
@@ -104,7 +104,7 @@ public class PaperAnalysisService
             // Both tests need 30 characters or fewer. Dot-leader example: "绪论......1" has up to 26
             // leading characters, three or more of . ． …, then a 1–4 digit page number. Numbering
             // example: "第一章 绪论 1" or "（三）实验设计 15". "第一章 绪论" without a trailing number falls
-            // through to the later rules.
+            // through to the later rules. A table cell is never a numbered entry: "0.91" is a decimal.
             if (isDotPageToc || isNumberingWithPageNo)
             {
                 r.MappedRuleName = "疑似目录条目(跳过)";

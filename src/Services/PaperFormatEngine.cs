@@ -2096,19 +2096,27 @@ public class PaperFormatEngine
         if (body == null) return violations;
 
         var paragraphs = CollectParagraphsFromBody(body);
-        var analysisMap = mapping.ToDictionary(a => a.ParagraphIndex);
+        // The mapping is made on the input, and the export inserts, removes and retouches
+        // paragraphs (English title, blank lines, title spacing, punctuation, reference numbers).
+        // So each analysis is matched, in order, to the next paragraph whose letters and digits
+        // (and image or formula) end its own; blank paragraphs can't be told apart and are skipped.
+        static string Key(string text, bool media) => string.Concat(text.Where(char.IsLetterOrDigit)) + (media ? "\uFFFC" : "");
+        var keys = paragraphs.Select(p => Key(string.Concat(p.Descendants<Text>().Select(t => t.Text)),
+            HasAnyImage(p) || p.Descendants<DocumentFormat.OpenXml.Math.OfficeMath>().Any())).ToList();
+        int next = 0;
 
-        foreach (var (paraIndex, analysis) in analysisMap)
+        foreach (var analysis in mapping.OrderBy(a => a.ParagraphIndex))
         {
-            // ParagraphIndex is a position in CollectParagraphsFromBody order for this file;
-            // indexes past the end are skipped.
-            if (paraIndex >= paragraphs.Count) continue;
+            var enhanced = analysis as EnhancedParagraphAnalysis;
+            var key = Key(analysis.Text, enhanced?.HasDrawing == true || enhanced?.HasMath == true);
+            int paraIndex = key.Length == 0 ? -1 : keys.FindIndex(next, k => k.Length > 0 && key.EndsWith(k, StringComparison.Ordinal));
+            if (paraIndex < 0) continue;
+            next = paraIndex + 1;
             if (string.IsNullOrEmpty(analysis.MappedStyleKey)) continue;
             if (!styleMap.TryGetValue(analysis.MappedStyleKey, out var style)) continue;
 
             // 跳过封面/声明/目录区域 — 这些区域在格式化时被保护
             // 校验时也跳过，确保校验结果和格式化行为一致
-            var enhanced = analysis as EnhancedParagraphAnalysis;
             if (enhanced != null && IsNonFormattedRegion(enhanced.SectionContext))
             {
                 continue;

@@ -89,13 +89,36 @@ public class WordFormatTests : IDisposable
         (null, "[1] 张三. 论文排版[J]. 计算机学报, 2020."),
     }, PaperStyles);
 
-    private static List<Paragraph> Paragraphs(string path)
+    /// <summary>A thesis with a cover title, both abstracts (no English title) and a table of decimals set in Arial 10pt.</summary>
+    internal string MakeThesis()
+    {
+        var path = MakeDocx("thesis.docx", new (string?, string)[]
+        {
+            (null, "基于模板的论文自动排版方法研究"),
+            ("Heading1", "摘要"),
+            (null, "本文研究论文排版。"),
+            ("Heading1", "Abstract"),
+            (null, "This thesis studies automatic formatting."),
+            ("Heading1", "1 引言"),
+            (null, "各方法的精度见下表。"),
+            ("Heading1", "参考文献"),
+            (null, "[1] 张三. 论文排版[J]. 计算机学报, 2020."),
+        }, PaperStyles);
+        using var doc = WordprocessingDocument.Open(path, true);
+        var cell = (string text) => new TableCell(new Paragraph(new Run(
+            new RunProperties(new RunFonts { Ascii = "Arial", HighAnsi = "Arial", EastAsia = "Arial" }, new FontSize { Val = "20" }), new Text(text))));
+        doc.MainDocumentPart!.Document.Body!.Elements<Paragraph>().ElementAt(6).InsertAfterSelf(new Table(
+            new TableRow(cell("方法"), cell("精度")), new TableRow(cell("A"), cell("0.91")), new TableRow(cell("B"), cell("0.88"))));
+        return path;
+    }
+
+    internal static List<Paragraph> Paragraphs(string path)
     {
         using var doc = WordprocessingDocument.Open(path, false);
         return doc.MainDocumentPart!.Document.Body!.Descendants<Paragraph>().Select(p => (Paragraph)p.CloneNode(true)).ToList();
     }
 
-    private static string TextOf(Paragraph p) => string.Concat(p.Descendants<Text>().Select(t => t.Text));
+    internal static string TextOf(Paragraph p) => string.Concat(p.Descendants<Text>().Select(t => t.Text));
 
     private static RunProperties? FirstRunProps(Paragraph p) => p.Descendants<Run>().First().RunProperties;
 
@@ -357,6 +380,25 @@ public class WordFormatAnalysisTests : IClassFixture<AiServerFixture>
         Assert.Equal("body_text", KeyOf("学位论文的格式由学校规定。"));
         Assert.Equal("ref_item", KeyOf("[1] 张三. 论文排版[J]. 计算机学报, 2020."));
         Assert.Equal(MappingSource.Heuristic, analyses.Single(a => a.Text == "1 引言").Source);
+    }
+
+    [Fact]
+    public async Task ThesisExport_FormatsDecimalTableCells_AndItsValidationChecksEachParagraphAgainstItsOwnRule()
+    {
+        WritingTests.UseStandIn(_server);
+        using var factory = new WordFormatTests();
+        var paper = factory.MakeThesis();
+        var spec = new PaperFormatSpecification();
+        var (analyses, _) = await PaperAnalysisService.AnalyzeParagraphsAsync(paper, spec);
+        // A decimal in a table cell is not taken for a numbered table-of-contents entry.
+        Assert.Equal("table_body", analyses.Single(a => a.Text == "0.91").MappedStyleKey);
+
+        var mapping = analyses.Cast<ParagraphAnalysis>().ToList();
+        var export = Path.ChangeExtension(paper, ".formatted.docx");
+        await PaperFormatEngine.ApplyFormatAsync(paper, export, spec, mapping);
+        // The export inserts the English title before the English abstract, so later paragraphs move.
+        Assert.Equal(2, WordFormatTests.Paragraphs(export).Count(p => WordFormatTests.TextOf(p) == "基于模板的论文自动排版方法研究"));
+        Assert.Empty(PaperFormatEngine.ValidateFormat(export, spec, mapping));
     }
 }
 
