@@ -34,7 +34,16 @@ public partial class App
 
         var dir = await startup.WaitForDirectoryAsync();
         if (string.IsNullOrEmpty(dir)) { Shutdown(); return; }
-        if (firstRun) DataDirConfig.SetDirectory(dir);
+        // 与设置页同样的检查：含中文等非 ASCII 字符或不可用的目录不被采用，提示后重新选择
+        while (firstRun && !DataDirConfig.SetDirectory(dir))
+        {
+            MessageBox.Show(DataDirConfig.IsAsciiPath(Path.GetFullPath(dir))
+                    ? "设置数据目录失败，请检查路径权限。"
+                    : "数据目录路径不能包含中文字符。\n请选择纯英文路径，例如 E:\\LWT_Data。",
+                "选择数据目录", MessageBoxButton.OK, MessageBoxImage.Warning);
+            dir = await startup.WaitForDirectoryAsync();
+            if (string.IsNullOrEmpty(dir)) { Shutdown(); return; }
+        }
 
         var orchestratorTime = Stopwatch.StartNew();
         var orchestrator = new StartupOrchestrator(startup);

@@ -47,11 +47,11 @@ public class FeatureShellWindow : Window
 
     public bool CanGoBack => _history.Count > 0;
 
-    /// <summary>显示功能中心：按分类列出全部功能卡片。</summary>
+    /// <summary>显示功能中心首页（PageFactories 的 "Home" 页）。</summary>
     public void ShowHome()
     {
-        if (_current is { PageName: "" }) return;
-        Show(("", "功能中心", BuildHome()), pushHistory: _current != null);
+        if (_current is { PageName: "Home" }) return;
+        Navigate("Home", "功能中心");
     }
 
     public void Navigate(string pageName, string title)
@@ -129,50 +129,6 @@ public class FeatureShellWindow : Window
         };
         button.Click += click;
         return button;
-    }
-
-    private static UIElement BuildHome()
-    {
-        var panel = new StackPanel { Margin = new Thickness(24) };
-        panel.Children.Add(new TextBlock { Text = "功能中心", FontSize = 22, FontWeight = FontWeights.SemiBold });
-        foreach (var category in FeatureNavigationService.GetAllCategories())
-        {
-            panel.Children.Add(new TextBlock
-            {
-                Text = category,
-                FontSize = 15,
-                FontWeight = FontWeights.SemiBold,
-                Margin = new Thickness(0, 18, 0, 8)
-            });
-            var cards = new WrapPanel();
-            foreach (var feature in FeatureNavigationService.GetFeaturesByCategory(category))
-            {
-                var id = feature.Id;
-                var card = new Border
-                {
-                    Width = 260,
-                    Margin = new Thickness(0, 0, 12, 12),
-                    Padding = new Thickness(14),
-                    CornerRadius = new CornerRadius(8),
-                    Background = Brushes.White,
-                    BorderBrush = Brush(feature.Icons.GetValueOrDefault("color", "#E5E7EB")),
-                    BorderThickness = new Thickness(1),
-                    Cursor = Cursors.Hand,
-                    Child = new StackPanel
-                    {
-                        Children =
-                        {
-                            new TextBlock { Text = $"{feature.Icons.GetValueOrDefault("emoji", "")} {feature.Name}", FontSize = 14, FontWeight = FontWeights.SemiBold },
-                            new TextBlock { Text = feature.Description, TextWrapping = TextWrapping.Wrap, Foreground = Brush("#6B7280"), Margin = new Thickness(0, 6, 0, 0) }
-                        }
-                    }
-                };
-                card.MouseLeftButtonUp += (_, _) => FeatureNavigationService.NavigateInShell(id);
-                cards.Children.Add(card);
-            }
-            panel.Children.Add(cards);
-        }
-        return new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     }
 
     private static SolidColorBrush Brush(string hex) => (SolidColorBrush)new BrushConverter().ConvertFromString(hex)!;

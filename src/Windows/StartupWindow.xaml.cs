@@ -204,6 +204,9 @@ namespace AcademicPaperAssistant.Windows
                 return Task.FromResult<string?>(
                     AcademicPaperAssistant.Services.Infrastructure.DataDirConfig.BaseDirectory);
 
+            // A second call (the chosen folder was refused) shows the choice again.
+            DirectoryPanel.Visibility = Visibility.Visible;
+            ProgressPanel.Visibility = Visibility.Collapsed;
             // Continuations run asynchronously so the awaiting startup code does not run inline
             // inside the button click handler that completes the task.
             _directoryTcs = new TaskCompletionSource<string?>(
