@@ -155,6 +155,8 @@ public static class AppServiceProvider
         // ChatSessionService 单例（需要 IAiProvider）
         services.AddSingleton<ChatSessionService>(sp =>
             new ChatSessionService(sp.GetService<IAiProvider>()!));
+        // 对话页的长期记忆与知识库概览
+        services.AddSingleton<AgentProfileService>();
 
         // AI Provider 工厂注册（供需要 IAiProvider 的组件使用，方便未来扩展多 Provider）
         services.AddSingleton<IAiProvider>(_ => AiProviderFactory.Default);

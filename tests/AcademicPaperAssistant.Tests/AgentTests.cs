@@ -2,6 +2,7 @@ using AcademicPaperAssistant.Models;
 using AcademicPaperAssistant.Services.Agent;
 using AcademicPaperAssistant.Services.AI;
 using AcademicPaperAssistant.Services.AI.Models;
+using AcademicPaperAssistant.Services.Features;
 using AcademicPaperAssistant.Services.Infrastructure;
 using Xunit;
 
@@ -137,6 +138,44 @@ public class AgentTests : IClassFixture<AgentServerFixture>, IDisposable
         Assert.Contains(result.Messages, m => (m.Content ?? "").StartsWith("第12轮"));
         Assert.DoesNotContain(result.Messages, m => (m.Content ?? "").StartsWith("第1轮"));
         Assert.False(string.IsNullOrWhiteSpace(_chat.GetCompactSummary(session.Id)));
+    }
+
+    [Fact]
+    public async Task ProviderSwitch_ReachesTheChatServiceThePageTookAtStart()
+    {
+        // The chat page takes its ChatSessionService once, at start, while another service is chosen (one that is gone).
+        var chosen = AiProviderFactory.Default;
+        AiProviderFactory.Register(new OpenAiProvider(new ProviderConfig
+        {
+            Id = "gone", DisplayName = "已停用的服务", BaseUrl = $"http://127.0.0.1:{AiServerProcess.FreePort()}/v1", SelectedModel = "none",
+        }), asDefault: true);
+        AppServiceProvider.RegisterAiProvider(AiProviderFactory.Default);
+        var pages = AppServiceProvider.GetService<ChatSessionService>();
+        // Then the API settings page switches back, as App.ReapplyProvidersAsync applies it.
+        AiProviderFactory.Register(chosen, asDefault: true);
+        AppServiceProvider.RegisterAiProvider(chosen);
+
+        var result = await pages.SendMessageWithAgentAsync(pages.CreateSession().Id, "请概述石墨烯导热性能的研究进展", "", _ => { });
+
+        Assert.Contains("石墨烯", result.FinalContent);
+    }
+
+    [Fact]
+    public async Task ChatPagesProfile_PutsTheKnowledgeBaseOverviewIntoTheSystemPrompt_UnlessKbIsOff()
+    {
+        var item = KnowledgeBaseService.Instance.AddItem(new KnowledgeItem { Title = "石墨烯散热膜综述", Type = KnowledgeType.Concept, Content = "石墨烯散热膜的导热机理。" }, autoEmbed: false);
+        try
+        {
+            // As ChatPage takes it and ChatStreamingService builds each turn's system prompt with the 知识库 toggle.
+            var profile = AppServiceProvider.GetService<AgentProfileService>();
+
+            Assert.Contains("知识库概览", await profile.BuildSystemPromptAsync("石墨烯散热膜", true, true));
+            Assert.DoesNotContain("知识库概览", await profile.BuildSystemPromptAsync("石墨烯散热膜", true, false));
+        }
+        finally
+        {
+            KnowledgeBaseService.Instance.DeleteItem(item.Id);
+        }
     }
 
     [Fact]

@@ -454,6 +454,8 @@ public class ChatStreamingService
                 persistUserMessage);
 
             fullResponse = result.FinalContent;
+            // 停止时运行时不抛出，而是返回 Aborted 的结果：同样记为取消，Followup 留待「继续」
+            if (result.Aborted) turnOutcome = "cancelled";
             _onTraceUpdate(sessionId, message, result.Trace);
 
             int toolCount = result.ToolCallRecords.Count;

@@ -201,8 +201,12 @@ namespace AcademicPaperAssistant.Services.Agent
         {
             get
             {
-                // Once resolved, the provider is cached for the life of this instance and is not
-                // routed again.
+                // The resolved provider is cached, but follows the service container, which
+                // App.ReapplyProvidersAsync rebuilds with the provider now chosen when the API
+                // settings change or the user signs in.
+                if (_aiProvider != null && AI.AiProviderFactory.IsConfigured
+                    && AppServiceProvider.TryGetService<AI.IAiProvider>() is { } current)
+                    _aiProvider = current;
                 if (_aiProvider != null) return _aiProvider;
 
                 // 懒取：第一次进入时创建 Router 并同步默认 provider
