@@ -454,63 +454,16 @@ public partial class AgentRuntime
         for (int batchIndex = 0; batchIndex < calls.Count; batchIndex++)
         {
             var tc = calls[batchIndex];
+            var (invocation, authNote, failed) = await PassPreExecutionAsync(tc, batchIndex, false, result, journalSessionId,
+                turn, step, trippedTools, asyncPrompter, onPermissionLevelChanged, onToolStatus, _ct).ConfigureAwait(false);
+            if (invocation == null)
+            {
+                if (failed) failures++;
+                continue;
+            }
+
             var toolName = tc.Function?.Name ?? "";
             var toolInput = tc.Function?.Arguments ?? "";
-            // Every call is journaled before any check, so tripped, denied and cached calls still
-            // get a call entry to pair with their result entry.
-            JournalToolCall(journalSessionId, turn, step, tc.Id, toolName, toolInput);
-
-            // 熔断检查
-            if (trippedTools.Contains(toolName))
-            {
-                var tripMsg = $"⚠️ 工具 '{toolName}' 已被暂时熔断，本轮跳过";
-                AddSyntheticToolFailure(result, tc, toolName, toolInput, tripMsg);
-                JournalToolResult(journalSessionId, turn, step, tc.Id, toolName, true, tripMsg, 0);
-                failures++;
-                continue;
-            }
-
-            // 统一预执行流水线：guard/interceptor 关注点分离。
-            var oldLevel = _permissionPolicy.CurrentLevel;
-            var fp = BuildPreExecutionPipeline(trippedTools, asyncPrompter);
-            var target = ResolveDispatchTarget(toolName, toolInput);
-
-            var invocation = new ToolInvocation(
-                tc.Id,
-                null,
-                toolName,
-                toolName,
-                toolInput,
-                ChatAgentToolService.CurrentSessionId ?? "",
-                turn,
-                batchIndex,
-                false,
-                target.Name,
-                target.ArgumentsJson);
-
-            var pre = await fp.CheckAsync(invocation, _ct).ConfigureAwait(false);
-            if (_permissionPolicy.CurrentLevel != oldLevel)
-                onPermissionLevelChanged();
-
-            if (pre.Kind == PreDecisionKind.Deny)
-            {
-                var denyMsg = pre.Reason ?? $"工具 `{toolName}` 未通过执行前检查。";
-                AddSyntheticToolFailure(result, tc, toolName, toolInput, denyMsg, PermissionOutcome.Deny);
-                JournalToolResult(journalSessionId, turn, step, tc.Id, toolName, true, denyMsg, 0);
-                failures++;
-                continue;
-            }
-
-            // 检查缓存
-            if (_toolResultCache.TryGet(toolName, toolInput, out var cachedOut))
-            {
-                _messages.Add(new AiMessage { Role = "tool", Content = cachedOut, ToolCallId = tc.Id });
-                result.ToolCallRecords.Add(new ToolCallRecord { ToolName = toolName, CallId = tc.Id, CanonicalToolId = toolName, Input = toolInput, Output = cachedOut, IsError = false });
-                JournalToolResult(journalSessionId, turn, step, tc.Id, toolName, false, cachedOut, 0);
-                onToolStatus("📦 缓存命中: " + toolName);
-                continue;
-            }
-
             var displayName = ChatAgentToolService.UnpackToolCallName(toolName, toolInput);
             var displayDesc = ChatAgentToolService.GetToolShortDescription(displayName);
             prepared.Add(new PreparedParallelTool
@@ -522,7 +475,7 @@ public partial class AgentRuntime
                 DisplayName = displayName,
                 DisplayDesc = displayDesc,
                 Invocation = invocation,
-                PreAuthNote = pre.AuthNote,
+                PreAuthNote = authNote,
             });
 
             EmitToolCallUi(tc, displayName, displayDesc, toolBatchId, batchIndex, total, onToolStatus);
@@ -557,91 +510,194 @@ public partial class AgentRuntime
         foreach (var execution in executions)
         {
             var p = execution.Item;
-            var output = execution.Outcome.Content ?? "";
-            var isErr = execution.Outcome.IsError || IsToolErrorContent(output);
-
-            // The approval marker is prefixed before truncation and caching, so the cached text
-            // carries it and a later cache hit for the same input replays it.
-            if (p.PreAuthNote is "allow_once" or "elevate_session")
-            {
-                var authDesc = p.PreAuthNote == "allow_once" ? "允许本次" : "提升权限并允许";
-                output = "[用户已" + authDesc + "执行]\n" + output;
-            }
-            // This only matches the spelling with one space after the colon.
-            if (output.Contains("\"timedOut\": true"))
-                output = "⏱ 工具执行超时: " + p.ToolName + "\n" + output;
-            if (!isErr)
-                CaptureResearchNote(p.ToolName, p.ToolInput, output);
-
-            // The untruncated text is kept as RawContent, while the model message, journal, cache
-            // and records all get the truncated text.
-            var fullOutput = output;
-            var (truncated, wasTruncated) = TruncateToolOutput(p.ToolName, output);
-            output = truncated;
-
-            JournalToolResult(journalSessionId, turn, step, p.Call.Id, p.ToolName, isErr, output, execution.Outcome.ElapsedMs);
-            // Errors are cached as well, with their error flag.
-            _toolResultCache.Set(p.ToolName, p.ToolInput, output, isErr);
-
-            _messages.Add(new AiMessage { Role = "tool", Content = output, RawContent = fullOutput, ToolCallId = p.Call.Id });
-            result.ToolCallRecords.Add(new ToolCallRecord
-            {
-                ToolName = p.ToolName,
-                CallId = p.Call.Id,
-                CanonicalToolId = p.ToolName,
-                Input = p.ToolInput,
-                Output = output,
-                IsError = isErr,
-                IsTruncated = wasTruncated,
-                PermissionResult = PermissionOutcome.Allow,
-                ElapsedMs = execution.Outcome.ElapsedMs,
-            });
-            currentTurnTrace?.Tools.Add(new AcademicPaperAssistant.Models.ToolCallRecord
-            {
-                ToolName = p.ToolName,
-                CallId = p.Call.Id,
-                CanonicalToolId = p.ToolName,
-                Input = TruncateForTrace(p.ToolInput),
-                Output = output,
-                IsError = isErr,
-                IsTruncated = wasTruncated,
-                PermissionResult = PermissionOutcome.Allow,
-                ElapsedMs = execution.Outcome.ElapsedMs,
-            });
-            AutoTrackFactFromTool(p.ToolName, p.ToolInput, output, isErr);
-
-            if (isErr)
-            {
+            if (RecordToolResult(p.Call, p.ToolName, p.ToolInput, p.DisplayName, p.DisplayDesc, p.PreAuthNote, execution.Outcome,
+                    result, journalSessionId, turn, step, toolFailCounts, trippedTools, currentTurnTrace, onToolStatus))
                 failures++;
-                _toolLastError[p.ToolName] = SummarizeToolError(output);
-                // Consecutive failures are counted per tool name across batches; e.g. outside
-                // batch mode the third failure in a row trips the tool, and later calls are
-                // skipped by the check above.
-                var failCount = toolFailCounts.GetValueOrDefault(p.ToolName) + 1;
-                toolFailCounts[p.ToolName] = failCount;
-                if (failCount >= (_isBatchMode ? 5 : 3))
-                {
-                    trippedTools.Add(p.ToolName);
-                    _trippedToolsThisTurn.Add(p.ToolName);
-                }
-                onToolStatus("⚠️ 工具失败: " + p.ToolName);
-                OnSubAgentProgress?.Invoke(_subAgentName, "tool_error", p.ToolName);
-            }
-            else
-            {
-                // One success clears both the count and an existing trip for that tool.
-                toolFailCounts.Remove(p.ToolName);
-                trippedTools.Remove(p.ToolName);
-                OnSubAgentProgress?.Invoke(_subAgentName, "tool_done", p.ToolName);
-                if (!string.IsNullOrWhiteSpace(_subAgentName))
-                    PublishToolResultToBlackboard(p.ToolName, output, p.ToolInput);
-            }
-
-            EmitToolResultUi(p.Call, p.ToolName, p.DisplayName, p.DisplayDesc, output, isErr, execution.Outcome.ElapsedMs, onToolStatus);
         }
 
         // Counts tripped skips, denials and failed executions; cache hits are not failures.
         return failures;
+    }
+
+    /// <summary>
+    /// 执行前关卡（并行与串行路径共用）：熔断、执行前检查流水线、结果缓存。熔断或拒绝时记下失败（Failed），
+    /// 命中缓存时记下缓存结果，两者都不返回 Invocation；放行时返回 Invocation 与授权备注，由调用方执行。
+    /// </summary>
+    private async Task<(ToolInvocation? Invocation, string? AuthNote, bool Failed)> PassPreExecutionAsync(
+        ToolCallData tc,
+        int batchIndex,
+        bool isBatch,
+        TurnResult result,
+        string? journalSessionId,
+        int turn,
+        int step,
+        HashSet<string> trippedTools,
+        Func<PermissionRequest, Task<PermissionElevationChoice>>? asyncPrompter,
+        Action onPermissionLevelChanged,
+        Action<string> onToolStatus,
+        CancellationToken ct)
+    {
+        var toolName = tc.Function?.Name ?? "";
+        var toolInput = tc.Function?.Arguments ?? "";
+        // Every call is journaled before any check, so tripped, denied and cached calls still
+        // get a call entry to pair with their result entry.
+        JournalToolCall(journalSessionId, turn, step, tc.Id, toolName, toolInput);
+
+        // 熔断检查
+        if (trippedTools.Contains(toolName))
+        {
+            var tripMsg = $"⚠️ 工具 '{toolName}' 已被暂时熔断，本轮跳过";
+            AddSyntheticToolFailure(result, tc, toolName, toolInput, tripMsg);
+            JournalToolResult(journalSessionId, turn, step, tc.Id, toolName, true, tripMsg, 0);
+            return (null, null, true);
+        }
+
+        // 统一预执行流水线：guard/interceptor 关注点分离。
+        var oldLevel = _permissionPolicy.CurrentLevel;
+        var fp = BuildPreExecutionPipeline(trippedTools, asyncPrompter);
+        var target = ResolveDispatchTarget(toolName, toolInput);
+
+        var invocation = new ToolInvocation(
+            tc.Id,
+            null,
+            toolName,
+            toolName,
+            toolInput,
+            ChatAgentToolService.CurrentSessionId ?? "",
+            turn,
+            batchIndex,
+            isBatch,
+            target.Name,
+            target.ArgumentsJson);
+
+        var pre = await fp.CheckAsync(invocation, ct).ConfigureAwait(false);
+        if (_permissionPolicy.CurrentLevel != oldLevel)
+            onPermissionLevelChanged();
+
+        if (pre.Kind == PreDecisionKind.Deny)
+        {
+            var denyMsg = pre.Reason ?? $"工具 `{toolName}` 未通过执行前检查。";
+            AddSyntheticToolFailure(result, tc, toolName, toolInput, denyMsg, PermissionOutcome.Deny);
+            JournalToolResult(journalSessionId, turn, step, tc.Id, toolName, true, denyMsg, 0);
+            return (null, null, true);
+        }
+
+        // 检查缓存
+        if (_toolResultCache.TryGet(toolName, toolInput, out var cachedOut))
+        {
+            _messages.Add(new AiMessage { Role = "tool", Content = cachedOut, ToolCallId = tc.Id });
+            result.ToolCallRecords.Add(new ToolCallRecord { ToolName = toolName, CallId = tc.Id, CanonicalToolId = toolName, Input = toolInput, Output = cachedOut, IsError = false });
+            JournalToolResult(journalSessionId, turn, step, tc.Id, toolName, false, cachedOut, 0);
+            onToolStatus("📦 缓存命中: " + toolName);
+            return (null, null, false);
+        }
+
+        return (invocation, pre.AuthNote, false);
+    }
+
+    /// <summary>
+    /// 记下一次已执行调用的结果（并行与串行路径共用）：消息、日志、缓存、记录、熔断计数与界面事件。返回是否出错。
+    /// </summary>
+    private bool RecordToolResult(
+        ToolCallData tc,
+        string toolName,
+        string toolInput,
+        string displayName,
+        string displayDesc,
+        string? authNote,
+        ToolOutcome outcome,
+        TurnResult result,
+        string? journalSessionId,
+        int turn,
+        int step,
+        Dictionary<string, int> toolFailCounts,
+        HashSet<string> trippedTools,
+        AcademicPaperAssistant.Models.TurnTrace? currentTurnTrace,
+        Action<string> onToolStatus)
+    {
+        var output = outcome.Content ?? "";
+        var isErr = outcome.IsError || IsToolErrorContent(output);
+
+        // The approval marker is prefixed before truncation and caching, so the cached text
+        // carries it and a later cache hit for the same input replays it.
+        if (authNote is "allow_once" or "elevate_session")
+        {
+            var authDesc = authNote == "allow_once" ? "允许本次" : "提升权限并允许";
+            output = "[用户已" + authDesc + "执行]\n" + output;
+        }
+        // This only matches the spelling with one space after the colon.
+        if (output.Contains("\"timedOut\": true"))
+            output = "⏱ 工具执行超时: " + toolName + "\n" + output;
+        if (!isErr)
+            CaptureResearchNote(toolName, toolInput, output);
+
+        // The untruncated text is kept as RawContent, while the model message, journal, cache
+        // and records all get the truncated text.
+        var fullOutput = output;
+        var (truncated, wasTruncated) = TruncateToolOutput(toolName, output);
+        output = truncated;
+
+        JournalToolResult(journalSessionId, turn, step, tc.Id, toolName, isErr, output, outcome.ElapsedMs);
+        // Errors are cached as well, with their error flag.
+        _toolResultCache.Set(toolName, toolInput, output, isErr);
+
+        _messages.Add(new AiMessage { Role = "tool", Content = output, RawContent = fullOutput, ToolCallId = tc.Id });
+        if (outcome.AdditionalContexts != null)
+            _messages.AddRange(outcome.AdditionalContexts);
+        result.ToolCallRecords.Add(new ToolCallRecord
+        {
+            ToolName = toolName,
+            CallId = tc.Id,
+            CanonicalToolId = toolName,
+            Input = toolInput,
+            Output = output,
+            IsError = isErr,
+            IsTruncated = wasTruncated,
+            PermissionResult = PermissionOutcome.Allow,
+            ElapsedMs = outcome.ElapsedMs,
+        });
+        currentTurnTrace?.Tools.Add(new AcademicPaperAssistant.Models.ToolCallRecord
+        {
+            ToolName = toolName,
+            CallId = tc.Id,
+            CanonicalToolId = toolName,
+            Input = TruncateForTrace(toolInput),
+            Output = output,
+            IsError = isErr,
+            IsTruncated = wasTruncated,
+            PermissionResult = PermissionOutcome.Allow,
+            ElapsedMs = outcome.ElapsedMs,
+        });
+        AutoTrackFactFromTool(toolName, toolInput, output, isErr);
+
+        if (isErr)
+        {
+            _toolLastError[toolName] = SummarizeToolError(output);
+            // Consecutive failures are counted per tool name across batches; e.g. outside
+            // batch mode the third failure in a row trips the tool, and later calls are
+            // skipped by PassPreExecutionAsync.
+            var failCount = toolFailCounts.GetValueOrDefault(toolName) + 1;
+            toolFailCounts[toolName] = failCount;
+            if (failCount >= (_isBatchMode ? 5 : 3))
+            {
+                trippedTools.Add(toolName);
+                _trippedToolsThisTurn.Add(toolName);
+            }
+            onToolStatus("⚠️ 工具失败: " + toolName);
+            OnSubAgentProgress?.Invoke(_subAgentName, "tool_error", toolName);
+        }
+        else
+        {
+            // One success clears both the count and an existing trip for that tool.
+            toolFailCounts.Remove(toolName);
+            trippedTools.Remove(toolName);
+            OnSubAgentProgress?.Invoke(_subAgentName, "tool_done", toolName);
+            if (!string.IsNullOrWhiteSpace(_subAgentName))
+                PublishToolResultToBlackboard(toolName, output, toolInput);
+        }
+
+        EmitToolResultUi(tc, toolName, displayName, displayDesc, output, isErr, outcome.ElapsedMs, onToolStatus);
+        return isErr;
     }
 
     private void AddSyntheticToolFailure(
@@ -771,48 +827,17 @@ public partial class AgentRuntime
         {
             ct.ThrowIfCancellationRequested();
             var tc = calls[batchIndex];
+            var (invocation, authNote, failed) = await PassPreExecutionAsync(tc, batchIndex, _isBatchMode, result, journalSessionId,
+                turn, step, trippedTools, asyncPrompter, () => OnPermissionLevelChanged?.Invoke(_permissionPolicy.CurrentLevel),
+                onToolStatus, ct).ConfigureAwait(false);
+            if (invocation == null)
+            {
+                if (failed) consecutiveErrors++;
+                continue;
+            }
+
             var toolName = tc.Function?.Name ?? "";
             var toolInput = tc.Function?.Arguments ?? "";
-            JournalToolCall(journalSessionId, turn, step, tc.Id, toolName, toolInput);
-
-            if (trippedTools.Contains(toolName))
-            {
-                var tripMsg = $"⚠️ 工具 '{toolName}' 已被暂时熔断，本轮跳过";
-                AddSyntheticToolFailure(result, tc, toolName, toolInput, tripMsg);
-                JournalToolResult(journalSessionId, turn, step, tc.Id, toolName, true, tripMsg, 0);
-                consecutiveErrors++;
-                continue;
-            }
-
-            var oldLevel = _permissionPolicy.CurrentLevel;
-            var fp = BuildPreExecutionPipeline(trippedTools, asyncPrompter);
-            var target = ResolveDispatchTarget(toolName, toolInput);
-            var invocation = new ToolInvocation(
-                tc.Id, null, toolName, toolName, toolInput,
-                ChatAgentToolService.CurrentSessionId ?? "", turn, batchIndex, _isBatchMode,
-                target.Name, target.ArgumentsJson);
-
-            var pre = await fp.CheckAsync(invocation, ct).ConfigureAwait(false);
-            if (_permissionPolicy.CurrentLevel != oldLevel)
-                OnPermissionLevelChanged?.Invoke(_permissionPolicy.CurrentLevel);
-            if (pre.Kind == PreDecisionKind.Deny)
-            {
-                var denyMsg = pre.Reason ?? $"工具 `{toolName}` 未通过执行前检查。";
-                AddSyntheticToolFailure(result, tc, toolName, toolInput, denyMsg, PermissionOutcome.Deny);
-                JournalToolResult(journalSessionId, turn, step, tc.Id, toolName, true, denyMsg, 0);
-                consecutiveErrors++;
-                continue;
-            }
-
-            if (_toolResultCache.TryGet(toolName, toolInput, out var cachedOut))
-            {
-                _messages.Add(new AiMessage { Role = "tool", Content = cachedOut, ToolCallId = tc.Id });
-                result.ToolCallRecords.Add(new ToolCallRecord { ToolName = toolName, CallId = tc.Id, CanonicalToolId = toolName, Input = toolInput, Output = cachedOut, IsError = false });
-                JournalToolResult(journalSessionId, turn, step, tc.Id, toolName, false, cachedOut, 0);
-                onToolStatus("📦 缓存命中: " + toolName);
-                continue;
-            }
-
             var displayName = ChatAgentToolService.UnpackToolCallName(toolName, toolInput);
             var displayDesc = ChatAgentToolService.GetToolShortDescription(displayName);
             EmitToolCallUi(tc, displayName, displayDesc, toolBatchId, batchIndex, batchSize, onToolStatus);
@@ -825,79 +850,9 @@ public partial class AgentRuntime
                 return await ExecuteToolBodyAsync(toolName, toolInput, timeoutSec, execCts.Token).ConfigureAwait(false);
             }, ct).ConfigureAwait(false);
 
-            var output = outcome.Content ?? "";
-            var isErr = outcome.IsError || IsToolErrorContent(output);
-            if (pre.AuthNote is "allow_once" or "elevate_session")
-            {
-                var authDesc = pre.AuthNote == "allow_once" ? "允许本次" : "提升权限并允许";
-                output = "[用户已" + authDesc + "执行]\n" + output;
-            }
-            if (output.Contains("\"timedOut\": true"))
-                output = "⏱ 工具执行超时: " + toolName + "\n" + output;
-            if (!isErr)
-                CaptureResearchNote(toolName, toolInput, output);
-
-            var fullOutput = output;
-            var (truncated, wasTruncated) = TruncateToolOutput(toolName, output);
-            output = truncated;
-
-            JournalToolResult(journalSessionId, turn, step, tc.Id, toolName, isErr, output, outcome.ElapsedMs);
-            _toolResultCache.Set(toolName, toolInput, output, isErr);
-            _messages.Add(new AiMessage { Role = "tool", Content = output, RawContent = fullOutput, ToolCallId = tc.Id });
-            if (outcome.AdditionalContexts != null)
-                _messages.AddRange(outcome.AdditionalContexts);
-            var record = new ToolCallRecord
-            {
-                ToolName = toolName,
-                CallId = tc.Id,
-                CanonicalToolId = toolName,
-                Input = toolInput,
-                Output = output,
-                IsError = isErr,
-                IsTruncated = wasTruncated,
-                PermissionResult = PermissionOutcome.Allow,
-                ElapsedMs = outcome.ElapsedMs,
-            };
-            result.ToolCallRecords.Add(record);
-            currentTurnTrace?.Tools.Add(new AcademicPaperAssistant.Models.ToolCallRecord
-            {
-                ToolName = toolName,
-                CallId = tc.Id,
-                CanonicalToolId = toolName,
-                Input = TruncateForTrace(toolInput),
-                Output = output,
-                IsError = isErr,
-                IsTruncated = wasTruncated,
-                PermissionResult = PermissionOutcome.Allow,
-                ElapsedMs = outcome.ElapsedMs,
-            });
-            AutoTrackFactFromTool(toolName, toolInput, output, isErr);
-
-            if (isErr)
-            {
-                consecutiveErrors++;
-                _toolLastError[toolName] = SummarizeToolError(output);
-                var failCount = toolFailCounts.GetValueOrDefault(toolName) + 1;
-                toolFailCounts[toolName] = failCount;
-                if (failCount >= (_isBatchMode ? 5 : 3))
-                {
-                    trippedTools.Add(toolName);
-                    _trippedToolsThisTurn.Add(toolName);
-                }
-                onToolStatus("⚠️ 工具失败: " + toolName);
-                OnSubAgentProgress?.Invoke(_subAgentName, "tool_error", toolName);
-            }
-            else
-            {
-                consecutiveErrors = 0;
-                toolFailCounts.Remove(toolName);
-                trippedTools.Remove(toolName);
-                OnSubAgentProgress?.Invoke(_subAgentName, "tool_done", toolName);
-                if (!string.IsNullOrWhiteSpace(_subAgentName))
-                    PublishToolResultToBlackboard(toolName, output, toolInput);
-            }
-
-            EmitToolResultUi(tc, toolName, displayName, displayDesc, output, isErr, outcome.ElapsedMs, onToolStatus);
+            consecutiveErrors = RecordToolResult(tc, toolName, toolInput, displayName, displayDesc, authNote, outcome,
+                result, journalSessionId, turn, step, toolFailCounts, trippedTools, currentTurnTrace, onToolStatus)
+                ? consecutiveErrors + 1 : 0;
         }
         return consecutiveErrors;
     }
@@ -926,7 +881,6 @@ public partial class AgentRuntime
         return (name, op);
     }
 
-    /// <summary>tool_call 包装层解包：守卫与权限按内层工具名与参数判定（见 PermissionInterceptor）。</summary>
     /// <summary>The pre-execution checks every tool call passes, in the parallel and the sequential path alike.</summary>
     private ToolPipeline BuildPreExecutionPipeline(HashSet<string> trippedTools,
         Func<PermissionRequest, Task<PermissionElevationChoice>>? asyncPrompter) =>
@@ -942,6 +896,7 @@ public partial class AgentRuntime
                 new HookInterceptor(_hookRunner),
             });
 
+    /// <summary>tool_call 包装层解包：守卫与权限按内层工具名与参数判定（见 PermissionInterceptor）。</summary>
     private static (string Name, string ArgumentsJson) ResolveDispatchTarget(string toolName, string toolInput)
     {
         if (toolName != "tool_call") return (toolName, toolInput);
