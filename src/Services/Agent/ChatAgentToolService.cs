@@ -406,9 +406,9 @@ public static class ChatAgentToolService
                             return await handler.ExecuteAsync(effectiveName, args, provider, ct);
                     }
 
-                    // The scheduler tools live in the built-in switch at the end, as a direct call reaches them.
-                    if (effectiveName is "schedule_add" or "schedule_list" or "schedule_remove")
-                        return await ExecuteAsync(effectiveName, argumentsJson ?? "{}", provider, ct);
+                    // The scheduler tools are built in, as a direct call reaches them.
+                    if (HandleScheduleTool(effectiveName, args) is { } scheduled)
+                        return scheduled;
 
                     // MCP and registry calls get a loosely typed dictionary, unlike the
                     // JsonElement args used by handlers.
@@ -524,13 +524,7 @@ public static class ChatAgentToolService
             }
 
             // ---- Agent 内置定时任务工具 ----
-            return toolName switch
-            {
-                "schedule_add" => HandleScheduleAdd(args),
-                "schedule_list" => HandleScheduleList(args),
-                "schedule_remove" => HandleScheduleRemove(args),
-                _ => ToolError($"未知工具 '{toolName}'"),
-            };
+            return HandleScheduleTool(toolName, args) ?? ToolError($"未知工具 '{toolName}'");
         }
         catch (Exception ex)
         {
@@ -538,6 +532,15 @@ public static class ChatAgentToolService
             return $"工具执行异常: {ex.Message}\n\n参数: {argumentsJson}\n\n请检查参数格式后重试，或使用其他工具。";
         }
     }
+
+    /// <summary>Agent 内置定时任务工具；其它名称返回 null。</summary>
+    private static string? HandleScheduleTool(string toolName, Dictionary<string, JsonElement> args) => toolName switch
+    {
+        "schedule_add" => HandleScheduleAdd(args),
+        "schedule_list" => HandleScheduleList(args),
+        "schedule_remove" => HandleScheduleRemove(args),
+        _ => null,
+    };
 
     /// <summary>构建标准化的工具错误消息 — 统一格式，LLM 更容易恢复。</summary>
     public static string ToolError(string message) => $"错误：{message}";
