@@ -20,7 +20,7 @@ public static class WordCitationParser
         @"^(?:第?[一二三四五六七八九十\d]+[章、.．\s]*)?(?:参\s*考\s*文\s*献|引\s*用\s*文\s*献|References?|Bibliography|Works\s+Cited)\s*[:：]?$",
         RegexOptions.IgnoreCase);
     private static readonly Regex AfterRefsHeadingRe = new(@"^(?:致\s*谢|附\s*录|Acknowledge?ments?|Appendix)", RegexOptions.IgnoreCase);
-    private static readonly Regex NumberMarkRe = new(@"[\[\(（【]\s*(\d[\d,，、\-–~～\s]*)\s*[\]\)）】]");
+    private static readonly Regex NumberMarkRe = new(@"[\[\(（【]\s*(\d[\d,，、\-–—~～\s]*)\s*[\]\)）】]");
     private static readonly Regex AuthorYearMarkRe = new(
         @"[\(（]([A-Z][A-Za-z'\-]+|[\u4e00-\u9fff]{1,4})(?:\s*(?:et al\.?|等|&|and|和)\s*(?:[A-Z][A-Za-z'\-]+)?)?\s*[,，]\s*((?:19|20)\d{2})[a-z]?[\)）]");
     private static readonly Regex RefNumberRe = new(@"^\s*[\[\(（【]?\s*(\d{1,3})\s*[\]\)）】\.．、]");
@@ -149,7 +149,7 @@ public static class WordCitationParser
         var numbers = new List<int>();
         foreach (var part in Regex.Replace(inner, @"\s+", "").Split(',', '，', '、'))
         {
-            var range = Regex.Match(part, @"^(\d+)[\-–~～](\d+)$");
+            var range = Regex.Match(part, @"^(\d+)[\-–—~～](\d+)$");
             if (range.Success)
             {
                 int a = int.Parse(range.Groups[1].Value), b = int.Parse(range.Groups[2].Value);

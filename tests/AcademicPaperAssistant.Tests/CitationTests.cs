@@ -151,6 +151,24 @@ public class CitationTests : IClassFixture<ScholarApiFixture>
     }
 
     [Fact]
+    public async Task FormatPage_ReadsEmDashRangesWhenFormattingAgain()
+    {
+        var path = Docx("emdash.docx", "甲[1—3]。乙[4]。丙[2]。", "参考文献",
+            "[1] A. First[J]. J, 2001.", "[2] B. Second[J]. J, 2002.", "[3] C. Third[J]. J, 2003.", "[4] D. Fourth[J]. J, 2004.");
+        var service = new CitationFormattingService();
+        var analysis = WordCitationParser.Parse(path);
+
+        Assert.Empty(service.DetectCitations(analysis).Warnings);
+        var output = await service.GenerateFormattedDocxAsync(analysis,
+            new CitationFormatSettings { MarkerStyle = "None", ConsecutiveConnector = "—" }, Path.Combine(_fx.Dir, "emdash-out.docx"));
+
+        var paragraphs = Paragraphs(output);
+        Assert.Equal("甲[1—3]。乙[4]。丙[2]。", paragraphs[0]);
+        Assert.StartsWith("[1] A. First", paragraphs[2]);
+        Assert.StartsWith("[4] D. Fourth", paragraphs[5]);
+    }
+
+    [Fact]
     public async Task FormatTool_PlainTextRenumbersAndCompresses()
     {
         var input = Path.Combine(_fx.Dir, "draft.md");

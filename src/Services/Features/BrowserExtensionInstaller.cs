@@ -210,7 +210,7 @@ public static class BrowserExtensionInstaller
     private static void OpenExtensionsPage()
     {
         // 复制 URL 到剪贴板（无需跳转，直接从资源管理器拖入扩展页）
-        try { System.Windows.Clipboard.SetText("chrome://extensions"); } catch { }
+        try { System.Windows.Application.Current?.Dispatcher.Invoke(() => System.Windows.Clipboard.SetText("chrome://extensions")); } catch { }
         // 打开扩展所在文件夹，方便拖放
         try { Process.Start(new ProcessStartInfo("explorer.exe", ExtensionTargetDir) { UseShellExecute = false }); }
         catch { }

@@ -30,7 +30,7 @@ public class CitationFormattingService : IFeatureService
     // Excludes document-type marks like [J], [M], [C], [D], [R], [S], [N], [P], [A]
     // Note: [\s\u00A0] whitespace around, and support 、 (Chinese list separator)
     // Adjacent markers such as [1][2][3] form one match, one group-1 capture each.
-    private static readonly Regex _citeMarkerRe = new(@"(?:[\[\(（【]\s*(\d[\d,，、\-–~～\s]*)\s*[\]\)）】])+", RegexOptions.Compiled);
+    private static readonly Regex _citeMarkerRe = new(@"(?:[\[\(（【]\s*(\d[\d,，、\-–—~～\s]*)\s*[\]\)）】])+", RegexOptions.Compiled);
     private static readonly Regex _docTypeMarkRe = new(@"^\[[JMCDRSNPA]\]$", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
     // --- Phase A2: Detection ---
@@ -555,7 +555,7 @@ public class CitationFormattingService : IFeatureService
         foreach (var part in parts)
         {
             if (string.IsNullOrWhiteSpace(part)) continue;
-            var rm = Regex.Match(part, @"^(\d+)[\-–~～](\d+)$");
+            var rm = Regex.Match(part, @"^(\d+)[\-–—~～](\d+)$");
             if (rm.Success)
             {
                 int a = int.Parse(rm.Groups[1].Value), b = int.Parse(rm.Groups[2].Value);

@@ -17,7 +17,7 @@ public static class NumericCitationRenderer
     /// Accepts ASCII and full-width brackets, which need not pair. The inner part must start with a
     /// digit. Adjacent markers such as [1][2][3] form one match, one group-1 capture each.
     /// </summary>
-    private static readonly Regex CiteMarkerRe = new(@"(?:[\[\(（【]\s*(\d[\d,，、\-–~～\s]*)\s*[\]\)）】])+", RegexOptions.Compiled);
+    private static readonly Regex CiteMarkerRe = new(@"(?:[\[\(（【]\s*(\d[\d,，、\-–—~～\s]*)\s*[\]\)）】])+", RegexOptions.Compiled);
     /// <summary>
     /// Group 2 is an entry's leading number, at most three digits; group 1 and group 3 capture the
     /// surrounding punctuation.
@@ -248,7 +248,7 @@ public static class NumericCitationRenderer
         var numbers = new List<int>();
         foreach (string part in inner.Replace(" ", "").Split(new[] { ',', '，', '、' }))
         {
-            var range = Regex.Match(part, @"^(\d+)[\-–~～](\d+)$");
+            var range = Regex.Match(part, @"^(\d+)[\-–—~～](\d+)$");
             if (range.Success)
             {
                 int start = int.Parse(range.Groups[1].Value), end = int.Parse(range.Groups[2].Value);
