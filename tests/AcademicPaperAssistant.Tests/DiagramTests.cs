@@ -100,15 +100,17 @@ public class DiagramTests
     }
 
     [Fact]
-    public void DrawioLink_IsPlainBase64OfTheRawDeflatedXml_AsDrawioReadsIt()
+    public void DrawioLink_IsPlainBase64OfTheRawDeflatedUriEncodedXml_AsDrawioReadsIt()
     {
-        // The review window opens app.diagrams.net with #R and this text, which draw.io decodes with atob and inflates.
+        // The review window opens app.diagrams.net with #R and this text, which draw.io decodes with atob, inflates and URI-decodes.
         var xml = "<mxGraphModel><root><mxCell id=\"0\"/><mxCell id=\"1\" parent=\"0\"/>" + string.Concat(Enumerable.Range(2, 4).Select(i =>
-            $"<mxCell id=\"{i}\" value=\"步骤{i}\" vertex=\"1\" parent=\"1\"><mxGeometry x=\"{i * 90}\" y=\"40\" width=\"80\" height=\"40\" as=\"geometry\"/></mxCell>")) + "</root></mxGraphModel>";
+            $"<mxCell id=\"{i}\" value=\"精度 9{i}%\" vertex=\"1\" parent=\"1\"><mxGeometry x=\"{i * 90}\" y=\"40\" width=\"80\" height=\"40\" as=\"geometry\"/></mxCell>")) + "</root></mxGraphModel>";
         var encoded = DrawIOTools.EncodeDrawioXml(xml);
         Assert.Matches("^[A-Za-z0-9+/]+=*$", encoded);
         using var inflated = new System.IO.Compression.DeflateStream(new MemoryStream(Convert.FromBase64String(encoded)), System.IO.Compression.CompressionMode.Decompress);
-        Assert.Equal(xml, new StreamReader(inflated).ReadToEnd());
+        var text = new StreamReader(inflated).ReadToEnd();
+        Assert.DoesNotMatch("%(?![0-9A-F]{2})", text); // a bare % makes decodeURIComponent throw "URI malformed"
+        Assert.Equal(xml, Uri.UnescapeDataString(text));
     }
 
     [Fact]

@@ -174,7 +174,7 @@ public class MarkdownOfficeTests : IClassFixture<AiServerFixture>, IDisposable
     }
 
     [Fact]
-    public async Task MarkdownTableToXlsx_ThenXlsxEditSetsACell()
+    public async Task MarkdownTableToXlsx_ThenXlsxEditSetsAndReplacesCells()
     {
         var md = Write("data.md", "| 样本 | 数值 |\n|---|---|\n| S1 | 3.5 |\n| S2 | 4.0 |\n| 合计 | =SUM(B2:B3) |\n");
         var xlsx = Path.Combine(_dir, "data.xlsx");
@@ -190,13 +190,18 @@ public class MarkdownOfficeTests : IClassFixture<AiServerFixture>, IDisposable
         Assert.True(edit.Success, edit.Message);
         Assert.Equal("9.9", CellText(xlsx, "B3"));
 
-        // New rows and cells go in ascending order; a formula is stored without its "=".
+        // New rows and cells, and replaced ones, go in ascending order; a formula is stored without its "=".
         var cells = await new XlsxEditService().ExecuteAsync(new Dictionary<string, object?>
         {
             ["filepath"] = xlsx, ["operation"] = "set_cells", ["sheet_name"] = sheet,
             ["params_json"] = """{"cells":[{"cell":"D9","value":"1"},{"cell":"D7","value":"=B4*2"},{"cell":"B7","value":"x"}]}""",
         });
         Assert.True(cells.Success, cells.Message);
+        var replaced = await new XlsxEditService().ExecuteAsync(new Dictionary<string, object?>
+        {
+            ["filepath"] = xlsx, ["operation"] = "find_replace", ["find_text"] = "S1", ["replace_text"] = "样本1",
+        });
+        Assert.True(replaced.Success, replaced.Message);
         using var doc = SpreadsheetDocument.Open(xlsx, false);
         var ws = doc.WorkbookPart!.WorksheetParts.Single().Worksheet;
         var refs = ws.Descendants<S.Cell>().Select(c => c.CellReference!.Value!).ToList();
@@ -270,15 +275,15 @@ public class MarkdownOfficeTests : IClassFixture<AiServerFixture>, IDisposable
     [Fact]
     public void DocxToMarkdown_KeepsTheLimitsOfIntegralsAndSums()
     {
-        static M.Nary Op(string chr, string sub, string sup) => new(new M.NaryProperties(new M.AccentChar { Val = chr }),
-            new M.SubArgument(new M.Run(new M.Text(sub))), new M.SuperArgument(new M.Run(new M.Text(sup))), new M.Base(new M.Run(new M.Text("x"))));
+        static M.Nary Op(string? chr, string sub, string sup, OpenXmlElement? e = null) => new(chr == null ? new M.NaryProperties() : new M.NaryProperties(new M.AccentChar { Val = chr }),
+            new M.SubArgument(new M.Run(new M.Text(sub))), new M.SuperArgument(new M.Run(new M.Text(sup))), new M.Base(e ?? new M.Run(new M.Text("x"))));
         var docx = Path.Combine(_dir, "limits.docx");
         using (var doc = WordprocessingDocument.Create(docx, WordprocessingDocumentType.Document))
             doc.AddMainDocumentPart().Document = new Document(new Body(
-                new Paragraph(new M.OfficeMath(Op("∫", "0", "1"))), new Paragraph(new M.OfficeMath(Op("∑", "", "")))));
+                new Paragraph(new M.OfficeMath(Op(null, "0", "1", Op("∑", "", "")))), new Paragraph(new M.OfficeMath(Op("∑", "", "")))));
 
         var md = new DocxToMarkdownConverter().Convert(docx, null);
-        Assert.Contains(@"$\int_{0}^{1} x$", md);
+        Assert.Contains(@"$\int_{0}^{1} \sum x$", md); // Word writes no chr for ∫, the OMML default
         Assert.Contains(@"$\sum x$", md); // hidden (empty) limits are left out
     }
 

@@ -89,7 +89,7 @@ public class WordFormatTests : IDisposable
         (null, "[1] 张三. 论文排版[J]. 计算机学报, 2020."),
     }, PaperStyles);
 
-    /// <summary>A thesis with a cover title, both abstracts (no English title) and a table of decimals set in Arial 10pt.</summary>
+    /// <summary>A thesis with a cover title, both abstracts (no English title), a keyword line and a table of decimals set in Arial 10pt.</summary>
     internal string MakeThesis()
     {
         var path = MakeDocx("thesis.docx", new (string?, string)[]
@@ -97,6 +97,7 @@ public class WordFormatTests : IDisposable
             (null, "基于模板的论文自动排版方法研究"),
             ("Heading1", "摘要"),
             (null, "本文研究论文排版。"),
+            (null, "关键词：排版；模板"),
             ("Heading1", "Abstract"),
             (null, "This thesis studies automatic formatting."),
             ("Heading1", "1 引言"),
@@ -107,7 +108,7 @@ public class WordFormatTests : IDisposable
         using var doc = WordprocessingDocument.Open(path, true);
         var cell = (string text) => new TableCell(new Paragraph(new Run(
             new RunProperties(new RunFonts { Ascii = "Arial", HighAnsi = "Arial", EastAsia = "Arial" }, new FontSize { Val = "20" }), new Text(text))));
-        doc.MainDocumentPart!.Document.Body!.Elements<Paragraph>().ElementAt(6).InsertAfterSelf(new Table(
+        doc.MainDocumentPart!.Document.Body!.Elements<Paragraph>().ElementAt(7).InsertAfterSelf(new Table(
             new TableRow(cell("方法"), cell("精度")), new TableRow(cell("A"), cell("0.91")), new TableRow(cell("B"), cell("0.88"))));
         return path;
     }
@@ -392,6 +393,7 @@ public class WordFormatAnalysisTests : IClassFixture<AiServerFixture>
         var (analyses, _) = await PaperAnalysisService.AnalyzeParagraphsAsync(paper, spec);
         // A decimal in a table cell is not taken for a numbered table-of-contents entry.
         Assert.Equal("table_body", analyses.Single(a => a.Text == "0.91").MappedStyleKey);
+        Assert.Equal("keyword_content", analyses.Single(a => a.Text == "关键词：排版；模板").MappedStyleKey);
 
         var mapping = analyses.Cast<ParagraphAnalysis>().ToList();
         var export = Path.ChangeExtension(paper, ".formatted.docx");

@@ -321,7 +321,7 @@ public class XlsxEditService : IFeatureService
                     var newCell = new Cell { CellReference = cell.CellReference };
                     newCell.DataType = CellValues.InlineString;
                     newCell.InlineString = new InlineString(new Text(newVal));
-                    cell.Remove(); row.Append(newCell);
+                    row.ReplaceChild(newCell, cell);
                     total++;
                 }
             }

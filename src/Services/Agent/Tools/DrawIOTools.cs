@@ -31,11 +31,12 @@ namespace AcademicPaperAssistant.Services.Agent.Tools
         }
 
         /// <summary>
-        /// 编码 XML 为 DrawIO URL 参数（raw deflate + base64）
+        /// 编码 XML 为 DrawIO URL 参数（URI 编码 + raw deflate + base64）
         /// </summary>
         public static string EncodeDrawioXml(string xml)
         {
-            var bytes = System.Text.Encoding.UTF8.GetBytes(xml);
+            // draw.io URI-decodes the inflated text, so the XML is URI-encoded first.
+            var bytes = System.Text.Encoding.UTF8.GetBytes(Uri.EscapeDataString(xml));
             using var ms = new System.IO.MemoryStream();
             // The stream stays open so the buffer can still be read, and disposing the deflate
             // stream first writes the final compressed block.

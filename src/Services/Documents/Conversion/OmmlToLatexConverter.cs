@@ -96,11 +96,12 @@ public static class OmmlToLatexConverter
 
                 case "nary":  // summation/product/integral "n-ary"
                 {
-                    // The first chr found anywhere below this element is used. When there is none,
-                    // the operator defaults to ∑.
-                    var chr = child.Descendants().FirstOrDefault(d => d.LocalName == "chr")
+                    // The chr is read from this element's own naryPr. When there is none, the
+                    // operator is the OMML default, ∫.
+                    var chr = child.ChildElements.FirstOrDefault(c => c.LocalName == "naryPr")
+                        ?.ChildElements.FirstOrDefault(d => d.LocalName == "chr")
                         ?.GetAttributes().FirstOrDefault(a => a.LocalName == "val").Value
-                        ?? "∑";
+                        ?? "∫";
                     // Only the first character of the val is looked up. An empty val gives '\0',
                     // which is not in Symbols, so it falls back to \sum, as any unmapped character
                     // does.
