@@ -1,5 +1,6 @@
 using System.Text.Json;
 using AcademicPaperAssistant.Models;
+using AcademicPaperAssistant.Pages.Chat;
 using AcademicPaperAssistant.Services.Agent;
 using AcademicPaperAssistant.Services.Features;
 using Xunit;
@@ -117,6 +118,32 @@ public class AgentToolsTests
     }
 
     [Fact]
+    public async Task NotebookEdit_KeepsEachLineEndOfTheNewSource()
+    {
+        var project = await NewProjectAsync();
+        var path = Path.Combine(WorkspaceService.GetWorkspaceDir(), project, "lines.ipynb");
+        File.WriteAllText(path, """{"cells": [{"cell_type": "code", "source": ["a = 1"], "metadata": {}}], "metadata": {}, "nbformat": 4}""");
+        await Run("notebook_edit", new { notebook_path = path, cell_index = 0, new_source = "import math\nx = math.sqrt(25)\nprint(x)" });
+
+        using var doc = JsonDocument.Parse(File.ReadAllText(path));
+        var source = doc.RootElement.GetProperty("cells")[0].GetProperty("source").EnumerateArray().Select(e => e.GetString());
+        Assert.Equal(new[] { "import math\n", "x = math.sqrt(25)\n", "print(x)" }, source);
+    }
+
+    [Fact]
+    public async Task ScheduleAdd_WithTheOtherFieldSentEmpty_TakesIntervalMinutes()
+    {
+        var name = "null-cron-" + Guid.NewGuid().ToString("N")[..6];
+        try
+        {
+            var added = await ChatAgentToolService.ExecuteAsync("schedule_add", $$"""{"name":"{{name}}","prompt":"汇总","cron":null,"interval_minutes":30}""");
+            Assert.Contains("已创建", added);
+            Assert.Equal(TimeSpan.FromMinutes(30), AgentScheduler.Get(name)!.Interval);
+        }
+        finally { AgentScheduler.Remove(name); }
+    }
+
+    [Fact]
     public async Task ScheduleAdd_TakesTheOfferedArguments_ReportsAnUnparsedTime_AndIsReachedThroughToolCall()
     {
         var id = Guid.NewGuid().ToString("N")[..6];
@@ -200,6 +227,22 @@ public class AgentToolsTests
 
         var plain = JsonSerializer.Serialize(new { script = "print(sum(range(10)))" });
         Assert.Equal(PermissionOutcome.Allow, await policy.AuthorizeAsync("run_python", plain, null));
+    }
+
+    [Fact]
+    public async Task CheckEnvironment_WithARuntimeMissing_GivesTheChatItsInstallCard()
+    {
+        // The start registers the local tools; the runtime settings name built-in Node.js, which is not deployed here.
+        Services.MCP.Tools.ToolRegistry.Initialize();
+        new RuntimeEnvironmentConfig { PythonSource = "system" }.Save();
+        try
+        {
+            var output = await Run("tool_check_environment", new { });
+            var turn = new TurnResult { ToolCallRecords = { new ToolCallRecord { ToolName = "tool_check_environment", Output = output } } };
+            var card = Assert.Single(ChatActionCardBuilder.BuildActionCards(turn, "环境检查完成"));
+            Assert.Contains("path = skill_management", card.ToString());
+        }
+        finally { new RuntimeEnvironmentConfig { NodeSource = "system" }.Save(); }
     }
 
     [Fact]

@@ -83,6 +83,22 @@ public class SkillsMcpWaitingTests
     }
 
     [Fact]
+    public async Task SkillList_MarksADisabledSkillNotReady()
+    {
+        var source = WriteSkill(Directory.CreateTempSubdirectory("ap-skill-").FullName, "off-notes");
+        Assert.NotNull(await SkillInstallerService.Instance.InstallFromUrlAsync(source, null));
+        try
+        {
+            var skill = SkillRegistry.FindAgentSkill("off-notes")!;
+            skill.IsEnabled = false;
+            SkillRegistry.UpdateSkillState(skill);
+            SkillRegistry.NotifySkillsChanged();
+            Assert.Contains("**读书笔记** [○]", await ChatAgentToolService.ExecuteAsync("skill", """{"name":"list"}"""));
+        }
+        finally { await SkillRegistry.UninstallSkillAsync("off-notes"); }
+    }
+
+    [Fact]
     public async Task SkillFolder_RefusedForItsManifest_SaysWhy()
     {
         var root = Directory.CreateTempSubdirectory("ap-skill-").FullName;
@@ -113,6 +129,18 @@ public class SkillsMcpWaitingTests
         Assert.Contains("..", SkillInstallerService.LastInstallError);
         Assert.Null(SkillRegistry.FindAgentSkill("evil"));
         Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "escaped.txt")));
+    }
+
+    [Fact]
+    public async Task SkillZip_WithoutSkillMd_SaysWhy()
+    {
+        var zipPath = Path.Combine(Directory.CreateTempSubdirectory("ap-zip-").FullName, "notes.zip");
+        using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
+        using (var w = new StreamWriter(zip.CreateEntry("notes/README.md").Open()))
+            w.Write("# 不是技能\n");
+
+        Assert.Null(await SkillInstallerService.Instance.InstallFromUrlAsync(zipPath, null));
+        Assert.Contains("ZIP 中未找到 SKILL.md", SkillInstallerService.LastInstallError);
     }
 
     [Fact]

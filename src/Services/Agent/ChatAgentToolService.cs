@@ -817,7 +817,7 @@ public static class ChatAgentToolService
 
         // The schema offers cron or interval_minutes; interval stays for the forms the description names.
         var minutes = GetInt(args, "interval_minutes");
-        var interval = GetStr(args, "interval") ?? GetStr(args, "cron") ?? (minutes > 0 ? $"every {minutes}min" : "");
+        var interval = new[] { GetStr(args, "interval"), GetStr(args, "cron"), minutes > 0 ? $"every {minutes}min" : "" }.FirstOrDefault(v => !string.IsNullOrWhiteSpace(v)) ?? "";
         var enabled = !string.Equals(GetStr(args, "enabled"), "false", StringComparison.OrdinalIgnoreCase);
         if (string.IsNullOrWhiteSpace(interval))
             return "错误: interval 不能为空。如 every 2h / 0 8 * * *";

@@ -1833,7 +1833,8 @@ public class SkillInstallerService : IDisposable
                 if (skillDir == null)
                 {
                     var found = string.Join(", ", Directory.GetFileSystemEntries(tmp).Select(Path.GetFileName));
-                    Log("error", $"ZIP 中未找到 SKILL.md。解压内容: {found}");
+                    LastInstallError = $"ZIP 中未找到 SKILL.md。解压内容: {found}";
+                    Log("error", LastInstallError);
                     return null;
                 }
                 return await IngestFromDirectoryAsync(skillDir, progress);

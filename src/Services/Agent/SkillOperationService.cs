@@ -22,7 +22,7 @@ public class SkillOperationService
                 list += "\n## 已安装技能包\n";
                 foreach (var s in statuses)
                 {
-                    var icon = s.InstallState == SkillInstallState.Installed ? "✓" : "○";
+                    var icon = s.InstallState == SkillInstallState.Installed && s.IsEnabled ? "✓" : "○";
                     list += $"- **{s.DisplayName}** [{icon}]: {s.Description}\n";
                 }
             }

@@ -80,7 +80,7 @@ public class UtilityTools : IToolHandler
                 case "insert":
                     if (cellIdx < 0 || cellIdx > cells.Count) cellIdx = cells.Count;
                     cells.Insert(cellIdx, new());
-                    newCells.Add(new { cell_type = cellType, source = newSource.Split('\n').ToList(), metadata = new { }, execution_count = (int?)null, outputs = new List<object>() });
+                    newCells.Add(new { cell_type = cellType, source = Regex.Split(newSource, "(?<=\n)").ToList(), metadata = new { }, execution_count = (int?)null, outputs = new List<object>() });
                     break;
                 case "delete":
                     if (cellIdx < 0 || cellIdx >= cells.Count) return "错误：单元格索引超出范围";
@@ -89,7 +89,7 @@ public class UtilityTools : IToolHandler
                 default: // replace
                     if (cellIdx < 0 || cellIdx >= cells.Count) return "错误：单元格索引超出范围";
                     cells[cellIdx] = new();
-                    newCells.Add(new { cell_type = cellType, source = newSource.Split('\n').ToList(), metadata = new { }, execution_count = (int?)null, outputs = new List<object>() });
+                    newCells.Add(new { cell_type = cellType, source = Regex.Split(newSource, "(?<=\n)").ToList(), metadata = new { }, execution_count = (int?)null, outputs = new List<object>() });
                     break;
             }
             // 重新构建并保存：只换 cells，保留原来的其他属性

@@ -66,7 +66,7 @@ public class CheckEnvironmentExecutor : IToolExecutor
             return new ToolCallResult
             {
                 Success = true,
-                Message = JsonSerializer.Serialize(new { message = result, action_card = new { title = "🔧 环境安装", actions } })
+                Message = JsonSerializer.Serialize(new { action_card = new { title = "🔧 环境安装", actions }, message = result })
             };
         }
 
