@@ -2124,20 +2124,20 @@ public class PaperFormatEngine
 
             var font = style.Font;
             var para = paragraphs[paraIndex];
-            bool keyword = analysis.MappedStyleKey is "keyword_content" or "keyword_content_en";
             var text = analysis.Text.Length > 30
                 ? analysis.Text.Substring(0, 30) + "..."
                 : analysis.Text;
+            // Size and font are read from the first run with visible text (in a keyword paragraph
+            // the last, its content: the export sets the label run by the label rule), falling
+            // back to the paragraph mark. A paragraph with neither is not reported.
+            var runs = para.Descendants<Run>()
+                .Where(r => r.Descendants<Text>().Any(t => !string.IsNullOrWhiteSpace(t.Text)));
+            var textRun = analysis.MappedStyleKey is "keyword_content" or "keyword_content_en"
+                ? runs.LastOrDefault() : runs.FirstOrDefault();
 
             // 校验字号
             if (font.FontSize > 0)
             {
-                // Size and font are read from the first run with visible text (in a keyword paragraph
-                // the last, its content: the export sets the label run by the label rule), falling
-                // back to the paragraph mark. A paragraph with neither is not reported.
-                var runs = para.Descendants<Run>()
-                    .Where(r => r.Descendants<Text>().Any(t => !string.IsNullOrWhiteSpace(t.Text)));
-                var textRun = keyword ? runs.LastOrDefault() : runs.FirstOrDefault();
                 string? sizeStr = textRun?.RunProperties?.FontSize?.Val?.Value;
                 if (sizeStr == null)
                     sizeStr = para.ParagraphProperties?.ParagraphMarkRunProperties
@@ -2164,9 +2164,6 @@ public class PaperFormatEngine
             // 校验字体
             if (!string.IsNullOrEmpty(font.FontName))
             {
-                var runs = para.Descendants<Run>()
-                    .Where(r => r.Descendants<Text>().Any(t => !string.IsNullOrWhiteSpace(t.Text)));
-                var textRun = keyword ? runs.LastOrDefault() : runs.FirstOrDefault();
                 string? fontAttr = textRun?.RunProperties?.RunFonts?.EastAsia?.Value;
                 if (fontAttr == null)
                     fontAttr = para.ParagraphProperties?.ParagraphMarkRunProperties
