@@ -27,6 +27,7 @@ public partial class TopicSelectionPage
     /// </summary>
     public static List<SavedTopicItem> SavedTopics { get; private set; } = new();
     private static readonly string SavedTopicsFilePath = AcademicPaperAssistant.Services.Infrastructure.DataDirConfig.GetPath("saved_topics.json");
+    private static bool _savedTopicsLoadFailed;
     private static readonly string TopicUsageCountFile = AcademicPaperAssistant.Services.Infrastructure.DataDirConfig.GetPath("topic_generation_count.txt");
 
     private readonly List<TopicItem> _selectedTopics = new();
@@ -433,6 +434,7 @@ public partial class TopicSelectionPage
         {
             // A missing or unreadable file leaves SavedTopics as it was. It is replaced only by a
             // successful, non-null read.
+            _savedTopicsLoadFailed = false;
             if (!File.Exists(SavedTopicsFilePath)) return;
 
             string json = File.ReadAllText(SavedTopicsFilePath, Encoding.UTF8);
@@ -442,8 +444,11 @@ public partial class TopicSelectionPage
             if (topics != null)
                 SavedTopics = topics;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            _savedTopicsLoadFailed = true;
+            MessageBox.Show($"读取已保存选题失败：{ex.Message}", "错误",
+                MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
@@ -456,6 +461,13 @@ public partial class TopicSelectionPage
     {
         try
         {
+            if (_savedTopicsLoadFailed)
+            {
+                MessageBox.Show("已保存选题文件无法读取，为保留原有内容，本次未写入文件。", "错误",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+
             string? dir = Path.GetDirectoryName(SavedTopicsFilePath);
             if (!string.IsNullOrEmpty(dir))
                 Directory.CreateDirectory(dir);
