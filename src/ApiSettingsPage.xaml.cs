@@ -292,9 +292,9 @@ namespace AcademicPaperAssistant
             RefreshCustomProviders();
             RenderMode();
 
-            // Fire-and-forget on a pool thread. Results come back through the Dispatcher inside
-            // DeepProbeDetectedAsync, and any failure there is swallowed.
-            _ = System.Threading.Tasks.Task.Run(() => DeepProbeDetectedAsync(registered.Id));
+            // Fire-and-forget, started on the UI thread. Results come back through the Dispatcher
+            // inside DeepProbeDetectedAsync, and any failure there is swallowed.
+            _ = DeepProbeDetectedAsync(registered.Id);
         }
 
         private async System.Threading.Tasks.Task<ProviderConfig> SaveDetectedAsync(LocalServiceCandidate candidate, bool activate)
@@ -339,10 +339,10 @@ namespace AcademicPaperAssistant
         {
             try
             {
-                // Works on its own freshly loaded settings and runs off the UI thread, so it never
-                // touches the page's _settings. The matching candidate is looked up in the latest
-                // scan by BaseUrl, ignoring case.
-                var settings = ApiSettings.Load();
+                // Works on the page's own _settings, so probe results and the user's edits live in
+                // one copy. The matching candidate is looked up in the latest scan by BaseUrl,
+                // ignoring case.
+                var settings = _settings;
                 var cfg = settings.Providers.FirstOrDefault(p => p.Id == providerId);
                 if (cfg == null) return;
                 var candidate = _detected.Found.FirstOrDefault(c => string.Equals(c.BaseUrl, cfg.BaseUrl, StringComparison.OrdinalIgnoreCase));
@@ -354,9 +354,9 @@ namespace AcademicPaperAssistant
                 {
                     try
                     {
-                        if (candidate.CapabilitiesProbed) // 探测到能力才保存并重载
+                        if (candidate.CapabilitiesProbed && ReferenceEquals(settings, _settings)) // 探测到能力才保存并重载
                         {
-                            settings.Save();
+                            _settings.Save();
                             await App.ReapplyProvidersAsync();
                         }
                     }
