@@ -617,7 +617,16 @@ namespace AcademicPaperAssistant
             {
                 // Encoding.UTF8 writes a byte-order mark. The same text is written whether .txt or
                 // .md is chosen.
-                System.IO.File.WriteAllText(dialog.FileName, sb.ToString(), Encoding.UTF8);
+                try
+                {
+                    System.IO.File.WriteAllText(dialog.FileName, sb.ToString(), Encoding.UTF8);
+                }
+                catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException || ex is System.Security.SecurityException)
+                {
+                    StatusText.Text = "导出失败：" + ex.Message;
+                    MessageBox.Show("导出失败：" + ex.Message, "导出失败", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
                 StatusText.Text = "已导出到：" + dialog.FileName;
                 if (MessageBox.Show("导出完成，是否立即打开文件？", "导出完成", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                 {
