@@ -120,6 +120,7 @@ public partial class CitationVerifyPage : UserControl
                     // touches it.
                     staticResults[idx] = result;
                     ResultsPanel.Children.Clear();
+                    EmptyState.Visibility = Visibility.Collapsed;
                     int count = 0;
                     for (int j = 0; j < staticResults.Length; j++)
                     {
@@ -147,6 +148,7 @@ public partial class CitationVerifyPage : UserControl
             var filtered = ApplyFilter(_allResults);
 
             ResultsPanel.Children.Clear();
+            EmptyState.Visibility = filtered.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
             foreach (var r in filtered)
                 ResultsPanel.Children.Add(CreateResultCard(r));
 
