@@ -98,11 +98,21 @@ namespace AcademicPaperAssistant
 
         private void ReviewCard_Click(object sender, MouseButtonEventArgs e)
         {
+            if (!EnsureLogin(FeatureKey.PaperReview))
+            {
+                return;
+            }
+
             FeatureNavigationService.NavigateInShell("paper_review");
         }
 
         private void TopicDetail_Click(object sender, MouseButtonEventArgs e)
         {
+            if (!EnsureLogin(FeatureKey.TopicSelection))
+            {
+                return;
+            }
+
             FeatureNavigationService.NavigateInShell("ai_topic_selection");
         }
 
@@ -113,6 +123,10 @@ namespace AcademicPaperAssistant
 
         private void DiagramCard_Click(object sender, MouseButtonEventArgs e)
         {
+            if (!EnsureLogin(FeatureKey.DiagramGeneration))
+            {
+                return;
+            }
             FeatureNavigationService.NavigateInShell("diagram_generation");
         }
 
