@@ -190,9 +190,9 @@ namespace AcademicPaperAssistant
             }
             finally
             {
-                // Only a run that was not cancelled resets the loading state. A run cancelled by a
+                // A run that was not replaced by a newer start resets the loading state. A run cancelled by a
                 // newer start leaves the progress area to the run that replaced it.
-                if (!ct.IsCancellationRequested) SetLoadingState(false);
+                if (!ct.IsCancellationRequested || (_cts != null && _cts.Token == ct)) SetLoadingState(false);
             }
         }
 
@@ -268,7 +268,7 @@ namespace AcademicPaperAssistant
             {
                 // Whether the run succeeds or fails, the missing-citation button stays off
                 // afterward. Only another existing-reference run turns it back on.
-                if (!ct.IsCancellationRequested)
+                if (!ct.IsCancellationRequested || (_cts != null && _cts.Token == ct))
                 {
                     SetLoadingState(false);
                     StartMissingBtn.IsEnabled = false;
