@@ -259,6 +259,13 @@ namespace AcademicPaperAssistant
                 plan = await KnowledgeMetadataLookup.FetchAndPlanAsync(
                     item.Title, item.Doi, provenance, current);
             }
+            catch (Exception ex)
+            {
+                if (generation == _lookupGeneration)
+                    ModalMetaProvenance.Text =
+                        "出处：" + AiErrorPresenter.Friendly(ex.Message);
+                return;
+            }
             finally
             {
                 // The button is restored even when the fetch throws.
