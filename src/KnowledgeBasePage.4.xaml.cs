@@ -331,6 +331,7 @@ public partial class KnowledgeBasePage : UserControl
     {
         // Push the page being left, not the target. Navigating to the page already shown adds
         // nothing to the history.
+        var previousPage = _currentWikiPage;
         if (!string.IsNullOrEmpty(_currentWikiPage) && _currentWikiPage != pageKey)
             _wikiNavStack.Push(_currentWikiPage);
 
@@ -390,8 +391,14 @@ public partial class KnowledgeBasePage : UserControl
             var markdown = await File.ReadAllTextAsync(path);
             WikiView.CoreWebView2.NavigateToString(BuildWikiHtml(markdown, page));
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            if (!string.IsNullOrEmpty(previousPage) && previousPage != pageKey)
+                _wikiNavStack.TryPop(out _);
+            _currentWikiPage = previousPage;
+            WikiBackBtn.IsEnabled = _wikiNavStack.Count > 0;
+            WikiBreadcrumb.Text = "📖 页面加载失败";
+            MessageBox.Show("Wiki 页面加载失败：" + ex.Message, "Wiki", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 
