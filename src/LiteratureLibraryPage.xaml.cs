@@ -756,5 +756,6 @@ public partial class LiteratureLibraryPage : UserControl
     private static string Esc(string? s) => WebUtility.HtmlEncode(s ?? "");
 
     private static string EscapeJs(string? s)
-        => (s ?? "").Replace("\\", "\\\\").Replace("'", "\\'").Replace("\r", "").Replace("\n", "\\n");
+        => (s ?? "").Replace("\\", "\\\\").Replace("'", "\\'").Replace("\r", "").Replace("\n", "\\n")
+            .Replace("<", "\\x3C").Replace(">", "\\x3E");
 }
