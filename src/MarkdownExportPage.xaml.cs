@@ -321,17 +321,23 @@ namespace AcademicPaperAssistant
             }
             
             // Only image targets that start with a drive letter and colon are rewritten, and only
-            // once a folder is known. The target shrinks to its file name so it resolves against
-            // the base href in the preview and against BasePath on export. For example,
-            // ![fig](C:\notes\img\a.png) becomes ![fig](a.png).
+            // once a folder is known. A target inside that folder becomes a path relative to it so
+            // it resolves against the base href in the preview and against BasePath on export;
+            // other targets are left as they are. For example, with folder C:\notes,
+            // ![fig](C:\notes\img\a.png) becomes ![fig](img/a.png).
             return System.Text.RegularExpressions.Regex.Replace(
                 markdown,
                 @"!\[([^\]]*)\]\(([A-Za-z]:[^\)]+)\)",
                 m =>
                 {
                     string path = m.Groups[2].Value;
-                    string fileName = System.IO.Path.GetFileName(path);
-                    return $"![{m.Groups[1].Value}]({fileName})";
+                    string relative = System.IO.Path.GetRelativePath(_lastImportedDirectory, path);
+                    if (System.IO.Path.IsPathRooted(relative) || relative == ".."
+                        || relative.StartsWith(".." + System.IO.Path.DirectorySeparatorChar))
+                    {
+                        return m.Value;
+                    }
+                    return $"![{m.Groups[1].Value}]({relative.Replace('\\', '/')})";
                 });
         }
 
