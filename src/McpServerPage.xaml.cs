@@ -83,6 +83,7 @@ namespace AcademicPaperAssistant
                 StatusText.Text = "停止中...";
                 StatusIndicator.Fill = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FFA000"));
 
+                _mcpService ??= McpServerService.Instance;
                 if (_mcpService != null)
                 {
                     await _mcpService.StopServiceAsync();
