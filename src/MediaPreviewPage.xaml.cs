@@ -375,7 +375,7 @@ window.addEventListener('message', function(evt) {
         if (!string.IsNullOrEmpty(_drawioXml))
         {
             // The encoded XML goes after "#R" in the URL fragment. This and the export buttons use
-            // _drawioXml, which picks up embedded edits only through the sync in review confirm.
+            // _drawioXml, which picks up embedded edits only through the sync in review confirm or Save.
             var encoded = DrawIOTools.EncodeDrawioXml(_drawioXml);
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
             {
@@ -415,10 +415,13 @@ window.addEventListener('message', function(evt) {
             SaveImageAs("svg");
     }
 
-    private void Save_Click(object sender, RoutedEventArgs e)
+    private async void Save_Click(object sender, RoutedEventArgs e)
     {
         if (!string.IsNullOrEmpty(_drawioXml))
         {
+            var latestXml = await SyncFromDrawio();
+            if (!string.IsNullOrWhiteSpace(latestXml))
+                _drawioXml = latestXml;
             var dlg = new Microsoft.Win32.SaveFileDialog
             {
                 Title = "保存 draw.io 图表",
@@ -588,13 +591,15 @@ window.addEventListener('message', function(evt) {
             ? Path.GetDirectoryName(_sourceFilePath)!
             : WorkspaceService.GetWorkspaceDir();
         var outputPath = Path.Combine(sourceDir, filename);
+        if (format != "png")
+            outputPath = Path.ChangeExtension(outputPath, ".xml");
 
         // 避免覆盖已有文件（除非是当前导出路径）
         if (File.Exists(outputPath) && !string.Equals(Path.GetFullPath(outputPath), _lastExportPath, StringComparison.OrdinalIgnoreCase))
         {
             var base_ = Path.GetFileNameWithoutExtension(filename);
             var dir = sourceDir;
-            var extOnly = Path.GetExtension(filename);
+            var extOnly = Path.GetExtension(outputPath);
             int i = 1;
             while (File.Exists(outputPath))
                 outputPath = Path.Combine(dir, $"{base_} ({++i}){extOnly}");
@@ -635,7 +640,9 @@ window.addEventListener('message', function(evt) {
                     await DrawioWebView.CoreWebView2.ExecuteScriptAsync("doExport('png')");
 
                     // 等待回调（最多 15 秒）
-                    var pngBytes = await tcs.Task.WaitAsync(TimeSpan.FromSeconds(15));
+                    byte[]? pngBytes;
+                    try { pngBytes = await tcs.Task.WaitAsync(TimeSpan.FromSeconds(15)); }
+                    catch (TimeoutException) { pngBytes = null; }
                     _exportHost.OnExport = null;
 
                     if (pngBytes != null)
