@@ -109,7 +109,7 @@ namespace AcademicPaperAssistant
                 memories = await ProjectManager.GetContextAsync(projectId, limit);
 
             var summary = new List<MemorySummary>();
-            // Items not of the form "[yyyy-MM-dd HH:mm:ss] [type] text" are dropped, so the
+            // Items not of the form "[yyyy-MM-dd HH:mm(:ss)] [type] text" are dropped, so the
             // summary can be shorter than the list read.
             foreach (var item in memories)
             {
@@ -138,7 +138,7 @@ namespace AcademicPaperAssistant
         {
             try
             {
-                var timeMatch = System.Text.RegularExpressions.Regex.Match(item, @"\[(\d{4}-\d{2}-\d{2} \d{2}:\d{2}:\d{2})\]");
+                var timeMatch = System.Text.RegularExpressions.Regex.Match(item, @"\[(\d{4}-\d{2}-\d{2} \d{2}:\d{2}(?::\d{2})?)\]");
                 if (!timeMatch.Success) return null;
 
                 var remaining = item.Substring(timeMatch.Index + timeMatch.Length).Trim();
@@ -155,11 +155,14 @@ namespace AcademicPaperAssistant
 
         public static async Task<List<string>> GetMemoryByTypeAsync(string projectId, MemoryType type, int limit = 5)
         {
-            // Reads only ProjectManager's context, at most 100 items, and matches the bracketed
-            // enum name (e.g. "[TopicSelected]"), not the Chinese label.
-            var allMemories = await ProjectManager.GetContextAsync(projectId, 100);
+            // Reads the episodic store first, falling back to ProjectManager's context, at most
+            // 100 items, and matches the bracketed enum name (e.g. "[TopicSelected]") or the Chinese label.
+            var projectName = ResolveProjectName(projectId);
+            var allMemories = MemoryService.Instance.Episodic.List(projectName, null, 100).Select(e => e.Content).ToList();
+            if (allMemories.Count == 0)
+                allMemories = await ProjectManager.GetContextAsync(projectId, 100);
             return allMemories
-                .Where(m => m.Contains($"[{type}]"))
+                .Where(m => m.Contains($"[{type}]") || m.Contains($"[{type.ToChinese()}]"))
                 .Take(limit)
                 .ToList();
         }
