@@ -108,7 +108,7 @@ public static class MermaidPreviewWindow
                     MediaPreviewPage.ShowImage(dlg.FileName, Path.GetFileName(dlg.FileName)));
             }
         }
-        catch { }
+        catch (Exception ex) { MessageBox.Show($"导出失败: {ex.Message}", "导出图表"); }
     }
 
     private static string GetTemplate()
