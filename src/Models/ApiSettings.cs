@@ -259,7 +259,21 @@ namespace AcademicPaperAssistant.Models
 
             // Writes back only when something changed, so a load that needs no migration leaves
             // the file untouched.
-            if (dirty) settings.Save();
+            // If the write fails, the migrated values stay in memory and the file is migrated again
+            // on a later load.
+            if (dirty)
+            {
+                try
+                {
+                    settings.Save();
+                }
+                catch (IOException)
+                {
+                }
+                catch (UnauthorizedAccessException)
+                {
+                }
+            }
         }
     }
 }
