@@ -12,6 +12,7 @@ public class ChatJsBatchQueue
     private readonly StringBuilder _jsBatch = new();
     private int _jsFlushScheduled;
     private int _jsFlushCount;
+    private Task _lastDispatch = Task.CompletedTask;
     private readonly Func<string, Task> _executeScriptAsync;
     private readonly System.Windows.Threading.Dispatcher _dispatcher;
 
@@ -50,10 +51,17 @@ public class ChatJsBatchQueue
             await Task.Delay(delayMs);
 
         string batch;
+        Task previous = Task.CompletedTask;
+        var dispatched = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         lock (_jsLock)
         {
             batch = _jsBatch.ToString();
             _jsBatch.Clear();
+            if (batch.Length > 0)
+            {
+                previous = _lastDispatch;
+                _lastDispatch = dispatched.Task;
+            }
             // Resetting the flag inside the lock means the next appended script schedules its own
             // flush.
             Interlocked.Exchange(ref _jsFlushScheduled, 0);
@@ -62,6 +70,7 @@ public class ChatJsBatchQueue
         if (string.IsNullOrEmpty(batch)) return;
         try
         {
+            await previous;
             var priority = delayMs == 0
                 ? System.Windows.Threading.DispatcherPriority.Normal
                 : System.Windows.Threading.DispatcherPriority.Background;
@@ -69,6 +78,10 @@ public class ChatJsBatchQueue
         }
         catch (Exception)
         {
+        }
+        finally
+        {
+            dispatched.TrySetResult(true);
         }
         // On every sixth flush, the counter resets and the queue pauses for 100 ms.
         if (Interlocked.Increment(ref _jsFlushCount) > 5)
