@@ -670,7 +670,7 @@ public class ChatStreamingService
                     _invokeJS($"onInboxDelivered({JsonSerializer.Serialize(next.Text)},{JsonSerializer.Serialize(sessionId)});");
                     // By this point IsRunning is already false, so this send starts a turn instead
                     // of being queued again.
-                    _ = Task.Run(() => SendMessageAsync(next.Text, InboxKind.Followup, sessionId, true));
+                    _ = _dispatcher.InvokeAsync(() => SendMessageAsync(next.Text, InboxKind.Followup, sessionId, true));
                 }
             }
 
@@ -811,7 +811,7 @@ public class ChatStreamingService
 
         PushInboxState(sessionId);
         _invokeJS($"onInboxDelivered({JsonSerializer.Serialize(next.Text)},{JsonSerializer.Serialize(sessionId)});");
-        _ = Task.Run(() => SendMessageAsync(next.Text, InboxKind.Followup, sessionId, true));
+        _ = _dispatcher.InvokeAsync(() => SendMessageAsync(next.Text, InboxKind.Followup, sessionId, true));
         return true;
     }
 
