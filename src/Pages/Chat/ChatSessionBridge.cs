@@ -212,7 +212,7 @@ public class ChatSessionBridge
             }
             if (!string.IsNullOrEmpty(state.ToolStatus))
             {
-                js.Append($"onToolStatus('{state.ToolStatus.Replace("'", "\\'")}');");
+                js.Append($"onToolStatus({JsonSerializer.Serialize(state.ToolStatus)});");
             }
             // The toast reports the accumulated length, for example "（1200 字）" for 1,200
             // characters.
@@ -230,7 +230,7 @@ public class ChatSessionBridge
         {
             // The last agent status goes in its own call after the batch, prefixed with
             // "agent:status:".
-            _ = _invokeJS($"onToolStatus('agent:status:{lastStatusJson.Replace("'", "\\'")}')");
+            _ = _invokeJS($"onToolStatus({JsonSerializer.Serialize("agent:status:" + lastStatusJson)})");
         }
 
         _ = _showLearningStatusAsync();
