@@ -198,7 +198,7 @@ public class FormatTemplateReviewWindow : Window
         Loaded += OnLoaded;
         // Covers the title-bar close and any other close path; after SendResult the flag is
         // already set, so this adds nothing.
-        Closing += (_, _) => { if (!_resultSent) SendResult(new ReviewPageResult { Confirmed = false }); };
+        Closing += (_, _) => { if (!_resultSent) { _resultSent = true; _onResult(new ReviewPageResult { Confirmed = false }); } };
     }
 
     // ═══════════════════════════════════════════
