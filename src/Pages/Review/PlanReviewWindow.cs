@@ -249,7 +249,10 @@ public class PlanReviewWindow : Window
         Closing += (_, _) =>
         {
             if (!_resultSent)
-                SendResult(new ReviewPageResult { Confirmed = false });
+            {
+                _resultSent = true;
+                _onResult(new ReviewPageResult { Confirmed = false });
+            }
         };
     }
 
