@@ -87,8 +87,21 @@ namespace AcademicPaperAssistant
 <script src="https://appassets.local/marked.min.js"></script>
 <script>
   marked.setOptions({ breaks: true, gfm: true });
-  function render(md) { document.getElementById('content').innerHTML = marked.parse(md); }
-  function append(md) { document.getElementById('content').innerHTML = marked.parse(md); }
+  function clean(html) {
+    const t = document.createElement('template');
+    t.innerHTML = html;
+    t.content.querySelectorAll('script,iframe,object,embed,link,meta,base,form').forEach(n => n.remove());
+    t.content.querySelectorAll('*').forEach(el => {
+      for (const a of [...el.attributes]) {
+        const n = a.name.toLowerCase();
+        if (n.startsWith('on') || (['href','src','xlink:href','action','formaction'].includes(n) && /^\s*(javascript|vbscript):/i.test(a.value)))
+          el.removeAttribute(a.name);
+      }
+    });
+    return t.innerHTML;
+  }
+  function render(md) { document.getElementById('content').innerHTML = clean(marked.parse(md)); }
+  function append(md) { document.getElementById('content').innerHTML = clean(marked.parse(md)); }
 </script>
 </body></html>
 """;
