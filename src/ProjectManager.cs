@@ -235,8 +235,11 @@ namespace AcademicPaperAssistant
             await connection.OpenAsync();
             var command = connection.CreateCommand();
             command.CommandText = @"
-                    INSERT OR REPLACE INTO Checkpoints (ProjectId, SectionTitle, Content, Status, OrderIndex)
-                    VALUES ($pid, $title, $content, $status, $idx)";
+                    UPDATE Checkpoints SET Content = $content, Status = $status, OrderIndex = $idx
+                    WHERE ProjectId = $pid AND SectionTitle = $title;
+                    INSERT INTO Checkpoints (ProjectId, SectionTitle, Content, Status, OrderIndex)
+                    SELECT $pid, $title, $content, $status, $idx
+                    WHERE NOT EXISTS (SELECT 1 FROM Checkpoints WHERE ProjectId = $pid AND SectionTitle = $title)";
             command.Parameters.AddWithValue("$pid", cp.ProjectId);
             command.Parameters.AddWithValue("$title", cp.SectionTitle);
             // A null Content is stored as an empty string here, not as NULL.
