@@ -1,3 +1,4 @@
+using System.Linq;
 using AcademicPaperAssistant.Services.AI.Models;
 
 namespace AcademicPaperAssistant.Services.AI;
@@ -66,6 +67,8 @@ public static class AiMessageSanitizer
         // 当前由最近一条 assistant.tool_calls 预告的 tool 消息数量。归零之后的每条 tool，
         // 都是没有发送方认领的孤儿。
         int pending = 0;
+        // output 中最近一条带 tool_calls 的 assistant 的位置。
+        int groupStart = -1;
         // 第一份里出现过的 tool_call_id。后文若真有重复，再据此决定「顶替」还是「摘掉」。
         var seen = new Dictionary<string, int>(StringComparer.Ordinal);
 
@@ -101,11 +104,12 @@ public static class AiMessageSanitizer
             else
             {
                 // 任何非 tool 消息都会打断当前这一组：前面预告过却没兑现的 tool_calls 作废。
-                if (pending > 0 && output.Count > 0)
+                if (pending > 0 && groupStart >= 0)
                 {
-                    var last = output[^1];
-                    if (last.Role == "assistant" && last.ToolCalls is { Count: > 0 })
-                        output[^1] = DropToolCalls(last);
+                    output[groupStart] = DropToolCalls(output[groupStart]);
+                    output.RemoveRange(groupStart + 1, output.Count - groupStart - 1);
+                    foreach (var key in seen.Where(kv => kv.Value > groupStart).Select(kv => kv.Key).ToList())
+                        seen.Remove(key);
                 }
                 pending = 0;
 
@@ -123,6 +127,7 @@ public static class AiMessageSanitizer
                     if (answered >= msg.ToolCalls.Count)
                     {
                         output.Add(msg);
+                        groupStart = output.Count - 1;
                         pending = msg.ToolCalls.Count;
                     }
                     else
