@@ -85,7 +85,7 @@ namespace AcademicPaperAssistant.Services.AI {
                 // Malformed JSON thrown from ParseResponse is caught below and returned as a
                 // failure.
                 return ParseResponse(respJson);
-            } catch (OperationCanceledException) {
+            } catch (OperationCanceledException) when (ct.IsCancellationRequested) {
                 throw;
             } catch (Exception ex) {
                 return AiErrorPresenter.Friendlyize(new AiResponse { Success = false, ErrorMessage = "请求异常: " + ex.Message });
@@ -130,6 +130,7 @@ namespace AcademicPaperAssistant.Services.AI {
                 int inputTokens = 0, outputTokens = 0;
                 var contentAccum = new StringBuilder();
                 string stopReason = "end_turn";
+                bool messageStopped = false;
 
                 using (var stream = await response.Content.ReadAsStreamAsync(ct))
                 using (var reader = new StreamReader(stream)) {
@@ -149,7 +150,14 @@ namespace AcademicPaperAssistant.Services.AI {
                             var root = doc.RootElement;
                             var eventType = root.TryGetProperty("type", out var t) ? t.GetString() : "";
 
-                            if (eventType == "message_start") {
+                            if (eventType == "error") {
+                                return AiErrorPresenter.Friendlyize(new AiResponse {
+                                    Success = false,
+                                    ErrorMessage = "流式响应错误: " + root.GetRawText()
+                                });
+                            } else if (eventType == "message_stop") {
+                                messageStopped = true;
+                            } else if (eventType == "message_start") {
                                 if (root.TryGetProperty("message", out var msgElem)
                                     && msgElem.TryGetProperty("usage", out var usage)
                                     && usage.TryGetProperty("input_tokens", out var inTok))
@@ -179,13 +187,20 @@ namespace AcademicPaperAssistant.Services.AI {
                     }
                 }
 
+                if (!messageStopped && !ct.IsCancellationRequested) {
+                    return AiErrorPresenter.Friendlyize(new AiResponse {
+                        Success = false,
+                        ErrorMessage = "⚠️ 流式响应提前结束: " + contentAccum.ToString()
+                    });
+                }
+
                 return new AiResponse {
                     Success = true,
                     Content = contentAccum.ToString(),
                     TotalTokens = inputTokens + outputTokens,
                     FinishReason = stopReason
                 };
-            } catch (OperationCanceledException) {
+            } catch (OperationCanceledException) when (ct.IsCancellationRequested) {
                 throw;
             } catch (Exception ex) {
                 return AiErrorPresenter.Friendlyize(new AiResponse { Success = false, ErrorMessage = "流式请求异常: " + ex.Message });
