@@ -542,6 +542,11 @@ namespace AcademicPaperAssistant.Services.AI
                 if (b.EndsWith("/chat/completions", StringComparison.OrdinalIgnoreCase)) return b;
                 // 已经包含 compatible-mode 的 Base URL，只补 /chat/completions
                 if (b.Contains("compatible-mode", StringComparison.OrdinalIgnoreCase)) return b + "/chat/completions";
+                // 原生接口根路径（.../api/v1）：换成兼容模式路径
+                if (b.EndsWith("/api/v1", StringComparison.OrdinalIgnoreCase))
+                    return b.Substring(0, b.Length - "/api/v1".Length) + "/compatible-mode/v1/chat/completions";
+                // 已带版本路径的通用 OpenAI 兼容基础 URL，只补 /chat/completions
+                if (b.EndsWith("/v1", StringComparison.OrdinalIgnoreCase)) return b + "/chat/completions";
                 // 否则当成通用 OpenAI 兼容基础 URL，补完整路径
                 return b + "/compatible-mode/v1/chat/completions";
             }
