@@ -443,6 +443,8 @@ namespace AcademicPaperAssistant.Services.AI
                     }
                 }
 
+                ct.ThrowIfCancellationRequested();
+
                 List<ToolCallData> finalToolCalls = null;
                 if (toolCallsAccum.Count > 0)
                 {
