@@ -904,10 +904,15 @@ namespace AcademicPaperAssistant.Services.Agent
             // 移除低质量和过时条目
             foreach (var item in report.LowQualityItems.Concat(report.StaleItems))
             {
-                // Local findings carry a "[本地检测] " marker, which is stripped here; the "[section]
-                // " prefix added in ReviewAndPruneAsync stays part of the text handed to the
-                // exact-content match.
+                // Local findings carry a "[本地检测] " marker, which is stripped here, as is the
+                // "[section] " prefix added in ReviewAndPruneAsync, so the stored content is
+                // handed to the exact-content match.
                 var text = item.StartsWith("[本地检测] ") ? item.Substring("[本地检测] ".Length) : item;
+                if (item.StartsWith("[本地检测] "))
+                {
+                    var label = LearnTypeToSection.Values.FirstOrDefault(v => text.StartsWith($"[{v}] "));
+                    if (label != null) text = text.Substring(label.Length + 3);
+                }
                 foreach (var section in allSections)
                 {
                     if (RemoveEntryFromSoulDB(section, text))
