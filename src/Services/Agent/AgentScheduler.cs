@@ -210,7 +210,7 @@ public static class AgentScheduler
             return CronExpression.Next(cron, from);
 
         // 兼容：简化写法 "分 时"（2 字段）
-        if (parts.Length == 2)
+        if (parts.Length == 2 && !parts[0].Equals("every", StringComparison.OrdinalIgnoreCase))
         {
             try
             {
@@ -233,7 +233,7 @@ public static class AgentScheduler
             // An unknown unit falls back to one hour.
             var numStr = new string(parts[1].TakeWhile(char.IsDigit).ToArray());
             int n = 1; if (!string.IsNullOrEmpty(numStr)) int.TryParse(numStr, out n);
-            var unit = parts[1].Replace(numStr, "").ToLower();
+            var unit = (numStr.Length > 0 ? parts[1].Replace(numStr, "") : parts[1]).ToLower();
             return unit switch
             {
                 "min" or "m" => from.AddMinutes(n),
