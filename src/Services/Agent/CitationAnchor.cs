@@ -114,7 +114,8 @@ namespace AcademicPaperAssistant.Services.Agent
             var m = raw == null ? null : Pattern.Match(raw);
             // The whole string must be the match. `" [kb:5]"` or `"[kb:5] x"` returns false.
             if (m == null || !m.Success || m.Value != raw) return false;
-            hit = Scan(raw)[0];
+            if (FromMatch(m) is not { } h) return false;
+            hit = h;
             return true;
         }
     }
