@@ -218,7 +218,7 @@ CREATE INDEX IF NOT EXISTS ix_citations_artifact ON citations(artifact_key, ordi
         using (var reuse = conn.CreateCommand())
         {
             // If one item somehow has several ordinals, the smallest one wins.
-            reuse.CommandText = "SELECT ordinal FROM citations WHERE session_id=@sid AND item_id=@item ORDER BY ordinal LIMIT 1";
+            reuse.CommandText = "SELECT ordinal FROM citations WHERE session_id=@sid AND kind='message' AND item_id=@item ORDER BY ordinal LIMIT 1";
             reuse.Parameters.AddWithValue("@sid", sessionId);
             reuse.Parameters.AddWithValue("@item", itemId);
             var existing = reuse.ExecuteScalar();
@@ -226,7 +226,7 @@ CREATE INDEX IF NOT EXISTS ix_citations_artifact ON citations(artifact_key, ordi
                 return Convert.ToInt32(existing);
         }
         using var next = conn.CreateCommand();
-        next.CommandText = @"SELECT COALESCE(MAX(ordinal), 0) + 1 FROM citations WHERE session_id=@sid";
+        next.CommandText = @"SELECT COALESCE(MAX(ordinal), 0) + 1 FROM citations WHERE session_id=@sid AND kind='message'";
         next.Parameters.AddWithValue("@sid", sessionId);
         return Convert.ToInt32(next.ExecuteScalar());
     }
