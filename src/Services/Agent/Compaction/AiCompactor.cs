@@ -44,9 +44,9 @@ public sealed class AiCompactor : IContextCompactor
             // Continuation and summary markers and warning notices are not user requests. Each
             // request that is kept is cut to 100 chars plus "…", so a 150-char message becomes 101
             // chars.
-            if (m.Role == "user" && !m.Content.StartsWith("[会话续接]")
-                && !m.Content.StartsWith("[操作摘要]")
-                && !m.Content.StartsWith("⚠\uFE0F"))
+            if (m.Role == "user" && !(m.Content ?? "").StartsWith("[会话续接]")
+                && !(m.Content ?? "").StartsWith("[操作摘要]")
+                && !(m.Content ?? "").StartsWith("⚠\uFE0F"))
             {
                 var c = m.Content ?? "";
                 allUserMessages.AppendLine($"- {(c.Length > 100 ? c[..100] + "…" : c)}");
@@ -148,6 +148,8 @@ public sealed class AiCompactor : IContextCompactor
             // reply is used.
             var aEnd = raw.IndexOf("</analysis>", StringComparison.Ordinal);
             summary = aEnd >= 0 ? raw[(aEnd + "</analysis>".Length)..].Trim() : raw;
+            if (string.IsNullOrWhiteSpace(summary))
+                throw new InvalidOperationException("摘要模型未返回内容");
         }
         catch
         {
