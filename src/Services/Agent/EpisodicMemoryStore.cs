@@ -159,7 +159,7 @@ public class EpisodicMemoryStore
         using var cmd = conn.CreateCommand();
         cmd.CommandText = @"SELECT id,kind,scope,session_id,project,type,key,content,tags,source,importance,access_count,last_access_at,created_at,updated_at,is_archived,is_pinned,content_hash,superseded_by,superseded_at FROM memories
                 WHERE kind=1 AND is_archived=0
-                  AND (project=@proj OR (@proj='' AND scope='session' AND session_id=@sid))
+                  AND ((scope='project' AND project=@proj) OR (@proj='' AND scope='session' AND session_id=@sid))
                 ORDER BY updated_at DESC LIMIT @lim";
         cmd.Parameters.AddWithValue("@proj", project ?? "");
         cmd.Parameters.AddWithValue("@sid", sessionId ?? "");
@@ -176,7 +176,7 @@ public class EpisodicMemoryStore
         using var conn = MemoryDb.Open();
         using var cmd = conn.CreateCommand();
         cmd.CommandText = @"SELECT COUNT(*) FROM memories
-                WHERE kind=1 AND is_archived=0 AND (project=@proj OR (scope='session' AND session_id=@sid))";
+                WHERE kind=1 AND is_archived=0 AND ((scope='project' AND project=@proj) OR (scope='session' AND session_id=@sid))";
         cmd.Parameters.AddWithValue("@proj", project ?? "");
         cmd.Parameters.AddWithValue("@sid", sessionId ?? "");
         return Convert.ToInt32(cmd.ExecuteScalar());
