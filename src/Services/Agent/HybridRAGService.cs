@@ -491,10 +491,13 @@ namespace AcademicPaperAssistant.Services.Agent
                 trace.Note = string.Join("；", parts);
             }
 
-            // Seeds can outnumber topK (up to max(10, topK*2)), so the seed list plus neighbours
-            // is cut back here. Example: leg topK 15 → up to 30 seeds at 0.5 plus up to 15
-            // neighbours, of which 15 are returned.
-            return results.OrderByDescending(r => r.Score).Take(topK).ToList();
+            // Seeds can outnumber topK (up to max(10, topK*2)), so the seed list is cut back to
+            // topK here and the neighbours are kept on top of it. Example: leg topK 15 → up to 30
+            // seeds at 0.5, of which 15 are returned, plus up to 15 neighbours.
+            return results.Take(Math.Min(seedIds.Count, topK))
+                .Concat(results.Skip(seedIds.Count))
+                .OrderByDescending(r => r.Score)
+                .ToList();
         }
 
         internal static List<ChunkSearchResult> WikiPageSearch(string query, int topK, string scopeKey = null, PathTrace trace = null)
