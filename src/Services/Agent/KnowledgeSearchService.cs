@@ -766,11 +766,11 @@ public class KnowledgeSearchService
                 if (hit.Contains("密码") || hit.Contains("password")
                     || hit.Contains("secret") || hit.Contains("key") || hit.Contains("token"))
                 {
-                    // The value starts after the last ':', '：', '=' or space in the match. The
-                    // value itself holds no whitespace, so this is the separator just before it.
-                    // "密码:abc123" becomes "密码: *** [已脱敏]" and "密码: abc123" becomes "密码:  ***
-                    // [已脱敏]". If no separator is found past index 0, the whole match is replaced.
-                    var colonIdx = hit.LastIndexOfAny(new[] { ':', '：', '=', ' ' });
+                    // The value starts after the first ':', '：' or '=' in the match. Key names
+                    // hold none of these, so this is the separator right after the key.
+                    // "密码:abc123" and "密码: abc123" both become "密码: *** [已脱敏]".
+                    // If no separator is found past index 0, the whole match is replaced.
+                    var colonIdx = hit.IndexOfAny(new[] { ':', '：', '=' });
                     if (colonIdx > 0)
                         return hit[..(colonIdx + 1)] + " *** [已脱敏]";
                 }
