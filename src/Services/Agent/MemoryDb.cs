@@ -412,7 +412,7 @@ public static class MemoryDb
                 cmd.ExecuteNonQuery();
             }
             // 索引为空时把已有的未归档记忆回填一次;之后的写入由触发器同步。
-            cmd.CommandText = "SELECT COUNT(*) FROM memories_fts";
+            cmd.CommandText = "SELECT COUNT(*) FROM memories_fts_docsize";
             // The backfill runs only when the count reads zero, and it copies only unarchived
             // rows. After that, the triggers keep the index in step.
             if ((long)cmd.ExecuteScalar()! == 0)
