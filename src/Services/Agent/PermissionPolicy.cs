@@ -567,6 +567,20 @@ namespace AcademicPaperAssistant.Services.Agent
                         && !string.IsNullOrWhiteSpace(v.GetString()))
                         values.Add(v.GetString()!);
                 }
+                if (root.TryGetProperty("arguments", out var args) && args.ValueKind == JsonValueKind.String
+                    && !string.IsNullOrWhiteSpace(args.GetString()))
+                {
+                    using var inner = JsonDocument.Parse(args.GetString()!);
+                    if (inner.RootElement.ValueKind == JsonValueKind.Object)
+                    {
+                        foreach (var key in keys)
+                        {
+                            if (inner.RootElement.TryGetProperty(key, out var n) && n.ValueKind == JsonValueKind.String
+                                && !string.IsNullOrWhiteSpace(n.GetString()))
+                                values.Add(n.GetString()!);
+                        }
+                    }
+                }
             }
             catch { }
             return values;
@@ -574,7 +588,7 @@ namespace AcademicPaperAssistant.Services.Agent
 
         /// <summary>
         /// Starts at the floor and only raises it; with none of the keys present, the floor is
-        /// returned. Path keys are read from the top level only, not from a nested arguments
+        /// returned. Path keys are read from the top level and from a nested arguments
         /// string.
         /// </summary>
         private static PermissionLevel EvaluatePaths(string? input, string[] keys, bool write, PermissionLevel floor)
