@@ -36,7 +36,7 @@ namespace AcademicPaperAssistant.Services.Agent
             if (content.Count(c => !char.IsWhiteSpace(c)) < 15) return;
 
             // 用 SQLite 做覆盖写入
-            var all = List(project, 200);
+            var all = List(project, Math.Max(200, Count(project)));
             // Keys match case-insensitively, so "Abstract" updates an entry saved as "abstract".
             var existing = all.FirstOrDefault(e =>
                 e.Key.Equals(key, StringComparison.OrdinalIgnoreCase));
