@@ -2051,7 +2051,14 @@ public class SkillInstallerService : IDisposable
             // "--" ends option parsing, so a URL starting with '-' is taken as the repository. "."
             // clones into the working directory itself, and --depth 1 fetches only the latest
             // commit.
-            foreach (var arg in new[] { "clone", "--depth", "1", "--", gitUrl, "." })
+            // An @ref or #ref after the repository path is not part of the address; it is cloned
+            // with --branch, which takes a branch or a tag.
+            var schemeIdx = gitUrl.IndexOf("://");
+            var pathIdx = schemeIdx >= 0 ? gitUrl.IndexOf('/', schemeIdx + 3) : -1;
+            var refIdx = gitUrl.LastIndexOfAny(new[] { '#', '@' });
+            var branchArgs = pathIdx > 0 && refIdx > pathIdx ? new[] { "--branch", gitUrl[(refIdx + 1)..] } : Array.Empty<string>();
+            if (branchArgs.Length > 0) gitUrl = gitUrl[..refIdx];
+            foreach (var arg in new[] { "clone", "--depth", "1" }.Concat(branchArgs).Concat(new[] { "--", gitUrl, "." }))
                 psi.ArgumentList.Add(arg);
 
             using var proc = Process.Start(psi);
@@ -2118,7 +2125,9 @@ public class SkillInstallerService : IDisposable
         var hashIdx = clean.LastIndexOf('#');
         var atIdx = clean.LastIndexOf('@');
         var refIdx = Math.Max(hashIdx, atIdx);
-        if (refIdx > 0 && !clean[..refIdx].Contains("://"))
+        var schemeIdx = clean.IndexOf("://");
+        var pathIdx = schemeIdx >= 0 ? clean.IndexOf('/', schemeIdx + 3) : -1;
+        if (refIdx > 0 && (schemeIdx < 0 || (pathIdx > 0 && refIdx > pathIdx)))
         {
             branch = clean[(refIdx + 1)..];
             clean = clean[..refIdx];
