@@ -16,7 +16,7 @@ namespace AcademicPaperAssistant.Services.Agent
         public const double AutoActivateThreshold = 0.7;
 
         /// <summary>建议阈值（达到此值的匹配结果才会返回）</summary>
-        public const double SuggestThreshold = 1.0;
+        public const double SuggestThreshold = 0.55;
 
         /// <summary>已建议过的技能（避免重复建议）</summary>
         private static readonly HashSet<string> _suggestedSkills = new(StringComparer.OrdinalIgnoreCase);
