@@ -75,6 +75,8 @@ public class SkillOperationService
             return "错误: description 不能为空。请一句话说明技能用途";
         if (string.IsNullOrWhiteSpace(systemPrompt))
             return "错误: system_prompt 不能为空。请提供技能的系统提示词";
+        if (Path.GetFileName(name) != name)
+            return "错误: name 不能包含路径分隔符。请提供技能英文标识(kebab-case)，如 paper-translation";
         if (SkillRegistry.Skills.ContainsKey(name))
             return $"技能 '{name}' 已存在。请使用 edit_skill(name=\"{name}\", ...) 修改，或联系用户手动删除后重建";
 
