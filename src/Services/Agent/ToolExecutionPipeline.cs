@@ -185,7 +185,7 @@ public sealed class ToolPipeline
             var pre = await itc.PreAsync(invocation, ct);
             // Interceptors run in registration order, and the first decision other than Allow is
             // returned.
-            if (!ct.IsCancellationRequested && pre.Kind != PreDecisionKind.Allow) return pre;
+            if (pre.Kind != PreDecisionKind.Allow) return pre;
         }
         return PreDecision.Allow();
     }
