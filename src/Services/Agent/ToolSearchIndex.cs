@@ -442,7 +442,7 @@ public static class ToolSearchIndex
                     skill.Name,
                     skill.Description,
                     "技能",
-                    skill.Name.Split('-').Concat((skill.DisplayName ?? "").ToLower().Split(' ')).ToArray()));
+                    skill.Name.Split('-').Concat((skill.DisplayName ?? "").ToLower().Split(' ', StringSplitOptions.RemoveEmptyEntries)).ToArray()));
             }
         }
     }
@@ -500,7 +500,7 @@ public static class ToolSearchIndex
                     "[MCP服务] " + skillName,
                     desc,
                     "MCP服务",
-                    skillName.Split('-').Concat(desc.ToLower().Split(' ')).ToArray());
+                    skillName.Split('-').Concat(desc.ToLower().Split(' ', StringSplitOptions.RemoveEmptyEntries)).ToArray());
                 _mcpEntries.Add(entry);
                 target.Add(entry);
             }
