@@ -1087,7 +1087,8 @@ namespace AcademicPaperAssistant.Services.Agent.Tools
             {
                 var text = File.ReadAllText(resolved, Encoding.UTF8);
                 var marker = "## " + heading;
-                var idx = text.IndexOf(marker, StringComparison.Ordinal);
+                var headingMatch = Regex.Match(text, "^" + Regex.Escape(marker) + @"[ \t]*\r?$", RegexOptions.Multiline);
+                var idx = headingMatch.Success ? headingMatch.Index : -1;
 
                 switch (mode)
                 {
