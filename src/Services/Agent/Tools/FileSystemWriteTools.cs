@@ -255,11 +255,14 @@ public class FileSystemWriteTools : IToolHandler
             var dir = Path.GetDirectoryName(dest);
             if (dir != null) Directory.CreateDirectory(dir);
             string extra = "";
+            // 源与目标是同一路径时，目标就是源本身，不能先删。
+            var samePath = string.Equals(src.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar),
+                dest.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
             if (Directory.Exists(src))
             {
                 // 源是目录：Directory.Move 不能直接覆盖已存在的目标，先删掉目标再整体移过来。
                 // 目录型移动不存快照。
-                if (Directory.Exists(dest)) Directory.Delete(dest, true);
+                if (Directory.Exists(dest) && !samePath) Directory.Delete(dest, true);
                 Directory.Move(src, dest);
             }
             else
@@ -268,7 +271,7 @@ public class FileSystemWriteTools : IToolHandler
                 int? preOverwriteVersion = File.Exists(dest) ? FileVersionStore.SnapshotIfVersioned(dest, "fs_mv_overwrite") : null;
                 // File.Move without the overwrite flag throws when dest exists, so the old file is
                 // deleted first. Its snapshot was taken on the line above.
-                if (File.Exists(dest)) File.Delete(dest);
+                if (File.Exists(dest) && !samePath) File.Delete(dest);
                 File.Move(src, dest);
                 // The version number is echoed so the model can pass it straight to fs_versions
                 // restore.
@@ -348,6 +351,9 @@ public class FileSystemWriteTools : IToolHandler
             if (item.OverwritesRecentDeliverable && skippedConflicts) { skipped++; continue; }
             try
             {
+                if (string.Equals(Path.GetFullPath(sr).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar),
+                        Path.GetFullPath(full).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
+                { ok++; continue; }
                 if (Directory.Exists(sr))
                 {
                     // A directory source replaces an existing directory of the same name
@@ -463,6 +469,7 @@ public class FileSystemWriteTools : IToolHandler
                 if (fiDst.Exists && fiDst.IsReadOnly) fiDst.IsReadOnly = false;
                 if (preOverwriteVersion != null) snapNote = "\n被覆盖的原件已存为 v" + preOverwriteVersion + "，用 fs_versions action=restore 传 version=" + preOverwriteVersion + " 可找回";
             }
+            ToolResultCache.Shared.Invalidate("fs_read");
             // 复制出来的副本也算本会话写过的。
             WriteLedger.Record(dst!, "fs_cp");
             Services.Features.WorkspaceService.ScheduleSummaryUpdate();
@@ -518,7 +525,11 @@ public class FileSystemWriteTools : IToolHandler
                 int? snapVersion = FileVersionStore.SnapshotIfVersioned(path, "fs_delete");
                 File.Delete(path);
                 if (snapVersion != null)
+                {
+                    ToolResultCache.Shared.Invalidate("fs_read");
+                    Services.Features.WorkspaceService.ScheduleSummaryUpdate();
                     return $"已删除：{path}\n原件已存为 v{snapVersion}，反悔可用 fs_versions action=restore 传 version={snapVersion} 找回（文件不存在时也能写回）";
+                }
             }
             ToolResultCache.Shared.Invalidate("fs_read");
             Services.Features.WorkspaceService.ScheduleSummaryUpdate();
@@ -709,6 +720,7 @@ public class FileSystemWriteTools : IToolHandler
             // 目标文件本身已存在时先拍一份版本快照再覆盖（目标不存在就照常直接创建，不必快照）
             int? mergeSnapVersion = File.Exists(targetPath2) ? FileVersionStore.SnapshotIfVersioned(targetPath2, "fs_merge") : null;
             File.WriteAllText(targetPath2, sb.ToString(), Encoding.UTF8);
+            ToolResultCache.Shared.Invalidate("fs_read");
             WriteLedger.Record(targetPath2, "fs_merge");
             var fi = new FileInfo(targetPath2);
             Services.Features.WorkspaceService.ScheduleSummaryUpdate();
