@@ -187,7 +187,9 @@ public class ProjectTools : IToolHandler
         var wsDir = WorkspaceService.GetWorkspaceDir();
         var dir = Path.Combine(wsDir, name);
         if (!Directory.Exists(dir)) return $"目录「{name}」不存在，无法登记。";
-        var list = LoadProjects();
+        List<ProjectInfo> list;
+        try { list = LoadProjectsForSave(); }
+        catch (Exception ex) { return $"注册表读取失败，未登记：{ex.Message}"; }
         if (list.Any(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)))
             return $"项目「{name}」已在注册表中。";
         // CreatedAt comes from the directory's creation time, not the adoption time, so list
@@ -237,9 +239,12 @@ public class ProjectTools : IToolHandler
                      "| `figures/` | 图表、插图、流程图 |\n";
         File.WriteAllText(Path.Combine(dir, "README.md"), readme, Encoding.UTF8);
         WorkspaceService.CreateProjectContextTemplate(dir, name);
-        var list = LoadProjects();
-        list.Add(new ProjectInfo { Name = name, Description = desc, CreatedAt = DateTime.Now, Path = dir });
-        try { SaveProjects(list); }
+        try
+        {
+            var list = LoadProjectsForSave();
+            list.Add(new ProjectInfo { Name = name, Description = desc, CreatedAt = DateTime.Now, Path = dir });
+            SaveProjects(list);
+        }
         catch (Exception ex) { return ChatAgentToolService.ToolError($"项目目录已创建，但注册表写入失败（项目不会出现在列表中）：{ex.Message}"); }
         created = true;
         // 创建并切换：与 switch 保持一致，同步内存态
@@ -395,6 +400,23 @@ public class ProjectTools : IToolHandler
         }
         catch (Exception) { }
         return new List<ProjectInfo>();
+    }
+
+    /// <summary>
+    /// Loads the registry for a following save. Throws when the stored file cannot be read or parsed.
+    /// </summary>
+    private static List<ProjectInfo> LoadProjectsForSave()
+    {
+        lock (_storeLock)
+        {
+            var list = LoadProjects();
+            if (list.Count > 0) return list;
+            if (File.Exists(ProjectsConfigPath))
+                JsonSerializer.Deserialize<List<ProjectInfo>>(File.ReadAllText(ProjectsConfigPath));
+            else if (File.Exists(LegacyProjectsConfigPath))
+                JsonSerializer.Deserialize<List<ProjectInfo>>(File.ReadAllText(LegacyProjectsConfigPath));
+            return list;
+        }
     }
 
     private static void TryMigrateLegacyStore()
