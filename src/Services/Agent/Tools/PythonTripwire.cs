@@ -302,14 +302,18 @@ public static class PythonTripwire
         _guard(os, "removedirs", lambda a, kw: _check("递归删除目录", _arg(a, kw, 0, "name"), True))
         _guard(os, "mkdir", lambda a, kw: _check("创建目录", _arg(a, kw, 0, "path")))
         _guard(os, "makedirs", lambda a, kw: _check("创建目录", _arg(a, kw, 0, "name")))
-        _guard(os, "rename", lambda a, kw: _check("改名覆盖", _arg(a, kw, 1, "dst"), write=True))
-        _guard(os, "renames", lambda a, kw: _check("改名覆盖", _arg(a, kw, 1, "dst"), write=True))
-        _guard(os, "replace", lambda a, kw: _check("覆盖替换", _arg(a, kw, 1, "dst"), write=True))
+        _guard(os, "rename", lambda a, kw: (_check("改名移走", _arg(a, kw, 0, "src")),
+                                            _check("改名覆盖", _arg(a, kw, 1, "dst"), write=True)))
+        _guard(os, "renames", lambda a, kw: (_check("改名移走", _arg(a, kw, 0, "old")),
+                                             _check("改名覆盖", _arg(a, kw, 1, "dst"), write=True)))
+        _guard(os, "replace", lambda a, kw: (_check("替换移走", _arg(a, kw, 0, "src")),
+                                             _check("覆盖替换", _arg(a, kw, 1, "dst"), write=True)))
         _guard(os, "link", lambda a, kw: _check("创建硬链接", _arg(a, kw, 1, "newpath")))
         _guard(os, "symlink", lambda a, kw: _check("创建符号链接", _arg(a, kw, 1, "newpath")))
 
         _guard(shutil, "rmtree", lambda a, kw: _check("递归删除", _arg(a, kw, 0, "path"), True))
-        _guard(shutil, "move", lambda a, kw: _check("移动覆盖", _arg(a, kw, 1, "dst"), write=True))
+        _guard(shutil, "move", lambda a, kw: (_check("移动移走", _arg(a, kw, 0, "src")),
+                                              _check("移动覆盖", _arg(a, kw, 1, "dst"), write=True)))
         for _fn in ("copy", "copy2", "copyfile", "copytree", "copystat"):
             _guard(shutil, _fn, lambda a, kw: _check("复制写入", _arg(a, kw, 1, "dst"), write=True))
 
