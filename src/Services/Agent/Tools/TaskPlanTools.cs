@@ -146,6 +146,7 @@ public class TaskPlanTools : IToolHandler
                     // 新增
                     if (string.IsNullOrWhiteSpace(item.Id))
                         item.Id = Guid.NewGuid().ToString("N")[..8];
+                    if (string.IsNullOrWhiteSpace(item.Status)) item.Status = "pending";
                     if (string.IsNullOrWhiteSpace(item.Subject) && string.IsNullOrWhiteSpace(item.Description))
                         blankSkipped++;
                     else
@@ -161,6 +162,8 @@ public class TaskPlanTools : IToolHandler
             // are dropped and counted in blankSkipped.
             items = incoming.Where(i => !string.IsNullOrWhiteSpace(i.Subject) || !string.IsNullOrWhiteSpace(i.Description)).ToList();
             blankSkipped = incoming.Count - items.Count;
+            foreach (var i in items)
+                if (string.IsNullOrWhiteSpace(i.Status)) i.Status = "pending";
         }
 
         // An empty result clears the list and the handoff state, the same as action=clear.
@@ -222,7 +225,8 @@ public class TaskPlanTools : IToolHandler
                          ?? (el.TryGetProperty("title", out var tEl) ? tEl.GetString() : null)
                          ?? "";
             var desc = (el.TryGetProperty("description", out var dEl) ? dEl.GetString() : null) ?? "";
-            var status = (el.TryGetProperty("status", out var stEl) ? stEl.GetString() : null) ?? "pending";
+            // A missing status stays blank so update keeps the stored status; new items default to pending later.
+            var status = (el.TryGetProperty("status", out var stEl) ? stEl.GetString() : null) ?? "";
             // depends_on 接受 逗号分隔字符串 或 JSON 数组（LLM 两种写法都支持）
             var depsOn = ReadCsvOrArray(el, "depends_on");
             // estimated_iterations 接受数字或字符串数字
