@@ -22,7 +22,7 @@ public static class TodoStore
         if (string.IsNullOrWhiteSpace(sessionId)) return new List<TodoItem>();
         // Callers get a copy, so they cannot change cached items outside the lock. DependsOn and
         // ToolsNeeded are assigned as-is, not deep-copied.
-        return Clone(GetLive(sessionId));
+        lock (_lock) return Clone(GetLive(sessionId));
     }
 
     // 直接返回活对象（非克隆快照），供锁内修改使用
