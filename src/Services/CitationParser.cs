@@ -63,6 +63,7 @@ public static class CitationParser
             var trimmed = part.Trim();
             if (trimmed.Length < 4) continue;
             if (_notTitleRe.IsMatch(trimmed)) continue;
+            if (Regex.IsMatch(trimmed, @",\s*\p{Lu}$")) continue;
             if (trimmed.StartsWith("http", StringComparison.OrdinalIgnoreCase)) continue;
             return trimmed.Length > 200 ? trimmed[..200] : trimmed;
         }
@@ -81,7 +82,7 @@ public static class CitationParser
         var parts = authorPart.Replace("；", ";").Replace("，", ",").Split(new[] { ';', ',', '&' }, StringSplitOptions.RemoveEmptyEntries);
         foreach (var p in parts)
         {
-            var trimmed = p.Trim().TrimEnd('.');
+            var trimmed = Regex.Replace(p, @"\((?:19|20)\d{2}[a-z]?\)", "").Trim().TrimEnd('.', ' ');
             // Keeps entries of 2 to 49 chars that are not a bare four-digit year.
             if (trimmed.Length > 1 && trimmed.Length < 50 && !Regex.IsMatch(trimmed, @"^\d{4}$"))
                 authors.Add(trimmed);
