@@ -188,7 +188,7 @@ if (candidates.Count == 0)
 
     // 选匹配度最高的候选
     var best = candidates
-    .Select(c => (c, sim: TitleSimilarity(parsed.Title, c.Title)))
+    .Select(c => (c, sim: TitleSimilarity(queryTitle, c.Title)))
     .OrderByDescending(x => x.sim).First();
     vr.MatchedRecord = best.c;
     vr.TitleSimilarity = best.sim;
@@ -430,7 +430,7 @@ private static bool AuthorSimilar(string a, string b)
     var wb = nb.Split(' ', StringSplitOptions.None);
     // Names match when a word longer than one character from either name occurs in the other. For
     // example, "Zhang San" matches "San Zhang". Single-letter initials never count.
-    return wa.Any(p => p.Length > 1 && nb.Contains(p)) || wb.Any(p => p.Length > 1 && na.Contains(p));
+    return wa.Any(p => p.Length > 1 && wb.Contains(p)) || wb.Any(p => p.Length > 1 && wa.Contains(p));
 }
 /// <summary>多值域字符归一化（全角转半角/破折号统一/引号/空白折叠）</summary>
 private static string Normalize(string s)
