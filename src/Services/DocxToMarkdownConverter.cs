@@ -169,7 +169,8 @@ namespace AcademicPaperAssistant.Services
             var (listPrefix, _) = GetListPrefix(p, numbering);
             if (listPrefix != null)
             {
-                return listPrefix + " " + text;
+                var listLevel = p.ParagraphProperties?.NumberingProperties?.NumberingLevelReference?.Val?.Value ?? 0;
+                return new string(' ', listLevel * 4) + listPrefix + " " + text;
             }
 
             // 缩进段落
@@ -281,9 +282,10 @@ namespace AcademicPaperAssistant.Services
         private string ProcessRun(Run run, ref bool hasBold, ref bool hasItalic)
         {
             var rp = run.RunProperties;
-            var bold   = rp?.Bold != null;
-            var italic = rp?.Italic != null;
-            var strike = rp?.Strike != null || rp?.DoubleStrike != null;
+            var bold   = rp?.Bold != null && (rp.Bold.Val == null || rp.Bold.Val.Value);
+            var italic = rp?.Italic != null && (rp.Italic.Val == null || rp.Italic.Val.Value);
+            var strike = (rp?.Strike != null && (rp.Strike.Val == null || rp.Strike.Val.Value))
+                      || (rp?.DoubleStrike != null && (rp.DoubleStrike.Val == null || rp.DoubleStrike.Val.Value));
 
             var sb    = new StringBuilder();
 
@@ -384,12 +386,14 @@ namespace AcademicPaperAssistant.Services
             var txt = sb.ToString().Trim();
             if (string.IsNullOrEmpty(txt)) return "";
 
-            // 有关系 id 时按链接文字生成锚点
+            // 有关系 id 时解析其外部链接目标
             var rid = hl.Id?.Value;
             string href = null;
             if (!string.IsNullOrEmpty(rid))
             {
-                href = "#" + txt.ToLower().Replace(' ', '-');
+                var part = hl.Ancestors<Document>().FirstOrDefault()?.MainDocumentPart;
+                var rel = part?.HyperlinkRelationships.FirstOrDefault(r => r.Id == rid);
+                href = rel?.Uri?.OriginalString;
             }
 
             if (!string.IsNullOrEmpty(href))
