@@ -21,7 +21,7 @@ namespace AcademicPaperAssistant.Services
         private static readonly Regex[] HeadingPatterns = new[]
         {
             // 学术论文标题常见格式
-            new Regex(@"^(?<num>\d+)(?!\.)[\s\u3000]*(?<title>[\u4e00-\u9fa5a-zA-Z]+.*)$"), // 1 绪论 (纯数字+空格+标题文字)
+            new Regex(@"^(?<num>\d+)(?!\.)[\s\u3000]+(?<title>[\u4e00-\u9fa5a-zA-Z]+.*)$"), // 1 绪论 (纯数字+空格+标题文字)
             new Regex(@"^(?<num>\d+\.\d+(\.\d+)?)\s+(?<title>[\u4e00-\u9fa5a-zA-Z]+.*)$"), // 1.1 绪论 或 1.1.1 绪论
             new Regex(@"^(?<num>\d+\.\d+\.\d+)\s+(?<title>[\u4e00-\u9fa5a-zA-Z]+.*)$"), // 3.2.1 方法
             new Regex(@"^[一二三四五六七八九十]+[、.]\s*([\u4e00-\u9fa5a-zA-Z]+.*)$"), // 一、 绪论 或 一.绪论
@@ -138,11 +138,10 @@ namespace AcademicPaperAssistant.Services
                 }
             }
 
-            // Keywords match by substring, so any line of up to 60 characters containing "Title"
-            // or "Received" counts as a heading.
+            // Keywords match only at the start of the trimmed line, as in "附录A" or "Acknowledgements".
             foreach (var keyword in SpecialHeadingKeywords)
             {
-                if (trimmed.Contains(keyword))
+                if (trimmed.StartsWith(keyword, StringComparison.Ordinal))
                 {
                     return true;
                 }
