@@ -61,6 +61,8 @@ namespace AcademicPaperAssistant.Services.Features
                 var styleEnum = style.ToLower() == "colloquial" ? HumanizeStyle.Colloquial : HumanizeStyle.Academic;
 
                 var result = await HumanizeSingleParagraphAsync(text, intensityEnum, styleEnum);
+                if (!result.Success)
+                    return ServiceResult.Fail(result.ErrorMessage);
                 return ServiceResult.Ok("去AI化完成", new 
                 { 
                     intensity, 
