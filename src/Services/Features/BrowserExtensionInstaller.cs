@@ -98,8 +98,8 @@ public static class BrowserExtensionInstaller
                 if (keyData != null)
                 {
                     var extId = ComputeExtensionId(keyData.PublicKey);
-                    DeleteRegistryKey($@"Google\Chrome\Extensions\{extId}");
-                    DeleteRegistryKey($@"Microsoft\Edge\Extensions\{extId}");
+                    DeleteRegistryKey($@"SOFTWARE\Google\Chrome\Extensions\{extId}");
+                    DeleteRegistryKey($@"SOFTWARE\Microsoft\Edge\Extensions\{extId}");
                 }
             }
         }
