@@ -93,7 +93,7 @@ public class ChartGenerationService
             // When the tool gave no image path, the requested path is reported.
             return new ChartResult
             {
-                ImagePath = renderResult.ImagePath ?? resolvedPath,
+                ImagePath = string.IsNullOrEmpty(renderResult.ImagePath) ? resolvedPath : renderResult.ImagePath,
                 SvgPath = null,
                 ChartType = "scientific",
                 Success = producedExpected,
@@ -339,7 +339,7 @@ public class ChartGenerationService
 
         return new ChartResult
         {
-            ImagePath = renderResult.ImagePath ?? outputPath,
+            ImagePath = string.IsNullOrEmpty(renderResult.ImagePath) ? outputPath : renderResult.ImagePath,
             ChartType = "scientific",
             Success = ok,
             AssistantReply = ok
