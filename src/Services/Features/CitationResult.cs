@@ -148,7 +148,7 @@ public class CitationResult
     private static string FormatAPAAuthor(string name)
     {
         // 简单处理：将 "First Last" 转为 "Last, F."
-        var parts = name.Trim().Split(' ');
+        var parts = name.Trim().Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length < 2)
         {
             return name;
