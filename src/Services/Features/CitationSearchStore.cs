@@ -293,7 +293,7 @@ ON CONFLICT(record_key) DO UPDATE SET
         //  规则：
         //   * 按空白 / 逗号 / 分号 / 顿号 / 斜杠 / 竖线 / 括号切分
         //   * 非中日韩 token 保留长度 ≥ 3 的；中日韩 token 保留长度 ≥ 2 的
-        //   * 中日韩长度 > 4 的连续段额外生成 2-gram，覆盖“智慧化检索”
+        //   * 中日韩长度 > 4 的连续段改为生成 2-gram，覆盖“智慧化检索”
         //     这种无空格的整句：能切出“智慧”“化检”“检索”等多个 token
         //   * 去重 + 总数上限，避免 SQL 子句过长
         // ============================================================
@@ -312,13 +312,13 @@ ON CONFLICT(record_key) DO UPDATE SET
                 // 2. CJK 2-gram 切割：解决“全无空格长句”场景
                 if (t.Any(c => c >= 0x4E00 && c <= 0x9FFF))
                 {
-                    // 先把整段作为一个 token 保留
-                    if (!set.Contains(t)) set.Add(t);
+                    // 长度 ≤ 4 的段整段作为一个 token 保留；更长的段只用下面的 2-gram
+                    if (t.Length <= 4 && !set.Contains(t)) set.Add(t);
 
                     // 再切 2-gram，直到达到总数上限
                     if (t.Length > 4)
                     {
-                        // "智慧化检索" (5 characters) yields the whole token plus 智慧, 慧化, 化检 and 检索.
+                        // "智慧化检索" (5 characters) yields 智慧, 慧化, 化检 and 检索, without the whole token.
                         // Tokens of 2–4 characters are kept whole with no 2-grams.
                         for (int i = 0; i + 2 <= t.Length && set.Count < max; i++)
                         {
