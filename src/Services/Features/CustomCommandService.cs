@@ -37,6 +37,12 @@ public static class CustomCommandService
         return new();
     }
 
+    private static List<CustomCommand> LoadCommandsForUpdate()
+    {
+        if (!File.Exists(CommandsFile)) return new();
+        return JsonSerializer.Deserialize<List<CustomCommand>>(File.ReadAllText(CommandsFile)) ?? new();
+    }
+
     public static void SaveCommands(List<CustomCommand> commands)
     {
         // The folder is created first so the first save works before any command exists. Each save
@@ -50,7 +56,7 @@ public static class CustomCommandService
     {
         // Read-modify-write of the whole file, matched by exact case-sensitive Cmd. An update
         // keeps the entry's existing Category; only new entries get "自定义".
-        var commands = LoadCommands();
+        var commands = LoadCommandsForUpdate();
         var existing = commands.Find(c => c.Cmd == cmd);
         if (existing != null)
         {
@@ -66,7 +72,9 @@ public static class CustomCommandService
     /// <summary>删除一条自定义命令</summary>
     public static void RemoveCommand(string cmd)
     {
-        var commands = LoadCommands();
+        List<CustomCommand> commands;
+        // A file that cannot be read is left untouched, so nothing is removed and nothing is thrown.
+        try { commands = LoadCommandsForUpdate(); } catch { return; }
         // Removes every entry with this Cmd, including duplicates. An unknown Cmd still rewrites
         // the file with the same contents.
         commands.RemoveAll(c => c.Cmd == cmd);
