@@ -92,8 +92,8 @@ public partial class KnowledgeBaseService : IFeatureService
         {
             var kb = Instance;
             var allItems = kb.GetItems().Where(i => i.QualityStatus != "rejected").ToList();
-            // In force mode, an already categorized item with an embedding is also compared
-            // against its own entry in categoryEmbeddings.
+            // In force mode, an already categorized item is matched against every reference except
+            // its own entry in categoryEmbeddings.
             var targets = force ? allItems.ToList() : allItems.Where(i => string.IsNullOrWhiteSpace(i.CategoryPath)).ToList();
             // Every categorized item with an embedding is used on its own as a reference, and the
             // match is nearest-neighbour. Categories held only by items without embeddings cannot
@@ -129,6 +129,7 @@ public partial class KnowledgeBaseService : IFeatureService
 
                 foreach (var (cat, catEmb) in categoryEmbeddings)
                 {
+                    if (ReferenceEquals(cat, item)) continue;
                     float sim = Services.AI.EmbeddingService.CosineSimilarity(itemEmb, catEmb);
                     if (sim > bestSim) { bestSim = sim; bestCategory = cat.CategoryPath; }
                 }
