@@ -545,7 +545,7 @@ namespace AcademicPaperAssistant.Services.Features
             // cached full list.
             if (typeFilter == null && tagFilter == null && search == null && scopeId == null)
             {
-                lock (_cacheLock) { _cachedItems = items; _cacheTime = DateTime.Now; }
+                lock (_cacheLock) { _cachedItems = new List<KnowledgeItem>(items); _cacheTime = DateTime.Now; }
             }
             return items;
         }
