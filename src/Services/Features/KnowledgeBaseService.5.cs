@@ -503,7 +503,7 @@ namespace AcademicPaperAssistant.Services.Features
             cmd.CommandText = "UPDATE knowledge_items SET tags=@tg, category_path=@cp, updated_at=@ua WHERE id=@id";
             cmd.Parameters.AddWithValue("@tg", item.Tags ?? "[]");
             cmd.Parameters.AddWithValue("@cp", item.CategoryPath ?? "");
-            cmd.Parameters.AddWithValue("@ua", item.UpdatedAt.ToString("yyyy-MM-dd HH:mm:ss"));
+            cmd.Parameters.AddWithValue("@ua", item.UpdatedAt.ToString("o"));
             cmd.Parameters.AddWithValue("@id", item.Id);
             cmd.ExecuteNonQuery();
             // The tag rows are resynced whether or not any row matched the id.
