@@ -328,19 +328,24 @@ public partial class KnowledgeBaseService : IFeatureService
                                 .Split(',', StringSplitOptions.RemoveEmptyEntries)
                                 .Select(t => t.Trim().Replace("'", "").Replace("\"", "").ToLowerInvariant())
                                 .Select(NormalizeLegacyRelationType)
-                                .Where(KnowledgeRelationTypes.IsValid)
+                                .Select(t => KnowledgeRelationTypes.IsValid(t) ? t : null)
                                 .ToList();
+                            // An unrecognised token keeps its slot; if the token count then differs
+                            // from the pair count, positions cannot be trusted and no label is used.
+                            if (rawTypes.Contains(null) && rawTypes.Count != llmCandidates.Count) rawTypes.Clear();
 
-                            // Labels are matched to pairs by position only: the i-th valid type
-                            // goes to the i-th candidate. Extra types are ignored, and pairs past
+                            // Labels are matched to pairs by position only: the i-th token
+                            // goes to the i-th candidate, unrecognised tokens leave their pair
+                            // unlabelled. Extra types are ignored, and pairs past
                             // the end of the list get no LLM label and fall back to the similarity
                             // path below.
                             for (int ti = 0; ti < Math.Min(rawTypes.Count, llmCandidates.Count); ti++)
                             {
+                                if (rawTypes[ti] == null) continue;
                                 var (a, b, _) = llmCandidates[ti];
-                                llmResults[(Math.Min(a.Id, b.Id), Math.Max(a.Id, b.Id))] = rawTypes[ti];
+                                llmResults[(Math.Min(a.Id, b.Id), Math.Max(a.Id, b.Id))] = rawTypes[ti]!;
                             }
-                            Services.Diagnostics.AppLog.Info($"KnowledgeBase.AutoRelate.llm classified {rawTypes.Count}/{llmCandidates.Count} pairs");
+                            Services.Diagnostics.AppLog.Info($"KnowledgeBase.AutoRelate.llm classified {llmResults.Count}/{llmCandidates.Count} pairs");
                         }
                         catch (Exception ex) { Services.Diagnostics.AppLog.Exception("KnowledgeBase.AutoRelate.llm.parse", ex); }
                     }
