@@ -197,14 +197,15 @@ public static class KnowledgeDbHelper
             select IsBareColumn(p) ? $"{alias}.{p}" : p);
 
     /// <summary>
-    /// Only identifier-only fragments get the alias. Fragments containing a dot, parenthesis, quote
+    /// Only identifier-only fragments other than NULL get the alias. Fragments containing a dot, parenthesis, quote
     /// or space stay as they are. Splitting on commas breaks "substr(content,1,300)" into pieces
     /// that all fail this test, and they are rejoined unchanged apart from spacing.
     /// </summary>
     static bool IsBareColumn(string fragment) =>
         fragment.Length > 0
         && (char.IsLetter(fragment[0]) || fragment[0] == '_')
-        && fragment.All(c => char.IsLetterOrDigit(c) || c == '_');
+        && fragment.All(c => char.IsLetterOrDigit(c) || c == '_')
+        && !fragment.Equals("NULL", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// 追加 scopeId 条件（参数化，防 SQL 注入）。scopeId 为空时返回 null，不加参数；
