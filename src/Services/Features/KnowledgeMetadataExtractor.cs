@@ -41,11 +41,11 @@ public static class KnowledgeMetadataExtractor
     // DOI：doi.org 链接与 "DOI:" 标注行算标注型证据；裸 10.x/... 作为兜底，
     // 前面紧跟数字、点或斜杠时不算——避免误吃 "Vol.10/..." 之类。
     private static readonly Regex DoiUrlRegex = new(
-        @"(?:dx\.)?doi\.org/(10\.\d{4,9}/[^\s<>""'）)，。；]+)",
+        @"(?:dx\.)?doi\.org/(10\.\d{4,9}/[^\s<>""'），。；]+)",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private static readonly Regex DoiLabelRegex = new(
-        @"(?<![A-Za-z])doi\s*[:：]\s*(10\.\d{4,9}/[^\s<>""'）)，。；]+)",
+        @"(?<![A-Za-z])doi\s*[:：]\s*(10\.\d{4,9}/[^\s<>""'），。；]+)",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>
@@ -264,7 +264,7 @@ public static class KnowledgeMetadataExtractor
         result.Add("volume_pages", volPages, "extract", ConfVolumePages);
 
         var lineStart = front.LastIndexOf('\n', Math.Max(0, vp.Index)) + 1;
-        var before = front[lineStart..vp.Index].Trim();
+        var before = front[lineStart..vp.Index].Trim().TrimEnd(Separators);
         // Only the segment after the last separator is tried as a journal. "Acta Foo, Journal of
         // Bar 28(3), 1-12" gives "Journal of Bar".
         var lastSep = before.LastIndexOfAny(Separators);
