@@ -34,7 +34,7 @@ public static class KnowledgeRelationTypes
     /// 别的类型都是有向的。</summary>
     public static readonly HashSet<string> Symmetric = new(StringComparer.Ordinal)
     {
-        RelatedTo, PartOf,
+        RelatedTo,
     };
 
     /// <summary>关系来源：用户在知识图谱里手动连的。</summary>
