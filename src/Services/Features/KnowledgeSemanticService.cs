@@ -269,20 +269,20 @@ public class KnowledgeSemanticService
         List<CandidateRow> shortlist, float[] queryEmb, CancellationToken ct)
     {
         var byItem = new Dictionary<long, (float Score, CandidateRow Row)>();
-        // An empty shortlist would produce "IN ()", which is not valid SQL, so the method returns
+        // An empty shortlist has nothing to score, so the method returns
         // early.
         if (shortlist.Count == 0) return new List<(float, CandidateRow)>();
 
         using var conn = _db.OpenConnection();
         using var cmd = conn.CreateCommand();
-        // The statement takes one parameter per shortlist id, so its size follows the shortlist
-        // length.
-        var ids = shortlist.Select((_, i) => "@r" + i).ToArray();
+        // The shortlist ids travel as one JSON array parameter, so the statement size does not
+        // follow the shortlist length.
+        var ids = JsonSerializer.Serialize(shortlist.Select(r => r.Id));
         // Rejection and scope filters are not repeated, because every id already passed them when
         // the shortlist was built.
         cmd.CommandText = @"SELECT c.id, c.item_id, c.parent_id, c.chunk_index, c.embedding
-                                 FROM knowledge_chunks c WHERE c.id IN (" + string.Join(",", ids) + ")\n                                 ORDER BY c.item_id, c.chunk_index";
-        for (int i = 0; i < shortlist.Count; i++) cmd.Parameters.AddWithValue(ids[i], shortlist[i].Id);
+                                 FROM knowledge_chunks c WHERE c.id IN (SELECT value FROM json_each(@ids))" + "\n                                 ORDER BY c.item_id, c.chunk_index";
+        cmd.Parameters.AddWithValue("@ids", ids);
         using var reader = cmd.ExecuteReader();
         while (reader.Read())
         {
