@@ -159,7 +159,9 @@ namespace AcademicPaperAssistant.Services.Features
 
                         // The full hash is only computed for files whose signature differs from
                         // the cache.
-                        string currentHash = KnowledgeDbHelper.ComputeFileHash(filePath);
+                        string currentHash;
+                        try { currentHash = KnowledgeDbHelper.ComputeFileHash(filePath); }
+                        catch { continue; }
                         toProcess.Add((filePath, ext, currentHash, meta));
                     }
 
@@ -676,16 +678,30 @@ namespace AcademicPaperAssistant.Services.Features
         {
             // Only one handler per path runs at a time. A single save usually raises several
             // Created/Changed events, and any that arrive while a handler for the same path is
-            // still waiting or importing are dropped here. The entry is removed in
-            // HandleFileEventAsync's finally block.
-            if (!_importingPaths.TryAdd(e.FullPath, 0)) return;
+            // still waiting or importing only mark the path so that the handler runs once more.
+            // The entry is removed in HandleFileEventAsync's finally block.
+            if (!TryBeginHandling(e.FullPath)) return;
             _ = HandleFileEventAsync(e.FullPath, "created");
         }
 
         private void OnFileChanged(object sender, FileSystemEventArgs e)
         {
-            if (!_importingPaths.TryAdd(e.FullPath, 0)) return;
+            if (!TryBeginHandling(e.FullPath)) return;
             _ = HandleFileEventAsync(e.FullPath, "changed");
+        }
+
+        /// <summary>
+        /// True when the caller should start a handler; otherwise the running handler is marked
+        /// (value 1) to run again after it finishes.
+        /// </summary>
+        private bool TryBeginHandling(string path)
+        {
+            while (!_importingPaths.TryAdd(path, 0))
+            {
+                if (_importingPaths.TryUpdate(path, 1, 0)) return false;
+                if (_importingPaths.TryGetValue(path, out var v) && v == 1) return false;
+            }
+            return true;
         }
 
         private void OnFileDeleted(object sender, FileSystemEventArgs e)
@@ -727,8 +743,8 @@ namespace AcademicPaperAssistant.Services.Features
         {
             try
             {
-                // The 500 ms wait lets the writer finish. Events for this path during the wait are
-                // absorbed by the check in OnFileCreated/OnFileChanged.
+                // The 500 ms wait lets the writer finish. Created/Changed events for this path start
+                // no second handler; TryBeginHandling marks the path so that this one runs again.
                 await Task.Delay(500); // 等待文件写入完成
 
                 string ext = Path.GetExtension(filePath).ToLower();
@@ -783,8 +799,13 @@ namespace AcademicPaperAssistant.Services.Features
             finally
             {
                 // Removing the path lets later events for this file be handled again, including
-                // after a failed import.
-                _importingPaths.TryRemove(filePath, out _);
+                // after a failed import. If events arrived meanwhile, the handler runs once more.
+                var idle = new KeyValuePair<string, byte>(filePath, 0);
+                while (!((ICollection<KeyValuePair<string, byte>>)_importingPaths).Remove(idle))
+                {
+                    if (_importingPaths.TryUpdate(filePath, 0, 1)) { _ = HandleFileEventAsync(filePath, eventType); break; }
+                    if (!_importingPaths.ContainsKey(filePath)) break;
+                }
             }
         }
 
