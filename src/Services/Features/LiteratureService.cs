@@ -832,11 +832,11 @@ public sealed class LiteratureService
             using var tx = conn.BeginTransaction();
             using var cmd = conn.CreateCommand();
             cmd.Transaction = tx;
-            // Only rows with item_kind 'literature' are touched. Other ids add nothing to the
+            // Only rows matching LiteratureWhere are touched. Other ids add nothing to the
             // count.
             cmd.CommandText =
                 "UPDATE knowledge_items SET reading_status=@s, updated_at=@u " +
-                "WHERE id=@id AND item_kind='literature'";
+                "WHERE id=@id AND " + LiteratureWhere;
             cmd.Parameters.AddWithValue("@s", canonical);
             cmd.Parameters.AddWithValue("@u", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
             // One command serves the whole batch, and only @id changes. Every row shares one
@@ -1849,9 +1849,22 @@ public sealed class LiteratureService
     private static void AppendField(StringBuilder sb, string name, string value)
     {
         if (string.IsNullOrWhiteSpace(value)) return;
-        // 保留外层大括号语义；值里的裸花括号必须转义，否则一个结果会污染整个引用文件。
+        // 保留外层大括号语义；值里不配对的裸花括号必须转义，否则一个结果会污染整个引用文件。
+        string text = HasBalancedBraces(value) ? value : value.Replace("{", "\\{").Replace("}", "\\}");
         sb.Append("  ").Append(name).Append(" = {")
-            .Append(value.Replace("{", "\\{").Replace("}", "\\}")).AppendLine("},");
+            .Append(text).AppendLine("},");
+    }
+
+    private static bool HasBalancedBraces(string value)
+    {
+        int depth = 0;
+        for (int i = 0; i < value.Length; i++)
+        {
+            if (value[i] == '\\') { i++; continue; }
+            if (value[i] == '{') depth++;
+            else if (value[i] == '}' && --depth < 0) return false;
+        }
+        return depth == 0;
     }
 
     /// <summary>BibTeX 条目解析：字段值可由大括号或引号包裹，也可为裸值。</summary>
