@@ -267,6 +267,12 @@ else if (text2.StartsWith("|") && text2.EndsWith("|"))
 {
 if (!inTable)
 {
+if (inQuoteTable)
+{
+AddTableToWord(body, quoteTableLines, options);
+inQuoteTable = false;
+quoteTableLines.Clear();
+}
 inTable = true;
 tableLines.Clear();
 }
@@ -281,6 +287,12 @@ if (inTable)
 AddTableToWord(body, tableLines, options);
 inTable = false;
 tableLines.Clear();
+}
+if (inQuoteTable && !text.TrimStart().StartsWith(">"))
+{
+AddTableToWord(body, quoteTableLines, options);
+inQuoteTable = false;
+quoteTableLines.Clear();
 }
 if (string.IsNullOrWhiteSpace(text))
 {
@@ -477,9 +489,21 @@ return markdown;
 string[] array = markdown.Split(new string[3] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
 List<string> list = new List<string>();
 string[] array2 = array;
+bool inFence = false;
 foreach (string text in array2)
 {
 string text2 = text;
+if (text2.TrimStart().StartsWith("```"))
+{
+inFence = !inFence;
+list.Add(text2);
+continue;
+}
+if (inFence)
+{
+list.Add(text2);
+continue;
+}
 // Bullet lines ("* item") and star rules ("***") skip all rewriting, so their leading star
 // survives the stray-star removal.
 if (Regex.IsMatch(text2.TrimStart(), "^\\*\\s+"))
