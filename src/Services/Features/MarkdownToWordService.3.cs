@@ -452,6 +452,9 @@ public partial class MarkdownToWordService : IFeatureService, IMarkdownExportCon
                         width = (bytes[i + 7] << 8) | bytes[i + 8];
                         return;
                     }
+                    // Skip the whole segment, so markers inside it (such as an embedded thumbnail) are not read.
+                    if (marker != 0x00 && marker != 0xFF && marker != 0x01 && (marker < 0xD0 || marker > 0xD9))
+                        i += 1 + ((bytes[i + 2] << 8) | bytes[i + 3]);
                 }
             }
             return;
