@@ -148,6 +148,7 @@ namespace AcademicPaperAssistant.Services.Features
 
             // 工作表集合
             var sheetsElement = workbookPart.Workbook.AppendChild(new Sheets());
+            var usedSheetNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             foreach (var (sheetName, tables, headings) in sheets)
             {
@@ -218,9 +219,16 @@ namespace AcademicPaperAssistant.Services.Features
 
                 // Sheet ids are 1-based and follow append order.
                 int sheetId = (int)sheetsElement.Elements<Sheet>().Count() + 1;
+                string baseSheetName = SanitizeSheetName(sheetName);
+                string uniqueSheetName = baseSheetName;
+                for (int n = 2; !usedSheetNames.Add(uniqueSheetName); n++)
+                {
+                    string suffix = $" ({n})";
+                    uniqueSheetName = (baseSheetName.Length + suffix.Length > 31 ? baseSheetName[..(31 - suffix.Length)] : baseSheetName) + suffix;
+                }
                 sheetsElement.Append(new Sheet
                 {
-                    Name = SanitizeSheetName(sheetName),
+                    Name = uniqueSheetName,
                     SheetId = (uint)sheetId,
                     Id = workbookPart.GetIdOfPart(wsPart)
                 });
@@ -539,7 +547,7 @@ namespace AcademicPaperAssistant.Services.Features
                 ["深蓝商务"] = new XlsxThemeConfig { HeaderBg = "1B2A4A", HeaderText = "FFFFFF", AltRowBg = "F0F4F8", BorderColor = "CCCCCC" },
                 ["浅色学术"] = new XlsxThemeConfig { HeaderBg = "1A5276", HeaderText = "FFFFFF", AltRowBg = "F5F8FC", BorderColor = "D5D8DC" },
                 ["科技蓝"]   = new XlsxThemeConfig { HeaderBg = "0F2440", HeaderText = "E0F0FF", AltRowBg = "F0F8FF", BorderColor = "B0C4DE" },
-                ["政府汇报"] = new XlsxThemeConfig { HeaderBg = "C41E3A", HeaderText = "FFFFFF", AltRowBg = "FFF5F5", BorderColor = "DDD" },
+                ["政府汇报"] = new XlsxThemeConfig { HeaderBg = "C41E3A", HeaderText = "FFFFFF", AltRowBg = "FFF5F5", BorderColor = "DDDDDD" },
                 ["清新绿"]   = new XlsxThemeConfig { HeaderBg = "2E7D32", HeaderText = "FFFFFF", AltRowBg = "F5FBF5", BorderColor = "C8E6C9" }
             };
 
