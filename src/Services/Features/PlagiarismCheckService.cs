@@ -144,10 +144,12 @@ namespace AcademicPaperAssistant.Services.Features
                 // This count uses 0.75, the AI trigger threshold, not the 0.85 cut-off for the
                 // high-risk label.
                 var highRiskCount = internalResults.Count(r => r.Similarity > 0.75);
-                // Gives the percentage of recorded pairs scoring above 0.5. It is zero when there
-                // are fewer than two chunks or no pair reached 0.5.
-                var overallRate = totalInternalSimilarities > 0
-                    ? (double)internalResults.Count(r => r.Similarity > 0.5) / internalResults.Count * 100
+                // Gives the percentage of all compared chunk pairs scoring above 0.5. It is zero
+                // when there are fewer than two chunks or no pair reached 0.5.
+                var chunkCount = (double)SplitIntoChunks(content, 4).Count;
+                var totalPairs = chunkCount * (chunkCount - 1) / 2;
+                var overallRate = totalInternalSimilarities > 0 && totalPairs > 0
+                    ? internalResults.Count(r => r.Similarity > 0.5) / totalPairs * 100
                     : 0;
 
                 return ServiceResult.Ok("查重完成", new
