@@ -114,7 +114,7 @@ public class PptxEditService : IFeatureService
         bool hasPlaceholder = false;
 
         using var doc = PresentationDocument.Open(path, false);
-        var slides = doc.PresentationPart.SlideParts.ToList();
+        var slides = GetOrderedSlideParts(doc.PresentationPart!);
         var lines = new List<string> { $"共 {slides.Count} 张幻灯片:\n", "格式: [序号] 标题 | 类型 | 占位符(<有文本> [空] txt=无标记)" };
 
         for (int i = 0; i < slides.Count; i++)
@@ -181,7 +181,7 @@ public class PptxEditService : IFeatureService
         try
         {
             using var doc = PresentationDocument.Open(path, false);
-            var slides = doc.PresentationPart.SlideParts.ToList();
+            var slides = GetOrderedSlideParts(doc.PresentationPart!);
 
             var allFills = new List<string>();
             var allFonts = new List<(string Name, int Size, string Color)>();
@@ -310,7 +310,7 @@ public class PptxEditService : IFeatureService
         var slideIdx = GetInt(args, "slide_index");
 
         using var doc = PresentationDocument.Open(path, false);
-        var slides = doc.PresentationPart.SlideParts.ToList();
+        var slides = GetOrderedSlideParts(doc.PresentationPart!);
         if (slideIdx < 0 || slideIdx >= slides.Count)
             return $"slide_index {slideIdx} 超出范围 (0-{slides.Count - 1})";
 
@@ -362,7 +362,7 @@ public class PptxEditService : IFeatureService
         var shapeIdx = GetInt(args, "shape_index");
         var newText = GetStr(args, "new_text") ?? "";
 
-        var slides = doc.PresentationPart.SlideParts.ToList();
+        var slides = GetOrderedSlideParts(doc.PresentationPart!);
         if (slideIdx < 0 || slideIdx >= slides.Count) return $"slide_index {slideIdx} 超出范围";
 
         var sld = slides[slideIdx].Slide;
@@ -413,7 +413,7 @@ public class PptxEditService : IFeatureService
     {
         var slideIdx = GetInt(args, "slide_index");
         var presPart = doc.PresentationPart!;
-        var slideIds = presPart.SlideParts.ToList();
+        var slideIds = GetOrderedSlideParts(presPart);
         if (slideIdx < 0 || slideIdx >= slideIds.Count)
             return $"slide_index {slideIdx} 超出范围 (0-{slideIds.Count - 1})";
 
@@ -432,9 +432,16 @@ public class PptxEditService : IFeatureService
         var title = GetStr(args, "title") ?? "";
         var presPart = doc.PresentationPart!;
         var newSlidePart = presPart.AddNewPart<DocumentFormat.OpenXml.Packaging.SlidePart>();
+        var layoutPart = presPart.SlideMasterParts.FirstOrDefault()?.SlideLayoutParts.FirstOrDefault();
+        if (layoutPart != null) newSlidePart.AddPart(layoutPart);
 
-        var newShapeTree = new ShapeTree();
-        var shapeId = 0u;
+        var newShapeTree = new ShapeTree(
+            new DocumentFormat.OpenXml.Presentation.NonVisualGroupShapeProperties(
+                new NonVisualDrawingProperties { Id = 1u, Name = "" },
+                new DocumentFormat.OpenXml.Presentation.NonVisualGroupShapeDrawingProperties(),
+                new ApplicationNonVisualDrawingProperties()),
+            new DocumentFormat.OpenXml.Presentation.GroupShapeProperties(new DocumentFormat.OpenXml.Drawing.TransformGroup()));
+        var shapeId = 1u;
         newShapeTree.Append(MakeRect(++shapeId, 0, 0, SlideW, SlideH, "FFFFFF"));
         if (!string.IsNullOrWhiteSpace(title))
             AddTextBox(newShapeTree, ++shapeId, Cm(3), Cm(2), Cm(26), Cm(1.5), title, 32, "1A1A1A");
@@ -490,7 +497,7 @@ public class PptxEditService : IFeatureService
         var resolvedImg = ResolvePath(newImgPath);
         if (!File.Exists(resolvedImg)) return "图片不存在: " + resolvedImg;
 
-        var slides = doc.PresentationPart.SlideParts.ToList();
+        var slides = GetOrderedSlideParts(doc.PresentationPart!);
         if (slideIdx < 0 || slideIdx >= slides.Count) return "slide_index 超出范围";
 
         var sld = slides[slideIdx];
@@ -567,7 +574,7 @@ public class PptxEditService : IFeatureService
         var height = GetDouble(args, "height_cm", 2);
         var fs = GetInt(args, "font_size", 16);
 
-        var slides = doc.PresentationPart.SlideParts.ToList();
+        var slides = GetOrderedSlideParts(doc.PresentationPart!);
         if (slideIdx < 0 || slideIdx >= slides.Count) return $"slide_index {slideIdx} 超出范围";
 
         var st = slides[slideIdx].Slide?.CommonSlideData?.ShapeTree;
@@ -596,6 +603,13 @@ public class PptxEditService : IFeatureService
         return "";
     }
 
+    private static List<DocumentFormat.OpenXml.Packaging.SlidePart> GetOrderedSlideParts(DocumentFormat.OpenXml.Packaging.PresentationPart presPart)
+    {
+        return presPart.Presentation.SlideIdList?.Elements<DocumentFormat.OpenXml.Presentation.SlideId>()
+            .Select(s => (DocumentFormat.OpenXml.Packaging.SlidePart)presPart.GetPartById(s.RelationshipId!))
+            .ToList() ?? new List<DocumentFormat.OpenXml.Packaging.SlidePart>();
+    }
+
     private static void SetShapeText(Shape shape, string text, int fs, string color)
     {
         var tb = shape.TextBody;
@@ -612,7 +626,10 @@ public class PptxEditService : IFeatureService
         rpr.Append(new DocumentFormat.OpenXml.Drawing.SolidFill(new DocumentFormat.OpenXml.Drawing.RgbColorModelHex { Val = color }));
         rpr.Append(new DocumentFormat.OpenXml.Drawing.LatinFont { Typeface = "Microsoft YaHei" });
         rpr.Append(new DocumentFormat.OpenXml.Drawing.EastAsianFont { Typeface = "Microsoft YaHei" });
-        para.Append(new DocumentFormat.OpenXml.Drawing.Run(rpr, new DocumentFormat.OpenXml.Drawing.Text(text)));
+        var newRun = new DocumentFormat.OpenXml.Drawing.Run(rpr, new DocumentFormat.OpenXml.Drawing.Text(text));
+        var endRpr = para.GetFirstChild<DocumentFormat.OpenXml.Drawing.EndParagraphRunProperties>();
+        if (endRpr != null) endRpr.InsertBeforeSelf(newRun);
+        else para.Append(newRun);
     }
 
     private static Shape MakeRect(uint id, long x, long y, long w, long h, string color)
@@ -626,7 +643,7 @@ public class PptxEditService : IFeatureService
                 new Transform2D(new Offset { X = x, Y = y }, new Extents { Cx = w, Cy = h }),
                 new PresetGeometry(new AdjustValueList()) { Preset = ShapeTypeValues.Rectangle },
                 new SolidFill(new RgbColorModelHex { Val = color })),
-            new TextBody(new BodyProperties(), new ListStyle()));
+            new TextBody(new BodyProperties(), new ListStyle(), new DocumentFormat.OpenXml.Drawing.Paragraph()));
     }
 
     private static void AddTextBox(ShapeTree st, uint id, long x, long y, long w, long h, string text, int fs, string color)
