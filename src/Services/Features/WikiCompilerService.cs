@@ -292,6 +292,12 @@ public static class WikiCompilerService
                 var changedItems = items.Where(i => changedIds.Contains(i.Id)).ToList();
                 affectedCategories = new HashSet<string>(
                     changedItems.Select(i => string.IsNullOrWhiteSpace(i.CategoryPath) ? "未分类" : i.CategoryPath));
+                // 已删除条目所在的分类页也要重编，去掉页面里的旧条目
+                var lostIds = new HashSet<long>(log.Keys.Except(currentHashes.Keys));
+                var liveCategories = new HashSet<string>(
+                    items.Select(i => string.IsNullOrWhiteSpace(i.CategoryPath) ? "未分类" : i.CategoryPath));
+                foreach (var p in kb.GetWikiPages().Where(p => p.Kind == "category" && p.SourceItemIds.Any(lostIds.Contains)))
+                    if (liveCategories.Contains(p.Title)) affectedCategories.Add(p.Title);
                 ReportStatus(WikiCompilePhase.Starting, $"增量编译 {affectedCategories.Count} 个分类", 0, affectedCategories.Count);
             }
             else
@@ -338,7 +344,7 @@ public static class WikiCompilerService
             }
 
             // 有失败的分类：保留编译日志，让它在下一轮编译还能被重新选中
-            if (compiled > 0 && failedCategories == 0 && !ct.IsCancellationRequested)
+            if (failedCategories == 0 && !ct.IsCancellationRequested)
                 SaveCompileLog(currentHashes);
 
             // 4. 概念页面：轮转窗口（用库里真实的高频知识概念，不靠页在不在/数量）
@@ -373,7 +379,7 @@ public static class WikiCompilerService
                 kb2.WriteWikiConceptCursor((cursor + conceptWindow.Count) % ranked.Count);
 
             // g74: 概念编译也堵空编译日志
-            if (conceptPages > 0 && !ct.IsCancellationRequested) SaveCompileLog(currentHashes);
+            if (conceptPages > 0 && failedCategories == 0 && !ct.IsCancellationRequested) SaveCompileLog(currentHashes);
 
             // 5. 生成/更新索引页并编译日志（反哺图谱，无论增量或全量）
             if (!ct.IsCancellationRequested && (compiled > 0 || conceptPages > 0 || failedCategories > 0))
