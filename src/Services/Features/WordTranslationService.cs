@@ -194,8 +194,13 @@ public class WordTranslationService : IFeatureService
             if (result.Success)
             {
                 // On failure the source text is kept, and the paragraph is still added and
-                // counted. Only Text is replaced, while the Runs still hold source text.
+                // counted. On success the translation goes into the first run and later runs are dropped.
                 para.Text = result.TranslatedText;
+                if (para.Runs.Count > 0)
+                {
+                    para.Runs[0].Text = result.TranslatedText;
+                    para.Runs.RemoveRange(1, para.Runs.Count - 1);
+                }
             }
             
             structure.Content.Add(para);
@@ -433,9 +438,9 @@ public class WordTranslationService : IFeatureService
                 if (rProps != null)
                 {
                     // 粗体/斜体/删除线
-                    runInfo.IsBold = rProps.Bold?.Val ?? false;
-                    runInfo.IsItalic = rProps.Italic?.Val ?? false;
-                    runInfo.IsStrike = rProps.Strike?.Val ?? false;
+                    runInfo.IsBold = rProps.Bold != null && (rProps.Bold.Val == null || rProps.Bold.Val.Value);
+                    runInfo.IsItalic = rProps.Italic != null && (rProps.Italic.Val == null || rProps.Italic.Val.Value);
+                    runInfo.IsStrike = rProps.Strike != null && (rProps.Strike.Val == null || rProps.Strike.Val.Value);
                     
                     var underline = rProps.Underline;
                     if (underline != null)
@@ -643,7 +648,7 @@ public class WordTranslationService : IFeatureService
                 if (hasProps)
                     run.AppendChild(runProps);
                 
-                run.AppendChild(new Text(runInfo.Text));
+                run.AppendChild(new Text(runInfo.Text) { Space = SpaceProcessingModeValues.Preserve });
                 paragraph.AppendChild(run);
             }
         }
