@@ -100,8 +100,9 @@ public static class WorkspaceService
             // name that climbs out with "..", the root is returned. Any path error also falls back
             // to the root.
             var full = Path.GetFullPath(Path.Combine(ws, proj));
-            var wsFull = Path.GetFullPath(ws);
-            return full.StartsWith(wsFull, StringComparison.OrdinalIgnoreCase) ? full : ws;
+            var wsFull = Path.GetFullPath(ws).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            return full.StartsWith(wsFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
+                || full.Equals(wsFull, StringComparison.OrdinalIgnoreCase) ? full : ws;
         }
         catch { return ws; }
     }
@@ -215,7 +216,8 @@ public static class WorkspaceService
                     if (ct.IsCancellationRequested) return;
                     var active = ActiveProjectName;
                     if (string.IsNullOrWhiteSpace(active)) return;
-                    var projectDir = Path.Combine(GetWorkspaceDir(), active);
+                    var projectDir = GetEffectiveDir();
+                    if (string.Equals(projectDir, GetWorkspaceDir(), StringComparison.OrdinalIgnoreCase)) return;
                     if (!Directory.Exists(projectDir)) return;
                     UpdateProjectSummary(projectDir);
                 }
