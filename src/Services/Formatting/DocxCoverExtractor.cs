@@ -136,7 +136,7 @@ public static class DocxCoverExtractor
         var compact = text.Trim();
         // Text over 50 characters is treated as body text, not a heading.
         if (compact.Length == 0 || compact.Length > 50) return false;
-        return Regex.IsMatch(compact, @"^(摘\s*要|ABSTRACT|中文摘要|英文摘要|目\s*录|参考文献|致\s*谢|附\s*录|第\s*[一二三四五六七八九十百\d]+\s*[章篇]|\d+\s+\S|[一二三四五六七八九十]+、|[（(][一二三四五六七八九十]+[）)])", RegexOptions.IgnoreCase);
+        return Regex.IsMatch(compact, @"^(摘\s*要|ABSTRACT|中文摘要|英文摘要|目\s*录|参考文献|致\s*谢|附\s*录|第\s*[一二三四五六七八九十百\d]+\s*[章篇]|\d+\s+(?![\d年月日])\S|[一二三四五六七八九十]+、|[（(][一二三四五六七八九十]+[）)])", RegexOptions.IgnoreCase);
     }
 
     private static string ReadText(Paragraph paragraph) =>
