@@ -184,6 +184,7 @@ public static class DocxProfileStyleRenderer
             WordDocumentOperationService.ApplyPageSettings(body, spec);
         }
 
+        if (profile.Layout is null) return;
         ApplyColumns(body, profile, result);
         ApplyColumnSpans(body, profile, result);
     }
@@ -301,7 +302,11 @@ public static class DocxProfileStyleRenderer
         // A single continuous section type replaces any existing type, so the wide block shares
         // the page with the text around it.
         section.RemoveAllChildren<W.SectionType>();
-        section.PrependChild(new W.SectionType { Val = W.SectionMarkValues.Continuous });
+        var sectionType = new W.SectionType { Val = W.SectionMarkValues.Continuous };
+        var typeAnchor = section.ChildElements.LastOrDefault(e =>
+            e is W.HeaderReference or W.FooterReference or W.FootnoteProperties or W.EndnoteProperties);
+        if (typeAnchor is null) section.PrependChild(sectionType);
+        else typeAnchor.InsertAfterSelf(sectionType);
         var cols = section.GetFirstChild<W.Columns>();
         if (cols is null)
         {
