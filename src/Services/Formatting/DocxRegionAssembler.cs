@@ -50,8 +50,15 @@ public static class DocxRegionAssembler
 
         foreach (var part in front)
             InsertPart(target, body, part, bodyAnchor, result);
+        // A copy of the body's final section properties closes the body's own section, so the back
+        // parts do not take over its tail; it is taken out again when no back part was inserted.
+        var bodyEnd = back.Count > 0 && bodySection != null && bodyAnchor != null
+            ? bodySection.InsertBeforeSelf(new Paragraph(new ParagraphProperties((SectionProperties)bodySection.CloneNode(true))))
+            : null;
+        var insertedBeforeBack = result.Inserted;
         foreach (var part in back)
             InsertPart(target, body, part, bodySection, result);
+        if (result.Inserted == insertedBeforeBack) bodyEnd?.Remove();
 
         if (result.Inserted == 0)
             result.Warnings.Add("没有可装配的封面/前后置件；请检查 FormatProfile 的 SourcePath。");
@@ -140,7 +147,14 @@ public static class DocxRegionAssembler
         section.RemoveAllChildren<PageNumberType>();
         CopyVisualHeaderFooterReferences(section, source, target);
         if (section.GetFirstChild<SectionType>() == null)
-            section.PrependChild(new SectionType { Val = SectionMarkValues.NextPage });
+        {
+            var lastLeading = section.ChildElements.LastOrDefault(e =>
+                e is HeaderReference or FooterReference or FootnoteProperties or EndnoteProperties);
+            if (lastLeading != null)
+                lastLeading.InsertAfterSelf(new SectionType { Val = SectionMarkValues.NextPage });
+            else
+                section.PrependChild(new SectionType { Val = SectionMarkValues.NextPage });
+        }
 
         // Section properties inside a paragraph's properties end the section at that paragraph.
         // That lets a part's layout be placed in the middle of the body.
@@ -351,7 +365,7 @@ public static class DocxRegionAssembler
                 else
                 {
                     var newExternal = targetPart.AddExternalRelationship(
-                        externalRel.RelationshipType, externalRel.Uri, oldId);
+                        externalRel.RelationshipType, externalRel.Uri);
                     SetRelationshipId(issue.Element, issue.Attr.LocalName, newExternal.Id);
                 }
             }
