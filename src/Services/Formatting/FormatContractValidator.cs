@@ -135,7 +135,7 @@ public static class FormatContractValidator
 
             // A capability the profile does not declare counts as "unknown" and only raises a
             // warning.
-            var state = profile.Capabilities.TryGetValue(op.Capability, out var declared) ? declared : "unknown";
+            var state = profile.Capabilities.TryGetValue(op.Capability, out var declared) ? declared?.ToLowerInvariant() : "unknown";
             if (state == "unsupported")
                 result.Errors.Add($"模板声明能力不支持: {op.Capability}");
             else if (state == "unknown")
@@ -189,7 +189,7 @@ public static class FormatContractValidator
     {
         // Ids are grouped case-insensitively and the first operation wins, matching how duplicates
         // are kept in ValidatePlan.
-        var byId = operations.GroupBy(o => o.Id, StringComparer.OrdinalIgnoreCase)
+        var byId = operations.Where(o => o.Id != null).GroupBy(o => o.Id, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
         var visiting = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var visited = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -213,7 +213,7 @@ public static class FormatContractValidator
             return false;
         }
 
-        return operations.Any(o => Visit(o.Id));
+        return operations.Any(o => o.Id != null && Visit(o.Id));
     }
 
     private static bool PathEquals(string left, string right)
