@@ -82,12 +82,13 @@ public static class NumericCitationRenderer
             if (refSectionStart >= 0 && i > refSectionStart) break;
             var paragraph = allParagraphs[i];
             // The rebuild in ReplaceMarkers would drop fields, drawings, note references, tabs and
-            // breaks, so paragraphs containing any of these are left untouched.
+            // breaks, and would repeat text held outside direct runs (hyperlinks, tracked changes),
+            // so paragraphs containing any of these are left untouched.
             if (HasUnsafeContent(paragraph))
             {
                 if (ContainsCitation(paragraph.InnerText))
                 {
-                    result.Warnings.Add($"段落 {i} 含域/图片/脚注/制表符，未改写正文引用。");
+                    result.Warnings.Add($"段落 {i} 含域/图片/脚注/制表符/超链接/修订，未改写正文引用。");
                 }
                 continue;
             }
@@ -311,7 +312,8 @@ public static class NumericCitationRenderer
         paragraph.Descendants<W.FootnoteReference>().Any() ||
         paragraph.Descendants<W.EndnoteReference>().Any() ||
         paragraph.Descendants<W.TabChar>().Any() ||
-        paragraph.Descendants<W.Break>().Any();
+        paragraph.Descendants<W.Break>().Any() ||
+        paragraph.InnerText != string.Concat(paragraph.Elements<W.Run>().Select(r => r.InnerText));
 
     private static bool ContainsCitation(string text) => CiteMarkerRe.IsMatch(text) && !WordCitationParser.DocTypeMarkRe.IsMatch(text);
 
