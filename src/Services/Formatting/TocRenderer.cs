@@ -195,8 +195,10 @@ public static class TocRenderer
         var next = tocHeading.NextSibling<Paragraph>();
         // Blank lines, entries and field paragraphs are skipped, so the break lands on the first
         // real paragraph after the contents.
-        while (next != null && (string.IsNullOrWhiteSpace(ReadText(next)) || IsTocEntry(next) || HasTocField(next)))
+        while (next != null && !HasPageBreak(next) && (string.IsNullOrWhiteSpace(ReadText(next)) || IsTocEntry(next) || HasTocField(next)))
             next = next.NextSibling<Paragraph>();
+        // An existing page break paragraph already separates the contents from what follows.
+        if (next != null && HasPageBreak(next)) return;
         if (next == null)
         {
             // With nothing after the contents, a break paragraph goes directly after the field
@@ -207,6 +209,9 @@ public static class TocRenderer
         next.ParagraphProperties ??= new ParagraphProperties();
         next.ParagraphProperties.PageBreakBefore ??= new PageBreakBefore();
     }
+
+    private static bool HasPageBreak(Paragraph paragraph) =>
+        paragraph.Descendants<Break>().Any(b => b.Type != null && b.Type.Value == BreakValues.Page);
 
     private static Paragraph BuildTitle(FormatProfile profile)
     {
