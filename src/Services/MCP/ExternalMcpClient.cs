@@ -174,12 +174,12 @@ namespace AcademicPaperAssistant.Services.MCP
                 _process = new Process { StartInfo = psi, EnableRaisingEvents = true };
                 // Completing the pipe-closed TCS releases every pending request right away instead
                 // of letting each one wait out its timeout. The status only changes to Error while
-                // it is Running or Starting.
+                // it is Running or Starting and the client is not being stopped.
                 _process.Exited += (_, _) =>
                 {
                     _pipeClosedTcs?.TrySetResult(true);
                     // 子进程意外退出时标记状态
-                    if (_status == McpClientStatus.Running || _status == McpClientStatus.Starting)
+                    if (_readCts?.IsCancellationRequested != true && (_status == McpClientStatus.Running || _status == McpClientStatus.Starting))
                     {
                         Log("warn", $"外部 MCP 进程 [{_skillName}] 意外退出 (exit code: {_process?.ExitCode})");
                         SetStatus(McpClientStatus.Error);
@@ -198,6 +198,7 @@ namespace AcademicPaperAssistant.Services.MCP
                 // MCP 握手: initialize
                 if (!await InitializeAsync(initializeTimeoutSeconds))
                 {
+                    SetStatus(McpClientStatus.Error);
                     await CleanupAsync();
                     return false;
                 }
@@ -257,6 +258,7 @@ namespace AcademicPaperAssistant.Services.MCP
                 // MCP 握手: initialize
                 if (!await InitializeAsync(initializeTimeoutSeconds))
                 {
+                    SetStatus(McpClientStatus.Error);
                     await CleanupRemoteAsync();
                     return false;
                 }
@@ -732,7 +734,7 @@ namespace AcademicPaperAssistant.Services.MCP
 
             // 读循环结束（管道关闭 / 异常 / 取消）— 通知挂起的请求
             _pipeClosedTcs?.TrySetResult(true);
-            if (_status == McpClientStatus.Running || _status == McpClientStatus.Starting)
+            if (!ct.IsCancellationRequested && (_status == McpClientStatus.Running || _status == McpClientStatus.Starting))
             {
                 Log("warn", $"stdout 管道关闭，MCP 服务器 [{_skillName}] 可能已崩溃");
                 SetStatus(McpClientStatus.Error);
@@ -768,7 +770,10 @@ namespace AcademicPaperAssistant.Services.MCP
                 }
                 catch (JsonException)
                 {
-                    break;
+                    // 跳过无法解析的一行（如日志输出）；尚无换行则等待更多数据
+                    int nl = Array.IndexOf(bytes, (byte)'\n', offset);
+                    if (nl < 0) break;
+                    offset = nl + 1;
                 }
             }
 
