@@ -93,10 +93,19 @@ namespace AcademicPaperAssistant.Services.MCP
 
             // ResponseHeadersRead returns once headers arrive; the body is an open-ended stream
             // and must not be buffered.
-            var response = await _httpClient
-                .SendAsync(request, HttpCompletionOption.ResponseHeadersRead, _readCts.Token)
-                .ConfigureAwait(false);
-            response.EnsureSuccessStatusCode();
+            HttpResponseMessage response;
+            try
+            {
+                response = await _httpClient
+                    .SendAsync(request, HttpCompletionOption.ResponseHeadersRead, _readCts.Token)
+                    .ConfigureAwait(false);
+                response.EnsureSuccessStatusCode();
+            }
+            catch
+            {
+                _endpointReceivedTcs?.TrySetCanceled();
+                throw;
+            }
 
             IsConnected = true;
             // Resetting here means the attempt count only counts attempts since the last
@@ -126,6 +135,7 @@ namespace AcademicPaperAssistant.Services.MCP
             {
                 using var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
                 using var reader = new StreamReader(stream, Encoding.UTF8);
+                using var registration = ct.Register(() => stream.Dispose());
                 // Fields build up across lines until a blank line dispatches them as one event.
                 var eventType = "";
                 var dataBuilder = new StringBuilder();
@@ -174,6 +184,10 @@ namespace AcademicPaperAssistant.Services.MCP
             {
                 // 正常停止
             }
+            catch (Exception) when (ct.IsCancellationRequested)
+            {
+                // 正常停止（流已随取消关闭）
+            }
             catch (HttpRequestException ex)
             {
                 Log("warn", $"SSE HTTP异常: {ex.Message}");
@@ -191,7 +205,8 @@ namespace AcademicPaperAssistant.Services.MCP
             }
             finally
             {
-                IsConnected = false;
+                if (_readCts?.Token == ct)
+                    IsConnected = false;
             }
         }
 
@@ -212,7 +227,14 @@ namespace AcademicPaperAssistant.Services.MCP
             Log("info", $"SSE连接断开，{delaySec}s后进行第{_reconnectAttempts}/{MaxReconnectAttempts}次重连...");
 
             // The delay is 2^attempt seconds: 2, 4, then 8.
-            await Task.Delay(TimeSpan.FromSeconds(delaySec)).ConfigureAwait(false);
+            try
+            {
+                await Task.Delay(TimeSpan.FromSeconds(delaySec), _readCts?.Token ?? CancellationToken.None).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                return;
+            }
 
             try
             {
@@ -237,6 +259,8 @@ namespace AcademicPaperAssistant.Services.MCP
             catch (Exception ex)
             {
                 Log("error", $"SSE重连失败: {ex.Message}");
+                IsConnected = false;
+                await TryReconnectAsync().ConfigureAwait(false);
             }
         }
 
@@ -294,7 +318,7 @@ namespace AcademicPaperAssistant.Services.MCP
                 try
                 {
                     // The wait does not observe ct. It ends when ConnectInternalAsync sets the
-                    // endpoint or takes its 10-second fallback.
+                    // endpoint, takes its 10-second fallback or fails.
                     await _endpointReceivedTcs.Task.ConfigureAwait(false);
                 }
                 catch { }
