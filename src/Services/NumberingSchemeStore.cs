@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace AcademicPaperAssistant.Services
 {
@@ -57,6 +58,9 @@ namespace AcademicPaperAssistant.Services
             public List<string> RecentTemplates { get; set; } = new();
             /// <summary>用户自定义预设列表</summary>
             public List<NumberingScheme> Presets { get; set; } = new();
+            /// <summary>Set when the file existed but could not be read; such a config is not written back.</summary>
+            [JsonIgnore]
+            public bool ReadFailed { get; set; }
         }
 
         private static string ConfigFilePath => Path.Combine(
@@ -156,8 +160,8 @@ namespace AcademicPaperAssistant.Services
         }
 
         /// <summary>
-        /// A missing, unreadable or malformed file yields an empty config, and the next write then
-        /// replaces the file.
+        /// A missing or malformed file yields an empty config, and the next write then replaces the
+        /// file. An unreadable file yields an empty config that is never written back.
         /// </summary>
         private static ConfigFile ReadConfig()
         {
@@ -169,6 +173,10 @@ namespace AcademicPaperAssistant.Services
                     var cfg = JsonSerializer.Deserialize<ConfigFile>(json);
                     if (cfg != null) return cfg;
                 }
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                return new ConfigFile { ReadFailed = true };
             }
             catch (Exception)
             {
@@ -182,6 +190,7 @@ namespace AcademicPaperAssistant.Services
         /// </summary>
         private static void WriteConfig(ConfigFile cfg)
         {
+            if (cfg.ReadFailed) return;
             try
             {
                 var dir = Path.GetDirectoryName(ConfigFilePath);
