@@ -352,6 +352,8 @@ public class PaperAnalysisService
         var paraCounter = 0;
         foreach (var child in body.ChildElements)
         {
+            if (child is Wm.Table tt)
+                paraCounter += tt.Elements<Wm.TableRow>().SelectMany(r => r.Elements<Wm.TableCell>()).SelectMany(c => c.Elements<Wm.Paragraph>()).Count();
             if (child is not Wm.Paragraph tp) continue;
             foreach (var fc in tp.Descendants<Wm.FieldChar>())
             {
@@ -588,6 +590,7 @@ public class PaperAnalysisService
         // is set, and for the paragraph where the flag is cleared, so the closing paragraph still
         // counts as TOC.
         bool changed = false;
+        int nestedDepth = 0;
         foreach (var fc in para.Descendants<Wm.FieldChar>())
         {
             if (fc.FieldCharType?.Value == Wm.FieldCharValues.Begin)
@@ -598,6 +601,7 @@ public class PaperAnalysisService
                     inTocField = true;
                     changed = true;
                 }
+                else if (inTocField) nestedDepth++;
             }
             else if (fc.FieldCharType?.Value == Wm.FieldCharValues.Separate)
             {
@@ -606,8 +610,13 @@ public class PaperAnalysisService
             }
             else if (fc.FieldCharType?.Value == Wm.FieldCharValues.End)
             {
-                // The flag is cleared at the first End char met while it is set.
-                if (inTocField)
+                // The flag is cleared at the first End char met while it is set that does not close
+                // a field nested inside the TOC in this paragraph.
+                if (inTocField && nestedDepth > 0)
+                {
+                    nestedDepth--;
+                }
+                else if (inTocField)
                 {
                     inTocField = false;
                     changed = true;
@@ -1443,9 +1452,9 @@ public class PaperAnalysisService
             // A partial mapping still counts as success. Paragraphs it left out are not retried.
             return applied > 0;
         }
-        catch (JsonException)
+        catch (Exception e) when (e is JsonException || e is InvalidOperationException)
         {
-            // Only JSON syntax errors are turned into false here.
+            // JSON syntax errors and unexpected value kinds are turned into false here.
             return false;
         }
     }
