@@ -1069,7 +1069,7 @@ public class PaperFormatEngine
             pPr.Indentation = new Indentation
             {
                 Left = style.LeftIndentTwips.ToString(),
-                FirstLine = (-style.HangingIndentTwips).ToString()
+                Hanging = style.HangingIndentTwips.ToString()
             };
         }
         else if (style.LeftIndentChars > 0)
@@ -2007,7 +2007,11 @@ public class PaperFormatEngine
             AbstractNumId = new AbstractNumId { Val = abstractNumId }
         };
 
-        numberingPart.Numbering.AppendChild(abstractNum);
+        var firstNumInstance = numberingPart.Numbering.GetFirstChild<NumberingInstance>();
+        if (firstNumInstance != null)
+            firstNumInstance.InsertBeforeSelf(abstractNum);
+        else
+            numberingPart.Numbering.AppendChild(abstractNum);
         numberingPart.Numbering.AppendChild(numbering);
 
         int count = 0;
