@@ -5,6 +5,8 @@ using System.Text.RegularExpressions;
 
 public class Jinja2Renderer
 {
+    private static readonly string OpenBraceToken = "\u0001" + System.Guid.NewGuid().ToString("N") + "\u0001";
+
     /// <summary>
     /// Supports a small subset: for loops over a named list, if on a single variable, and {{name}}
     /// substitution. Loops expand first, then if blocks, then any remaining variables.
@@ -19,6 +21,7 @@ public class Jinja2Renderer
         string result = ProcessForLoops(template, variables);
         result = ProcessIfBlocks(result, variables);
         result = ProcessVariables(result, variables);
+        result = result.Replace(OpenBraceToken, "{");
         return result;
     }
 
@@ -38,9 +41,9 @@ public class Jinja2Renderer
                     return "";
                 }
 
-                // A string is not IEnumerable<object>, so looping over a string value yields an
+                // A string value is not treated as a list, so looping over a string value yields an
                 // empty block.
-                if (!(listObj is IEnumerable<object> enumerable))
+                if (listObj is string || !(listObj is System.Collections.IEnumerable enumerable))
                 {
                     return "";
                 }
@@ -51,7 +54,7 @@ public class Jinja2Renderer
                     // This writes into the caller's dictionary, so an outer variable with the loop
                     // variable's name is gone after the loop. Loop bodies get only {{name}}
                     // substitution, so an if inside the body cannot see the loop variable.
-                    variables[varName] = item!;
+                    variables[varName] = item?.ToString()?.Replace("{", OpenBraceToken)!;
                     string rendered = ProcessVariables(loopBody, variables);
                     sb.Append(rendered);
                     variables.Remove(varName);
@@ -64,7 +67,7 @@ public class Jinja2Renderer
 
     private static string ProcessIfBlocks(string template, Dictionary<string, object> variables)
     {
-        string ifPattern = @"\{%\s*if\s+(.+?)\s*%\}(.*?)\{%\s*endif\s*%\}";
+        string ifPattern = @"\{%\s*if\s+((?:(?!%\}).)+?)\s*%\}((?:(?!\{%\s*if\s).)*?)\{%\s*endif\s*%\}";
         while (Regex.IsMatch(template, ifPattern, RegexOptions.Singleline))
         {
             template = Regex.Replace(template, ifPattern, match =>
