@@ -244,8 +244,9 @@ namespace AcademicPaperAssistant.Services
                     // exception message is the output.
                     return (-1, "");
                 }
+                var stderrTask = process.StandardError.ReadToEndAsync();
                 var stdout = process.StandardOutput.ReadToEnd();
-                var stderr = process.StandardError.ReadToEnd();
+                var stderr = stderrTask.Result;
                 process.WaitForExit();
                 // Output prefers stdout; stderr is used only when stdout is blank.
                 return (process.ExitCode, string.IsNullOrWhiteSpace(stdout) ? stderr : stdout);
