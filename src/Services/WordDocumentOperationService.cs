@@ -538,6 +538,7 @@ namespace AcademicPaperAssistant.Services
 
             if (isTop)
             {
+                RemoveHeaderReferences(mainPart, secProps, HeaderFooterValues.Default);
                 var headerPart = mainPart.AddNewPart<HeaderPart>();
                 var headerDoc = new Header();
                 headerDoc.AppendChild(pageFieldPara);
@@ -551,6 +552,7 @@ namespace AcademicPaperAssistant.Services
             }
             else
             {
+                RemoveFooterReferences(mainPart, secProps, HeaderFooterValues.Default);
                 var footerPart = mainPart.AddNewPart<FooterPart>();
                 var footerDoc = new Footer();
                 footerDoc.AppendChild(pageFieldPara);
@@ -764,9 +766,12 @@ namespace AcademicPaperAssistant.Services
             }
 
             // 清除 SectionProperties 中所有旧的页眉/页脚引用
-            secProps.RemoveAllChildren<HeaderReference>();
-            // References are cleared only on the body-level sectPr.
-            secProps.RemoveAllChildren<FooterReference>();
+            // References are cleared on every sectPr, since all parts were deleted above.
+            foreach (var anySectPr in body.Descendants<SectionProperties>())
+            {
+                anySectPr.RemoveAllChildren<HeaderReference>();
+                anySectPr.RemoveAllChildren<FooterReference>();
+            }
 
             // 解析页码位置
             string pos = (headerFooterSpec.PageNumberPosition ?? "bottom-center").ToLower();
@@ -1303,7 +1308,7 @@ namespace AcademicPaperAssistant.Services
         {
             // Paragraphs are listed before the loop because the loop removes some of them. Any
             // paragraph left with no visible text and no drawing is removed, not only those that
-            // held a break.
+            // held a break, unless it ends a section or is the only paragraph of a table cell.
             var body = doc.MainDocumentPart?.Document?.Body;
             if (body == null) return;
 
@@ -1363,7 +1368,9 @@ namespace AcademicPaperAssistant.Services
                 // 4. 清理可能完全为空的段落 (例如原本只用于分页的段落)
                 // 除非它是 Body 里最后一个段落
                 if (string.IsNullOrEmpty(string.Concat(para.Descendants<Text>().Select(t => t.Text)).Trim()) &&
-                    !para.Descendants<Drawing>().Any())
+                    !para.Descendants<Drawing>().Any() &&
+                    para.ParagraphProperties?.GetFirstChild<SectionProperties>() == null &&
+                    !(para.Parent is TableCell && para.Parent.Elements<Paragraph>().Count() == 1))
                 {
                     // The list is rebuilt for each check because earlier removals change which
                     // paragraph is last. The final paragraph is always kept.
@@ -1391,13 +1398,15 @@ namespace AcademicPaperAssistant.Services
                 ?? throw new InvalidOperationException("源文档 Body 为空");
 
             int inserted = 0;
-            var sourceElements = sourceBody.ChildElements.ToList();
+            var sourceElements = sourceBody.ChildElements.Where(e => e is not SectionProperties).ToList();
+            OpenXmlElement? afterInserted = null;
 
             if (insertAtBeginning)
             {
                 // 插入到目标文档的最开头
                 var anchor = targetBody.ChildElements
                     .FirstOrDefault(e => e is not SectionProperties);
+                afterInserted = anchor;
                 // If the target body holds only a sectPr or nothing, the clones are appended
                 // instead.
                 if (anchor != null)
@@ -1425,6 +1434,7 @@ namespace AcademicPaperAssistant.Services
             {
                 // 追加到目标文档的最末尾（在 SectionProperties 之前）
                 var lastSecProps = targetBody.Elements<SectionProperties>().LastOrDefault();
+                afterInserted = lastSecProps;
                 // Inserting before the body-level sectPr keeps it the last child of the body.
                 if (lastSecProps != null)
                 {
@@ -1446,15 +1456,15 @@ namespace AcademicPaperAssistant.Services
             }
 
             // 重新获取 allParas（插入后 Body 中有了新克隆节点）
-            var allParas = targetBody.Elements<Paragraph>().ToList();
+            var allParas = targetBody.ChildElements.ToList();
+            int insertEnd = afterInserted != null ? allParas.IndexOf(afterInserted) : allParas.Count;
+            var newLastPara = allParas.Skip(insertEnd - inserted).Take(inserted).OfType<Paragraph>().LastOrDefault();
 
             // 插入内容的最后一段需确保有分节符（否则章节结构断裂）
-            if (allParas.Count > inserted && inserted > 0)
+            if (newLastPara != null && allParas.Skip(insertEnd).OfType<Paragraph>().Any())
             {
-                // The paragraph chosen is counted from the start of the body: with 5 inserted
-                // elements, it is paragraph index 4. The guard requires at least one more
-                // paragraph after it.
-                var newLastPara = allParas[inserted - 1];
+                // The paragraph chosen is the last paragraph among the inserted elements. The
+                // guard requires at least one more target paragraph after the inserted block.
                 var lastProps = newLastPara.ParagraphProperties ?? new ParagraphProperties();
                 if (newLastPara.ParagraphProperties == null)
                     newLastPara.InsertAt(lastProps, 0);
@@ -1490,7 +1500,7 @@ namespace AcademicPaperAssistant.Services
                 ?? throw new InvalidOperationException("源文档 Body 为空");
 
             int inserted = 0;
-            var sourceElements = sourceBody.ChildElements.ToList();
+            var sourceElements = sourceBody.ChildElements.Where(e => e is not SectionProperties).ToList();
 
             // Moving insertPos to each clone keeps source order after the anchor.
             OpenXmlElement insertPos = afterParagraph;
