@@ -59,33 +59,7 @@ public partial class SettingsPage : UserControl
         _experiencePlanService = AppServiceProvider.GetService<ExperiencePlanService>();
         if (_experiencePlanService != null)
         {
-            _experiencePlanService.OnStateChanged += () =>
-            {
-                // Invoke is synchronous. The thread that raised OnStateChanged waits until the
-                // radios and status text are updated on the UI thread.
-                Dispatcher.Invoke(() =>
-                {
-                    // Take the service's current level as the authority.
-                    var level = _experiencePlanService.ConsentLevel;
-                    // The rollback target is updated before a radio is checked, so it always
-                    // matches what the service reports.
-                    _previousConsentLevel = level;
-                    switch (level)
-                    {
-                        case ExperienceConsentLevel.None:
-                            rbConsentNone.IsChecked = true;
-                            break;
-                        case ExperienceConsentLevel.Metadata:
-                            rbConsentMetadata.IsChecked = true;
-                            break;
-                        case ExperienceConsentLevel.FullContent:
-                            rbConsentFull.IsChecked = true;
-                            break;
-                    }
-
-                    RefreshExperienceStatus();
-                });
-            };
+            _experiencePlanService.OnStateChanged += OnExperienceStateChanged;
 
             var initialLevel = _experiencePlanService.ConsentLevel;
             _previousConsentLevel = initialLevel;
@@ -106,12 +80,42 @@ public partial class SettingsPage : UserControl
         }
     }
 
+    private void OnExperienceStateChanged()
+    {
+        // Invoke is synchronous. The thread that raised OnStateChanged waits until the
+        // radios and status text are updated on the UI thread.
+        Dispatcher.Invoke(() =>
+        {
+            // Take the service's current level as the authority.
+            var level = _experiencePlanService!.ConsentLevel;
+            // The rollback target is updated before a radio is checked, so it always
+            // matches what the service reports.
+            _previousConsentLevel = level;
+            switch (level)
+            {
+                case ExperienceConsentLevel.None:
+                    rbConsentNone.IsChecked = true;
+                    break;
+                case ExperienceConsentLevel.Metadata:
+                    rbConsentMetadata.IsChecked = true;
+                    break;
+                case ExperienceConsentLevel.FullContent:
+                    rbConsentFull.IsChecked = true;
+                    break;
+            }
+
+            RefreshExperienceStatus();
+        });
+    }
+
     private void OnUnloaded(object sender, RoutedEventArgs e)
     {
         // Cancel in-flight async work for this load cycle.
         _cts?.Cancel();
         _cts?.Dispose();
         _cts = null;
+        if (_experiencePlanService != null)
+            _experiencePlanService.OnStateChanged -= OnExperienceStateChanged;
     }
 
     private async void OnConsentLevelChanged(object sender, RoutedEventArgs e)
