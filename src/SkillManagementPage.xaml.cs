@@ -343,6 +343,7 @@ public partial class SkillManagementPage : UserControl
                 PythonProgressText.Text = "正在安装 Python...";
                 PythonRuntimeDot.Fill = BrushAmber;
                 PythonRuntimeText.Text = "Python: 安装中...";
+                string? pythonError = null;
                 try
                 {
                     await EmbeddedPythonInstaller.InstallAsync(new Progress<string>(msg =>
@@ -356,10 +357,13 @@ public partial class SkillManagementPage : UserControl
                 }
                 catch (Exception ex)
                 {
+                    pythonError = ex.Message;
                     ProgressDetail.Text = $"Python 安装失败: {ex.Message}";
                 }
                 PythonProgressPanel.Visibility = Visibility.Collapsed;
-                await IsAnyPythonAvailableAsync();
+                pythonReady = await IsAnyPythonAvailableAsync();
+                if (!pythonReady)
+                    throw new InvalidOperationException($"Python 安装失败: {pythonError ?? "未检测到可用的 Python"}");
             }
             else
             {
@@ -440,6 +444,15 @@ public partial class SkillManagementPage : UserControl
                 var resultParts = new List<string>();
                 if (okCount > 0) resultParts.Add($"✅ {okCount} 个技能安装成功");
                 if (failCount > 0) resultParts.Add($"⚠ {failCount} 个技能有问题: {string.Join("、", failNames)}");
+                if (failCount > 0)
+                {
+                    MessageBox.Show(
+                        string.Join("\n", resultParts),
+                        "安装完成（有错误）",
+                        MessageBoxButton.OK,
+                        MessageBoxImage.Warning);
+                    return;
+                }
             }
 
             // ---- 完成 ----
@@ -603,16 +616,19 @@ public partial class SkillManagementPage : UserControl
         ChartMcpDot.Fill = BrushAmber;
         ChartMcpText.Text = "科研绘图与格式转换: 启动中...";
 
+        string? startError = null;
         try
         {
             await ExternalMcpManager.Instance.ActivateChartMcpAsync();
         }
         catch (Exception ex)
         {
-            ChartMcpText.Text = $"科研绘图与格式转换: 启动失败 - {ex.Message}";
+            startError = $"科研绘图与格式转换: 启动失败 - {ex.Message}";
         }
 
         RefreshMcpStatus();
+        if (startError != null) ChartMcpText.Text = startError;
+        ChartMcpStartBtn.IsEnabled = true;
     }
 
     private async void ChartMcpStop_Click(object sender, RoutedEventArgs e)
@@ -661,16 +677,19 @@ public partial class SkillManagementPage : UserControl
         CnkiWanfangDot.Fill = BrushAmber;
         CnkiWanfangText.Text = "cnki-wanfang-search: 启动中...";
 
+        string? startError = null;
         try
         {
             await ExternalMcpManager.Instance.ActivateCnkiWanfangMcpAsync();
         }
         catch (Exception ex)
         {
-            CnkiWanfangText.Text = $"cnki-wanfang-search: 启动失败 - {ex.Message}";
+            startError = $"cnki-wanfang-search: 启动失败 - {ex.Message}";
         }
 
         RefreshMcpStatus();
+        if (startError != null) CnkiWanfangText.Text = startError;
+        CnkiWanfangStartBtn.IsEnabled = true;
     }
 
     private async void CnkiWanfangStop_Click(object sender, RoutedEventArgs e)
