@@ -50,12 +50,13 @@ namespace AcademicPaperAssistant
                                 metaGraphics.SmoothingMode = SmoothingMode.AntiAlias;
                                 metaGraphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
                                 metaGraphics.Clear(Color.Transparent);
+                                metaGraphics.ScaleTransform(scale, scale);
                                 svgDoc.Draw(metaGraphics);
                                 metaGraphics.Flush();
-                                return stream.ToArray();
                             }
                         }
                     }
+                    return stream.ToArray();
                 }
             }
             catch
