@@ -750,6 +750,8 @@ public partial class WordFormatPage : UserControl
             var pathDocx = EnsureDocx(path);
             _docPath = pathDocx;
             _analysisCompleted = false;
+            _analysisResult = null;
+            ExportBtn.IsEnabled = false;
         }
         catch (Exception ex)
         {
@@ -1676,6 +1678,9 @@ public partial class WordFormatPage : UserControl
             if (editor.ShowDialog() == true)
             {
                 _editedProfilePath = profilePath;
+                InvalidateInlineEditor();
+                if (RightTabs.SelectedItem == InlinePartsTab || RightTabs.SelectedItem == InlinePageTab)
+                    EnsureInlineEditorLoaded(force: true);
                 RefreshTemplateOverview();
                 SetStatus("模板 Profile 已更新");
             }
@@ -3118,6 +3123,8 @@ public partial class WordFormatPage : UserControl
         // 构建树形结构（按层级嵌套）
         TreeViewItem? currentLevel1 = null;
         TreeViewItem? currentLevel2 = null;
+        TreeViewItem? currentLevel3 = null;
+        TreeViewItem? currentLevel4 = null;
         int prevLevel = 0;
 
         foreach (var (analysis, level, text) in headings)
@@ -3148,22 +3155,20 @@ public partial class WordFormatPage : UserControl
             }
             else if (level == 3 && currentLevel2 != null && prevLevel >= 2)
             {
-                var parent = FindParentByLevel(currentLevel2, 2);
-                if (parent != null)
-                {
-                    parent.Items.Add(treeItem);
-                    currentLevel2 = treeItem;
-                    prevLevel = 3;
-                }
+                currentLevel2.Items.Add(treeItem);
+                currentLevel3 = treeItem;
+                prevLevel = 3;
             }
-            else if (level == 4 && currentLevel2 != null && prevLevel >= 3)
+            else if (level == 4 && currentLevel3 != null && prevLevel >= 3)
             {
-                var parent = FindParentByLevel(currentLevel2, 3);
-                if (parent != null)
-                {
-                    parent.Items.Add(treeItem);
-                    prevLevel = 4;
-                }
+                currentLevel3.Items.Add(treeItem);
+                currentLevel4 = treeItem;
+                prevLevel = 4;
+            }
+            else if (level == 5 && currentLevel4 != null && prevLevel >= 4)
+            {
+                currentLevel4.Items.Add(treeItem);
+                prevLevel = 5;
             }
         }
 
