@@ -506,7 +506,16 @@ public partial class CitationVerifyPage : UserControl
         }
 
         // With Encoding.UTF8, File.WriteAllText writes a byte-order mark first.
-        File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
+        try
+        {
+            File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
+        }
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is System.Security.SecurityException)
+        {
+            StatusText.Text = "导出失败：" + ex.Message;
+            MessageBox.Show("导出失败：" + ex.Message, "导出失败", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
         StatusText.Text = $"报告已导出：{dlg.FileName}";
     }
 
