@@ -134,8 +134,8 @@ namespace AcademicPaperAssistant.Services.AI {
 
                 using (var stream = await response.Content.ReadAsStreamAsync(ct))
                 using (var reader = new StreamReader(stream)) {
-                    // Cancellation seen at this check ends the loop, and the text so far comes
-                    // back with Success true. Cancellation during ReadLineAsync throws instead.
+                    // Cancellation seen at this check ends the loop and is thrown after it, as
+                    // during ReadLineAsync.
                     while (!reader.EndOfStream && !ct.IsCancellationRequested) {
                         var line = await reader.ReadLineAsync(ct);
                         // Only data: lines are parsed. event: lines are skipped because each
@@ -187,7 +187,9 @@ namespace AcademicPaperAssistant.Services.AI {
                     }
                 }
 
-                if (!messageStopped && !ct.IsCancellationRequested) {
+                ct.ThrowIfCancellationRequested();
+
+                if (!messageStopped) {
                     return AiErrorPresenter.Friendlyize(new AiResponse {
                         Success = false,
                         ErrorMessage = "⚠️ 流式响应提前结束: " + contentAccum.ToString()
