@@ -206,8 +206,8 @@ namespace AcademicPaperAssistant.Services.AI
 
                 using var stream = await response.Content.ReadAsStreamAsync(ct);
                 using var reader = new System.IO.StreamReader(stream);
-                // Cancellation noticed between lines ends the loop, and the partial text is
-                // returned as a success. Cancellation during a read throws instead.
+                // Cancellation noticed between lines ends the loop and is thrown after it, as
+                // during a read.
                 while (!reader.EndOfStream && !ct.IsCancellationRequested)
                 {
                     var line = await reader.ReadLineAsync(ct);
@@ -305,6 +305,8 @@ namespace AcademicPaperAssistant.Services.AI
                         // 忽略单行解析失败
                     }
                 }
+
+                ct.ThrowIfCancellationRequested();
 
                 List<ToolCallData> toolCalls = null;
                 if (toolCallsAccum.Count > 0)
