@@ -288,7 +288,22 @@ public class PlanReviewWindow : Window
             ::-webkit-scrollbar{width:8px} ::-webkit-scrollbar-track{background:#161B22} ::-webkit-scrollbar-thumb{background:#30363D;border-radius:4px}
             </style></head><body>
             <div id='content'></div>
-            <script>document.getElementById('content').innerHTML = marked.parse({{escaped}});</script>
+            <script>
+            function clean(html) {
+              const t = document.createElement('template');
+              t.innerHTML = html;
+              t.content.querySelectorAll('script,iframe,object,embed,link,meta,base,form').forEach(n => n.remove());
+              t.content.querySelectorAll('*').forEach(el => {
+                for (const a of [...el.attributes]) {
+                  const n = a.name.toLowerCase();
+                  if (n.startsWith('on') || (['href','src','xlink:href','action','formaction'].includes(n) && /^\s*(javascript|vbscript):/i.test(a.value)))
+                    el.removeAttribute(a.name);
+                }
+              });
+              return t.innerHTML;
+            }
+            document.getElementById('content').innerHTML = clean(marked.parse({{escaped}}));
+            </script>
             </body></html>
             """;
     }
