@@ -309,4 +309,29 @@ public class KnowledgeBaseTests : IClassFixture<AiServerFixture>
         Assert.Equal("office", KnowledgeScopeAdvisor.Advise("quarterly numbers", "plan.xlsx").ScopeKey);
         Assert.False(KnowledgeScopeAdvisor.Advise("just a shopping list", "list.txt").HasSuggestion);
     }
+
+    [Fact]
+    public void CitationLedger_AnswerAfterAWordExport_KeepsOneNumberPerSource()
+    {
+        // The chat records each saved answer's anchors (ChatSessionService → RecordAnswer, on the table its start
+        // creates); exporting the session's draft to Word records the document's own numbering (MarkdownToWordService
+        // → RecordArtifact).
+        var chatDb = Services.Infrastructure.DataDirConfig.GetPath("chat.db");
+        using (var conn = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={chatDb}"))
+        {
+            conn.Open();
+            CitationRecorder.EnsureTable(conn);
+        }
+        var sessionId = "kb-cite-" + Guid.NewGuid().ToString("N")[..8];
+        var wombat = Kb.AddItem(new KnowledgeItem { Title = "Wombat burrow climate", Type = KnowledgeType.Literature, Content = "Wombat burrows stay cool in summer." }, autoEmbed: false);
+        var numbat = Kb.AddItem(new KnowledgeItem { Title = "Numbat termite diet", Type = KnowledgeType.Literature, Content = "Numbats eat termites every day." }, autoEmbed: false);
+
+        CitationRecorder.RecordAnswer(chatDb, sessionId, 1, $"袋熊洞穴夏季凉爽[kb:{wombat.Id}]。");
+        CitationRecorder.RecordArtifact(chatDb, sessionId, Path.Combine(NewDir(), "draft.docx"), $"袋食蚁兽以白蚁为食[kb:{numbat.Id}]，袋熊穴居[kb:{wombat.Id}]。");
+        CitationRecorder.RecordAnswer(chatDb, sessionId, 2, $"袋食蚁兽每天都吃白蚁[kb:{numbat.Id}]。");
+
+        var ordinals = CitationRecorder.LoadForSession(chatDb, sessionId).Values.SelectMany(l => l).ToDictionary(e => e.ItemId, e => e.Ordinal);
+        Assert.Equal(1, ordinals[wombat.Id]);
+        Assert.Equal(2, ordinals[numbat.Id]);
+    }
 }
