@@ -252,4 +252,20 @@ public class AgentToolsTests
         Assert.Contains($"CompactTokenThreshold): {AgentTuningConfig.Instance.CompactTokenThreshold}", text);
         Assert.Contains($"MaxIterations): {AgentTuningConfig.Instance.MaxIterations}", text);
     }
+
+    [Fact]
+    public async Task FsMv_OntoItsOwnPath_KeepsTheFile()
+    {
+        // A note the user put in the project (fs_write would make it a recent deliverable, which asks first).
+        var project = await NewProjectAsync();
+        var path = Path.Combine(WorkspaceService.GetWorkspaceDir(), project, "notes", "keep.md");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, "保留的笔记");
+
+        // Moving files into the folder they already sit in, alone or in a batch.
+        await Run("fs_mv_batch", new { sources = "notes/keep.md", dest_dir = "notes" });
+        Assert.True(File.Exists(path));
+        await Run("fs_mv", new { source = "notes/keep.md", dest = "notes/keep.md" });
+        Assert.Contains("保留的笔记", File.ReadAllText(path));
+    }
 }
