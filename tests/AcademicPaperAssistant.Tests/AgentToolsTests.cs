@@ -268,4 +268,21 @@ public class AgentToolsTests
         await Run("fs_mv", new { source = "notes/keep.md", dest = "notes/keep.md" });
         Assert.Contains("保留的笔记", File.ReadAllText(path));
     }
+
+    [Fact]
+    public async Task TodoUpdate_WithoutAStatus_KeepsTheStoredStatus()
+    {
+        await NewProjectAsync();
+        var sid = ChatAgentToolService.CurrentSessionId!;
+        Services.Agent.Tools.PlanConfirmedStore.MarkConfirmed(sid);
+        await Run("todo_write", new { todos = new[] { new { subject = "读文献" }, new { subject = "写综述" } } });
+        var id = Services.Agent.Tools.TodoStore.Get(sid)[0].Id;
+
+        await Run("todo_write", new { action = "update", todos = new[] { new { id, status = "completed" } } });
+        await Run("todo_write", new { action = "update", todos = new[] { new { id, subject = "精读文献" } } });
+
+        var items = Services.Agent.Tools.TodoStore.Get(sid);
+        Assert.Equal(("精读文献", "completed"), (items[0].Subject, items[0].Status));
+        Assert.Equal("pending", items[1].Status);
+    }
 }
