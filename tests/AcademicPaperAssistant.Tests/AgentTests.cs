@@ -227,4 +227,26 @@ public class AgentTests : IClassFixture<AgentServerFixture>, IDisposable
             AgentScheduler.Remove("agent-test-cron");
         }
     }
+
+    [Fact]
+    public async Task AiCompaction_WhenTheSummaryCallFails_KeepsTheUserRequestsInTheCheckpoint()
+    {
+        var messages = new List<AiMessage> { new() { Role = "user", Content = null! } };
+        for (int i = 1; i <= 8; i++)
+        {
+            messages.Add(new AiMessage { Role = "user", Content = $"第{i}轮：补充第{i}章的实验设计" });
+            messages.Add(new AiMessage { Role = "assistant", Content = $"第{i}章已补充。" });
+        }
+        var request = new Services.Agent.Compaction.CompactionRequest
+        {
+            Messages = messages,
+            PreserveRecent = 2,
+            AiCall = (_, _) => Task.FromResult(new AiResponse { Success = false, ErrorMessage = "429" }),
+        };
+
+        var result = await new Services.Agent.Compaction.AiCompactor().CompactAsync(request, default);
+
+        Assert.True(result.Applied);
+        Assert.Contains("第1轮：补充第1章的实验设计", result.Summary);
+    }
 }
