@@ -375,4 +375,22 @@ public class MarkdownOfficeTests : IClassFixture<AiServerFixture>, IDisposable
         using var original = WordprocessingDocument.Open(source, false);
         Assert.Equal("石墨烯导热性能研究", original.MainDocumentPart!.Document.Body!.InnerText);
     }
+
+    [Fact]
+    public void DocxToMarkdown_KeepsLinkTargets_AndLeavesSwitchedOffBoldPlain()
+    {
+        var docx = Path.Combine(_dir, "links.docx");
+        using (var doc = WordprocessingDocument.Create(docx, WordprocessingDocumentType.Document))
+        {
+            var main = doc.AddMainDocumentPart();
+            var rel = main.AddHyperlinkRelationship(new Uri("https://example.org/paper"), true);
+            // Word writes <w:b w:val="0"/> where text in a bold style is set back to plain.
+            main.Document = new Document(new Body(new Paragraph(
+                new Run(new RunProperties(new Bold { Val = false }), new Text("详见")),
+                new Hyperlink(new Run(new Text("论文主页"))) { Id = rel.Id })));
+        }
+
+        var md = new DocxToMarkdownConverter().Convert(docx, null);
+        Assert.Equal("详见[论文主页](https://example.org/paper)", md);
+    }
 }
