@@ -121,4 +121,21 @@ public class SkillsMcpTests
         }
         Assert.False(manager.HasActiveClient);
     }
+
+    [Fact]
+    public void CustomCommands_AFileThatDoesNotParse_IsNotOverwrittenWhenASkillCommandIsRemoved()
+    {
+        // A hand-edited commands file with a trailing comma, which the JSON reader refuses.
+        var file = DataDirConfig.GetPath("custom", "commands.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        const string text = "[\n  { \"Cmd\": \"/润色\", \"Prompt\": \"请润色：\" },\n]";
+        File.WriteAllText(file, text);
+        try
+        {
+            // As the skill page's uninstall button does after removing the skill.
+            CustomCommandService.RemoveCommand("/other-skill");
+            Assert.Equal(text, File.ReadAllText(file));
+        }
+        finally { File.Delete(file); }
+    }
 }
