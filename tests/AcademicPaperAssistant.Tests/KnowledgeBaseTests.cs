@@ -334,4 +334,23 @@ public class KnowledgeBaseTests : IClassFixture<AiServerFixture>
         Assert.Equal(1, ordinals[wombat.Id]);
         Assert.Equal(2, ordinals[numbat.Id]);
     }
+
+    [Fact]
+    public void PartOfRelation_KeepsItsDirection_WhenThePartWasAddedAfterTheWhole()
+    {
+        var whole = Kb.AddItem(new KnowledgeItem
+        {
+            Title = "Marsupial field guide", Type = KnowledgeType.Document, Content = "A guide to marsupials of Australia.",
+        }, autoEmbed: false);
+        var part = Kb.AddItem(new KnowledgeItem
+        {
+            Title = "Marsupial field guide, chapter on bilbies", Type = KnowledgeType.Document, Content = "Bilbies dig spiral burrows.",
+        }, autoEmbed: false);
+
+        // As the agent's relate tool does: the chapter is part of the guide.
+        Assert.Equal(1, Kb.AddRelation(part.Id, whole.Id, KnowledgeRelationTypes.PartOf));
+
+        var edge = Assert.Single(Kb.GetRelationEdges(part.Id));
+        Assert.Equal((part.Id, whole.Id), (edge.SourceId, edge.TargetId));
+    }
 }
