@@ -393,4 +393,19 @@ public class MarkdownOfficeTests : IClassFixture<AiServerFixture>, IDisposable
         var md = new DocxToMarkdownConverter().Convert(docx, null);
         Assert.Equal("详见[论文主页](https://example.org/paper)", md);
     }
+
+    [Fact]
+    public async Task MarkdownToWordTool_KeepsTheStarsOfAFencedCodeBlock()
+    {
+        var output = Path.Combine(_dir, "code.docx");
+        var result = await new MarkdownToWordService().ExecuteAsync(new Dictionary<string, object>
+        {
+            ["markdown"] = "示例代码：\n\n```c\nint *p = a * b;\n```\n",
+            ["outputPath"] = output,
+        });
+
+        Assert.True(result.Success, result.Message);
+        using var doc = WordprocessingDocument.Open(output, false);
+        Assert.Contains("int *p = a * b;", doc.MainDocumentPart!.Document.Body!.InnerText);
+    }
 }
