@@ -408,4 +408,33 @@ public class MarkdownOfficeTests : IClassFixture<AiServerFixture>, IDisposable
         using var doc = WordprocessingDocument.Open(output, false);
         Assert.Contains("int *p = a * b;", doc.MainDocumentPart!.Document.Body!.InnerText);
     }
+
+    [Fact]
+    public async Task PptxEdit_AfterReorder_DeletesTheSlideShown_AndAddsAValidSlide()
+    {
+        var md = Write("deck.md", "# 答辩\n\n## 甲部分\n正文甲\n\n## 乙部分\n正文乙\n");
+        var pptx = Path.Combine(_dir, "deck.pptx");
+        var made = await new MarkdownToPptxService().ExecuteAsync(new Dictionary<string, object> { ["inputPath"] = md, ["outputPath"] = pptx });
+        Assert.True(made.Success, made.Message);
+
+        foreach (var args in new[]
+        {
+            new Dictionary<string, object> { ["filepath"] = pptx, ["operation"] = "reorder_slide", ["from_index"] = 2, ["to_index"] = 0 },
+            new Dictionary<string, object> { ["filepath"] = pptx, ["operation"] = "delete_slide", ["slide_index"] = 0 },
+            new Dictionary<string, object> { ["filepath"] = pptx, ["operation"] = "add_slide", ["title"] = "致谢" },
+        })
+        {
+            var r = await new PptxEditService().ExecuteAsync(args);
+            Assert.True(r.Success, r.Message);
+        }
+
+        var texts = SlideTexts(pptx);
+        Assert.Equal(3, texts.Count);
+        Assert.DoesNotContain(texts, t => t.Contains("乙部分"));
+        Assert.Contains("甲部分", texts[1]);
+        using var doc = PresentationDocument.Open(pptx, false);
+        var pres = doc.PresentationPart!;
+        var added = (SlidePart)pres.GetPartById(pres.Presentation.SlideIdList!.Elements<P.SlideId>().Last().RelationshipId!.Value!);
+        Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(doc).Where(e => e.Part?.Uri == added.Uri));
+    }
 }
