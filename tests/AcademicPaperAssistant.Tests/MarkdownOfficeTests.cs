@@ -437,4 +437,16 @@ public class MarkdownOfficeTests : IClassFixture<AiServerFixture>, IDisposable
         var added = (SlidePart)pres.GetPartById(pres.Presentation.SlideIdList!.Elements<P.SlideId>().Last().RelationshipId!.Value!);
         Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(doc).Where(e => e.Part?.Uri == added.Uri));
     }
+
+    [Fact]
+    public async Task MarkdownToXlsx_TwoSectionsWithTheSameHeading_GetDistinctSheetNames()
+    {
+        var md = Write("twice.md", "## 数据\n| 样本 | 数值 |\n|---|---|\n| S1 | 3.5 |\n\n## 数据\n| 样本 | 数值 |\n|---|---|\n| S2 | 4.0 |\n");
+        var xlsx = Path.Combine(_dir, "twice.xlsx");
+        var made = await new MarkdownToXlsxService().ExecuteAsync(new Dictionary<string, object> { ["inputPath"] = md, ["outputPath"] = xlsx });
+        Assert.True(made.Success, made.Message);
+
+        using var doc = SpreadsheetDocument.Open(xlsx, false);
+        Assert.Equal(new[] { "数据", "数据 (2)" }, doc.WorkbookPart!.Workbook.Sheets!.Elements<S.Sheet>().Select(s => s.Name!.Value));
+    }
 }
