@@ -138,4 +138,18 @@ public class SkillsMcpTests
         }
         finally { File.Delete(file); }
     }
+
+    [Fact]
+    public async Task StdioServer_ThatPrintsALogLineBeforeItsReplies_StillStartsAndListsItsTools()
+    {
+        // The cnki stand-in, started through a wrapper that first writes a plain log line to stdout.
+        var script = Path.Combine(RepoRoot, "stubs", "cnki-wanfang-search", "server.py");
+        var wrapper = Path.Combine(Directory.CreateTempSubdirectory("ap-mcp-").FullName, "logging_server.py");
+        File.WriteAllText(wrapper,
+            $"import runpy, sys\nprint('cnki stand-in starting', flush=True)\nsys.argv = [{JsonSerializer.Serialize(script)}]\nrunpy.run_path(sys.argv[0], run_name='__main__')\n");
+
+        using var client = new ExternalMcpClient("logging-lit", SystemPython, $"\"{wrapper}\"");
+        Assert.True(await client.StartAsync(10));
+        Assert.Contains(client.DiscoveredTools, t => t.Name == "cnki_search");
+    }
 }
