@@ -353,6 +353,25 @@ public class WordFormatTests : IDisposable
         Assert.Equal(9, spec.Fonts.FigureCaption.FontSize);
         Assert.Empty(SpecificationParseService.DetectMissingFonts(spec));
     }
+
+    [Fact]
+    public async Task PlanWithBuildToc_KeepsAnExistingPageBreakAfterTheContentsWithoutAddingAnEmptyPage()
+    {
+        var paper = MakeDocx("toc-break.docx", new (string?, string)[]
+        {
+            (null, "目录"),
+            ("Heading1", "1 引言"),
+            (null, "论文格式要求繁多。"),
+        }, PaperStyles);
+        using (var doc = WordprocessingDocument.Open(paper, true))
+            doc.MainDocumentPart!.Document.Body!.Elements<Paragraph>().First()
+                .InsertAfterSelf(new Paragraph(new Run(new Break { Type = BreakValues.Page })));
+
+        var output = await RunPlanAsync(MakeTemplate(), paper, "build_toc");
+
+        var heading = Paragraphs(output).First(p => TextOf(p) == "1 引言");
+        Assert.Null(heading.ParagraphProperties?.PageBreakBefore);
+    }
 }
 
 /// <summary>AI paragraph analysis through the ai-server stand-in, in custom API mode.</summary>
