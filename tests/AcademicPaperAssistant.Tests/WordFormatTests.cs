@@ -421,5 +421,31 @@ public class WordFormatAnalysisTests : IClassFixture<AiServerFixture>
         Assert.Equal(2, WordFormatTests.Paragraphs(export).Count(p => WordFormatTests.TextOf(p) == "基于模板的论文自动排版方法研究"));
         Assert.Empty(PaperFormatEngine.ValidateFormat(export, spec, mapping));
     }
+
+    [Fact]
+    public async Task ThesisExport_OfAPaperThatAlreadyHasAList_KeepsItsNumberingPartValid()
+    {
+        WritingTests.UseStandIn(_server);
+        using var factory = new WordFormatTests();
+        var paper = factory.MakePaper();
+        using (var doc = WordprocessingDocument.Open(paper, true))
+        {
+            var numbering = doc.MainDocumentPart!.AddNewPart<NumberingDefinitionsPart>();
+            numbering.Numbering = new Numbering(
+                new AbstractNum(new Level(new NumberingFormat { Val = NumberFormatValues.Bullet }, new LevelText { Val = "•" }) { LevelIndex = 0 }) { AbstractNumberId = 1 },
+                new NumberingInstance(new AbstractNumId { Val = 1 }) { NumberID = 1 });
+        }
+        var spec = new PaperFormatSpecification();
+        var (analyses, _) = await PaperAnalysisService.AnalyzeParagraphsAsync(paper, spec);
+
+        var export = Path.ChangeExtension(paper, ".formatted.docx");
+        await PaperFormatEngine.ApplyFormatAsync(paper, export, spec, analyses.Cast<ParagraphAnalysis>().ToList());
+
+        // The references get a list of their own, whose definition must stand before every list instance.
+        using var formatted = WordprocessingDocument.Open(export, false);
+        var part = formatted.MainDocumentPart!.NumberingDefinitionsPart!;
+        Assert.Equal(2, part.Numbering.Elements<AbstractNum>().Count());
+        Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(part));
+    }
 }
 
