@@ -375,4 +375,78 @@ public class MarkdownOfficeTests : IClassFixture<AiServerFixture>, IDisposable
         using var original = WordprocessingDocument.Open(source, false);
         Assert.Equal("石墨烯导热性能研究", original.MainDocumentPart!.Document.Body!.InnerText);
     }
+
+    [Fact]
+    public void DocxToMarkdown_KeepsLinkTargets_AndLeavesSwitchedOffBoldPlain()
+    {
+        var docx = Path.Combine(_dir, "links.docx");
+        using (var doc = WordprocessingDocument.Create(docx, WordprocessingDocumentType.Document))
+        {
+            var main = doc.AddMainDocumentPart();
+            var rel = main.AddHyperlinkRelationship(new Uri("https://example.org/paper"), true);
+            // Word writes <w:b w:val="0"/> where text in a bold style is set back to plain.
+            main.Document = new Document(new Body(new Paragraph(
+                new Run(new RunProperties(new Bold { Val = false }), new Text("详见")),
+                new Hyperlink(new Run(new Text("论文主页"))) { Id = rel.Id })));
+        }
+
+        var md = new DocxToMarkdownConverter().Convert(docx, null);
+        Assert.Equal("详见[论文主页](https://example.org/paper)", md);
+    }
+
+    [Fact]
+    public async Task MarkdownToWordTool_KeepsTheStarsOfAFencedCodeBlock()
+    {
+        var output = Path.Combine(_dir, "code.docx");
+        var result = await new MarkdownToWordService().ExecuteAsync(new Dictionary<string, object>
+        {
+            ["markdown"] = "示例代码：\n\n```c\nint *p = a * b;\n```\n",
+            ["outputPath"] = output,
+        });
+
+        Assert.True(result.Success, result.Message);
+        using var doc = WordprocessingDocument.Open(output, false);
+        Assert.Contains("int *p = a * b;", doc.MainDocumentPart!.Document.Body!.InnerText);
+    }
+
+    [Fact]
+    public async Task PptxEdit_AfterReorder_DeletesTheSlideShown_AndAddsAValidSlide()
+    {
+        var md = Write("deck.md", "# 答辩\n\n## 甲部分\n正文甲\n\n## 乙部分\n正文乙\n");
+        var pptx = Path.Combine(_dir, "deck.pptx");
+        var made = await new MarkdownToPptxService().ExecuteAsync(new Dictionary<string, object> { ["inputPath"] = md, ["outputPath"] = pptx });
+        Assert.True(made.Success, made.Message);
+
+        foreach (var args in new[]
+        {
+            new Dictionary<string, object> { ["filepath"] = pptx, ["operation"] = "reorder_slide", ["from_index"] = 2, ["to_index"] = 0 },
+            new Dictionary<string, object> { ["filepath"] = pptx, ["operation"] = "delete_slide", ["slide_index"] = 0 },
+            new Dictionary<string, object> { ["filepath"] = pptx, ["operation"] = "add_slide", ["title"] = "致谢" },
+        })
+        {
+            var r = await new PptxEditService().ExecuteAsync(args);
+            Assert.True(r.Success, r.Message);
+        }
+
+        var texts = SlideTexts(pptx);
+        Assert.Equal(3, texts.Count);
+        Assert.DoesNotContain(texts, t => t.Contains("乙部分"));
+        Assert.Contains("甲部分", texts[1]);
+        using var doc = PresentationDocument.Open(pptx, false);
+        var pres = doc.PresentationPart!;
+        var added = (SlidePart)pres.GetPartById(pres.Presentation.SlideIdList!.Elements<P.SlideId>().Last().RelationshipId!.Value!);
+        Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(doc).Where(e => e.Part?.Uri == added.Uri));
+    }
+
+    [Fact]
+    public async Task MarkdownToXlsx_TwoSectionsWithTheSameHeading_GetDistinctSheetNames()
+    {
+        var md = Write("twice.md", "## 数据\n| 样本 | 数值 |\n|---|---|\n| S1 | 3.5 |\n\n## 数据\n| 样本 | 数值 |\n|---|---|\n| S2 | 4.0 |\n");
+        var xlsx = Path.Combine(_dir, "twice.xlsx");
+        var made = await new MarkdownToXlsxService().ExecuteAsync(new Dictionary<string, object> { ["inputPath"] = md, ["outputPath"] = xlsx });
+        Assert.True(made.Success, made.Message);
+
+        using var doc = SpreadsheetDocument.Open(xlsx, false);
+        Assert.Equal(new[] { "数据", "数据 (2)" }, doc.WorkbookPart!.Workbook.Sheets!.Elements<S.Sheet>().Select(s => s.Name!.Value));
+    }
 }

@@ -121,4 +121,35 @@ public class SkillsMcpTests
         }
         Assert.False(manager.HasActiveClient);
     }
+
+    [Fact]
+    public void CustomCommands_AFileThatDoesNotParse_IsNotOverwrittenWhenASkillCommandIsRemoved()
+    {
+        // A hand-edited commands file with a trailing comma, which the JSON reader refuses.
+        var file = DataDirConfig.GetPath("custom", "commands.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        const string text = "[\n  { \"Cmd\": \"/润色\", \"Prompt\": \"请润色：\" },\n]";
+        File.WriteAllText(file, text);
+        try
+        {
+            // As the skill page's uninstall button does after removing the skill.
+            CustomCommandService.RemoveCommand("/other-skill");
+            Assert.Equal(text, File.ReadAllText(file));
+        }
+        finally { File.Delete(file); }
+    }
+
+    [Fact]
+    public async Task StdioServer_ThatPrintsALogLineBeforeItsReplies_StillStartsAndListsItsTools()
+    {
+        // The cnki stand-in, started through a wrapper that first writes a plain log line to stdout.
+        var script = Path.Combine(RepoRoot, "stubs", "cnki-wanfang-search", "server.py");
+        var wrapper = Path.Combine(Directory.CreateTempSubdirectory("ap-mcp-").FullName, "logging_server.py");
+        File.WriteAllText(wrapper,
+            $"import runpy, sys\nprint('cnki stand-in starting', flush=True)\nsys.argv = [{JsonSerializer.Serialize(script)}]\nrunpy.run_path(sys.argv[0], run_name='__main__')\n");
+
+        using var client = new ExternalMcpClient("logging-lit", SystemPython, $"\"{wrapper}\"");
+        Assert.True(await client.StartAsync(10));
+        Assert.Contains(client.DiscoveredTools, t => t.Name == "cnki_search");
+    }
 }
