@@ -151,7 +151,7 @@ public class KnowledgeBaseTests : IClassFixture<AiServerFixture>
                 + "Recordings show that mimicked songs follow a fixed order learned from older males. ", 3)),
         });
 
-        // The page's 摘要 and 分类 buttons (KnowledgeBasePage.3 / .2).
+        // The page's 摘要 and 分类 buttons (KnowledgeBasePage.ProcessingAndModal / .ImportAndProcessing).
         await KnowledgeBaseService.GenerateSummariesAsync(10, false);
         await KnowledgeBaseService.AutoCategorizeAsync(false, 0.7f);
 
