@@ -130,12 +130,12 @@ public partial class AgentRuntime
                     try
                     {
                         using var innerDoc = JsonDocument.Parse(innerStr);
-                        return fau(innerDoc.RootElement);
+                        return ReadOperationAndPath(innerDoc.RootElement);
                     }
                     catch { }
                 }
             }
-            return fau(root);
+            return ReadOperationAndPath(root);
         }
         catch { return (null, null); }
     }

@@ -41,7 +41,7 @@ public partial class AgentRuntime
     };
 
     // ═══ 工具调用参数提取：operation 与路径（按 filepath/path/input/inputPath 顺序取首个非空）═══
-    internal static (string? Op, string? Path) fau(JsonElement e)
+    internal static (string? Op, string? Path) ReadOperationAndPath(JsonElement e)
     {
         // A missing or non-string "operation" yields a null op rather than an error.
         string? op = e.TryGetProperty("operation", out var o) && o.ValueKind == JsonValueKind.String ? o.GetString() : null;
@@ -54,9 +54,9 @@ public partial class AgentRuntime
     }
 
     // ═══ 工具调用参数 path 提取（无 operation 键；filepath/path/input/inputPath/source 取首个非空）═══
-    internal static string? fav(JsonElement e)
+    internal static string? ReadFirstPath(JsonElement e)
     {
-        // Unlike fau, this also accepts "source" and never returns a blank string.
+        // Unlike ReadOperationAndPath, this also accepts "source" and never returns a blank string.
         foreach (var k in new[] { "filepath", "path", "input", "inputPath", "source" })
             if (e.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String)
             { var s = v.GetString(); if (!string.IsNullOrWhiteSpace(s)) return s; }
@@ -64,14 +64,14 @@ public partial class AgentRuntime
         return null;
     }
 
-    /// <summary>fav 的字符串入口：解析工具参数 JSON 后取首个路径；非 JSON 返回 null。</summary>
+    /// <summary>ReadFirstPath 的字符串入口：解析工具参数 JSON 后取首个路径；非 JSON 返回 null。</summary>
     private static string? ExtractAnyPath(string? argumentsJson)
     {
         if (string.IsNullOrWhiteSpace(argumentsJson)) return null;
         try
         {
             using var doc = JsonDocument.Parse(argumentsJson);
-            return doc.RootElement.ValueKind == JsonValueKind.Object ? fav(doc.RootElement) : null;
+            return doc.RootElement.ValueKind == JsonValueKind.Object ? ReadFirstPath(doc.RootElement) : null;
         }
         catch (JsonException) { return null; }
     }
