@@ -585,7 +585,7 @@ public static class CitationContextAnalyzer
                         // dropped.
                         if (string.IsNullOrWhiteSpace(keywords)) continue;
 
-                        var trioble = batchItems[localIdx];
+                        var candidate = batchItems[localIdx];
 
                         // 限流：每条检索之间延迟2秒
                         if (suggestions.Count > 0)
@@ -606,8 +606,8 @@ public static class CitationContextAnalyzer
 
                         suggestions.Add(new MissingCitationSuggestion
                         {
-                            ParagraphIndex = trioble.Idx,
-                            ParagraphText = trioble.Text.Length > 200 ? trioble.Text[..200] + "…" : trioble.Text,
+                            ParagraphIndex = candidate.Idx,
+                            ParagraphText = candidate.Text.Length > 200 ? candidate.Text[..200] + "…" : candidate.Text,
                             Claim = claim,
                             SearchKeywords = keywords,
                             InsertAfterText = sentence,
