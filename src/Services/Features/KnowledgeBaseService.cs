@@ -214,10 +214,10 @@ public partial class KnowledgeBaseService : IFeatureService
             var graphScopeIds = new HashSet<long>(kb.GetScopes().Where(s => s.GraphEnabled).Select(s => s.Id));
 
             // 判断是否应该纳入图谱构建的条目
-            bool ieligible(KnowledgeItem i) => graphScopeIds.Contains(i.ScopeId) && i.QualityStatus != "rejected";
+            bool isEligible(KnowledgeItem i) => graphScopeIds.Contains(i.ScopeId) && i.QualityStatus != "rejected";
             // The cap of 1000 items bounds the pairwise scan to at most 499,500 comparisons; which
             // items are kept depends on GetItems order.
-            var allItems = kb.GetItems().Where(ieligible).Take(1000).ToList();
+            var allItems = kb.GetItems().Where(isEligible).Take(1000).ToList();
             if (allItems.Count < 2) return;
 
             // 构建现有关系映射（双向去重）
