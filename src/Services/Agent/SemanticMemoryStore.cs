@@ -40,10 +40,10 @@ public class SemanticMemoryStore
             lookup.CommandText = @"SELECT id, content_hash FROM memories
                 WHERE kind=0 AND scope=@scope AND session_id=@sid AND project=@proj AND key=@key LIMIT 1";
             Bind(lookup, scopeStr, req);
-            long exId = 0; string ohs = "";
+            long exId = 0; string oldHash = "";
             using (var r = lookup.ExecuteReader())
                 if (r.Read())
-                { exId = r.GetInt64(0); ohs = r.IsDBNull(1) ? "" : r.GetString(1); }
+                { exId = r.GetInt64(0); oldHash = r.IsDBNull(1) ? "" : r.GetString(1); }
             // The UPDATE or INSERT reuses this command with its own parameters, so the lookup's
             // bindings are removed first.
             lookup.Parameters.Clear();
@@ -69,7 +69,7 @@ public class SemanticMemoryStore
                 lookup.ExecuteNonQuery();
                 targetId = exId;
                 // memory ledger（UPDATED）
-                MemoryLedger.Append(lookup, targetId, "updated", "agent", req.Source, ohs, hash,
+                MemoryLedger.Append(lookup, targetId, "updated", "agent", req.Source, oldHash, hash,
                     MemoryLedger.Json(("key", req.Key), ("type", req.Type), ("scope", scopeStr)), req.SessionId, req.Project);
             }
             else
