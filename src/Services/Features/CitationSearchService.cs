@@ -304,8 +304,8 @@ namespace AcademicPaperAssistant.Services.Features
                         && s.TryGetProperty("display_name", out var jn))
                         r.Journal = jn.GetString() ?? "";
                     // biblio may be an object or an array; VolumePagesFromOpenAlex handles both.
-                    if (item.TryGetProperty("biblio", out var biblo))
-                        r.VolumePages = VolumePagesFromOpenAlex(biblo);
+                    if (item.TryGetProperty("biblio", out var biblio))
+                        r.VolumePages = VolumePagesFromOpenAlex(biblio);
 
                     if (item.TryGetProperty("authorships", out var auth))
                         foreach (var a in auth.EnumerateArray())
@@ -878,17 +878,17 @@ namespace AcademicPaperAssistant.Services.Features
         /// 从 OpenAlex `biblio` 取 first_page / last_page 与 volume / issue，
         /// 回填到 VolumePages。
         /// </summary>
-        private static string VolumePagesFromOpenAlex(System.Text.Json.JsonElement biblo)
+        private static string VolumePagesFromOpenAlex(System.Text.Json.JsonElement biblio)
         {
             // For an array, the first element that produces a non-empty value wins.
-            if (biblo.ValueKind == System.Text.Json.JsonValueKind.Array)
-                foreach (var item in biblo.EnumerateArray())
+            if (biblio.ValueKind == System.Text.Json.JsonValueKind.Array)
+                foreach (var item in biblio.EnumerateArray())
                 {
                     var one = VolumePagesFromOpenAlexOne(item);
                     if (one.Length > 0) return one;
                 }
-            else if (biblo.ValueKind == System.Text.Json.JsonValueKind.Object)
-                return VolumePagesFromOpenAlexOne(biblo);
+            else if (biblio.ValueKind == System.Text.Json.JsonValueKind.Object)
+                return VolumePagesFromOpenAlexOne(biblio);
             return "";
         }
         private static string VolumePagesFromOpenAlexOne(System.Text.Json.JsonElement b)
