@@ -381,7 +381,7 @@ public static class PdfTextExtractor
                 {
                     continue;
                 }
-                var text = Recognizepng(ocr, png);
+                var text = RecognizePng(ocr, png);
                 if (!string.IsNullOrWhiteSpace(text))
                 {
                     sb.AppendLine(text.Trim());
@@ -396,7 +396,7 @@ public static class PdfTextExtractor
         return sb.ToString().Trim();
     }
 
-    private static string Recognizepng(IOcrService ocr, byte[] png)
+    private static string RecognizePng(IOcrService ocr, byte[] png)
     {
         try
         {
