@@ -12,7 +12,6 @@ using AcademicPaperAssistant.Services.Infrastructure;
 using AcademicPaperAssistant.Services.MCP;
 using AcademicPaperAssistant.Services.Startup;
 using AcademicPaperAssistant.Windows;
-using ProcessPython = System.Diagnostics.Process;
 
 namespace AcademicPaperAssistant;
 
@@ -485,7 +484,7 @@ public partial class SettingsPage : UserControl
                 PythonPathText.Text = pyExe == "python" ? "系统 Python" : pyExe;
                 try
                 {
-                    using var verProc = new ProcessPython
+                    using var verProc = new Process
                     {
                         StartInfo = new ProcessStartInfo
                         {
@@ -532,7 +531,7 @@ public partial class SettingsPage : UserControl
                 NodePathText.Text = nodeExe == "node" ? "系统 Node.js" : SkillInstallerService.NodeExe;
                 try
                 {
-                    using var nodeProc = new ProcessPython
+                    using var nodeProc = new Process
                     {
                         StartInfo = new ProcessStartInfo
                         {
