@@ -21,7 +21,7 @@ namespace AcademicPaperAssistant.Services.Agent
         /// <summary>本类的显示名。</summary>
         public const string Name = "引用锚点";
 
-        /// <summary>方案B 公理#9-1：「怎么用这些锚点」的命令式转述，随工具结果一起给到 agent，
+        /// <summary>「怎么用这些锚点」的命令式转述，随工具结果一起给到 agent，
         /// 不依赖 agent 去查经验条目（2026-08-23）。
         /// <para>语气是硬要求：措辞一宽，上层普通模型就会在插入锚点**时**顺手改写——那比不给锚点更糟。</para></summary>
         public const string UsageNote =

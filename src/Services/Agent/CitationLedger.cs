@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace AcademicPaperAssistant.Services.Agent;
 
-/// <summary>引用台账的一行（方案B第2批 B2，2026-08-24）。
+/// <summary>引用台账的一行。
 /// <para>AI 永远看不到 messageId/chunkId——这两个字段只在 C# 与 Rust 之间流，绝不进工具结果。</para></summary>
 public sealed class CitationEntry
 {

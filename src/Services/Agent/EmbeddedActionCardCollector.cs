@@ -4,7 +4,7 @@ using AcademicPaperAssistant.Models;
 
 namespace AcademicPaperAssistant.Services.Agent;
 
-/// <summary>方案 A（2026-08-18）：工具层 action card 收集槽位。
+/// <summary>工具层 action card 收集槽位。
 /// ChatOrchestrator 在生成轮内启用收集（per-turn AsyncLocal），工具执行中通过
 /// <see cref="Add"/> 写入；本轮结束后由 Orchestrator 取出挂到 Message.Cards。
 /// 嵌套 session 的 ToolDispatcher.ShouldSuppressCards == true 时不收集。</summary>

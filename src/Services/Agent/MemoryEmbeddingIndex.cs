@@ -21,10 +21,10 @@ internal static class MemoryEmbeddingIndex
     private const int EmbedCharLimit = 1000;
     private const int MaxConsecutiveFailures = 5;
     private static int _workerStarted;
-    private static int _inFlight;          // v5.9.1-A#11：已出队、正在 EmbedOne 的条数
+    private static int _inFlight;          // 已出队、正在 EmbedOne 的条数
     private static int _consecutiveFailures;
 
-    /// <summary>v5.9.1-A#11：队列剩余 + 正在处理中的条数。WaitForIdleAsync 改为查此值——
+    /// <summary>队列剩余 + 正在处理中的条数。WaitForIdleAsync 改为查此值——
     /// worker 的 `foreach (var job in Queue.Reader.ReadAllAsync())` 会把条目立刻出队再算向量，
     /// 出队→落库中间窗口 Reader.Count==0 就假性放行，WaitForIdleAsync 退化为"队列空"而非"真正完成"。</summary>
     public static int PendingCount => Queue.Reader.Count + Volatile.Read(ref _inFlight);
@@ -98,11 +98,11 @@ internal static class MemoryEmbeddingIndex
         return true;
     }
 
-    // v5.9.1-A#5：查询侧 embedding 超时化 + 等价查询缓存。
+    // 查询侧 embedding 超时化 + 等价查询缓存。
     // query 侧走同一把锁（`_queryGate`）串行化 embedder 调用（防上下文争用/双倍内存），
     // 且以 EmbedWaitMs 为上限——等不到锁就返回 null，调用方退回 FTS-only。
     // 同 query → 缓存 64 键（模型名 + query）。写入侧 Enqueue 走异步队列。
-    public const int EmbedWaitMs = 1200; // v5.9.1-A#5：query embedding 等锁上限（毫秒）
+    public const int EmbedWaitMs = 1200; // query embedding 等锁上限（毫秒）
     private static readonly object _queryGate = new();            // query 侧 embedder 串行化
     private static readonly object _cacheLock = new();
     private static readonly Dictionary<string, float[]> _queryCache = new();
@@ -124,7 +124,7 @@ internal static class MemoryEmbeddingIndex
         Interlocked.Exchange(ref _degraded, 0);
     }
 
-    /// <summary>v5.9.1-A#5：embedding(query) 外加超时围栏 + 等价查询缓存（见上方字段注释）。
+    /// <summary>embedding(query) 外加超时围栏 + 等价查询缓存（见上方字段注释）。
     /// **超时返回 null、不挂调用线程**——调用方继续 FTS-only（v4.0 不变量：FTS 兜底永不减损）。
     /// 注：缓存键含模型名（换模型/改维度不串缓存）。</summary>
     public static float[]? EmbedQuery(string text)
@@ -139,7 +139,7 @@ internal static class MemoryEmbeddingIndex
             if (_queryCache.TryGetValue(key, out var cached)) { Interlocked.Increment(ref _cacheHits); return cached; }
         }
 
-        // 2) 串行化 embedder + 超时围栏（v5.9.1-A#5 核心）
+        // 2) 串行化 embedder + 超时围栏
         if (!Monitor.TryEnter(_queryGate, EmbedWaitMs))
         {
             Interlocked.Increment(ref _degraded); // 挂起 embedder → 降级 FTS-only

@@ -8,7 +8,7 @@ using AcademicPaperAssistant.Services.Infrastructure;
 
 /// <summary>
 /// 会话级（读会话 id）的读收据：key = 会话 id + 规范化绝对路径。
-/// B2: 换会话或重开软件后同名路径会重新要求读取，避免跨会话误判已读。
+/// 换会话或重开软件后同名路径会重新要求读取，避免跨会话误判已读。
 /// </summary>
 public static class ReadLedger
 {

@@ -16,7 +16,7 @@ namespace AcademicPaperAssistant.Services.Agent;
 public class ToolServiceContext : IToolServiceContext
 {
     /// <summary>当前会话 ID（task/sub_agent 权限继承）。由 SessionContext AsyncLocal 提供
-    /// （ET2026-05-15 并发安全：不再是全局可变静态字段）。</summary>
+    /// （并发安全：不再是全局可变静态字段）。</summary>
     public string? CurrentSessionId => SessionContext.CurrentSessionId;
 
     /// <summary>当前会话权限策略（sub_agent 继承）。同样来自 AsyncLocal。</summary>
@@ -94,14 +94,14 @@ public sealed class ToolSpec
     public bool DirectExecute { get; init; } = false;
 
     /// <summary>
-    /// ET159.4 条件激活谓词（对标 Claude Code isAgenticSearchEnabled 等 20+ 处）。
+    /// 条件激活谓词（对标 Claude Code isAgenticSearchEnabled 等 20+ 处）。
     /// 返回 true → 工具可用；false → 自动卸载。null = 始终可用。
     /// 基于当前会话上下文判断（项目状态/MCP 就绪/Python 可用等）。
     /// </summary>
     public Func<ToolStepContext, bool>? When { get; init; }
 
     /// <summary>
-    /// 统一执行体（ET189 Phase 3 精细化：消除 Dispatch 巨型 switch，零行为变更）。
+    /// 统一执行体（消除 Dispatch 巨型 switch）。
     /// 由对应 *ToolService 静态类提供，将原 switch 分支体抽为方法后以委托形式注册。
     /// 不变式：Aliases 仍同义匹配，Execute 与 AI 的 JSON tool_calls 入口签名一致。
     /// output: ["工具返回字符串"]
@@ -197,12 +197,12 @@ public static class ToolUiEventStore
     }
 }
 
-/// <summary>告警块/错误块分流（ET71.1 错误升级 Nudge）：
+/// <summary>告警块/错误块分流（错误升级 Nudge）：
 /// 连续 2 个错误块 → 注入 nudge 引导 AI 换思路/换方案/换工具，不再机械重试。
 /// </summary>
 public static class TurnErrorPolicy
 {
-    /// <summary>连续错误块达此数时触发 ET71.1 nudge（第 2 个错误块起引导换方案）。
+    /// <summary>连续错误块达此数时触发错误升级 nudge（第 2 个错误块起引导换方案）。
     /// 首个错误仍自然传给模型自纠；第 2 个起建议换思路/工具，减少无效重试。</summary>
     public const int EscalationThreshold = 2;
 
@@ -251,10 +251,10 @@ public class BlackboardService
             Priority = entryType == BlackboardEntryType.Error ? 10
                           : entryType == BlackboardEntryType.Task ? 5 : 1,
         };
-        // ET251 会话作用域：标记发布者会话，跨会话 Agent 不串读
+        // 会话作用域：标记发布者会话，跨会话 Agent 不串读
         entry.SessionId = ChatAgentToolService.CurrentSessionId ?? "";
         _entries[entry.Id] = entry;
-        // ET55.2 容量管理：按 topic 裁剪 + 全局裁剪
+        // 容量管理：按 topic 裁剪 + 全局裁剪
         EnforceCapacity(topic);
         // 通知订阅者
         if (_subscribers.TryGetValue(topic, out var handlers))
@@ -280,7 +280,7 @@ public class BlackboardService
             });
     }
 
-    /// <summary>ET55.2 容量管理：单 topic 上限 + 全局上限，淘汰最旧条目</summary>
+    /// <summary>容量管理：单 topic 上限 + 全局上限，淘汰最旧条目</summary>
     private void EnforceCapacity(string topic)
     {
         // The topic is compared ignoring case, and the 100 newest entries are kept. The global
@@ -305,12 +305,12 @@ public class BlackboardService
     /// <summary>当前会话作用域（空=单例/无会话上下文，不过滤）。</summary>
     private static string CurrentScope => ChatAgentToolService.CurrentSessionId ?? "";
 
-    /// <summary>读取黑板上指定 topic 的最近条目（ET251 会话作用域过滤）。</summary>
+    /// <summary>读取黑板上指定 topic 的最近条目（会话作用域过滤）。</summary>
     public List<BlackboardEntry> Read(string? topic = null, int maxEntries = 20)
     {
         var scope = CurrentScope;
         var q = _entries.Values.AsEnumerable();
-        // ET251 会话隔离：只看本会话或无来源条目（旧数据/单例）
+        // 会话隔离：只看本会话或无来源条目（旧数据/单例）
         if (scope.Length > 0) q = q.Where(e => string.IsNullOrEmpty(e.SessionId) || e.SessionId == scope);
         if (!string.IsNullOrWhiteSpace(topic)) q = q.Where(e => e.Topic.Equals(topic, StringComparison.OrdinalIgnoreCase));
         // Priority comes before recency, so an older Error entry outranks a newer Finding.
@@ -360,11 +360,11 @@ public class BlackboardService
         }
         catch
         {
-            // 黑板消息比记忆更重要，记忆写入失败时静默降级（ET175 保持静默）
+            // 黑板消息比记忆更重要，记忆写入失败时静默降级
         }
     }
 
-    /// <summary>清除黑板（任务完成后）。ET251 只清本会话条目，不动其他会话共享数据。</summary>
+    /// <summary>清除黑板（任务完成后）。只清本会话条目，不动其他会话共享数据。</summary>
     public void Clear(string? topic = null)
     {
         var scope = CurrentScope;
@@ -376,7 +376,7 @@ public class BlackboardService
             _entries.TryRemove(k, out _);
     }
 
-    /// <summary>按时效清理：删除早于指定时长的条目（ET55.2 时效管理）。
+    /// <summary>按时效清理：删除早于指定时长的条目。
     /// 适用于防止黑板无限积累旧任务中间数据。返回清理的条目数。</summary>
     public int RemoveOlderThan(TimeSpan age)
     {
@@ -401,7 +401,7 @@ public class BlackboardEntry
     public string Topic { get; set; } = "";
     public string Content { get; set; } = "";
     public string Publisher { get; set; } = "";
-    /// <summary>ET251 会话作用域：发布时的会话 ID，读取时只返本会话条目（防跨任务串扰）。
+    /// <summary>会话作用域：发布时的会话 ID，读取时只返本会话条目（防跨任务串扰）。
     /// 空串=无会话上下文（单例/隔离任务），不参与过滤。</summary>
     public string SessionId { get; set; } = "";
     public BlackboardEntryType Type { get; set; }

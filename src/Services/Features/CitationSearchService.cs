@@ -79,7 +79,7 @@ namespace AcademicPaperAssistant.Services.Features
                 int topK = 5;
                 string[]? sources = null;
 
-                // [SOP#5 P2-2] 统一 Dictionary 解析：兼容字符串和强类型
+                // 统一 Dictionary 解析：兼容字符串和强类型
                 if (parameters.Length > 0 && parameters[0] is System.Collections.Generic.Dictionary<string, object?> dict)
                 {
                     query = GetDictString(dict, "query") ?? "";

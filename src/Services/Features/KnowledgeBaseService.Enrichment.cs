@@ -8,7 +8,7 @@ namespace AcademicPaperAssistant.Services.Features;
 public partial class KnowledgeBaseService : IFeatureService
 {
     /// <summary>
-    /// 元数据回填（AC-KB-13）：扫一批候选条目，对其正文跑学术元数据正则提取，
+    /// 元数据回填：扫一批候选条目，对其正文跑学术元数据正则提取，
     /// "只补空、不覆盖"写回 DOI / 期刊 / 卷期页码 / arXiv 号 / 年份。不调用 AI。
     /// 返回实际回填的条目数。
     /// </summary>
@@ -37,7 +37,7 @@ public partial class KnowledgeBaseService : IFeatureService
     }
 
     /// <summary>
-    /// 单条目"只补空、不覆盖"元数据回填（AC-KB-13），由 <see cref="BackfillScholarlyMetadata"/> 复用：
+    /// 单条目"只补空、不覆盖"元数据回填，由 <see cref="BackfillScholarlyMetadata"/> 复用：
     /// 已有非空值的字段绝不被自动回填覆盖；没有来源记录的非空存量值补写来源标记为 manual；
     /// 空字段用正则提取到的值补上并记录其来源。返回本条目是否有变更写库。
     /// </summary>
