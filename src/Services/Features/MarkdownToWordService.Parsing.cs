@@ -14,17 +14,17 @@ namespace AcademicPaperAssistant.Services.Features;
 public partial class MarkdownToWordService : IFeatureService, IMarkdownExportContext{
 private static void EnsureDocumentStyles(DocumentFormat.OpenXml.Packaging.MainDocumentPart mainPart, MarkdownToWordService.ExportOptions options)
 {
-DocumentFormat.OpenXml.Packaging.StyleDefinitionsPart val = (mainPart.StyleDefinitionsPart ?? mainPart.AddNewPart<DocumentFormat.OpenXml.Packaging.StyleDefinitionsPart>());
-if (val.Styles == null)
+DocumentFormat.OpenXml.Packaging.StyleDefinitionsPart stylesPart = (mainPart.StyleDefinitionsPart ?? mainPart.AddNewPart<DocumentFormat.OpenXml.Packaging.StyleDefinitionsPart>());
+if (stylesPart.Styles == null)
 {
-val.Styles = new DocumentFormat.OpenXml.Wordprocessing.Styles();
+stylesPart.Styles = new DocumentFormat.OpenXml.Wordprocessing.Styles();
 }
-DocumentFormat.OpenXml.Wordprocessing.Styles styles = val.Styles;
+DocumentFormat.OpenXml.Wordprocessing.Styles styles = stylesPart.Styles;
 // Style ids are compared case-insensitively. Styles already in the document are never overwritten,
 // only missing ones are added.
-HashSet<string> hashSet = new HashSet<string>(from s in styles.Elements<DocumentFormat.OpenXml.Wordprocessing.Style>()
+HashSet<string> existingStyleIds = new HashSet<string>(from s in styles.Elements<DocumentFormat.OpenXml.Wordprocessing.Style>()
 select s.StyleId?.Value ?? "", StringComparer.OrdinalIgnoreCase);
-if (!hashSet.Contains("Normal"))
+if (!existingStyleIds.Contains("Normal"))
 {
 DocumentFormat.OpenXml.Wordprocessing.Style normalStyle = new DocumentFormat.OpenXml.Wordprocessing.Style
 {
@@ -38,58 +38,57 @@ Val = "Normal"
 });
 normalStyle.AppendChild<DocumentFormat.OpenXml.Wordprocessing.PrimaryStyle>(new DocumentFormat.OpenXml.Wordprocessing.PrimaryStyle());
 styles.AppendChild<DocumentFormat.OpenXml.Wordprocessing.Style>(normalStyle);
-hashSet.Add("Normal");
+existingStyleIds.Add("Normal");
 }
 for (int i = 1; i <= 6; i++)
 {
-string text = $"Heading{i}";
-if (hashSet.Contains(text))
+string headingStyleId = $"Heading{i}";
+if (existingStyleIds.Contains(headingStyleId))
 {
 continue;
 }
-string value;
+string fontName;
 switch (i)
 {
 case 1:
-value = options.Heading1FontName;
+fontName = options.Heading1FontName;
 break;
 case 2:
-value = options.Heading2FontName;
+fontName = options.Heading2FontName;
 break;
 // Heading levels 4 to 6 reuse the level-3 font, size, bold and spacing options.
 default:
-value = options.Heading3FontName;
+fontName = options.Heading3FontName;
 break;
 }
-string text2 = value;
-double num = i switch
+double fontSize = i switch
 {
 1 => options.Heading1FontSize,
 2 => options.Heading2FontSize,
 _ => options.Heading3FontSize,
 };
-bool flag = i switch
+bool bold = i switch
 {
 1 => options.Heading1Bold,
 2 => options.Heading2Bold,
 _ => options.Heading3Bold,
 };
-double num2 = ((i == 1) ? options.Heading1SpacingBefore : ((i == 2) ? options.Heading2SpacingBefore : options.Heading3SpacingBefore));
-double num3 = ((i == 1) ? options.Heading1SpacingAfter : ((i == 2) ? options.Heading2SpacingAfter : options.Heading3SpacingAfter));
-DocumentFormat.OpenXml.Wordprocessing.Style val2 = new DocumentFormat.OpenXml.Wordprocessing.Style
+double spacingBefore = ((i == 1) ? options.Heading1SpacingBefore : ((i == 2) ? options.Heading2SpacingBefore : options.Heading3SpacingBefore));
+double spacingAfter = ((i == 1) ? options.Heading1SpacingAfter : ((i == 2) ? options.Heading2SpacingAfter : options.Heading3SpacingAfter));
+DocumentFormat.OpenXml.Wordprocessing.Style headingStyle = new DocumentFormat.OpenXml.Wordprocessing.Style
 {
 Type = DocumentFormat.OpenXml.Wordprocessing.StyleValues.Paragraph,
-StyleId = text
+StyleId = headingStyleId
 };
-val2.AppendChild<DocumentFormat.OpenXml.Wordprocessing.StyleName>(new DocumentFormat.OpenXml.Wordprocessing.StyleName
+headingStyle.AppendChild<DocumentFormat.OpenXml.Wordprocessing.StyleName>(new DocumentFormat.OpenXml.Wordprocessing.StyleName
 {
 Val = $"heading {i}"
 });
-val2.AppendChild<DocumentFormat.OpenXml.Wordprocessing.BasedOn>(new DocumentFormat.OpenXml.Wordprocessing.BasedOn
+headingStyle.AppendChild<DocumentFormat.OpenXml.Wordprocessing.BasedOn>(new DocumentFormat.OpenXml.Wordprocessing.BasedOn
 {
 Val = "Normal"
 });
-val2.AppendChild<DocumentFormat.OpenXml.Wordprocessing.NextParagraphStyle>(new DocumentFormat.OpenXml.Wordprocessing.NextParagraphStyle
+headingStyle.AppendChild<DocumentFormat.OpenXml.Wordprocessing.NextParagraphStyle>(new DocumentFormat.OpenXml.Wordprocessing.NextParagraphStyle
 {
 Val = "Normal"
 });
@@ -98,26 +97,26 @@ DocumentFormat.OpenXml.Wordprocessing.StyleParagraphProperties styleParagraphPro
 styleParagraphProperties.AppendChild<DocumentFormat.OpenXml.Wordprocessing.KeepNext>(new DocumentFormat.OpenXml.Wordprocessing.KeepNext());
 styleParagraphProperties.AppendChild<DocumentFormat.OpenXml.Wordprocessing.SpacingBetweenLines>(new DocumentFormat.OpenXml.Wordprocessing.SpacingBetweenLines
 {
-Before = ((int)(num2 * 240.0)).ToString(),
-After = ((int)(num3 * 240.0)).ToString()
+Before = ((int)(spacingBefore * 240.0)).ToString(),
+After = ((int)(spacingAfter * 240.0)).ToString()
 });
 styleParagraphProperties.AppendChild<DocumentFormat.OpenXml.Wordprocessing.OutlineLevel>(new DocumentFormat.OpenXml.Wordprocessing.OutlineLevel
 {
 Val = i - 1
 });
-val2.AppendChild<DocumentFormat.OpenXml.Wordprocessing.StyleParagraphProperties>(styleParagraphProperties);
+headingStyle.AppendChild<DocumentFormat.OpenXml.Wordprocessing.StyleParagraphProperties>(styleParagraphProperties);
 DocumentFormat.OpenXml.Wordprocessing.StyleRunProperties styleRunProperties = new DocumentFormat.OpenXml.Wordprocessing.StyleRunProperties();
 styleRunProperties.AppendChild<DocumentFormat.OpenXml.Wordprocessing.RunFonts>(new DocumentFormat.OpenXml.Wordprocessing.RunFonts
 {
-Ascii = text2,
-HighAnsi = text2,
-EastAsia = text2
+Ascii = fontName,
+HighAnsi = fontName,
+EastAsia = fontName
 });
-if (flag)
+if (bold)
 {
 styleRunProperties.AppendChild<DocumentFormat.OpenXml.Wordprocessing.Bold>(new DocumentFormat.OpenXml.Wordprocessing.Bold());
 }
-string halfPoints = PtToHalfPt(num);
+string halfPoints = PtToHalfPt(fontSize);
 styleRunProperties.AppendChild<DocumentFormat.OpenXml.Wordprocessing.FontSize>(new DocumentFormat.OpenXml.Wordprocessing.FontSize
 {
 Val = halfPoints
@@ -126,9 +125,9 @@ styleRunProperties.AppendChild<DocumentFormat.OpenXml.Wordprocessing.FontSizeCom
 {
 Val = halfPoints
 });
-val2.AppendChild<DocumentFormat.OpenXml.Wordprocessing.StyleRunProperties>(styleRunProperties);
-styles.AppendChild<DocumentFormat.OpenXml.Wordprocessing.Style>(val2);
-hashSet.Add(text);
+headingStyle.AppendChild<DocumentFormat.OpenXml.Wordprocessing.StyleRunProperties>(styleRunProperties);
+styles.AppendChild<DocumentFormat.OpenXml.Wordprocessing.Style>(headingStyle);
+existingStyleIds.Add(headingStyleId);
 }
 styles.Save();
 }
@@ -137,13 +136,13 @@ private void SetupMathProperties(DocumentFormat.OpenXml.Packaging.MainDocumentPa
 // Any failure here is swallowed, and export continues without document-level math settings.
 try
 {
-DocumentFormat.OpenXml.Packaging.DocumentSettingsPart val = mainPart.DocumentSettingsPart;
-if (val == null)
+DocumentFormat.OpenXml.Packaging.DocumentSettingsPart settingsPart = mainPart.DocumentSettingsPart;
+if (settingsPart == null)
 {
-val = mainPart.AddNewPart<DocumentFormat.OpenXml.Packaging.DocumentSettingsPart>();
-val.Settings = new DocumentFormat.OpenXml.Wordprocessing.Settings();
+settingsPart = mainPart.AddNewPart<DocumentFormat.OpenXml.Packaging.DocumentSettingsPart>();
+settingsPart.Settings = new DocumentFormat.OpenXml.Wordprocessing.Settings();
 }
-DocumentFormat.OpenXml.Wordprocessing.Settings settings = val.Settings;
+DocumentFormat.OpenXml.Wordprocessing.Settings settings = settingsPart.Settings;
 PtToHalfPt(options.BodyFontSize);
 DocumentFormat.OpenXml.Math.MathProperties mathProperties = new DocumentFormat.OpenXml.Math.MathProperties();
 mathProperties.AppendChild<M.MathFont>(new M.MathFont
@@ -164,7 +163,7 @@ mathProperties.AppendChild<M.DefaultJustification>(new M.DefaultJustification
 Val = M.JustificationValues.CenterGroup
 });
 settings.AppendChild<DocumentFormat.OpenXml.Math.MathProperties>(mathProperties);
-val.Settings.Save();
+settingsPart.Settings.Save();
 }
 catch (Exception)
 {
@@ -199,34 +198,34 @@ bool inQuoteTable = false;
 List<string> quoteTableLines = new List<string>();
 for (int i = 0; i < lines.Length; i++)
 {
-string text = lines[i];
-string text2 = text.Trim();
+string line = lines[i];
+string trimmed = line.Trim();
 // Mermaid fences are tested before the generic ``` check, otherwise "```mermaid" would open an
 // ordinary code block.
-if (text2.StartsWith("```mermaid") || text2.StartsWith("~~~mermaid"))
+if (trimmed.StartsWith("```mermaid") || trimmed.StartsWith("~~~mermaid"))
 {
 inMermaidBlock = true;
 mermaidLines.Clear();
 }
-else if (inMermaidBlock && (text2 == "```" || text2 == "~~~"))
+else if (inMermaidBlock && (trimmed == "```" || trimmed == "~~~"))
 {
 // The cache key is the block's untrimmed lines joined with "\n", so it must be built the same way
 // wherever the caches are filled.
 string code = string.Join("\n", mermaidLines);
-bool flag = false;
+bool inserted = false;
 // Output falls back in order: vector EMF only when the option is set, then the raster image, then
 // a grey notice followed by the source as a code block.
-if (options.PreferVectorGraphics && _emfCache != null && _emfCache.TryGetValue(code, out var value) && value != null)
+if (options.PreferVectorGraphics && _emfCache != null && _emfCache.TryGetValue(code, out var mermaidEmf) && mermaidEmf != null)
 {
-InsertEmfToWord(value, "Mermaid 图表（矢量）");
-flag = true;
+InsertEmfToWord(mermaidEmf, "Mermaid 图表（矢量）");
+inserted = true;
 }
-if (!flag && _mermaidCache != null && _mermaidCache.TryGetValue(code, out var value2) && value2 != null)
+if (!inserted && _mermaidCache != null && _mermaidCache.TryGetValue(code, out var mermaidImage) && mermaidImage != null)
 {
-InsertImageToWord(value2, "Mermaid 图表");
-flag = true;
+InsertImageToWord(mermaidImage, "Mermaid 图表");
+inserted = true;
 }
-if (!flag)
+if (!inserted)
 {
 Run noticeRun = body.AppendChild(new Paragraph()).AppendChild(new Run());
 RunProperties noticeRunProperties = noticeRun.AppendChild(new RunProperties());
@@ -246,14 +245,14 @@ mermaidLines.Clear();
 }
 else if (inMermaidBlock)
 {
-mermaidLines.Add(text);
+mermaidLines.Add(line);
 }
-else if (text2.StartsWith("```") && !inCodeBlock)
+else if (trimmed.StartsWith("```") && !inCodeBlock)
 {
 inCodeBlock = true;
 codeLines.Clear();
 }
-else if (inCodeBlock && text2 == "```")
+else if (inCodeBlock && trimmed == "```")
 {
 AddCodeBlockToWord(body, codeLines);
 inCodeBlock = false;
@@ -261,9 +260,9 @@ codeLines.Clear();
 }
 else if (inCodeBlock)
 {
-codeLines.Add(text);
+codeLines.Add(line);
 }
-else if (text2.StartsWith("|") && text2.EndsWith("|"))
+else if (trimmed.StartsWith("|") && trimmed.EndsWith("|"))
 {
 if (!inTable)
 {
@@ -276,7 +275,7 @@ quoteTableLines.Clear();
 inTable = true;
 tableLines.Clear();
 }
-tableLines.Add(text);
+tableLines.Add(line);
 }
 else
 {
@@ -288,72 +287,72 @@ AddTableToWord(body, tableLines, options);
 inTable = false;
 tableLines.Clear();
 }
-if (inQuoteTable && !text.TrimStart().StartsWith(">"))
+if (inQuoteTable && !line.TrimStart().StartsWith(">"))
 {
 AddTableToWord(body, quoteTableLines, options);
 inQuoteTable = false;
 quoteTableLines.Clear();
 }
-if (string.IsNullOrWhiteSpace(text))
+if (string.IsNullOrWhiteSpace(line))
 {
 body.AppendChild<DocumentFormat.OpenXml.Wordprocessing.Paragraph>(new DocumentFormat.OpenXml.Wordprocessing.Paragraph());
 }
-else if (text.StartsWith("######"))
+else if (line.StartsWith("######"))
 {
-AddHeadingToWord(body, text.Substring(6).Trim(), "18", 6, options);
+AddHeadingToWord(body, line.Substring(6).Trim(), "18", 6, options);
 }
-else if (text.StartsWith("#####"))
+else if (line.StartsWith("#####"))
 {
-AddHeadingToWord(body, text.Substring(5).Trim(), "20", 5, options);
+AddHeadingToWord(body, line.Substring(5).Trim(), "20", 5, options);
 }
-else if (text.StartsWith("####"))
+else if (line.StartsWith("####"))
 {
-AddHeadingToWord(body, text.Substring(4).Trim(), "22", 4, options);
+AddHeadingToWord(body, line.Substring(4).Trim(), "22", 4, options);
 }
-else if (text.StartsWith("###"))
+else if (line.StartsWith("###"))
 {
-AddHeadingToWord(body, text.Substring(3).Trim(), PtToHalfPt(options.Heading3FontSize), 3, options);
+AddHeadingToWord(body, line.Substring(3).Trim(), PtToHalfPt(options.Heading3FontSize), 3, options);
 }
-else if (text.StartsWith("##"))
+else if (line.StartsWith("##"))
 {
-AddHeadingToWord(body, text.Substring(2).Trim(), PtToHalfPt(options.Heading2FontSize), 2, options);
+AddHeadingToWord(body, line.Substring(2).Trim(), PtToHalfPt(options.Heading2FontSize), 2, options);
 }
-else if (text.StartsWith("#"))
+else if (line.StartsWith("#"))
 {
-AddHeadingToWord(body, text.Substring(1).Trim(), PtToHalfPt(options.Heading1FontSize), 1, options);
+AddHeadingToWord(body, line.Substring(1).Trim(), PtToHalfPt(options.Heading1FontSize), 1, options);
 }
-else if (Regex.IsMatch(text.Trim(), "^[-*_]{3,}$"))
+else if (Regex.IsMatch(line.Trim(), "^[-*_]{3,}$"))
 {
 AddHorizontalLineToWord(body);
 }
-else if (Regex.IsMatch(text, "^\\s*[-*]\\s+"))
+else if (Regex.IsMatch(line, "^\\s*[-*]\\s+"))
 {
-string text3 = Regex.Replace(text, "^\\s*[-*]\\s+", "");
-AddListItemToWord(body, "• " + text3);
+string itemText = Regex.Replace(line, "^\\s*[-*]\\s+", "");
+AddListItemToWord(body, "• " + itemText);
 }
-else if (Regex.IsMatch(text, "^\\s*\\d+\\.\\s+"))
+else if (Regex.IsMatch(line, "^\\s*\\d+\\.\\s+"))
 {
-Match match = Regex.Match(text, "^\\s*(\\d+)\\.\\s+(.*)");
+Match match = Regex.Match(line, "^\\s*(\\d+)\\.\\s+(.*)");
 if (match.Success)
 {
 // Numbering is kept as literal text, not Word list numbering, so the source numbers appear
 // unchanged.
-string text4 = match.Groups[1].Value + ". " + match.Groups[2].Value;
-AddListItemToWord(body, text4);
+string numberedText = match.Groups[1].Value + ". " + match.Groups[2].Value;
+AddListItemToWord(body, numberedText);
 }
 }
-else if (text.TrimStart().StartsWith(">"))
+else if (line.TrimStart().StartsWith(">"))
 {
 // All leading ">" marks are stripped, so nested quotes flatten to a single level.
-string text5 = Regex.Replace(text, "^\\s*>+\\s*", "").Trim();
-if (text5.StartsWith("|") && text5.EndsWith("|"))
+string quoted = Regex.Replace(line, "^\\s*>+\\s*", "").Trim();
+if (quoted.StartsWith("|") && quoted.EndsWith("|"))
 {
 if (!inQuoteTable)
 {
 inQuoteTable = true;
 quoteTableLines.Clear();
 }
-quoteTableLines.Add(text5);
+quoteTableLines.Add(quoted);
 }
 else
 {
@@ -363,7 +362,7 @@ AddTableToWord(body, quoteTableLines, options);
 inQuoteTable = false;
 quoteTableLines.Clear();
 }
-AddQuoteToWord(body, text5);
+AddQuoteToWord(body, quoted);
 }
 }
 else
@@ -374,31 +373,30 @@ AddTableToWord(body, quoteTableLines, options);
 inQuoteTable = false;
 quoteTableLines.Clear();
 }
-Match match2 = Regex.Match(text.Trim(), "^!\\[([^\\]]*)\\]\\((.+)\\)\\s*$");
-if (match2.Success)
+Match imageMatch = Regex.Match(line.Trim(), "^!\\[([^\\]]*)\\]\\((.+)\\)\\s*$");
+if (imageMatch.Success)
 {
-string altText = match2.Groups[1].Value;
-string imagePath = match2.Groups[2].Value.Trim();
+string altText = imageMatch.Groups[1].Value;
+string imagePath = imageMatch.Groups[2].Value.Trim();
 // A trailing quoted title, as in ![a](img.png "t"), is removed so that only the path is loaded.
-Match match3 = Regex.Match(imagePath, "^(.+)\\s+\"[^\"]*\"$");
-if (match3.Success)
+Match titleMatch = Regex.Match(imagePath, "^(.+)\\s+\"[^\"]*\"$");
+if (titleMatch.Success)
 {
-imagePath = match3.Groups[1].Value.Trim();
+imagePath = titleMatch.Groups[1].Value.Trim();
 }
-byte[] array = LoadImageFromPath(imagePath, _currentMarkdownBasePath);
-if (array != null)
+byte[] imageBytes = LoadImageFromPath(imagePath, _currentMarkdownBasePath);
+if (imageBytes != null)
 {
-byte[] imageBytes = array;
-string text6;
+string imageAlt;
 if (!string.IsNullOrEmpty(altText))
 {
-text6 = altText;
+imageAlt = altText;
 }
 else
 {
-text6 = "图片";
+imageAlt = "图片";
 }
-InsertImageToWord(imageBytes, text6);
+InsertImageToWord(imageBytes, imageAlt);
 }
 else
 {
@@ -422,10 +420,9 @@ ParagraphProperties paragraphProperties = new ParagraphProperties();
 Indentation indentation = null;
 if (options.FirstLineIndent)
 {
-DocumentFormat.OpenXml.Wordprocessing.Indentation indentation2 = new DocumentFormat.OpenXml.Wordprocessing.Indentation();
+indentation = new DocumentFormat.OpenXml.Wordprocessing.Indentation();
 // FirstLineChars is in hundredths of a character: 2 characters gives 200.
-indentation2.FirstLineChars = options.IndentCharacters * 100;
-indentation = indentation2;
+indentation.FirstLineChars = options.IndentCharacters * 100;
 }
 SpacingBetweenLines spacingBetweenLines = new SpacingBetweenLines();
 string lineSpacing = options.LineSpacing;
@@ -465,7 +462,7 @@ paragraphProperties.Append(indentation);
 }
 // Paragraph properties must be the paragraph's first child, hence the insert at index 0.
 paragraph.InsertAt(paragraphProperties, 0);
-AddFormattedTextToRun(paragraph, text);
+AddFormattedTextToRun(paragraph, line);
 }
 }
 }
@@ -486,65 +483,64 @@ if (string.IsNullOrEmpty(markdown))
 {
 return markdown;
 }
-string[] array = markdown.Split(new string[3] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
-List<string> list = new List<string>();
-string[] array2 = array;
+string[] lines = markdown.Split(new string[3] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
+List<string> cleaned = new List<string>();
 bool inFence = false;
-foreach (string text in array2)
+foreach (string rawLine in lines)
 {
-string text2 = text;
-if (text2.TrimStart().StartsWith("```"))
+string line = rawLine;
+if (line.TrimStart().StartsWith("```"))
 {
 inFence = !inFence;
-list.Add(text2);
+cleaned.Add(line);
 continue;
 }
 if (inFence)
 {
-list.Add(text2);
+cleaned.Add(line);
 continue;
 }
 // Bullet lines ("* item") and star rules ("***") skip all rewriting, so their leading star
 // survives the stray-star removal.
-if (Regex.IsMatch(text2.TrimStart(), "^\\*\\s+"))
+if (Regex.IsMatch(line.TrimStart(), "^\\*\\s+"))
 {
-list.Add(text2);
+cleaned.Add(line);
 continue;
 }
-if (Regex.IsMatch(text2.Trim(), "^\\*{3,}$"))
+if (Regex.IsMatch(line.Trim(), "^\\*{3,}$"))
 {
-list.Add(text2);
+cleaned.Add(line);
 continue;
 }
 // Math stars are parked first so that the emphasis passes below, and above all the stray-star
 // removal, leave formula multiplication and wildcards untouched.
-text2 = Regex.Replace(text2, "\\$\\$(.+?)\\$\\$", (Match m) => "$$" + m.Groups[1].Value.Replace("*", "__MATH_STAR__") + "$$");
-text2 = Regex.Replace(text2, "\\\\\\[(.+?)\\\\\\]", (Match m) => "\\[" + m.Groups[1].Value.Replace("*", "__MATH_STAR__") + "\\]");
-text2 = Regex.Replace(text2, "\\\\\\((.+?)\\\\\\)", (Match m) => "\\(" + m.Groups[1].Value.Replace("*", "__MATH_STAR__") + "\\)");
-text2 = Regex.Replace(text2, "(?<!\\$)\\$(?!\\$)([^\\$\\n]+?)\\$(?!\\$)", (Match m) => "$" + m.Groups[1].Value.Replace("*", "__MATH_STAR__") + "$");
+line = Regex.Replace(line, "\\$\\$(.+?)\\$\\$", (Match m) => "$$" + m.Groups[1].Value.Replace("*", "__MATH_STAR__") + "$$");
+line = Regex.Replace(line, "\\\\\\[(.+?)\\\\\\]", (Match m) => "\\[" + m.Groups[1].Value.Replace("*", "__MATH_STAR__") + "\\]");
+line = Regex.Replace(line, "\\\\\\((.+?)\\\\\\)", (Match m) => "\\(" + m.Groups[1].Value.Replace("*", "__MATH_STAR__") + "\\)");
+line = Regex.Replace(line, "(?<!\\$)\\$(?!\\$)([^\\$\\n]+?)\\$(?!\\$)", (Match m) => "$" + m.Groups[1].Value.Replace("*", "__MATH_STAR__") + "$");
 // Emphasis is rewritten to placeholders rather than straight back to stars. Otherwise the italic
 // patterns would re-match the stars that the bold pass just produced.
-text2 = Regex.Replace(text2, "\\*\\*(.+?)\\*\\*", "__BOLD_START__$1__BOLD_END__");
-text2 = Regex.Replace(text2, "(?<!\\*)\\*([^*\\s][^*]*[^*\\s])\\*(?!\\*)", "__ITALIC_START__$1__ITALIC_END__");
-text2 = Regex.Replace(text2, "(?<!\\*)\\*([^*\\s])\\*(?!\\*)", "__ITALIC_START__$1__ITALIC_END__");
+line = Regex.Replace(line, "\\*\\*(.+?)\\*\\*", "__BOLD_START__$1__BOLD_END__");
+line = Regex.Replace(line, "(?<!\\*)\\*([^*\\s][^*]*[^*\\s])\\*(?!\\*)", "__ITALIC_START__$1__ITALIC_END__");
+line = Regex.Replace(line, "(?<!\\*)\\*([^*\\s])\\*(?!\\*)", "__ITALIC_START__$1__ITALIC_END__");
 // Any single star still unpaired after the bold and italic passes is dropped. For example, "a * b"
 // becomes "a  b" unless it lies inside math.
-text2 = Regex.Replace(text2, "(?<!\\*)\\*(?!\\*)", "");
-text2 = text2.Replace("__MATH_STAR__", "*");
-text2 = text2.Replace("__BOLD_START__", "**");
-text2 = text2.Replace("__BOLD_END__", "**");
-text2 = text2.Replace("__ITALIC_START__", "*");
-text2 = text2.Replace("__ITALIC_END__", "*");
-list.Add(text2);
+line = Regex.Replace(line, "(?<!\\*)\\*(?!\\*)", "");
+line = line.Replace("__MATH_STAR__", "*");
+line = line.Replace("__BOLD_START__", "**");
+line = line.Replace("__BOLD_END__", "**");
+line = line.Replace("__ITALIC_START__", "*");
+line = line.Replace("__ITALIC_END__", "*");
+cleaned.Add(line);
 }
-string text3 = string.Join("\n", list);
+string result = string.Join("\n", cleaned);
 if (options.RemoveExtraBlankLines)
 {
 // Because \s also matches newlines, any run of blank lines collapses to a single newline. No blank
 // line is left between paragraphs, so no empty spacer paragraphs come out later.
-text3 = Regex.Replace(text3, "\\n\\s*\\n", "\n");
-text3 = text3.Trim();
+result = Regex.Replace(result, "\\n\\s*\\n", "\n");
+result = result.Trim();
 }
-return text3;
+return result;
 }
 }
