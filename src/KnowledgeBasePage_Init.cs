@@ -184,7 +184,7 @@ namespace AcademicPaperAssistant
         {
             // A null page falls back to an empty list, so the count check below needs no null
             // test.
-            IReadOnlyList<long> ids = (IReadOnlyList<long>?)page?.SourceItemIds ?? Array.Empty<long>();
+            IReadOnlyList<long> ids = page?.SourceItemIds ?? Array.Empty<long>();
             if (page == null || ids.Count == 0) return "";
 
             // GroupBy before ToDictionary stops duplicate Ids from throwing. Only the first item

@@ -410,13 +410,13 @@ namespace AcademicPaperAssistant
             command.Parameters.AddWithValue("$currentStep", project.CurrentStep);
             // Serialized with default JsonSerializer options. The readers deserialize with
             // defaults too, so changing options on one side breaks the round trip.
-            command.Parameters.AddWithValue("$templateJson", project.Template != null ? System.Text.Json.JsonSerializer.Serialize(project.Template) : (object)DBNull.Value);
+            command.Parameters.AddWithValue("$templateJson", project.Template != null ? System.Text.Json.JsonSerializer.Serialize(project.Template) : DBNull.Value);
             // An empty ContentConfigs list is stored as NULL, and NULL reads back as an empty
             // list. So null and empty both come back as an empty list, never null.
-            command.Parameters.AddWithValue("$contentConfigsJson", project.ContentConfigs != null && project.ContentConfigs.Count > 0 ? System.Text.Json.JsonSerializer.Serialize(project.ContentConfigs) : (object)DBNull.Value);
+            command.Parameters.AddWithValue("$contentConfigsJson", project.ContentConfigs != null && project.ContentConfigs.Count > 0 ? System.Text.Json.JsonSerializer.Serialize(project.ContentConfigs) : DBNull.Value);
             command.Parameters.AddWithValue("$generatedContent", project.GeneratedContent ?? (object)DBNull.Value);
             command.Parameters.AddWithValue("$editedContent", project.EditedContent ?? (object)DBNull.Value);
-            command.Parameters.AddWithValue("$exportJson", project.Export != null ? System.Text.Json.JsonSerializer.Serialize(project.Export) : (object)DBNull.Value);
+            command.Parameters.AddWithValue("$exportJson", project.Export != null ? System.Text.Json.JsonSerializer.Serialize(project.Export) : DBNull.Value);
 
             await command.ExecuteNonQueryAsync();
         }

@@ -821,8 +821,8 @@ public partial class SettingsPage : UserControl
             w.Content = sp;
 
             // The owner window is re-enabled on Closed, whichever way the window closes.
-            w.Loaded += (_, _) => { ((Window)w.Owner).IsEnabled = false; };
-            w.Closed += (_, _) => { ((Window)w.Owner).IsEnabled = true; };
+            w.Loaded += (_, _) => { w.Owner.IsEnabled = false; };
+            w.Closed += (_, _) => { w.Owner.IsEnabled = true; };
             // Closing is cancelled while the migration is running, so the window's close box does
             // nothing until the user cancels or the work completes.
             w.Closing += (_, e) => { if (!userCancelled && !migrateOk && !migrationDone) e.Cancel = true; };

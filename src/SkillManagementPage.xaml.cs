@@ -1203,7 +1203,7 @@ public partial class SkillManagementPage : UserControl
         namePanel.Children.Add(new TextBlock
         {
             Text = statusIcon, FontSize = 16, FontWeight = FontWeights.Bold,
-            Foreground = (System.Windows.Media.Brush)statusColor,
+            Foreground = statusColor,
             VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0),
         });
         namePanel.Children.Add(new TextBlock
@@ -1514,7 +1514,7 @@ public partial class SkillManagementPage : UserControl
         var tb = new TextBlock
         {
             Text = $"{statusIcon} {statusText}", FontSize = 11,
-            Foreground = (System.Windows.Media.Brush)statusColor,
+            Foreground = statusColor,
             VerticalAlignment = VerticalAlignment.Center,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };

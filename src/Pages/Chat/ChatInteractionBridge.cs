@@ -292,14 +292,14 @@ public class ChatInteractionBridge : IInteractionHandler
                 "包含步骤分解、风险评估和涉及文件"),
             ReviewPageType.FormatTemplate => ("格式模板审核",
                 "Agent 已检测文档格式规则，请确认后应用到文档。",
-                null as string),
+                null),
             ReviewPageType.DocumentStructure => ("文档结构审核",
                 "Agent 已分析文档段落结构，请确认各级标题和正文格式目标。",
-                null as string),
+                null),
             ReviewPageType.Drawio => (request.Title,
                 request.Context?.ToString() ?? "Agent 已生成图表，请在编辑器中查看和修改。",
                 "支持 PNG/SVG 导出"),
-            _ => (request.Title, "请审核确认", null as string)
+            _ => (request.Title, "请审核确认", null)
         };
         return JsonSerializer.Serialize(new
         {

@@ -231,7 +231,7 @@ public static class ChatAgentToolService
                         // carry no item type.
                         properties[param.Name] = string.Equals(param.Type, "array", StringComparison.OrdinalIgnoreCase)
                             ? new { type = "array", description = param.Description, items = new { type = "string" } }
-                            : (object)new { type = param.Type, description = param.Description };
+                            : new { type = param.Type, description = param.Description };
                         if (param.Required)
                             requiredParams.Add(param.Name);
                     }
@@ -1626,7 +1626,7 @@ public static class ChatAgentToolService
                     JsonValueKind.String => prop.Value.GetString(),
                     JsonValueKind.Number => prop.Value.TryGetInt64(out var l)
                         ? (l > int.MaxValue || l < int.MinValue ? (object)l : (int)l)
-                        : (object)prop.Value.GetDouble(),
+                        : prop.Value.GetDouble(),
                     JsonValueKind.True => true,
                     JsonValueKind.False => false,
                     JsonValueKind.Null => null,

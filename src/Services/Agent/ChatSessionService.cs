@@ -1144,7 +1144,7 @@ namespace AcademicPaperAssistant.Services.Agent
                     },
                     "tool" => new { type = "tool_result", toolCallId = msg.ToolCallId, content },
                     "system" => new { type = "system", content = msg.Content },
-                    _ => (object)new { type = "user", content = msg.Content }
+                    _ => new { type = "user", content = msg.Content }
                 };
                 sb.AppendLine(JsonSerializer.Serialize(body));
             }

@@ -319,7 +319,7 @@ public static class PdfTextExtractor
                 // and 700.9 both give 700; descending order puts the page top first, as PDF y
                 // grows upward.
                 var lines = words
-                    .GroupBy(w => Math.Round(w.BoundingBox.Bottom / (double)ParagraphVerticalTolerance) * ParagraphVerticalTolerance)
+                    .GroupBy(w => Math.Round(w.BoundingBox.Bottom / ParagraphVerticalTolerance) * ParagraphVerticalTolerance)
                     .OrderByDescending(g => g.Key)
                     .Select(g => string.Join(" ", g.OrderBy(w => w.BoundingBox.Left).Select(w => w.Text)));
 

@@ -97,8 +97,8 @@ namespace AcademicPaperAssistant.Services.Features
                 }
                 target.ChunkId = chunkId;
                 // W2 起页码取块级（块跨页时才准）；块上没有就是 null。
-                target.PageStart = r.IsDBNull(1) ? (int?)null : r.GetInt32(1);
-                target.PageEnd = r.IsDBNull(2) ? (int?)null : r.GetInt32(2);
+                target.PageStart = r.IsDBNull(1) ? null : r.GetInt32(1);
+                target.PageEnd = r.IsDBNull(2) ? null : r.GetInt32(2);
                 // Character offsets use -1 for "unknown", while pages use null. Callers must check
                 // each kind with its own sentinel.
                 target.CharStart = r.IsDBNull(3) ? -1 : r.GetInt32(3);

@@ -524,7 +524,7 @@ namespace AcademicPaperAssistant.Services.Features
             cmd.Parameters.AddWithValue("@t", targetId);
             cmd.Parameters.AddWithValue("@r", relationType);
             cmd.Parameters.AddWithValue("@o", origin);
-            cmd.Parameters.AddWithValue("@cf", confidence.HasValue ? (object)confidence.Value : DBNull.Value);
+            cmd.Parameters.AddWithValue("@cf", confidence.HasValue ? confidence.Value : DBNull.Value);
             cmd.Parameters.AddWithValue("@ca", DateTime.Now.ToString("o"));
             // This returns 0 when INSERT OR IGNORE skipped a duplicate.
             return cmd.ExecuteNonQuery();

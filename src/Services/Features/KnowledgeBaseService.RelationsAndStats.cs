@@ -161,7 +161,7 @@ namespace AcademicPaperAssistant.Services.Features {
                 TargetId = reader.GetInt64(2),
                 RelationType = reader.IsDBNull(3) ? "" : reader.GetString(3),
                 Origin = reader.IsDBNull(4) ? "" : reader.GetString(4),
-                Confidence = reader.IsDBNull(5) ? (double?)null : reader.GetDouble(5),
+                Confidence = reader.IsDBNull(5) ? null : reader.GetDouble(5),
                 SourceTitle = reader.IsDBNull(6) ? "" : reader.GetString(6),
                 TargetTitle = reader.IsDBNull(7) ? "" : reader.GetString(7),
             };

@@ -684,7 +684,7 @@ public sealed class LiteratureService
                 VALUES (@item,@page,@quote,@note,@color,@created);
                 SELECT last_insert_rowid();";
             cmd.Parameters.AddWithValue("@item", literatureId);
-            cmd.Parameters.AddWithValue("@page", page.HasValue ? page.Value : (object)DBNull.Value);
+            cmd.Parameters.AddWithValue("@page", page.HasValue ? page.Value : DBNull.Value);
             cmd.Parameters.AddWithValue("@quote", quote.Trim());
             cmd.Parameters.AddWithValue("@note", (note ?? "").Trim());
             cmd.Parameters.AddWithValue("@color", string.IsNullOrWhiteSpace(color) ? "yellow" : color);
@@ -901,7 +901,7 @@ public sealed class LiteratureService
             }
             using var cmd = conn.CreateCommand();
             cmd.CommandText = "UPDATE literature_collections SET parent_id=@p WHERE id=@id";
-            cmd.Parameters.AddWithValue("@p", parentId.HasValue ? (object)parentId.Value : DBNull.Value);
+            cmd.Parameters.AddWithValue("@p", parentId.HasValue ? parentId.Value : DBNull.Value);
             cmd.Parameters.AddWithValue("@id", id);
             cmd.ExecuteNonQuery();
             using var oCmd = conn.CreateCommand();
@@ -982,7 +982,7 @@ public sealed class LiteratureService
             {
                 cmd.Transaction = tx;
                 cmd.CommandText = "UPDATE literature_collections SET parent_id=@p WHERE id=@id";
-                cmd.Parameters.AddWithValue("@p", newParentId.HasValue ? (object)newParentId.Value : DBNull.Value);
+                cmd.Parameters.AddWithValue("@p", newParentId.HasValue ? newParentId.Value : DBNull.Value);
                 cmd.Parameters.AddWithValue("@id", id);
                 cmd.ExecuteNonQuery();
             }
@@ -1153,7 +1153,7 @@ public sealed class LiteratureService
             cmd.CommandText = @"INSERT INTO literature_collections (name,parent_id,sort_order,created_at)
                 VALUES (@n,@p,0,@at); SELECT last_insert_rowid();";
             cmd.Parameters.AddWithValue("@n", name.Trim());
-            cmd.Parameters.AddWithValue("@p", parentId.HasValue ? (object)parentId.Value : DBNull.Value);
+            cmd.Parameters.AddWithValue("@p", parentId.HasValue ? parentId.Value : DBNull.Value);
             cmd.Parameters.AddWithValue("@at", DateTime.Now.ToString("o"));
             return Convert.ToInt64(cmd.ExecuteScalar());
         }, ct);

@@ -60,37 +60,37 @@ namespace AcademicPaperAssistant.Services.Features
                 borders.Append(new TopBorder
                     {
                         Val = BorderValues.Single,
-                        Size = isAcademic ? (uint)18U : (uint)8U, // 学术风格顶边加粗作为表头分割线
+                        Size = isAcademic ? 18U : 8U, // 学术风格顶边加粗作为表头分割线
                         Color = "000000"
                     },
                     new LeftBorder
                     {
                         Val = isAcademic ? BorderValues.None : BorderValues.Single,
-                        Size = isAcademic ? (uint)0U : (uint)8U, 
+                        Size = isAcademic ? 0U : 8U, 
                         Color = isAcademic ? "auto" : "000000"
                     },
                     new BottomBorder
                     {
                         Val = BorderValues.Single,
-                        Size = isAcademic ? (uint)18U : (uint)8U, // 学术风格底边加粗
+                        Size = isAcademic ? 18U : 8U, // 学术风格底边加粗
                         Color = "000000"
                     },
                     new RightBorder
                     {
                         Val = isAcademic ? BorderValues.None : BorderValues.Single,
-                        Size = isAcademic ? (uint)0U : (uint)8U,
+                        Size = isAcademic ? 0U : 8U,
                         Color = isAcademic ? "auto" : "000000"
                     },
                     new InsideHorizontalBorder
                     {
                         Val = isAcademic ? BorderValues.None : BorderValues.Single,
-                        Size = isAcademic ? (uint)0U : (uint)4U,
+                        Size = isAcademic ? 0U : 4U,
                         Color = isAcademic ? "auto" : "000000"
                     },
                     new InsideVerticalBorder
                     {
                         Val = isAcademic ? BorderValues.None : BorderValues.Single,
-                        Size = isAcademic ? (uint)0U : (uint)4U,
+                        Size = isAcademic ? 0U : 4U,
                         Color = isAcademic ? "auto" : "000000"
                     });
 
@@ -140,15 +140,15 @@ namespace AcademicPaperAssistant.Services.Features
                             // with the heavy table top and bottom borders this forms the three
                             // lines.
                             var cellBorders = new TableCellBorders(
-                                new TopBorder { Val = BorderValues.None, Size = (uint)0U, Color = "auto" },
-                                new LeftBorder { Val = BorderValues.None, Size = (uint)0U, Color = "auto" },
+                                new TopBorder { Val = BorderValues.None, Size = 0U, Color = "auto" },
+                                new LeftBorder { Val = BorderValues.None, Size = 0U, Color = "auto" },
                                 new BottomBorder 
                                 { 
                                     Val = isHeader ? BorderValues.Single : BorderValues.None, 
-                                    Size = isHeader ? (uint)8U : (uint)0U,
+                                    Size = isHeader ? 8U : 0U,
                                     Color = isHeader ? "000000" : "auto"
                                 },
-                                new RightBorder { Val = BorderValues.None, Size = (uint)0U, Color = "auto" });
+                                new RightBorder { Val = BorderValues.None, Size = 0U, Color = "auto" });
                             cellPr.Append(cellBorders);
                         }
 

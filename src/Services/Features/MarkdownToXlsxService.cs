@@ -218,7 +218,7 @@ namespace AcademicPaperAssistant.Services.Features
                 wsPart.Worksheet.Save();
 
                 // Sheet ids are 1-based and follow append order.
-                int sheetId = (int)sheetsElement.Elements<Sheet>().Count() + 1;
+                int sheetId = sheetsElement.Elements<Sheet>().Count() + 1;
                 string baseSheetName = SanitizeSheetName(sheetName);
                 string uniqueSheetName = baseSheetName;
                 for (int n = 2; !usedSheetNames.Add(uniqueSheetName); n++)

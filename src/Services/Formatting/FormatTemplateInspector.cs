@@ -63,7 +63,7 @@ public static class FormatTemplateInspector
             var pageSize = sectionProperties.GetFirstChild<PageSize>();
             var margin = sectionProperties.GetFirstChild<PageMargin>();
             var widthMm = TwipsToMm(pageSize?.Width?.Value);
-            var heightMm = TwipsToMm((uint?)pageSize?.Height?.Value);
+            var heightMm = TwipsToMm(pageSize?.Height?.Value);
             profile.Layout.PageSize = ClassifyPaper(widthMm, heightMm);
             profile.Layout.MarginsMm = new FormatMarginsProfile
             {
@@ -159,15 +159,15 @@ public static class FormatTemplateInspector
                 {
                     FontCn = ResolveThemeFont(runFonts, true, majorEastAsiaFont, minorEastAsiaFont, defaultEastAsiaFont),
                     FontLatin = ResolveThemeFont(runFonts, false, majorLatinFont, minorLatinFont, defaultAsciiFont),
-                    SizePt = sizeHalfPoints == null ? defaultFontSize == null ? null : (double?)(defaultFontSize.Value / 2) : (double?)(sizeHalfPoints.Value / 2),
-                    Bold = style2?.Bold == null ? null : (bool?)(style2.Bold.Val?.Value ?? true),
-                    Italic = style2?.Italic == null ? null : (bool?)(style2.Italic.Val?.Value ?? true),
+                    SizePt = sizeHalfPoints == null ? defaultFontSize == null ? null : defaultFontSize.Value / 2 : sizeHalfPoints.Value / 2,
+                    Bold = style2?.Bold == null ? null : style2.Bold.Val?.Value ?? true,
+                    Italic = style2?.Italic == null ? null : style2.Italic.Val?.Value ?? true,
                     Alignment = ResolveAlignment(pPr?.Justification),
                     LineSpacingType = ResolveLineRule(spacing?.Line != null ? spacing : defaultSpacing),
                     LineSpacingValue = ResolveLineSpacing(spacing?.Line != null ? spacing : defaultSpacing),
                     SpaceBeforePt = TwipsStringToPt(spacing?.Before?.Value ?? defaultSpacing?.Before?.Value),
                     SpaceAfterPt = TwipsStringToPt(spacing?.After?.Value ?? defaultSpacing?.After?.Value),
-                    PageBreakBefore = pPr?.PageBreakBefore == null ? null : (bool?)(pPr.PageBreakBefore.Val?.Value ?? true)
+                    PageBreakBefore = pPr?.PageBreakBefore == null ? null : pPr.PageBreakBefore.Val?.Value ?? true
                 };
                 profile.Evidence.Add(new FormatEvidence
                 {

@@ -240,7 +240,7 @@ namespace AcademicPaperAssistant.Services.MCP
                     {
                         properties[s.Name] = string.Equals(s.Type, "array", StringComparison.OrdinalIgnoreCase)
                             ? new { type = "array", description = s.Description, items = new { type = "string" } }
-                            : (object)new { type = s.Type, description = s.Description };
+                            : new { type = s.Type, description = s.Description };
                         if (s.Required) required.Add(s.Name);
                     }
                 }

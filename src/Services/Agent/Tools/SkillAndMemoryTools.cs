@@ -460,7 +460,7 @@ public class SkillAndMemoryTools : IToolHandler
             JsonValueKind.Null => null!,
             JsonValueKind.Array => el,
             JsonValueKind.Object => el,
-            _ => (object)el.GetRawText()
+            _ => el.GetRawText()
         };
     }
 
