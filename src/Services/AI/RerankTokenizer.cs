@@ -312,7 +312,7 @@ namespace AcademicPaperAssistant.Services.AI
         /// one, so an odd overflow on a tie leaves one slot unused. For example, with maxLength
         /// 512, query 20 and passage 600: budget 508, overflow 112, passage kept 488.
         /// </summary>
-        public EncodedPair EncodePair(string query, string passage, int maxLength = 512)
+        public EncodedPair EncodePair(string query, string passage, int maxLength = ModelMaxLength)
         {
             int budget = Math.Max(0, maxLength - SpecialTokensPerPair);
             var queryIds = EncodeSequence(query);

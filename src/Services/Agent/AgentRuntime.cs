@@ -521,7 +521,7 @@ public partial class AgentRuntime
         }
 
         // 3) 规则线：先做一次工具输出裁剪，再压缩
-        ApplyToolPruning(6, true);
+        ApplyToolPruning(PreserveRecentMessages, true);
         var ruleReq = BuildCompactionRequest(trigger, isResume, cloneSnapshot: null, fromCurrent: true);
         var ruleRes = await _ruleCompactor.CompactAsync(ruleReq, _ct).ConfigureAwait(false);
         ApplyCompactionResult(ruleRes);

@@ -84,13 +84,13 @@ namespace AcademicPaperAssistant.Services.Features
             }
 
             // ==== 当前版本的库：无需处理 ====
-            if (version == 9) return version;
+            if (version == SchemaVersion) return version;
 
             // ==== 版本 8 的库：交给 v9 的迁移 ====
             if (version == 8) return version;
 
             // ==== 新版本的库：绝不动它 ====
-            if (version > 9)
+            if (version > SchemaVersion)
             {
                 throw new InvalidOperationException(
                     $"知识库文件是 schema v{version}，比当前程序支持的 v9 更新，已拒绝打开。" +
