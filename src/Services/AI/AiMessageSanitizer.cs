@@ -1,4 +1,3 @@
-using System.Linq;
 using AcademicPaperAssistant.Services.AI.Models;
 
 namespace AcademicPaperAssistant.Services.AI;
