@@ -30,8 +30,7 @@ public static class CustomCommandService
     {
         try
         {
-            if (File.Exists(CommandsFile))
-                return JsonSerializer.Deserialize<List<CustomCommand>>(File.ReadAllText(CommandsFile)) ?? new();
+            return LoadCommandsForUpdate();
         }
         catch { }
         return new();

@@ -379,24 +379,7 @@ public class ProjectTools : IToolHandler
     {
         try
         {
-            lock (_storeLock)
-            {
-                if (!_migratedFromLegacy)
-                {
-                    // The flag is set before the attempt, so migration runs at most once per
-                    // process, even if it throws. It is checked inside the lock so that two first
-                    // callers cannot both migrate.
-                    _migratedFromLegacy = true;
-                    TryMigrateLegacyStore();
-                }
-                if (File.Exists(ProjectsConfigPath))
-                    return JsonSerializer.Deserialize<List<ProjectInfo>>(File.ReadAllText(ProjectsConfigPath)) ?? new();
-                // This is the fallback when migration failed and the legacy file is still there.
-                // Saves always go to the new location, so the first save takes over from the
-                // legacy file.
-                if (File.Exists(LegacyProjectsConfigPath))
-                    return JsonSerializer.Deserialize<List<ProjectInfo>>(File.ReadAllText(LegacyProjectsConfigPath)) ?? new();
-            }
+            return LoadProjectsForSave();
         }
         catch (Exception) { }
         return new List<ProjectInfo>();
@@ -409,14 +392,23 @@ public class ProjectTools : IToolHandler
     {
         lock (_storeLock)
         {
-            var list = LoadProjects();
-            if (list.Count > 0) return list;
+            if (!_migratedFromLegacy)
+            {
+                // The flag is set before the attempt, so migration runs at most once per
+                // process, even if it throws. It is checked inside the lock so that two first
+                // callers cannot both migrate.
+                _migratedFromLegacy = true;
+                TryMigrateLegacyStore();
+            }
             if (File.Exists(ProjectsConfigPath))
-                JsonSerializer.Deserialize<List<ProjectInfo>>(File.ReadAllText(ProjectsConfigPath));
-            else if (File.Exists(LegacyProjectsConfigPath))
-                JsonSerializer.Deserialize<List<ProjectInfo>>(File.ReadAllText(LegacyProjectsConfigPath));
-            return list;
+                return JsonSerializer.Deserialize<List<ProjectInfo>>(File.ReadAllText(ProjectsConfigPath)) ?? new();
+            // This is the fallback when migration failed and the legacy file is still there.
+            // Saves always go to the new location, so the first save takes over from the
+            // legacy file.
+            if (File.Exists(LegacyProjectsConfigPath))
+                return JsonSerializer.Deserialize<List<ProjectInfo>>(File.ReadAllText(LegacyProjectsConfigPath)) ?? new();
         }
+        return new List<ProjectInfo>();
     }
 
     private static void TryMigrateLegacyStore()
