@@ -256,8 +256,7 @@ public class FileSystemWriteTools : IToolHandler
             if (dir != null) Directory.CreateDirectory(dir);
             string extra = "";
             // 源与目标是同一路径时，目标就是源本身，不能先删。
-            var samePath = string.Equals(src.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar),
-                dest.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
+            var samePath = IsSamePath(src, dest);
             if (Directory.Exists(src))
             {
                 // 源是目录：Directory.Move 不能直接覆盖已存在的目标，先删掉目标再整体移过来。
@@ -351,9 +350,7 @@ public class FileSystemWriteTools : IToolHandler
             if (item.OverwritesRecentDeliverable && skippedConflicts) { skipped++; continue; }
             try
             {
-                if (string.Equals(Path.GetFullPath(sr).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar),
-                        Path.GetFullPath(full).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
-                { ok++; continue; }
+                if (IsSamePath(sr, full)) { ok++; continue; }
                 if (Directory.Exists(sr))
                 {
                     // A directory source replaces an existing directory of the same name
@@ -808,4 +805,9 @@ public class FileSystemWriteTools : IToolHandler
     /// <summary>系统敏感路径判定（委托 Services.Infrastructure.PathSecurity.IsSystemProtected）：盘符根/系统关键目录/系统关键文件/
     /// 应用自身目录命中就拒绝删除。</summary>
     private static bool IsProtectedPath(string path) => Services.Infrastructure.PathSecurity.IsSystemProtected(path);
+
+    /// <summary>Full paths equal ignoring case and trailing separators.</summary>
+    private static bool IsSamePath(string a, string b) =>
+        string.Equals(Path.GetFullPath(a).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar),
+            Path.GetFullPath(b).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
 }
