@@ -302,11 +302,7 @@ public static class DocxProfileStyleRenderer
         // A single continuous section type replaces any existing type, so the wide block shares
         // the page with the text around it.
         section.RemoveAllChildren<W.SectionType>();
-        var sectionType = new W.SectionType { Val = W.SectionMarkValues.Continuous };
-        var typeAnchor = section.ChildElements.LastOrDefault(e =>
-            e is W.HeaderReference or W.FooterReference or W.FootnoteProperties or W.EndnoteProperties);
-        if (typeAnchor is null) section.PrependChild(sectionType);
-        else typeAnchor.InsertAfterSelf(sectionType);
+        DocxRegionAssembler.InsertSectionType(section, new W.SectionType { Val = W.SectionMarkValues.Continuous });
         var cols = section.GetFirstChild<W.Columns>();
         if (cols is null)
         {

@@ -147,18 +147,22 @@ public static class DocxRegionAssembler
         section.RemoveAllChildren<PageNumberType>();
         CopyVisualHeaderFooterReferences(section, source, target);
         if (section.GetFirstChild<SectionType>() == null)
-        {
-            var lastLeading = section.ChildElements.LastOrDefault(e =>
-                e is HeaderReference or FooterReference or FootnoteProperties or EndnoteProperties);
-            if (lastLeading != null)
-                lastLeading.InsertAfterSelf(new SectionType { Val = SectionMarkValues.NextPage });
-            else
-                section.PrependChild(new SectionType { Val = SectionMarkValues.NextPage });
-        }
+            InsertSectionType(section, new SectionType { Val = SectionMarkValues.NextPage });
 
         // Section properties inside a paragraph's properties end the section at that paragraph.
         // That lets a part's layout be placed in the middle of the body.
         return new Paragraph(new ParagraphProperties(section));
+    }
+
+    /// <summary>The section type goes after the header, footer and note references, as the schema orders them.</summary>
+    internal static void InsertSectionType(SectionProperties section, SectionType sectionType)
+    {
+        var lastLeading = section.ChildElements.LastOrDefault(e =>
+            e is HeaderReference or FooterReference or FootnoteProperties or EndnoteProperties);
+        if (lastLeading != null)
+            lastLeading.InsertAfterSelf(sectionType);
+        else
+            section.PrependChild(sectionType);
     }
 
 
