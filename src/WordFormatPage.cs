@@ -3180,26 +3180,6 @@ public partial class WordFormatPage : UserControl
     }
 
     /// <summary>
-    /// 从当前节点向上查找目标层级的父节点
-    /// </summary>
-    private TreeViewItem? FindParentByLevel(TreeViewItem currentItem, int targetLevel)
-    {
-        // Walks up the tree one parent per step. It returns the ancestor reached after targetLevel
-        // − 1 steps, so 2 gives the direct parent and 3 the grandparent. It returns null if the
-        // chain ends first.
-        TreeViewItem? item = currentItem;
-        int levelCounter = 1;
-        while (item?.Parent is TreeViewItem parent)
-        {
-            levelCounter++;
-            if (levelCounter == targetLevel)
-                return parent;
-            item = parent;
-        }
-        return null;
-    }
-
-    /// <summary>
     /// 选中目录节点：跳转并高亮映射表格。
     /// </summary>
     private void TocTreeView_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)

@@ -367,12 +367,6 @@ AddQuoteToWord(body, quoted);
 }
 else
 {
-if (inQuoteTable)
-{
-AddTableToWord(body, quoteTableLines, options);
-inQuoteTable = false;
-quoteTableLines.Clear();
-}
 Match imageMatch = Regex.Match(line.Trim(), "^!\\[([^\\]]*)\\]\\((.+)\\)\\s*$");
 if (imageMatch.Success)
 {
