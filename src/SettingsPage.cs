@@ -59,23 +59,7 @@ public partial class SettingsPage : UserControl
         if (_experiencePlanService != null)
         {
             _experiencePlanService.OnStateChanged += OnExperienceStateChanged;
-
-            var initialLevel = _experiencePlanService.ConsentLevel;
-            _previousConsentLevel = initialLevel;
-            switch (initialLevel)
-            {
-                case ExperienceConsentLevel.None:
-                    rbConsentNone.IsChecked = true;
-                    break;
-                case ExperienceConsentLevel.Metadata:
-                    rbConsentMetadata.IsChecked = true;
-                    break;
-                case ExperienceConsentLevel.FullContent:
-                    rbConsentFull.IsChecked = true;
-                    break;
-            }
-
-            RefreshExperienceStatus();
+            OnExperienceStateChanged();
         }
     }
 

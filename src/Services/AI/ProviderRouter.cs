@@ -91,7 +91,7 @@ namespace AcademicPaperAssistant.Services.AI
             // Lower Priority wins. OrderBy is stable, so equal priorities keep their registration
             // order.
             var healthy = _providers
-                .Where(p => (p.IsHealthy || _coolDownUntil.ContainsKey(p.Name)) && !IsInCoolDown(p.Name))
+                .Where(IsRoutable)
                 .OrderBy(p => p.Priority)
                 .ToList();
 
@@ -118,7 +118,7 @@ namespace AcademicPaperAssistant.Services.AI
         {
             // Only this method reads UserModelPreference; Route and RouteForFeature ignore it.
             var healthy = _providers
-                .Where(p => (p.IsHealthy || _coolDownUntil.ContainsKey(p.Name)) && !IsInCoolDown(p.Name))
+                .Where(IsRoutable)
                 .OrderBy(p => p.Priority)
                 .ToList();
 
@@ -140,7 +140,7 @@ namespace AcademicPaperAssistant.Services.AI
         public (IAiProvider Provider, string Model) RouteForFeature(string featureId)
         {
             var healthy = _providers
-                .Where(p => (p.IsHealthy || _coolDownUntil.ContainsKey(p.Name)) && !IsInCoolDown(p.Name))
+                .Where(IsRoutable)
                 .OrderBy(p => p.Priority)
                 .ToList();
 
@@ -200,6 +200,9 @@ namespace AcademicPaperAssistant.Services.AI
         /// Once its cool-down expires a provider is routed again, while IsHealthy stays false
         /// until ReportSuccess sets it back to true.
         /// </summary>
+        private bool IsRoutable(ProviderEntry p)
+            => (p.IsHealthy || _coolDownUntil.ContainsKey(p.Name)) && !IsInCoolDown(p.Name);
+
         private bool IsInCoolDown(string name)
             => _coolDownUntil.TryGetValue(name, out var until) && DateTime.UtcNow < until;
 

@@ -44,11 +44,11 @@ public sealed class AiCompactor : IContextCompactor
             // Continuation and summary markers and warning notices are not user requests. Each
             // request that is kept is cut to 100 chars plus "…", so a 150-char message becomes 101
             // chars.
-            if (m.Role == "user" && !(m.Content ?? "").StartsWith("[会话续接]")
-                && !(m.Content ?? "").StartsWith("[操作摘要]")
-                && !(m.Content ?? "").StartsWith("⚠\uFE0F"))
+            var c = m.Content ?? "";
+            if (m.Role == "user" && !c.StartsWith("[会话续接]")
+                && !c.StartsWith("[操作摘要]")
+                && !c.StartsWith("⚠\uFE0F"))
             {
-                var c = m.Content ?? "";
                 allUserMessages.AppendLine($"- {(c.Length > 100 ? c[..100] + "…" : c)}");
             }
             else if (m.Role == "assistant")
@@ -65,14 +65,12 @@ public sealed class AiCompactor : IContextCompactor
                     if (path != null) allToolCalls.AppendLine($"  · 已修改: {path}");
                 }
 
-                var c = m.Content ?? "";
                 // Later replies overwrite earlier ones, so only the last assistant text longer
                 // than 5 chars reaches section 3b.
                 if (!string.IsNullOrWhiteSpace(c) && c.Length > 5) lastAssistantText = c;
             }
             else if (m.Role == "tool")
             {
-                var c = m.Content ?? "";
                 // 只提取错误摘要
                 if (c.Contains("error") || c.Contains("失败") || c.Contains("异常"))
                 {
