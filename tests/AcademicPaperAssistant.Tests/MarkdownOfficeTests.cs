@@ -288,6 +288,22 @@ public class MarkdownOfficeTests : IClassFixture<AiServerFixture>, IDisposable
     }
 
     [Fact]
+    public void DocxToMarkdown_KeepsDelimiterKindsAndArguments_AndEndsGreekCommands()
+    {
+        static M.Run R(string t) => new(new M.Text(t));
+        var docx = Path.Combine(_dir, "delims.docx");
+        using (var doc = WordprocessingDocument.Create(docx, WordprocessingDocumentType.Document))
+            doc.AddMainDocumentPart().Document = new Document(new Body(
+                new Paragraph(new M.OfficeMath(new M.Delimiter(new M.DelimiterProperties(new M.BeginChar { Val = "{" }, new M.SeparatorChar { Val = "," }, new M.EndChar { Val = "]" }),
+                    new M.Base(R("a")), new M.Base(R("b"))), R("+"), new M.Delimiter(new M.Base(R("c")), new M.Base(R("d"))))),
+                new Paragraph(new M.OfficeMath(R("αx")))));
+
+        var md = new DocxToMarkdownConverter().Convert(docx, null);
+        Assert.Contains(@"$\left\{a,b\right]+\left(c|d\right)$", md);
+        Assert.Contains(@"$\alpha x$", md);
+    }
+
+    [Fact]
     public async Task TableConvert_CsvAndMarkdownTablesBecomeStyledWordTables()
     {
         var output = Path.Combine(_dir, "table.docx");

@@ -89,10 +89,28 @@ public static class OmmlToLatexConverter
                     break;
 
                 case "d":    // delimiter  (used for parens/brackets around expressions)
-                    sb.Append("\\left(");
-                    WalkChild(child, "e", sb);
-                    sb.Append("\\right)");
+                {
+                    // begChr, endChr and sepChr are read from this element's own dPr; when one is
+                    // missing it is the OMML default, (, ) or |. An empty begChr or endChr is no fence.
+                    string Chr(string name, string fallback) => child.ChildElements.FirstOrDefault(c => c.LocalName == "dPr")
+                        ?.ChildElements.FirstOrDefault(d => d.LocalName == name)
+                        ?.GetAttributes().FirstOrDefault(a => a.LocalName == "val").Value ?? fallback;
+                    static string Fence(string c) => c switch
+                    {
+                        "" => ".", "{" => "\\{", "}" => "\\}", "‖" => "\\|", "⟨" or "〈" => "\\langle", "⟩" or "〉" => "\\rangle",
+                        "⌊" => "\\lfloor", "⌋" => "\\rfloor", "⌈" => "\\lceil", "⌉" => "\\rceil", _ => c,
+                    };
+                    sb.Append("\\left").Append(Fence(Chr("begChr", "(")));
+                    // Each e is one argument; the arguments are joined by the separator.
+                    var args = child.ChildElements.Where(c => c.LocalName == "e").ToList();
+                    for (var i = 0; i < args.Count; i++)
+                    {
+                        if (i > 0) sb.Append(MapSymbols(Chr("sepChr", "|")));
+                        Walk(args[i], sb);
+                    }
+                    sb.Append("\\right").Append(Fence(Chr("endChr", ")")));
                     break;
+                }
 
                 case "nary":  // summation/product/integral "n-ary"
                 {
@@ -240,8 +258,9 @@ public static class OmmlToLatexConverter
         var sb = new StringBuilder();
         foreach (var ch in text)
         {
-            // Symbol lookup runs before escaping, so mapped commands are appended unescaped.
-            if (Symbols.TryGetValue(ch, out var cmd)) { sb.Append(cmd); }
+            // Symbol lookup runs before escaping, so mapped commands are appended unescaped. The space
+            // after each ends the command name, so "αx" gives \alpha x rather than the unknown \alphax.
+            if (Symbols.TryGetValue(ch, out var cmd)) { sb.Append(cmd).Append(' '); }
             else if (ch is '#' or '$' or '%' or '&' or '\\' or '^' or '_' or '{' or '}' or '~')
                 sb.Append('\\').Append(ch);   // escape regular chars that are LaTeX specials inside math
             else sb.Append(ch);
