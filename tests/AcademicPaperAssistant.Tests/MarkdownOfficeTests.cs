@@ -439,6 +439,23 @@ public class MarkdownOfficeTests : IClassFixture<AiServerFixture>, IDisposable
     }
 
     [Fact]
+    public async Task MarkdownToPptx_WritesAValidPackage_WithLayoutThemeAndBoldRuns()
+    {
+        File.WriteAllBytes(Path.Combine(_dir, "fig.png"), Png);
+        var md = Write("valid.md", "# 答辩\n\n## 结果\n**要点**\n\n![图](fig.png)\n");
+        var pptx = Path.Combine(_dir, "valid.pptx");
+        var made = await new MarkdownToPptxService().ExecuteAsync(new Dictionary<string, object> { ["inputPath"] = md, ["outputPath"] = pptx });
+        Assert.True(made.Success, made.Message);
+
+        using var doc = PresentationDocument.Open(pptx, false);
+        var pres = doc.PresentationPart!;
+        Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(doc).Select(e => e.Description));
+        Assert.NotNull(pres.SlideMasterParts.Single().ThemePart);
+        Assert.All(pres.SlideParts, s => Assert.NotNull(s.SlideLayoutPart));
+        Assert.Contains(pres.SlideParts.SelectMany(s => s.Slide.Descendants<A.RunProperties>()), r => r.Bold?.Value == true);
+    }
+
+    [Fact]
     public async Task MarkdownToXlsx_TwoSectionsWithTheSameHeading_GetDistinctSheetNames()
     {
         var md = Write("twice.md", "## 数据\n| 样本 | 数值 |\n|---|---|\n| S1 | 3.5 |\n\n## 数据\n| 样本 | 数值 |\n|---|---|\n| S2 | 4.0 |\n");
