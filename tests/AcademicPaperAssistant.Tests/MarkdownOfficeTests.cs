@@ -456,6 +456,26 @@ public class MarkdownOfficeTests : IClassFixture<AiServerFixture>, IDisposable
     }
 
     [Fact]
+    public async Task MarkdownToPptx_TemplateWithOneContentSlide_KeepsEverySection()
+    {
+        var tpl = Path.Combine(_dir, "tpl.pptx");
+        var made = await new MarkdownToPptxService().ExecuteAsync(new Dictionary<string, object> { ["inputPath"] = Write("tpl.md", "# 模板\n\n## 样例\n样例正文\n"), ["outputPath"] = tpl });
+        Assert.True(made.Success, made.Message);
+
+        var md = Write("three.md", "# 答辩\n\n## 背景\n- 背景要点\n\n## 方法\n- 方法要点\n\n## 结论\n- 结论要点\n");
+        var output = Path.Combine(_dir, "three.pptx");
+        var filled = await new MarkdownToPptxService().ExecuteAsync(new Dictionary<string, object> { ["inputPath"] = md, ["outputPath"] = output, ["templatePath"] = tpl });
+        Assert.True(filled.Success, filled.Message);
+
+        var texts = SlideTexts(output);
+        Assert.Equal(4, texts.Count);
+        Assert.Contains("答辩", texts[0]);
+        Assert.Contains("背景要点", texts[1]);
+        Assert.Contains("方法要点", texts[2]);
+        Assert.Contains("结论要点", texts[3]);
+    }
+
+    [Fact]
     public async Task MarkdownToXlsx_TwoSectionsWithTheSameHeading_GetDistinctSheetNames()
     {
         var md = Write("twice.md", "## 数据\n| 样本 | 数值 |\n|---|---|\n| S1 | 3.5 |\n\n## 数据\n| 样本 | 数值 |\n|---|---|\n| S2 | 4.0 |\n");
