@@ -476,6 +476,21 @@ public class MarkdownOfficeTests : IClassFixture<AiServerFixture>, IDisposable
     }
 
     [Fact]
+    public async Task MarkdownToPptx_JpegImage_KeepsItsAspectRatio()
+    {
+        // A JPEG start and frame header for 960 × 480 pixels.
+        File.WriteAllBytes(Path.Combine(_dir, "wide.jpg"), Convert.FromHexString("FFD8FFC000110801E003C003012200021101031101FFD9"));
+        var md = Write("photo.md", "## 照片\n![](wide.jpg)\n");
+        var pptx = Path.Combine(_dir, "photo.pptx");
+        var made = await new MarkdownToPptxService().ExecuteAsync(new Dictionary<string, object> { ["inputPath"] = md, ["outputPath"] = pptx });
+        Assert.True(made.Success, made.Message);
+
+        using var doc = PresentationDocument.Open(pptx, false);
+        var size = doc.PresentationPart!.SlideParts.Single().Slide.Descendants<P.Picture>().Single().ShapeProperties!.Transform2D!.Extents!;
+        Assert.Equal(2 * size.Cy!.Value, size.Cx!.Value);
+    }
+
+    [Fact]
     public async Task MarkdownToXlsx_TwoSectionsWithTheSameHeading_GetDistinctSheetNames()
     {
         var md = Write("twice.md", "## 数据\n| 样本 | 数值 |\n|---|---|\n| S1 | 3.5 |\n\n## 数据\n| 样本 | 数值 |\n|---|---|\n| S2 | 4.0 |\n");
