@@ -22,11 +22,12 @@ namespace AcademicPaperAssistant
         public CitationFormatPage()
         {
             InitializeComponent();
-            // Setting this only after InitializeComponent matters because XAML defaults such as
-            // IsSelected and IsChecked raise Setting_Changed during loading, while controls
-            // declared later may still be unassigned.
-            _initialized = true;
             LoadSettings();
+            // Setting this only after InitializeComponent and LoadSettings matters because XAML
+            // defaults such as IsSelected and IsChecked raise Setting_Changed during loading, while
+            // controls declared later may still be unassigned, and each value LoadSettings sets
+            // would otherwise collect the other controls' XAML defaults over the loaded settings.
+            _initialized = true;
         }
 
         #region Navigation & Import
