@@ -2,6 +2,7 @@ using AcademicPaperAssistant.Models;
 using AcademicPaperAssistant.Models.Formatting;
 using AcademicPaperAssistant.Services;
 using AcademicPaperAssistant.Services.AI;
+using AcademicPaperAssistant.Services.Agent.Interaction;
 using AcademicPaperAssistant.Services.Features;
 using AcademicPaperAssistant.Services.Formatting;
 using DocumentFormat.OpenXml;
@@ -446,6 +447,36 @@ public class WordFormatAnalysisTests : IClassFixture<AiServerFixture>
         var part = formatted.MainDocumentPart!.NumberingDefinitionsPart!;
         Assert.Equal(2, part.Numbering.Elements<AbstractNum>().Count());
         Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(part));
+    }
+
+    [Fact]
+    public async Task WordFormat_FollowsTheTargetStyleChangedInTheStructureReview()
+    {
+        WritingTests.UseStandIn(_server);
+        using var factory = new WordFormatTests();
+        var paper = factory.MakePaper();
+        var output = Path.ChangeExtension(paper, ".reviewed.docx");
+        // The review answers as its window does on confirm, with the heading 研究背景 set to 正文.
+        AgentInteractionService.Instance.RegisterHandlers(
+            q => Task.FromResult(new QuestionResult { SelectedOption = q.DefaultOption }),
+            r => Task.FromResult(r.PageType != ReviewPageType.DocumentStructure ? new ReviewPageResult() : new ReviewPageResult
+            {
+                Confirmed = true,
+                Data = ((List<Dictionary<string, object?>>)r.Context!)
+                    .Select(d => ((int)d["index"]!, (string)d["text"]! == "研究背景" ? "正文" : (string)d["display_name"]!)).ToList()
+            }));
+        try
+        {
+            Assert.True((await new WordFormatService().ExecuteAsync("", paper, output)).Success);
+        }
+        finally
+        {
+            AgentInteractionService.Instance.RegisterHandlers(null!, null!);
+        }
+
+        var paragraphs = WordFormatTests.Paragraphs(output);
+        RunFonts? FontsOf(string text) => paragraphs.First(p => WordFormatTests.TextOf(p) == text).Descendants<RunProperties>().First().RunFonts;
+        Assert.Equal(FontsOf("学位论文的格式由学校规定。")?.EastAsia?.Value, FontsOf("研究背景")?.EastAsia?.Value);
     }
 }
 

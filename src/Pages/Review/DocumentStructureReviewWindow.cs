@@ -95,7 +95,13 @@ public class DocumentStructureReviewWindow : Window
             Background = new SolidColorBrush((System.Windows.Media.Color)ColorConverter.ConvertFromString("#5B5FED")),
             Foreground = Brushes.White, BorderThickness = new Thickness(0)
         };
-        confirmBtn.Click += (_, _) => SendResult(new ReviewPageResult { Confirmed = true });
+        // Each paragraph's index and chosen target style go back with the confirm, so the
+        // formatting follows the choices made here.
+        confirmBtn.Click += (_, _) => SendResult(new ReviewPageResult
+        {
+            Confirmed = true,
+            Data = _rows.Select(r => (r.Index, r.TargetStyle)).ToList()
+        });
         btnPanel.Children.Add(confirmBtn);
         bottomBar.Child = btnPanel;
         DockPanel.SetDock(bottomBar, Dock.Bottom);

@@ -122,6 +122,21 @@ public class WordFormatService : IFeatureService
                         // Cancelling returns before any output file is written.
                         if (!reviewResult.Confirmed)
                             return ServiceResult.Fail("用户取消了排版操作。");
+                        // A target style changed in the review replaces the paragraph's mapping. A
+                        // name that no style key carries leaves the paragraph as analysed.
+                        if (reviewResult.Data is List<(int Index, string TargetStyle)> chosen)
+                        {
+                            foreach (var (index, target) in chosen)
+                            {
+                                var key = StyleKeys.AllEntries.FirstOrDefault(e => e.Name == target).Key;
+                                var pa = aiAnalyses.FirstOrDefault(a => a.ParagraphIndex == index);
+                                if (key != null && pa != null && key != (pa.MappedStyleKey ?? "body_text"))
+                                {
+                                    pa.MappedStyleKey = key;
+                                    pa.MappedRuleName = target;
+                                }
+                            }
+                        }
                     }
                     else if (requireReview)
                     {
