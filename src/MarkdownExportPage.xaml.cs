@@ -653,7 +653,10 @@ namespace AcademicPaperAssistant
                     MessageBoxImage.Warning);
 
                 if (fallbackResult != MessageBoxResult.Yes) return;
-                return;
+                // Yes runs the export again, save dialog included; with the engine not ready it
+                // takes the fallback rendering. The guest use was counted once, before the first
+                // try.
+                await ExportToWordAsync();
             }
             catch (Exception ex)
             {
