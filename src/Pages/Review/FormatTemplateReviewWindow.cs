@@ -125,7 +125,7 @@ public class FormatTemplateReviewWindow : Window
             RowHeight = 28,
             Margin = new Thickness(8)
         };
-        _ruleGrid.Columns.Add(new DataGridTextColumn { Header = "规则名称", Binding = new System.Windows.Data.Binding("RuleName"), Width = 110 });
+        _ruleGrid.Columns.Add(new DataGridTextColumn { Header = "规则名称", Binding = new System.Windows.Data.Binding("RuleName"), Width = 110, IsReadOnly = true });
         _ruleGrid.Columns.Add(new DataGridTextColumn { Header = "中文字体", Binding = new System.Windows.Data.Binding("FontNameCN"), Width = 90 });
         _ruleGrid.Columns.Add(new DataGridTextColumn { Header = "英文字体", Binding = new System.Windows.Data.Binding("FontNameEN"), Width = 110 });
         _ruleGrid.Columns.Add(new DataGridTextColumn { Header = "字号", Binding = new System.Windows.Data.Binding("FontSizeLabel"), Width = 55 });
@@ -325,6 +325,7 @@ public class FormatTemplateReviewWindow : Window
             var export = new FormatTemplateExport
             {
                 ExportVersion = 2,
+                FormatDescription = _formatDescriptionMd,
                 Specification = _specification
             };
             var reviewedJson = SpecificationParseService.SerializeTemplateToJson(export);
@@ -341,8 +342,14 @@ public class FormatTemplateReviewWindow : Window
 
     private void SyncRowsToSpec()
     {
-        // Only font properties are copied back, and rows whose key has no font are skipped.
+        // Font properties are copied back for every row. The paragraph columns go to the fields
+        // ResolveStyle reads for the row's key, and only where the row differs from the rule as
+        // loaded, because several keys share one field and an untouched row must not write the
+        // old value over an edited one. A value a key reads from no field (such as the fixed
+        // caption line spacing) stays as it is, and rows whose key has no font are skipped.
         if (_specification?.Fonts == null) return;
+        var loaded = _specification.BuildStyleMap();
+        var p = _specification.Paragraphs;
         foreach (var row in _rows)
         {
             var font = _specification.GetFontByKey(row.StyleKey);
@@ -353,6 +360,64 @@ public class FormatTemplateReviewWindow : Window
             font.FontSizeName = row.FontSizeLabel;
             font.Alignment = row.Alignment;
             font.Bold = row.IsBold;
+
+            var key = row.StyleKey;
+            var was = loaded[key];
+            bool body = key is "body_text" or "abstract_body_cn" or "abstract_body_en";
+            bool chapter = key is "heading1" or "ref_title" or "toc_title" or "acknowledgment_title" or "appendix_title";
+            bool sub = key is "heading3" or "heading4" or "heading5";
+            if (row.PageBreakBefore != was.PageBreakBefore)
+                (p.PageBreakStyles ??= new())[key] = row.PageBreakBefore;
+
+            // "1.5x" is a multiple; a value in pt keeps an exact or at-least type and otherwise
+            // becomes exact.
+            var line = row.LineSpacing.Trim();
+            if (line != (was.LineSpacingType == "Multiple" ? $"{was.LineSpacingValue}x" : $"{was.LineSpacingValue}pt")
+                && double.TryParse(line.TrimEnd('x', 't', 'p'), out var lineValue))
+            {
+                var lineType = line.EndsWith('x') ? "Multiple" : was.LineSpacingType is "Exact" or "AtLeast" ? was.LineSpacingType : "Exact";
+                if (body) { p.BodyLineSpacingType = lineType; p.BodyLineSpacingValue = lineValue; }
+                else if (key == "ref_item") { p.ReferenceLineSpacingType = lineType; p.ReferenceLineSpacingValue = lineValue; }
+            }
+
+            if (row.SpaceBefore != was.SpacingBefore)
+            {
+                // Headings and the reference title read their own line count before the shared
+                // field, one line being 1.2 times the font size in points. A count of 0 is not
+                // read, so 0 drops the count and goes to the shared field.
+                if ((key is "heading1" or "heading2" or "ref_title" || sub) && row.SpaceBefore > 0 && font.FontSize > 0)
+                    (p.SpacingBeforeLines ??= new())[key] = row.SpaceBefore / (font.FontSize * 1.2);
+                else
+                {
+                    p.SpacingBeforeLines?.Remove(key);
+                    if (body) p.BodySpacingBefore = row.SpaceBefore;
+                    else if (chapter) p.ChapterTitleSpacingBefore = row.SpaceBefore;
+                    else if (key == "heading2") p.SectionTitleSpacingBefore = row.SpaceBefore;
+                    else if (sub) p.SubSectionTitleSpacingBefore = row.SpaceBefore;
+                }
+            }
+            if (row.SpaceAfter != was.SpacingAfter)
+            {
+                if (body) p.BodySpacingAfter = row.SpaceAfter;
+                else if (chapter) p.ChapterTitleSpacingAfter = row.SpaceAfter;
+                else if (key == "heading2") p.SectionTitleSpacingAfter = row.SpaceAfter;
+                else if (sub) p.SubSectionTitleSpacingAfter = row.SpaceAfter;
+            }
+
+            // "2字符" is two characters and an empty cell none; the abstract bodies take the body
+            // indent only when they have no hanging indent.
+            var indentText = row.IndentFirstLine.Replace("字符", "").Trim();
+            double indent = 0;
+            if (row.IndentFirstLine != (was.FirstLineIndentChars > 0 ? $"{was.FirstLineIndentChars}字符" : "")
+                && (indentText.Length == 0 || double.TryParse(indentText, out indent)))
+            {
+                if (key == "body_text" || body && p.AbstractHangingIndentChars <= 0) p.BodyFirstLineIndent = indent;
+                else if (key == "heading1") p.Heading1FirstLineIndentChars = indent;
+                else if (key == "heading2") p.Heading2FirstLineIndentChars = indent;
+                else if (key == "heading3") p.Heading3FirstLineIndentChars = indent;
+                else if (key == "heading4") p.Heading4FirstLineIndentChars = indent;
+                else if (key == "heading5") p.Heading5FirstLineIndentChars = indent;
+            }
         }
     }
 
