@@ -1,5 +1,4 @@
 using System;
-using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -12,7 +11,6 @@ namespace AcademicPaperAssistant
     public partial class McpServerPage : System.Windows.Controls.UserControl
     {
         private readonly DispatcherTimer _updateTimer;
-        private readonly StringBuilder _logBuilder = new StringBuilder();
         private McpServerService? _mcpService;
 
         public McpServerPage()
@@ -107,7 +105,6 @@ namespace AcademicPaperAssistant
 
         private void ClearLog_Click(object sender, RoutedEventArgs e)
         {
-            _logBuilder.Clear();
             LogText.Text = "";
         }
 
@@ -162,10 +159,12 @@ namespace AcademicPaperAssistant
                 _ => "#4CAF50"
             };
 
-            // Each entry re-renders the whole buffer, which grows until ClearLog_Click empties it.
-            _logBuilder.AppendLine($"<span style='color:{color}'>[{timestamp}] [{level.ToUpper()}] {message}</span>");
-
-            LogText.Text = _logBuilder.ToString();
+            // Each entry is added as a run in its level's colour; the runs grow until ClearLog_Click
+            // empties them.
+            LogText.Inlines.Add(new System.Windows.Documents.Run($"[{timestamp}] [{level.ToUpper()}] {message}{Environment.NewLine}")
+            {
+                Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(color))
+            });
             LogScrollViewer.ScrollToEnd();
         }
 
