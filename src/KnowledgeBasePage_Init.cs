@@ -73,10 +73,10 @@ namespace AcademicPaperAssistant
             foreach (var link in wikiLinks)
             {
                 string title = link.Value;
-                // Apostrophes are backslash-escaped for the JavaScript string, then the whole
+                // The title is escaped for the double-quoted JavaScript string, then the whole
                 // value is HTML-encoded because it sits inside a single-quoted onclick attribute.
                 // The browser decodes entities before it runs the script.
-                string jsTitle = EscHtml(title.Replace("'", "\\'"));
+                string jsTitle = EscHtml(EscapeJsString(title));
                 html = html.Replace(link.Key,
                     $"<a href='javascript:void(0)' onclick='window.chrome.webview.postMessage(\"WIKI:{jsTitle}\");return false;' style='color:#4338CA;text-decoration:none;border-bottom:1px dashed #4338CA;'>{EscHtml(title)}</a>");
             }
