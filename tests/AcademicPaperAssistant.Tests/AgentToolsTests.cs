@@ -76,6 +76,15 @@ public class AgentToolsTests
     }
 
     [Fact]
+    public async Task FsRead_OfAFileOutsideTheWorkspaceNamedAsFile_NeedsTheUsersApproval()
+    {
+        // fs_read takes its path as file= too, as small models write it.
+        var outside = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "outside-" + Guid.NewGuid().ToString("N"), "x.txt");
+        var policy = new PermissionPolicy(PermissionLevel.WorkspaceWrite);
+        Assert.Equal(PermissionOutcome.Deny, await policy.AuthorizeAsync("fs_read", JsonSerializer.Serialize(new { file = outside }), null));
+    }
+
+    [Fact]
     public async Task FsLsAndRunScript_WithoutAPath_UseTheWorkspaceAndTheActiveProject()
     {
         var project = await NewProjectAsync();

@@ -802,6 +802,9 @@ namespace AcademicPaperAssistant.Services.Agent
                 TryAddPath(root, "path");
                 TryAddPath(root, "filepath");
                 TryAddPath(root, "source");
+                // fs_read also takes its path under these names.
+                foreach (var key in new[] { "src", "input", "filename", "file" })
+                    TryAddPath(root, key);
                 TryAddPath(root, "dest");
                 TryAddPath(root, "dest_dir");
                 var sources = root.TryGetProperty("sources", out var s) ? s.GetString() : null;
