@@ -44,7 +44,7 @@ internal static class MemoryEmbeddingIndex
     {
         if (id <= 0 || string.IsNullOrWhiteSpace(text)) return;
         // After 5 failures in a row, Enqueue and Backfill stop feeding the queue. One later
-        // success in the worker resets the count to 0.
+        // success in the worker, or a working embedder at Backfill's probe, resets the count to 0.
         if (Volatile.Read(ref _consecutiveFailures) >= MaxConsecutiveFailures) return; // embedder 不可用就不再消耗 CPU
         // Both the write side and the query side cut text at 1000 characters the same way, so
         // identical text gives identical input to the embedder.
@@ -243,7 +243,12 @@ internal static class MemoryEmbeddingIndex
     /// 纯复用入队→同队列→同 embedder，M4 不增额外算力峰值。</summary>
     public static int Backfill(int limit = 200)
     {
-        if (Volatile.Read(ref _consecutiveFailures) >= MaxConsecutiveFailures) return 0;
+        if (Volatile.Read(ref _consecutiveFailures) >= MaxConsecutiveFailures)
+        {
+            // No job runs while the queue is not fed, so the embedder itself is asked whether it works again.
+            if (EmbeddingService.EmbedLocal("维度探针") is not { Length: > 0 }) return 0;
+            Volatile.Write(ref _consecutiveFailures, 0);
+        }
         // The probe goes through the same gate and cache as queries. A timeout gives 0 here, and
         // no backfill happens.
         var curDim = EmbedQuery("维度探针")?.Length ?? 0; // 维度探针
