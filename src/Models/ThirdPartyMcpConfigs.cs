@@ -38,11 +38,16 @@ namespace AcademicPaperAssistant.Models
 
         private static string FilePath => DataDirConfig.GetPath("mcp_configs.json");
 
+        /// <summary>Set when the file exists but could not be read, so that Save does not write over it.</summary>
+        private bool _unreadable;
+
         /// <summary>配置变更事件（保存后触发，订阅者可在主线程重新初始化连接）</summary>
         public static event Action? OnConfigChanged;
 
         /// <summary>
         /// 从 JSON 文件加载配置。文件不存在时返回空配置。
+        /// A file that exists but cannot be read or parsed also gives an empty config, which Save
+        /// will not write.
         /// </summary>
         public static ThirdPartyMcpConfigs Load()
         {
@@ -57,7 +62,7 @@ namespace AcademicPaperAssistant.Models
                     return config ?? new ThirdPartyMcpConfigs();
                 }
             }
-            catch { }
+            catch { return new ThirdPartyMcpConfigs { _unreadable = true }; }
             return new ThirdPartyMcpConfigs();
         }
 
@@ -68,12 +73,13 @@ namespace AcademicPaperAssistant.Models
         {
             try
             {
+                if (_unreadable) return;
                 string dir = Path.GetDirectoryName(FilePath)!;
                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
                 string json = JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true });
                 File.WriteAllText(FilePath, json);
-                // Raised only after a successful write. A failed save is swallowed and raises
-                // nothing.
+                // Raised only after a successful write. A failed save, or one refused because the
+                // file could not be read, is swallowed and raises nothing.
                 OnConfigChanged?.Invoke();
             }
             catch { }

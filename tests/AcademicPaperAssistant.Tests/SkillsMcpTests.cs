@@ -140,6 +140,24 @@ public class SkillsMcpTests
     }
 
     [Fact]
+    public void McpConfigs_AFileThatDoesNotParse_IsNotOverwrittenByAnImport()
+    {
+        // A hand-edited config with a trailing comma, which the JSON reader refuses.
+        var file = DataDirConfig.GetPath("mcp_configs.json");
+        const string text = "{\n  \"Servers\": { \"lit\": { \"Command\": \"python\" } },\n}";
+        File.WriteAllText(file, text);
+        try
+        {
+            // As the skill page's mcp.json import does.
+            var configs = ThirdPartyMcpConfigs.Load();
+            configs.ImportFromMcpJson("{\"mcpServers\":{\"other\":{\"command\":\"none\",\"disabled\":true}}}");
+            configs.Save();
+            Assert.Equal(text, File.ReadAllText(file));
+        }
+        finally { File.Delete(file); }
+    }
+
+    [Fact]
     public async Task StdioServer_ThatPrintsALogLineBeforeItsReplies_StillStartsAndListsItsTools()
     {
         // The cnki stand-in, started through a wrapper that first writes a plain log line to stdout.
