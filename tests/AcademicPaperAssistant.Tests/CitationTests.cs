@@ -169,6 +169,18 @@ public class CitationTests : IClassFixture<ScholarApiFixture>
     }
 
     [Fact]
+    public async Task FormatPage_ExportOntoTheInputItself_IsRefusedAndKeepsTheInput()
+    {
+        var path = Docx("in-place.docx", "研究[2]与[1]。", "参考文献", "[1] A. First[J]. J, 2001.", "[2] B. Second[J]. J, 2002.");
+        var service = new CitationFormattingService();
+
+        await Assert.ThrowsAsync<InvalidDataException>(() =>
+            service.GenerateFormattedDocxAsync(WordCitationParser.Parse(path), new CitationFormatSettings(), path));
+
+        Assert.Equal("研究[2]与[1]。", Paragraphs(path)[0]);
+    }
+
+    [Fact]
     public async Task FormatTool_PlainTextRenumbersAndCompresses()
     {
         var input = Path.Combine(_fx.Dir, "draft.md");

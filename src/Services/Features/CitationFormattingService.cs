@@ -302,7 +302,8 @@ public class CitationFormattingService : IFeatureService
                 throw new NotSupportedException("按作者字母重排尚未实现；请改用「按出现顺序」。");
             }
 
-            if (File.Exists(outputPath))
+            // The input itself is never deleted: the renderer refuses to write over it.
+            if (File.Exists(outputPath) && !string.Equals(Path.GetFullPath(outputPath), Path.GetFullPath(doc.FilePath), StringComparison.OrdinalIgnoreCase))
             {
                 File.Delete(outputPath);
             }
