@@ -181,6 +181,20 @@ public class CitationTests : IClassFixture<ScholarApiFixture>
     }
 
     [Fact]
+    public async Task FormatPage_LeavesAListLabelAndAYearInParenthesesAlone()
+    {
+        var path = Docx("labels.docx", "（1）研究背景", "已有研究[2]，其后的工作[1]发表于(2015)年。",
+            "参考文献", "[1] A. First[J]. J, 2001.", "[2] B. Second[J]. J, 2002.");
+        var service = new CitationFormattingService();
+
+        var output = await service.GenerateFormattedDocxAsync(WordCitationParser.Parse(path), new CitationFormatSettings(), Path.Combine(_fx.Dir, "labels-out.docx"));
+
+        Assert.Equal(new[] { "（1）研究背景", "已有研究[1]，其后的工作[2]发表于(2015)年。" }, Paragraphs(output).Take(2));
+        Assert.Equal("（1）研究背景\n已有研究[1]，其后的工作[2]发表于(2015)年。",
+            service.FormatPlainText("（1）研究背景\n已有研究[2]，其后的工作[1]发表于(2015)年。", new CitationFormatSettings()));
+    }
+
+    [Fact]
     public async Task FormatTool_PlainTextRenumbersAndCompresses()
     {
         var input = Path.Combine(_fx.Dir, "draft.md");

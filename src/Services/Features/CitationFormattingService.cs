@@ -210,8 +210,12 @@ public class CitationFormattingService : IFeatureService
                     // Heuristic: skip matches that look like VOLUME (ISSUE) reference format
                     // e.g. "22(5)" in "《中国第四纪研究》22(5):106-116"
                     if (IsVolumeIssue(match, line)) return markerText;
+                    // A label opening the line such as "（1）" is an enumeration, and numbers above
+                    // 999 such as a year are no reference numbers.
+                    if (string.IsNullOrWhiteSpace(line[..match.Index])) return markerText;
 
                     var nums = ParseRefNumbers(string.Join(",", match.Groups[1].Captures.Select(c => c.Value)));
+                    if (nums.Any(n => n > 999)) return markerText;
 
                     var newNums = new List<int>();
                     foreach (var n in nums)
