@@ -118,14 +118,18 @@ namespace AcademicPaperAssistant.Services
                 if (ctx == lastContext) continue;
                 if (ctx == PaperSectionContext.Unknown) continue;
 
-                // A Body run is classified once, from its first paragraph. The whole run becomes a
-                // single Introduction, Body or Conclusion entry.
+                // A Body run is classified from its first paragraphs as Introduction, Body or
+                // Conclusion. A run that opens with the introduction goes on with the body and,
+                // when its last paragraphs hold one, the conclusion.
                 var type = MapContextToType(ctx, analyses, i);
+                var types = type == PaperSectionType.Introduction
+                    ? new[] { type, PaperSectionType.Body, DetermineBodySubType(analyses, i, lookForIntroduction: false) }
+                    : new[] { type };
                 // Only the first appearance of a type is kept. A later reappearance does not
                 // produce a second order check.
-                if (!sequence.Contains(type))
+                foreach (var t in types.Where(t => !sequence.Contains(t)))
                 {
-                    sequence.Add(type);
+                    sequence.Add(t);
                 }
                 lastContext = ctx;
             }
@@ -158,10 +162,10 @@ namespace AcademicPaperAssistant.Services
         /// 在 Body 类型内判断具体子类型（简化版，不依赖标题样式）
         /// </summary>
         private static PaperSectionType DetermineBodySubType(
-            List<EnhancedParagraphAnalysis> analyses, int index)
+            List<EnhancedParagraphAnalysis> analyses, int index, bool lookForIntroduction = true)
         {
             // 向前看 3 个段落，若包含"绪论/引言/第一章"，判为绪论
-            for (int j = index; j < Math.Min(index + 3, analyses.Count); j++)
+            for (int j = index; lookForIntroduction && j < Math.Min(index + 3, analyses.Count); j++)
             {
                 var text = analyses[j].Text.Trim();
                 // \s* lets spaced-out headings still match.

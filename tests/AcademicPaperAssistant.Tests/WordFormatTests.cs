@@ -293,6 +293,21 @@ public class WordFormatTests : IDisposable
         Assert.Contains(violations, v => v.ParagraphIndex == 0 && v.Field == "对齐方式");
     }
 
+    [Fact]
+    public void StructureCheck_FindsIntroductionBodyAndConclusionInOneBodySection()
+    {
+        var analyses = new[] { "第一章 绪论", "研究背景。", "第二章 方法", "方法说明。", "第三章 结论", "全文总结。" }
+            .Select((t, i) => new EnhancedParagraphAnalysis { ParagraphIndex = i, Text = t, SectionContext = PaperSectionContext.Body }).ToList();
+        var structure = new PaperStructureSpec();
+        foreach (var (type, order) in new[] { (PaperSectionType.Introduction, 1), (PaperSectionType.Body, 2), (PaperSectionType.Conclusion, 3) })
+            structure.Sections.Add(new SectionDefinition { Type = type, DisplayName = type.ToString(), Order = order });
+
+        var result = StructureOrderValidator.Validate(analyses, structure);
+
+        Assert.Empty(result.MissingRequired);
+        Assert.True(result.IsValid);
+    }
+
     // ─── JSON template export / import ────────────────────────────
 
     [Fact]
