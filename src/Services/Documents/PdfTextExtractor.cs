@@ -175,15 +175,15 @@ public static class PdfTextExtractor
                     if (looksScanned)
                     {
                         scannedPages++;
-                        // The OCR budget counts only pages where OCR returned text; pages that
-                        // recognised nothing do not use it up.
+                        // Every page OCR runs on uses up the budget, whether it recognised text
+                        // or not.
                         if (ocr != null && ocrPages < MaxOcrPages)
                         {
                             var ocrText = TryOcrPage(page, ocr, totalPages);
+                            ocrPages++;
                             if (!string.IsNullOrWhiteSpace(ocrText))
                             {
                                 pageText = ocrText;
-                                ocrPages++;
                                 result.UsedOcr = true;
                             }
                         }
