@@ -195,6 +195,17 @@ public class CitationTests : IClassFixture<ScholarApiFixture>
     }
 
     [Fact]
+    public async Task FormatPage_WithAcknowledgmentAndAppendixAfterTheReferences_ReordersOnlyTheReferences()
+    {
+        var path = Docx("ack.docx", "已有研究[2]，其后的工作[1]。",
+            "参考文献", "[1] A. First[J]. J, 2001.", "[2] B. Second[J]. J, 2002.", "致谢", "感谢导师。", "附录", "1. 原始数据");
+
+        var output = await new CitationFormattingService().GenerateFormattedDocxAsync(WordCitationParser.Parse(path), new CitationFormatSettings(), Path.Combine(_fx.Dir, "ack-out.docx"));
+
+        Assert.Equal(new[] { "[1] B. Second[J]. J, 2002.", "[2] A. First[J]. J, 2001.", "致谢", "感谢导师。", "附录", "1. 原始数据" }, Paragraphs(output).Skip(2));
+    }
+
+    [Fact]
     public async Task FormatTool_PlainTextRenumbersAndCompresses()
     {
         var input = Path.Combine(_fx.Dir, "draft.md");

@@ -168,8 +168,10 @@ public static class NumericCitationRenderer
 
     private static void UpdateReferences(W.Body body, List<W.Paragraph> allParagraphs, WordDocumentAnalysis analysis, IReadOnlyDictionary<int, int> map, Result result)
     {
+        // The entries end where the parser's list ends, before a heading such as 致谢 or 附录.
         var candidates = allParagraphs.Skip(analysis.RefSectionStartIndex + 1)
             .Where(p => !string.IsNullOrWhiteSpace(p.InnerText))
+            .Take(analysis.RefList.Count)
             .ToList();
         if (candidates.Count == 0)
         {
