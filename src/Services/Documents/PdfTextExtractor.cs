@@ -264,7 +264,7 @@ public static class PdfTextExtractor
             }
             else if (result.UsedOcr)
             {
-                result.Warning = AppendWarning(result.Warning, $"已对 {scannedPages} 个扫描页使用 OCR 识别，结果可能存在误差");
+                result.Warning = AppendWarning(result.Warning, $"已对 {ocrPages} 个扫描页使用 OCR 识别，结果可能存在误差");
             }
             else if (scannedPages > 0)
             {
