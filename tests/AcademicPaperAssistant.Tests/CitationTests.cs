@@ -169,6 +169,43 @@ public class CitationTests : IClassFixture<ScholarApiFixture>
     }
 
     [Fact]
+    public async Task FormatPage_ExportOntoTheInputItself_IsRefusedAndKeepsTheInput()
+    {
+        var path = Docx("in-place.docx", "研究[2]与[1]。", "参考文献", "[1] A. First[J]. J, 2001.", "[2] B. Second[J]. J, 2002.");
+        var service = new CitationFormattingService();
+
+        await Assert.ThrowsAsync<InvalidDataException>(() =>
+            service.GenerateFormattedDocxAsync(WordCitationParser.Parse(path), new CitationFormatSettings(), path));
+
+        Assert.Equal("研究[2]与[1]。", Paragraphs(path)[0]);
+    }
+
+    [Fact]
+    public async Task FormatPage_LeavesAListLabelAndAYearInParenthesesAlone()
+    {
+        var path = Docx("labels.docx", "（1）研究背景", "已有研究[2]，其后的工作[1]发表于(2015)年。",
+            "参考文献", "[1] A. First[J]. J, 2001.", "[2] B. Second[J]. J, 2002.");
+        var service = new CitationFormattingService();
+
+        var output = await service.GenerateFormattedDocxAsync(WordCitationParser.Parse(path), new CitationFormatSettings(), Path.Combine(_fx.Dir, "labels-out.docx"));
+
+        Assert.Equal(new[] { "（1）研究背景", "已有研究[1]，其后的工作[2]发表于(2015)年。" }, Paragraphs(output).Take(2));
+        Assert.Equal("（1）研究背景\n已有研究[1]，其后的工作[2]发表于(2015)年。",
+            service.FormatPlainText("（1）研究背景\n已有研究[2]，其后的工作[1]发表于(2015)年。", new CitationFormatSettings()));
+    }
+
+    [Fact]
+    public async Task FormatPage_WithAcknowledgmentAndAppendixAfterTheReferences_ReordersOnlyTheReferences()
+    {
+        var path = Docx("ack.docx", "已有研究[2]，其后的工作[1]。",
+            "参考文献", "[1] A. First[J]. J, 2001.", "[2] B. Second[J]. J, 2002.", "致谢", "感谢导师。", "附录", "1. 原始数据");
+
+        var output = await new CitationFormattingService().GenerateFormattedDocxAsync(WordCitationParser.Parse(path), new CitationFormatSettings(), Path.Combine(_fx.Dir, "ack-out.docx"));
+
+        Assert.Equal(new[] { "[1] B. Second[J]. J, 2002.", "[2] A. First[J]. J, 2001.", "致谢", "感谢导师。", "附录", "1. 原始数据" }, Paragraphs(output).Skip(2));
+    }
+
+    [Fact]
     public async Task FormatTool_PlainTextRenumbersAndCompresses()
     {
         var input = Path.Combine(_fx.Dir, "draft.md");

@@ -175,15 +175,15 @@ public static class PdfTextExtractor
                     if (looksScanned)
                     {
                         scannedPages++;
-                        // The OCR budget counts only pages where OCR returned text; pages that
-                        // recognised nothing do not use it up.
+                        // Every page OCR runs on uses up the budget, whether it recognised text
+                        // or not.
                         if (ocr != null && ocrPages < MaxOcrPages)
                         {
                             var ocrText = TryOcrPage(page, ocr, totalPages);
+                            ocrPages++;
                             if (!string.IsNullOrWhiteSpace(ocrText))
                             {
                                 pageText = ocrText;
-                                ocrPages++;
                                 result.UsedOcr = true;
                             }
                         }
@@ -264,7 +264,7 @@ public static class PdfTextExtractor
             }
             else if (result.UsedOcr)
             {
-                result.Warning = AppendWarning(result.Warning, $"已对 {scannedPages} 个扫描页使用 OCR 识别，结果可能存在误差");
+                result.Warning = AppendWarning(result.Warning, $"已对 {ocrPages} 个扫描页使用 OCR 识别，结果可能存在误差");
             }
             else if (scannedPages > 0)
             {

@@ -210,8 +210,12 @@ public class CitationFormattingService : IFeatureService
                     // Heuristic: skip matches that look like VOLUME (ISSUE) reference format
                     // e.g. "22(5)" in "《中国第四纪研究》22(5):106-116"
                     if (IsVolumeIssue(match, line)) return markerText;
+                    // A label opening the line such as "（1）" is an enumeration, and numbers above
+                    // 999 such as a year are no reference numbers.
+                    if (string.IsNullOrWhiteSpace(line[..match.Index])) return markerText;
 
                     var nums = ParseRefNumbers(string.Join(",", match.Groups[1].Captures.Select(c => c.Value)));
+                    if (nums.Any(n => n > 999)) return markerText;
 
                     var newNums = new List<int>();
                     foreach (var n in nums)
@@ -302,7 +306,8 @@ public class CitationFormattingService : IFeatureService
                 throw new NotSupportedException("按作者字母重排尚未实现；请改用「按出现顺序」。");
             }
 
-            if (File.Exists(outputPath))
+            // The input itself is never deleted: the renderer refuses to write over it.
+            if (File.Exists(outputPath) && !string.Equals(Path.GetFullPath(outputPath), Path.GetFullPath(doc.FilePath), StringComparison.OrdinalIgnoreCase))
             {
                 File.Delete(outputPath);
             }
