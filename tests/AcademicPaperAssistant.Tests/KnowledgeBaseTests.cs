@@ -303,6 +303,30 @@ public class KnowledgeBaseTests : IClassFixture<AiServerFixture>
     }
 
     [Fact]
+    public void MetadataBackfill_MovesOnPastItemsItCannotComplete()
+    {
+        // Two rows from before the metadata columns: the DOI stands only in the text, and neither text has an arXiv id.
+        var items = Enumerable.Range(1, 2).Select(i => Kb.AddItem(new KnowledgeItem
+        {
+            Title = $"Tide pools {i}", Type = KnowledgeType.Literature, Content = $"Tide pools, part {i}.\nDOI: 10.1234/tide.{i}",
+        }, autoEmbed: false)).ToList();
+        Assert.False(string.IsNullOrEmpty(items[1].Doi));
+        using (var conn = Kb.OpenConnectionForLiterature())
+        using (var cmd = conn.CreateCommand())
+        {
+            cmd.CommandText = "UPDATE knowledge_items SET doi='', meta_provenance='' WHERE id IN (@a, @b)";
+            cmd.Parameters.AddWithValue("@a", items[0].Id);
+            cmd.Parameters.AddWithValue("@b", items[1].Id);
+            cmd.ExecuteNonQuery();
+        }
+
+        // Runs of one item each, as many as there are items, reach the second row.
+        for (int run = 0; run <= Kb.GetItems().Count && string.IsNullOrEmpty(Kb.GetItem(items[1].Id)!.Doi); run++)
+            KnowledgeBaseService.BackfillScholarlyMetadata(1);
+        Assert.Equal(items[1].Doi, Kb.GetItem(items[1].Id)!.Doi);
+    }
+
+    [Fact]
     public void ScopeAdvisor_AcademicFromIdentifiers_OfficeFromFileType_NoneOtherwise()
     {
         Assert.Equal("academic", KnowledgeScopeAdvisor.Advise("Title\nDOI: 10.1000/xyz123\nBody", "a.md").ScopeKey);

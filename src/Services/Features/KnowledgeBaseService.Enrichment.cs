@@ -7,6 +7,9 @@ namespace AcademicPaperAssistant.Services.Features;
 
 public partial class KnowledgeBaseService : IFeatureService
 {
+    /// <summary>The id after which the next metadata backfill run looks; 0 starts from the first item.</summary>
+    private static long _metadataBackfillAfterId;
+
     /// <summary>
     /// 元数据回填：扫一批候选条目，对其正文跑学术元数据正则提取，
     /// "只补空、不覆盖"写回 DOI / 期刊 / 卷期页码 / arXiv 号 / 年份。不调用 AI。
@@ -18,7 +21,10 @@ public partial class KnowledgeBaseService : IFeatureService
         try
         {
             var kb = Instance;
-            var ids = kb.ListItemIdsNeedingMetadata(limit);
+            var ids = kb.ListItemIdsNeedingMetadata(limit, _metadataBackfillAfterId);
+            // The next run goes on after this batch, so items whose missing fields the extractor
+            // cannot find do not hold every run at the lowest ids; a short batch starts over.
+            _metadataBackfillAfterId = ids.Count < limit ? 0 : ids[^1];
             if (ids.Count == 0) return 0;
             foreach (long id in ids)
             {
@@ -536,9 +542,9 @@ public partial class KnowledgeBaseService : IFeatureService
     }
 
     /// <summary>
-    /// 列出需要元数据回填的候选条目 ID：未被拒绝、正文非空，且任一学术元数据字段或来源记录为空；按 id 升序，最多 limit 条
+    /// 列出需要元数据回填的候选条目 ID：未被拒绝、正文非空，且任一学术元数据字段或来源记录为空；按 id 升序，从 afterId 之后起，最多 limit 条
     /// </summary>
-    public List<long> ListItemIdsNeedingMetadata(int limit)
+    public List<long> ListItemIdsNeedingMetadata(int limit, long afterId = 0)
     {
         var ids = new List<long>();
         // A limit of zero or less returns an empty list without querying.
@@ -546,13 +552,14 @@ public partial class KnowledgeBaseService : IFeatureService
         using var conn = OpenConnection();
         using var cmd = conn.CreateCommand();
         cmd.CommandText = @"SELECT id FROM knowledge_items
-                    WHERE COALESCE(quality_status, '') <> 'rejected'
+                    WHERE id > @after AND COALESCE(quality_status, '') <> 'rejected'
                       AND TRIM(COALESCE(content, '')) <> ''
                       AND (TRIM(COALESCE(doi, '')) = '' OR TRIM(COALESCE(journal, '')) = ''
                            OR TRIM(COALESCE(volume_pages, '')) = '' OR TRIM(COALESCE(arxiv_id, '')) = ''
                            OR TRIM(COALESCE(year, '')) = '' OR COALESCE(meta_provenance, '') = '')
                     ORDER BY id LIMIT @limit";
         cmd.Parameters.AddWithValue("@limit", limit);
+        cmd.Parameters.AddWithValue("@after", afterId);
         using var reader = cmd.ExecuteReader();
         while (reader.Read())
             ids.Add(reader.GetInt64(0));
