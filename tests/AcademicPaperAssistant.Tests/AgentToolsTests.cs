@@ -285,4 +285,17 @@ public class AgentToolsTests
         Assert.Equal(("精读文献", "completed"), (items[0].Subject, items[0].Status));
         Assert.Equal("pending", items[1].Status);
     }
+
+    [Fact]
+    public async Task ReadImageText_TwoCallsAtOnce_BothWaitForTheEngine()
+    {
+        var project = await NewProjectAsync();
+        File.WriteAllBytes(Path.Combine(WorkspaceService.GetWorkspaceDir(), project, "scan.png"), Convert.FromBase64String(
+            "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg=="));
+
+        // The second call comes while the first is still loading the OCR engine.
+        var first = Run("read_image_text", new { image_path = "scan.png", with_boxes = "true" });
+        var second = await Run("read_image_text", new { image_path = "scan.png", with_boxes = "true" });
+        Assert.Equal(await first, second);
+    }
 }

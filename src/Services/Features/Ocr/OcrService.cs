@@ -176,15 +176,14 @@ public class OcrService : IOcrService
 
     private async Task EnsureInitializedAsync()
     {
-        // Fast path without the lock, rechecked under it. The flag is set before the work, so
-        // concurrent callers wait for one attempt and a failure is not retried.
+        // Fast path without the lock, rechecked under it. The flag is set only once the attempt
+        // has ended, so concurrent callers wait on the lock for it and a failure is not retried.
         if (_initAttempted) return;
 
         await _initLock.WaitAsync();
         try
         {
             if (_initAttempted) return;
-            _initAttempted = true;
 
             // Handles only the PaddleOCR library. Returning IntPtr.Zero lets the default native
             // probing continue for every other name.
@@ -231,6 +230,7 @@ public class OcrService : IOcrService
                     // 但主流程不受影响
                 }
             });
+            _initAttempted = true;
         }
         finally
         {
