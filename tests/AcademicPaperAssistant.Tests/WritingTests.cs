@@ -139,6 +139,24 @@ public class WritingTests : IClassFixture<AiServerFixture>, IDisposable
     }
 
     [Fact]
+    public async Task PromptTemplate_WithItsOwnThinkingSetting_KeepsIt_WhenTheFeatureFallsBackToChat()
+    {
+        // A feature that needs vision, on a service that can think but not see: its policy falls back to chat's.
+        File.WriteAllText(Path.Combine(_dir, "outline.yaml"),
+            "name: outline\nfeature: image_understand\nthinking: enabled\nmessages:\n  - role: user\n    content: 为{{topic}}列出论文大纲\n");
+        var provider = new OpenAiProvider(new ProviderConfig
+        {
+            Id = "custom-1", DisplayName = "本机服务", BaseUrl = _server.Open.BaseUrl, SelectedModel = AiServerFixture.Model,
+            Protocol = ApiProtocolType.OpenAiChat, MaxContextTokens = 2048, SupportsThinking = true,
+        });
+
+        var response = await new Services.Prompt.PromptService(provider, new Services.Prompt.PromptLoader(_dir))
+            .ExecuteAsync("outline", new Dictionary<string, string> { ["topic"] = "共享单车调度" });
+        Assert.True(response.Success, response.ErrorMessage);
+        Assert.False(string.IsNullOrEmpty(response.ReasoningContent));
+    }
+
+    [Fact]
     public async Task TopicTool_ReadsTheToolArguments_AndReturnsTopicsThePageCanRead()
     {
         UseStandIn(_server);

@@ -39,20 +39,21 @@ namespace AcademicPaperAssistant.Services.Prompt
                 if (!string.IsNullOrEmpty(template.Feature))
                 {
                     // Resolves again for the actual provider after Render has already applied the
-                    // registry. When a policy exists, its values replace model, temperature,
-                    // thinking and reasoning effort from Render, including a thinking setting
-                    // taken from the template.
+                    // registry. When the provider lacks a capability the policy needs, the fallback
+                    // policy's values replace model, temperature, thinking and reasoning effort from
+                    // Render; a thinking setting taken from the template is kept.
                     var feature = AiPolicyRegistry.ResolveForProvider(template.Feature!, _provider,
                         out bool hadPolicy, out string? reason);
                     if (hadPolicy)
                     {
                         request.Model = feature.Model;
                         request.Temperature = feature.Temperature;
-                        request.ExtendedThinking = new ExtendedThinkingConfig
-                        {
-                            Type = feature.ThinkingEnabled ? "enabled" : "disabled",
-                            BudgetTokens = feature.ThinkingBudgetTokens
-                        };
+                        if (string.IsNullOrEmpty(template.Thinking))
+                            request.ExtendedThinking = new ExtendedThinkingConfig
+                            {
+                                Type = feature.ThinkingEnabled ? "enabled" : "disabled",
+                                BudgetTokens = feature.ThinkingBudgetTokens
+                            };
                         request.ReasoningEffort = feature.ReasoningEffort;
                     }
                 }
