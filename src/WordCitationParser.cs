@@ -59,10 +59,7 @@ public static class WordCitationParser
             string text = texts[i];
             foreach (Match m in NumberMarkRe.Matches(text))
             {
-                // "(1) ..." at the start of a paragraph is an enumeration, and "22(5):" a volume and issue.
-                if (m.Index == 0) continue;
-                int after = m.Index + m.Length;
-                if (char.IsDigit(text[m.Index - 1]) && after < text.Length && ":：".Contains(text[after])) continue;
+                if (IsLabelOrVolumeIssue(text, m)) continue;
                 var numbers = ParseNumbers(m.Groups[1].Value);
                 if (numbers.Count == 0 || numbers.Any(n => n > 999)) continue;
                 numeric = true;
@@ -142,6 +139,14 @@ public static class WordCitationParser
             Position = m.Index,
             Context = context.Length > 200 ? context[..200] : context
         };
+    }
+
+    /// <summary>"(1) ..." at the start of a paragraph is an enumeration, and "22(5):" a volume and issue.</summary>
+    public static bool IsLabelOrVolumeIssue(string text, Match m)
+    {
+        int after = m.Index + m.Length;
+        return string.IsNullOrWhiteSpace(text[..m.Index])
+            || (char.IsDigit(text[m.Index - 1]) && after < text.Length && ":：".Contains(text[after]));
     }
 
     private static List<int> ParseNumbers(string inner)

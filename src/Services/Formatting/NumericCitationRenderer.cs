@@ -142,13 +142,11 @@ public static class NumericCitationRenderer
         {
             if (match.Index > pos) AppendRun(paragraph, text[pos..match.Index], false, baseline);
             string raw = match.Value;
-            int end = match.Index + match.Length;
             var found = ParseNumbers(string.Join(",", match.Groups[1].Captures.Select(c => c.Value)));
             // Matches accepted by DocTypeMarkRe are copied unchanged rather than renumbered, and so
             // is what WordCitationParser reads as no citation: a label opening the paragraph such as
             // "（1）", a volume and issue such as "22(5):", and numbers above 999 such as a year.
-            if (WordCitationParser.DocTypeMarkRe.IsMatch(raw) || string.IsNullOrWhiteSpace(text[..match.Index])
-                || (char.IsDigit(text[match.Index - 1]) && end < text.Length && ":：".Contains(text[end]))
+            if (WordCitationParser.DocTypeMarkRe.IsMatch(raw) || WordCitationParser.IsLabelOrVolumeIssue(text, match)
                 || found.Count == 0 || found.Any(n => n > 999))
             {
                 AppendRun(paragraph, raw, false, baseline);
