@@ -67,7 +67,8 @@ public static class CitationContextAnalyzer
     public static async Task<DocumentCitationReport> AnalyzeExistingAsync(
         WordDocumentAnalysis analysis,
         IProgress<(int Current, int Total, string Message)>? progress = null,
-        CancellationToken ct = default)
+        CancellationToken ct = default,
+        string? targetFormat = null)
     {
         var report = new DocumentCitationReport { OriginalAnalysis = analysis };
         var refs = analysis.RefList;
@@ -116,7 +117,7 @@ public static class CitationContextAnalyzer
             // A reference with no marks gets an empty list and is then recommended for removal.
             var suggestion = await BuildFixSuggestion(item,
                 marksByRefNum.TryGetValue(item.Number, out var marks) ? marks : new(),
-                analysis.DetectedFormat, ct);
+                targetFormat ?? analysis.DetectedFormat, ct);
             report.FixSuggestions.Add(suggestion);
         }
 

@@ -157,7 +157,7 @@ namespace AcademicPaperAssistant
 
             try
             {
-                _report = await CitationContextAnalyzer.AnalyzeExistingAsync(_docAnalysis, progress, ct);
+                _report = await CitationContextAnalyzer.AnalyzeExistingAsync(_docAnalysis, progress, ct, _targetFormat);
                 // If cancellation came after the analysis returned, the results are dropped and
                 // nothing is rendered.
                 if (ct.IsCancellationRequested) return;

@@ -10,7 +10,8 @@ namespace AcademicPaperAssistant.Tests;
 // The agent tool handlers, called the way the agent loop calls them: ChatAgentToolService.ExecuteAsync(name, json),
 // with the permission check of PermissionPolicy in front where the loop has one. The workspace is the data
 // directory's own workspace/ (AP_DATA_DIR is a temporary folder); each test binds its own session and project.
-public class AgentToolsTests
+// The scholarly APIs the web tools call are the stand-in's (ScholarApiFixture).
+public class AgentToolsTests : IClassFixture<ScholarApiFixture>
 {
     private static Task<string> Run(string tool, object args) =>
         ChatAgentToolService.ExecuteAsync(tool, JsonSerializer.Serialize(args));
@@ -306,5 +307,15 @@ public class AgentToolsTests
         var first = Run("read_image_text", new { image_path = "scan.png", with_boxes = "true" });
         var second = await Run("read_image_text", new { image_path = "scan.png", with_boxes = "true" });
         Assert.Equal(await first, second);
+    }
+
+    [Fact]
+    public async Task WebDownload_OfADoiWithNoOpenAccessPdf_SavesNothingAndReportsNoSuccess()
+    {
+        var project = await NewProjectAsync();
+        var result = await Run("web_download", new { url = "https://doi.org/10.1038/nature14539" });
+
+        Assert.DoesNotContain("已下载", result);
+        Assert.False(Directory.Exists(Path.Combine(WorkspaceService.GetWorkspaceDir(), project, "pdfs")));
     }
 }

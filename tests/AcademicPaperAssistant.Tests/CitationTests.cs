@@ -221,6 +221,20 @@ public class CitationTests : IClassFixture<ScholarApiFixture>
     }
 
     [Fact]
+    public async Task FormatTool_DocxWithAnEmptyOutputPath_WritesTheDefaultOutput()
+    {
+        var input = Docx("tool.docx", "研究[2]与[1]。", "参考文献", "[1] A. First[J]. J, 2001.", "[2] B. Second[J]. J, 2002.");
+
+        var result = await new CitationFormattingService().ExecuteAsync(new Dictionary<string, object?>
+        {
+            ["inputPath"] = input, ["outputPath"] = "",
+        });
+
+        Assert.True(result.Success, result.Message);
+        Assert.Equal("研究[1]与[2]。", Paragraphs(Path.Combine(_fx.Dir, "formatted_tool.docx"))[0]);
+    }
+
+    [Fact]
     public void WordParser_ReadsNumberedReferencesAndInTextMarks()
     {
         var path = Docx("parse.docx",
@@ -266,5 +280,18 @@ public class CitationTests : IClassFixture<ScholarApiFixture>
         Assert.Equal(VerifyStatus.NotFound, report.FixSuggestions[1].RefItem.VerifyResult.Status);
         Assert.StartsWith("[2] Diederik P. Kingma, Jimmy Ba. Adam: A Method for Stochastic Optimization[J]", report.FixSuggestions[1].SuggestedFormatted);
         Assert.Equal((1, 2, 1, 1), (report.VerifiedCount, report.FabricatedCount, report.ReplaceCount, report.UnusedRefCount));
+    }
+
+    [Fact]
+    public async Task WordCheck_WritesSuggestionsInTheChosenTargetFormat()
+    {
+        var path = Docx("check-apa.docx", "深度学习综述见文献[1]。", "References",
+            "[1] LeCun Y, Bengio Y, Hinton G. Deep learning[J]. Nature, 2015, 521(7553): 436-444. DOI: 10.1038/nature14539");
+
+        var report = await CitationContextAnalyzer.AnalyzeExistingAsync(WordCitationParser.Parse(path), targetFormat: "APA");
+
+        var suggestion = Assert.Single(report.FixSuggestions);
+        Assert.Equal(CitationAction.Keep, suggestion.RecommendedAction);
+        Assert.Equal("[1] " + suggestion.RefItem.VerifyResult!.MatchedRecord!.ToAPA(), suggestion.SuggestedFormatted);
     }
 }

@@ -524,7 +524,7 @@ public class CitationFormattingService : IFeatureService
                 var doc = WordCitationParser.Parse(filePath);
                 var result = ApplyFormatting(doc, settings);
 
-                if (outputPath == null)
+                if (string.IsNullOrWhiteSpace(outputPath))
                 {
                     var dir = Path.GetDirectoryName(filePath) ?? ".";
                     outputPath = Path.Combine(dir, $"formatted_{Path.GetFileName(filePath)}");

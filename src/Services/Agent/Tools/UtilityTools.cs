@@ -773,8 +773,8 @@ public class UtilityTools : IToolHandler
             }
         }
         catch (Exception) { }
-        // 兜底：返回 Semantic Scholar 查询地址
-        return $"https://api.semanticscholar.org/graph/v1/paper/DOI:{Uri.EscapeDataString(doi)}?fields=openAccessPdf";
+        // 无开放获取 PDF 或查询失败：返回空，由调用方报告无法解析
+        return "";
     }
 
     private static string ExtractFilename(string downloadUrl, string originalInput, string fileType)
