@@ -507,6 +507,47 @@ public class MarkdownOfficeTests : IClassFixture<AiServerFixture>, IDisposable
     }
 
     [Fact]
+    public async Task MarkdownToPptx_ThreeColumns_KeepEachBlockInsideItsCardAndAboveIt()
+    {
+        var md = Write("cols.md", "## 三栏\n> 甲引文\n\n乙段正文\n\n- 丙项\n");
+        var pptx = Path.Combine(_dir, "cols.pptx");
+        var made = await new MarkdownToPptxService().ExecuteAsync(new Dictionary<string, object> { ["inputPath"] = md, ["outputPath"] = pptx, ["layout"] = "three-column" });
+        Assert.True(made.Success, made.Message);
+
+        using var doc = PresentationDocument.Open(pptx, false);
+        var shapes = doc.PresentationPart!.SlideParts.Single().Slide.CommonSlideData!.ShapeTree!.Elements<P.Shape>().ToList();
+        (long x, long r) Span(P.Shape s) => (s.ShapeProperties!.Transform2D!.Offset!.X!.Value, s.ShapeProperties.Transform2D.Offset.X!.Value + s.ShapeProperties.Transform2D.Extents!.Cx!.Value);
+        var cards = shapes.Where(s => s.ShapeProperties!.GetFirstChild<A.SolidFill>()?.RgbColorModelHex?.Val == "1B2A4A").ToList();
+        foreach (var text in new[] { "甲引文", "乙段正文", "• 丙项" })
+        {
+            var shape = shapes.Single(s => s.InnerText == text);
+            var card = cards.Single(c => Span(c).x <= Span(shape).x && Span(shape).x < Span(c).r);
+            Assert.True(Span(shape).r <= Span(card).r, text);
+            Assert.True(shapes.IndexOf(card) < shapes.IndexOf(shape), text); // the card is drawn behind
+        }
+    }
+
+    [Fact]
+    public async Task MarkdownToPptx_GridOfFiveImages_StaysOnTheSlideWithoutOverlap()
+    {
+        // A PNG start and header for 1600 × 1200 pixels.
+        File.WriteAllBytes(Path.Combine(_dir, "photo.png"), Convert.FromHexString("89504E470D0A1A0A0000000D4948445200000640000004B00802000000"));
+        var md = Write("grid.md", "## 图集\n" + string.Concat(Enumerable.Repeat("![](photo.png)\n", 5)));
+        var pptx = Path.Combine(_dir, "grid.pptx");
+        var made = await new MarkdownToPptxService().ExecuteAsync(new Dictionary<string, object> { ["inputPath"] = md, ["outputPath"] = pptx, ["layout"] = "grid" });
+        Assert.True(made.Success, made.Message);
+
+        using var doc = PresentationDocument.Open(pptx, false);
+        var boxes = doc.PresentationPart!.SlideParts.Single().Slide.Descendants<P.Picture>().Select(p => p.ShapeProperties!.Transform2D!)
+            .Select(t => (x: t.Offset!.X!.Value, y: t.Offset.Y!.Value, r: t.Offset.X.Value + t.Extents!.Cx!.Value, b: t.Offset.Y.Value + t.Extents.Cy!.Value)).ToList();
+        Assert.Equal(5, boxes.Count);
+        Assert.All(boxes, b => Assert.True(b.b <= 6858000, $"bottom {b.b}"));
+        for (int i = 0; i < boxes.Count; i++)
+            for (int j = i + 1; j < boxes.Count; j++)
+                Assert.False(boxes[i].x < boxes[j].r && boxes[j].x < boxes[i].r && boxes[i].y < boxes[j].b && boxes[j].y < boxes[i].b, $"{i} and {j} overlap");
+    }
+
+    [Fact]
     public async Task MarkdownToXlsx_TwoSectionsWithTheSameHeading_GetDistinctSheetNames()
     {
         var md = Write("twice.md", "## 数据\n| 样本 | 数值 |\n|---|---|\n| S1 | 3.5 |\n\n## 数据\n| 样本 | 数值 |\n|---|---|\n| S2 | 4.0 |\n");
