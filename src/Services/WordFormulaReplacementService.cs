@@ -592,9 +592,10 @@ namespace AcademicPaperAssistant.Services
             }
 
             // 记录上一个未被修改的 Run（用于插入位置锚定）
-            OpenXmlElement? anchorRun = null;
+            OpenXmlElement? anchorRun = para.ParagraphProperties;
             // The run just before the removed range stays in the paragraph, so it anchors the
-            // inserts. When the formula began in the first run, the inserts go to position 0.
+            // inserts. When the formula began in the first run, the inserts go right after the
+            // paragraph properties, or to position 0 when there are none.
             if (firstIdx > 0)
                 anchorRun = runSegments[firstIdx - 1].Run;
 
@@ -750,7 +751,7 @@ namespace AcademicPaperAssistant.Services
                 var tabs = new Tabs();
                 tabs.AppendChild(new TabStop { Val = TabStopValues.Center, Position = contentCenter });
                 tabs.AppendChild(new TabStop { Val = TabStopValues.Right, Position = contentRight });
-                paraProps.AppendChild(tabs);
+                paraProps.Tabs = tabs;
                 
                 para.AppendChild(paraProps);
                 

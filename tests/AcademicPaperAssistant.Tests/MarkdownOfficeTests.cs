@@ -304,6 +304,44 @@ public class MarkdownOfficeTests : IClassFixture<AiServerFixture>, IDisposable
     }
 
     [Fact]
+    public void DocxToMarkdown_KeepsTheDegreeOfARoot()
+    {
+        static M.Run R(string t) => new(new M.Text(t));
+        var docx = Path.Combine(_dir, "roots.docx");
+        using (var doc = WordprocessingDocument.Create(docx, WordprocessingDocumentType.Document))
+            doc.AddMainDocumentPart().Document = new Document(new Body(new Paragraph(new M.OfficeMath(
+                new M.Radical(new M.Degree(R("3")), new M.Base(R("x"))), R("+"),
+                new M.Radical(new M.RadicalProperties(new M.HideDegree { Val = M.BooleanValues.One }), new M.Degree(), new M.Base(R("y")))))));
+
+        var md = new DocxToMarkdownConverter().Convert(docx, null);
+        Assert.Contains(@"$\sqrt[3]{x}+\sqrt{y}$", md);
+    }
+
+    [Fact]
+    public async Task FormulaReplacement_NumberedBlockAndParagraphOpeningFormulas_KeepAValidDocument()
+    {
+        // Paragraphs as the Word export writes them, with spacing and indentation in their properties.
+        static Paragraph P(string text) => new(new ParagraphProperties(new SpacingBetweenLines { Line = "360" }, new Indentation { FirstLineChars = 200 }),
+            new Run(new Text(text) { Space = SpaceProcessingModeValues.Preserve }));
+        var docx = Path.Combine(_dir, "numbered.docx");
+        using (var doc = WordprocessingDocument.Create(docx, WordprocessingDocumentType.Document))
+            doc.AddMainDocumentPart().Document = new Document(new Body(P("$$"), P(@"E=m \tag{1}"), P("$$"), P("$y$ 为输出。")));
+        var cache = new Dictionary<string, string>
+        {
+            [@"E=m \tag{1}"] = MathOmmlConverter.MathMLToOmml("<math><mi>E</mi><mo>=</mo><mi>m</mi></math>"),
+            ["y"] = MathOmmlConverter.MathMLToOmml("<math><mi>y</mi></math>"),
+        };
+
+        await new WordFormulaReplacementService(cache).ReplaceFormulasInWordAsync(docx);
+
+        using var result = WordprocessingDocument.Open(docx, false);
+        var paras = result.MainDocumentPart!.Document.Body!.Elements<Paragraph>().ToList();
+        Assert.Equal(new[] { "E=m(1)", "y 为输出。" }, paras.Select(p => p.InnerText));
+        Assert.NotNull(paras[0].ParagraphProperties!.Tabs);
+        Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(result).Select(e => e.Description));
+    }
+
+    [Fact]
     public async Task TableConvert_CsvAndMarkdownTablesBecomeStyledWordTables()
     {
         var output = Path.Combine(_dir, "table.docx");

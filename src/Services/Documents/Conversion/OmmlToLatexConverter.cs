@@ -83,10 +83,16 @@ public static class OmmlToLatexConverter
                     break;
 
                 case "rad":  // radical / \sqrt
-                    sb.Append("\\sqrt{");
+                {
+                    // A non-empty degree goes in brackets, e.g. \sqrt[3]{x}; an empty (hidden) one
+                    // gives a square root.
+                    var deg = new StringBuilder();
+                    WalkChild(child, "deg", deg);
+                    sb.Append(deg.Length > 0 ? $"\\sqrt[{deg}]{{" : "\\sqrt{");
                     WalkChild(child, "e", sb);
                     sb.Append('}');
                     break;
+                }
 
                 case "d":    // delimiter  (used for parens/brackets around expressions)
                 {
