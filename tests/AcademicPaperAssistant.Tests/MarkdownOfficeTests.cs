@@ -209,6 +209,65 @@ public class MarkdownOfficeTests : IClassFixture<AiServerFixture>, IDisposable
         Assert.Equal(new[] { "SUM(B2:B3)", "B4*2" }, ws.Descendants<S.CellFormula>().Select(f => f.Text));
     }
 
+    [Fact]
+    public async Task XlsxEdit_SheetsKeepUniqueIdsAndNames_AndCsvKeepsQuotedCommas()
+    {
+        var xlsx = ExcelLikeXlsx("sheets.xlsx");
+        Task<ServiceResult> Edit(string op, string json) => new XlsxEditService().ExecuteAsync(new Dictionary<string, object?>
+        {
+            ["filepath"] = xlsx, ["operation"] = op, ["params_json"] = json,
+        });
+        await Edit("add_sheet", """{"sheet_name":"B"}""");
+        await Edit("add_sheet", """{"sheet_name":"C"}""");
+        await Edit("delete_sheet", """{"sheet_name":"B"}""");
+        await Edit("add_sheet", """{"sheet_name":"D"}""");
+        await Edit("csv_to_sheet", """{"sheet_name":"数据","csv_content":"作者,年份\n\"Smith, J.\",2020\n\"说 \"\"好\"\"\",2021\n"}""");
+        // An existing name is refused, not added again nor imported into.
+        Assert.Contains("已存在", (await Edit("csv_to_sheet", """{"sheet_name":"数据","csv_content":"x,y\n"}""")).Message);
+        Assert.Contains("已存在", (await Edit("add_sheet", """{"sheet_name":"c"}""")).Message);
+        Assert.Contains("已存在", (await Edit("rename_sheet", """{"old_name":"D","new_name":"C"}""")).Message);
+
+        using var doc = SpreadsheetDocument.Open(xlsx, false);
+        var sheets = doc.WorkbookPart!.Workbook.Sheets!.Elements<S.Sheet>().ToList();
+        Assert.Equal(new[] { "Sheet1", "C", "D", "数据" }, sheets.Select(s => s.Name!.Value));
+        Assert.Equal(sheets.Count, sheets.Select(s => s.SheetId!.Value).Distinct().Count());
+        var rows = ((WorksheetPart)doc.WorkbookPart.GetPartById(sheets[3].Id!)).Worksheet.Descendants<S.Row>()
+            .Select(r => r.Elements<S.Cell>().Select(c => c.InnerText).ToArray()).ToList();
+        Assert.Equal(new[] { new[] { "作者", "年份" }, new[] { "Smith, J.", "2020" }, new[] { "说 \"好\"", "2021" } }, rows);
+    }
+
+    [Fact]
+    public async Task XlsxEdit_NumbersAreTakenAsValues_AndColumnWidthKeepsTheSheetValid()
+    {
+        var xlsx = ExcelLikeXlsx("values.xlsx");
+        Task<ServiceResult> Edit(string op, string json) => new XlsxEditService().ExecuteAsync(new Dictionary<string, object?>
+        {
+            ["filepath"] = xlsx, ["operation"] = op, ["params_json"] = json,
+        });
+        Assert.Equal("✅ 已设置 2 个单元格", (await Edit("set_cells", """{"sheet_name":"Sheet1","cells":[{"cell":"A1","value":3.5},{"cell":"B1","value":"x"}]}""")).Message);
+        Assert.Equal("✅ 已追加第 2 行", (await Edit("add_row", """{"sheet_name":"Sheet1","values":[7,"y"]}""")).Message);
+        await Edit("set_column_width", """{"sheet_name":"Sheet1","column":"AB","width":30}""");
+
+        using var doc = SpreadsheetDocument.Open(xlsx, false);
+        Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(doc).Select(e => e.Description));
+        var ws = doc.WorkbookPart!.WorksheetParts.Single().Worksheet;
+        Assert.Equal(new[] { "3.5", "x", "7", "y" }, ws.Descendants<S.Cell>().Select(c => c.InnerText));
+        Assert.Equal(28u, ws.Descendants<S.Column>().Single().Min!.Value);
+    }
+
+    // A sheet as Excel writes it: dimension, view and format ahead of the data.
+    private string ExcelLikeXlsx(string name)
+    {
+        var path = Path.Combine(_dir, name);
+        using var doc = SpreadsheetDocument.Create(path, SpreadsheetDocumentType.Workbook);
+        var wb = doc.AddWorkbookPart();
+        var ws = wb.AddNewPart<WorksheetPart>();
+        ws.Worksheet = new S.Worksheet(new S.SheetDimension { Reference = "A1" }, new S.SheetViews(new S.SheetView { WorkbookViewId = 0u }),
+            new S.SheetFormatProperties { DefaultRowHeight = 15 }, new S.SheetData());
+        wb.Workbook = new S.Workbook(new S.Sheets(new S.Sheet { Name = "Sheet1", SheetId = 1u, Id = wb.GetIdOfPart(ws) }));
+        return path;
+    }
+
     private static string SheetName(string xlsx)
     {
         using var doc = SpreadsheetDocument.Open(xlsx, false);

@@ -178,7 +178,7 @@ public class XlsxEditService : IFeatureService
             foreach (var item in je.EnumerateArray())
             {
                 var cellRef = item.GetProperty("cell").GetString() ?? "";
-                var val = item.GetProperty("value").GetString() ?? "";
+                var val = item.GetProperty("value").ToString();
                 var d = new Dictionary<string, object?> { ["sheet_name"] = shName, ["cell"] = cellRef, ["value"] = val };
                 SetCell(doc, d);
                 count++;
@@ -202,8 +202,8 @@ public class XlsxEditService : IFeatureService
         var col = GetStr(args, "column") ?? "A";
         var width = GetDouble(args, "width", 18);
         var part = FindSheet(doc, shName); if (part == null) return "未找到 sheet: " + shName;
-        int colIdx = int.TryParse(col, out var ci) ? ci : (col[0] - 'A' + 1);
-        var cols = part.Worksheet.GetFirstChild<DocumentFormat.OpenXml.Spreadsheet.Columns>(); if (cols == null) cols = part.Worksheet.InsertAt(new DocumentFormat.OpenXml.Spreadsheet.Columns(), 0);
+        int colIdx = int.TryParse(col, out var ci) ? ci : col.ToUpperInvariant().Aggregate(0, (n, ch) => n * 26 + ch - 'A' + 1);
+        var cols = part.Worksheet.GetFirstChild<DocumentFormat.OpenXml.Spreadsheet.Columns>(); if (cols == null) cols = part.Worksheet.InsertBefore(new DocumentFormat.OpenXml.Spreadsheet.Columns(), part.Worksheet.GetFirstChild<SheetData>());
         var ex = cols.Elements<DocumentFormat.OpenXml.Spreadsheet.Column>().FirstOrDefault(c => (int)(uint)c.Min! == colIdx);
         if (ex != null) ex.Width = width;
         else cols.Append(new DocumentFormat.OpenXml.Spreadsheet.Column { Min = (uint)colIdx, Max = (uint)colIdx, Width = width, BestFit = true });
@@ -215,11 +215,12 @@ public class XlsxEditService : IFeatureService
     {
         var name = GetStr(args, "sheet_name") ?? "Sheet";
         var wb = doc.WorkbookPart!;
+        if (wb.Workbook.Sheets!.Elements<Sheet>().Any(s => string.Equals(s.Name?.Value, name, StringComparison.OrdinalIgnoreCase))) return "sheet 已存在: " + name;
         var newPart = wb.AddNewPart<WorksheetPart>();
         newPart.Worksheet = new DocumentFormat.OpenXml.Spreadsheet.Worksheet(new SheetData());
         newPart.Worksheet.Save();
         var sheets = wb.Workbook.Sheets!;
-        var id = sheets.Elements<Sheet>().Count() + 1;
+        var id = sheets.Elements<Sheet>().Select(s => s.SheetId?.Value ?? 0u).DefaultIfEmpty(0u).Max() + 1;
         sheets.Append(new Sheet { Name = name, SheetId = (uint)id, Id = wb.GetIdOfPart(newPart) });
         wb.Workbook.Save();
         return "✅ 已创建 sheet: " + name;
@@ -240,6 +241,7 @@ public class XlsxEditService : IFeatureService
         var oldName = GetStr(args, "old_name") ?? ""; var newName = GetStr(args, "new_name") ?? "";
         var s = doc.WorkbookPart!.Workbook.Sheets!.Elements<Sheet>().FirstOrDefault(x => x.Name == oldName);
         if (s == null) return "未找到 sheet: " + oldName;
+        if (doc.WorkbookPart.Workbook.Sheets!.Elements<Sheet>().Any(x => x != s && string.Equals(x.Name?.Value, newName, StringComparison.OrdinalIgnoreCase))) return "sheet 已存在: " + newName;
         s.Name = newName.Length > 31 ? newName[..31] : newName;
         doc.WorkbookPart.Workbook.Save();
         return $"✅ {oldName} → {newName}";
@@ -259,7 +261,7 @@ public class XlsxEditService : IFeatureService
             int ci = 0;
             foreach (var v in jv.EnumerateArray())
             {
-                var val = v.GetString() ?? "";
+                var val = v.ToString();
                 var cell = new Cell { CellReference = ColName(ci) + newRow };
                 if (double.TryParse(val, out var nv)) { cell.CellValue = new CellValue(nv); cell.DataType = CellValues.Number; }
                 else { cell.DataType = CellValues.InlineString; cell.InlineString = new InlineString(new Text(val)); }
@@ -276,8 +278,9 @@ public class XlsxEditService : IFeatureService
     {
         var shName = GetStr(args, "sheet_name") ?? "CSV";
         var csv = GetStr(args, "csv_content") ?? "";
-        // Create new sheet
-        AddSheet(doc, new Dictionary<string, object?> { ["sheet_name"] = shName });
+        // Create new sheet; an existing name is refused, not imported into
+        var created = AddSheet(doc, new Dictionary<string, object?> { ["sheet_name"] = shName });
+        if (!created.StartsWith("✅")) return created;
         var part = FindSheet(doc, shName)!;
         var data = part.Worksheet.GetFirstChild<SheetData>()!;
         // Parse CSV
@@ -285,10 +288,11 @@ public class XlsxEditService : IFeatureService
         for (int r = 0; r < lines.Length; r++)
         {
             var row = new Row { RowIndex = (uint)(r + 1) };
-            var cells = lines[r].Split(',');
-            for (int c = 0; c < cells.Length; c++)
+            // A field in double quotes keeps its commas, and "" in it is one quote
+            var cells = System.Text.RegularExpressions.Regex.Matches(lines[r], @"(?:^|,)(?:\s*""((?:[^""]|"""")*)""\s*(?=,|$)|([^,]*))");
+            for (int c = 0; c < cells.Count; c++)
             {
-                var val = cells[c].Trim().Trim('"');
+                var val = cells[c].Groups[1].Success ? cells[c].Groups[1].Value.Replace("\"\"", "\"") : cells[c].Groups[2].Value.Trim().Trim('"');
                 var cell = new Cell { CellReference = ColName(c) + (r + 1) };
                 if (double.TryParse(val, out var num)) { cell.CellValue = new CellValue(num); cell.DataType = CellValues.Number; }
                 else { cell.DataType = CellValues.InlineString; cell.InlineString = new InlineString(new Text(val)); }
